@@ -1,0 +1,720 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq;
+using System.Windows;
+using System.Windows.Media;
+using GuitarTabBuilder.Core;
+using GuitarTabBuilder.Core.Models;
+using GuitarTabBuilder.Core.Music;
+using GuitarTabBuilder.Core.Style;
+
+namespace GuitarTabBuilder.App.Rendering;
+
+public sealed partial class ScoreView : FrameworkElement
+{
+    // ---- Arpeggio symbol (wavy line) ----------------------------------------
+    // The wavy line spans the notes of the slot, once on the staff and once on the tab,
+    // with an arrowhead at the end the arpeggio runs towards.
+
+    private void DrawMeasureArpeggios(IRenderSurface dc, Track track, Measure measure,
+        MeasureHit mh, double staffTop, double tabTop, double ss, double tss,
+        KeySignature key, bool autoConcertKey, Brush brush)
+    {
+        double notePad = tss * 0.9;
+        double symbolPadY = ss * 0.3;
+        double symbolPadTab = tss * 0.3;
+        foreach (var slot in mh.Slots)
+        {
+            ArpeggioDirection arpDir = ArpeggioDirection.None;
+            double preStaffOffset = 0;
+            var sameTimeNotes = new List<(Beat Beat, Note Note)>();
+
+            foreach (var voice in AllVoices)
+            {
+                var vBeats = measure.GetBeats(voice);
+                var beatTime = Rational.Zero;
+                foreach (var beat in vBeats)
+                {
+                    if (beatTime == slot.TimePosition)
+                    {
+                        // The first voice that carries a direction decides it for the whole slot;
+                        // later voices with a different direction are ignored.
+                        if (arpDir == ArpeggioDirection.None && beat.Arpeggio != ArpeggioDirection.None)
+                            arpDir = beat.Arpeggio;
+                        if (!beat.IsRest)
+                        {
+                            foreach (var n in beat.Notes)
+                                sameTimeNotes.Add((beat, n));
+                            // The symbol must clear the widest left reach of any chord in the
+                            // slot, such as accidentals or displaced heads, so the maximum across
+                            // voices is kept.
+                            preStaffOffset = Math.Max(preStaffOffset, SlotEnvelopeCalculator.ComputeBeatChordLeftReachInSpaces(
+                                track, beat, LayoutHelpers.StemUp(voice, beat), key, autoConcertKey, _measureAccidentals));
+                        }
+                        // Only the beat that starts exactly at the slot time counts, so a beat
+                        // still sounding from earlier contributes no notes.
+                        break;
+                    }
+                    beatTime += beat.Duration.Length();
+                    // Beats are in time order, so once the running time passes the slot no later
+                    // beat in this voice can start on it.
+                    if (beatTime > slot.TimePosition) break;
+                }
+            }
+
+            if (arpDir == ArpeggioDirection.None || sameTimeNotes.Count == 0)
+                continue;
+
+            var lx = slot.LeftX;
+
+            double minY = double.PositiveInfinity, maxY = double.NegativeInfinity;
+            double tabMin = double.PositiveInfinity, tabMax = double.NegativeInfinity;
+            bool anyFinger = false;
+            foreach (var (beat, note) in sameTimeNotes)
+            {
+                int pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                // Only finger numbers 1 to 5 count as a left-hand label that needs room to the
+                // left of the chord.
+                if (note.Effects.LeftHandFinger is >= 1 and <= 5)
+                    anyFinger = true;
+                double noteY = StaffPitch.StepToY(pos, staffTop, ss);
+                if (noteY < minY) minY = noteY;
+                if (noteY > maxY) maxY = noteY;
+                // Tab strings are evenly spaced by tss from tabTop, so string index alone gives
+                // the tab Y.
+                double noteTabY = tabTop + note.StringIndex * tss;
+                if (noteTabY < tabMin) tabMin = noteTabY;
+                if (noteTabY > tabMax) tabMax = noteTabY;
+            }
+
+            // Padding extends the symbol a little beyond the outer noteheads and fret numbers; it
+            // also gives a single note a non-zero height, so the symbol is still drawn.
+            minY -= symbolPadY;
+            maxY += symbolPadY;
+            tabMin -= symbolPadTab;
+            tabMax += symbolPadTab;
+
+            // On the staff the symbol shifts left past accidentals and any left-finger label,
+            // whereas on the tab a fixed pad from the slot edge is enough.
+            var slotSymCenter = ss * SlotEnvelopeCalculator.SymbolCenterLeftInSpaces(preStaffOffset, anyFinger,
+                LeftFingerLabelMaxWidthInSpaces());
+            DrawArpeggioWavyLine(dc, lx - slotSymCenter, minY, maxY,
+                arpDir, ss, brush);
+            DrawArpeggioWavyLine(dc, lx - notePad, tabMin, tabMax,
+                arpDir, ss, brush);
+        }
+    }
+
+    private double LeftFingerLabelMaxWidthInSpaces() =>
+        SlotEnvelopeCalculator.LeftFingerLabelMaxWidthInSpaces(FontSizes.Tab.LeftFinger, Dpi);
+
+    private static void DrawArpeggioWavyLine(IRenderSurface dc, double centerX, double topY, double bottomY,
+        ArpeggioDirection direction, double ss, Brush brush)
+    {
+        double height = bottomY - topY;
+        // A zero or negative span (a single note after padding cannot produce this, but inverted
+        // bounds can) draws nothing, including no arrowhead.
+        if (height <= 0) return;
+
+        double amplitude = ss * 0.25;
+        double waveLen = ss * 0.55;
+        double strokeThickness = ss * 0.12;
+        // 單點箭頭：箭尖落在尾端（上/下音高點之外）
+        double arrowLargeSize = ss * 0.30;     // 箭翼半寬
+        double arrowSmallSize = ss * 0.45;     // 箭尖往外延伸的長度
+
+        // At least two waves are always drawn, even for a very short span; each wave then gets an
+        // equal share of the height so the line ends exactly at bottomY. Example: height 2.2
+        // spaces and waveLen 0.55 spaces give 4 waves of 0.55 spaces each.
+        int waves = Math.Max(2, (int)Math.Round(height / waveLen));
+        double waveHeight = height / waves;
+        // Control points sit a quarter wave height above and below the apex, which keeps each
+        // bulge rounded instead of pointed.
+        double controlOffset = waveHeight * 0.25;
+
+        // Wavy line — open curve with round joins
+        var wavePen = new Pen(brush, strokeThickness) { LineJoin = PenLineJoin.Round };
+        wavePen.Freeze();
+
+        var wave = new StreamGeometry();
+        using (var wCtx = wave.Open())
+        {
+            wCtx.BeginFigure(new Point(centerX, topY), isFilled: true, isClosed: false);
+            for (int i = 1; i <= waves; i++)
+            {
+                // Odd waves bulge right and even waves bulge left, so successive Bezier segments
+                // alternate sides and every segment starts and ends on centerX.
+                double sign = (i % 2 == 1) ? 1 : -1;
+                double peakY = topY + (i - 0.5) * waveHeight;  // curve apex
+                double nodeY = topY + i * waveHeight;            // curve midpoint (closing at centerX)
+
+                double peakX = centerX + sign * amplitude;
+                var cp1 = new Point(peakX, peakY - controlOffset);
+                var cp2 = new Point(peakX, peakY + controlOffset);
+                var node = new Point(centerX, nodeY);
+
+                wCtx.BezierTo(cp1, cp2, node, isStroked: true, isSmoothJoin: false);
+            }
+        }
+        wave.Freeze();
+        dc.DrawGeometry(null, wavePen, wave);
+
+        // Arrowhead: tip extends beyond the end the arpeggio runs towards.
+        bool isUp = direction == ArpeggioDirection.Up;
+        double tipY = isUp ? topY - arrowSmallSize : bottomY + arrowSmallSize;
+        double tickTipY = isUp ? topY : bottomY;     // Arrowhead base at the wave end
+        var arrow = new StreamGeometry();
+        using (var aCtx = arrow.Open())
+        {
+            aCtx.BeginFigure(new Point(centerX, tipY), isFilled: true, isClosed: true);
+            aCtx.LineTo(new Point(centerX - arrowLargeSize, tickTipY), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX + arrowLargeSize, tickTipY), isStroked: true, isSmoothJoin: false);
+        }
+        arrow.Freeze();
+        dc.DrawGeometry(brush, null, arrow);
+    }
+
+    private void DrawMeasureCuttings(IRenderSurface dc, Track track, Measure measure,
+        MeasureHit mh, double staffTop, double tabTop, double ss, double tss,
+        KeySignature key, bool autoConcertKey, Brush brush)
+    {
+        double notePad = tss * 0.9;
+        double symbolPadY = ss * 0.3;
+        double symbolPadTab = tss * 0.3;
+        foreach (var slot in mh.Slots)
+        {
+            CuttingDirection cutDir = CuttingDirection.None;
+            bool hasArp = false;
+            double preStaffOffset = 0;
+            var sameTimeNotes = new List<(Beat Beat, Note Note)>();
+
+            foreach (var voice in AllVoices)
+            {
+                var vBeats = measure.GetBeats(voice);
+                var beatTime = Rational.Zero;
+                foreach (var beat in vBeats)
+                {
+                    if (beatTime == slot.TimePosition)
+                    {
+                        if (beat.Arpeggio != ArpeggioDirection.None) hasArp = true;
+                        if (cutDir == CuttingDirection.None && beat.Cutting != CuttingDirection.None)
+                            cutDir = beat.Cutting;
+                        if (!beat.IsRest)
+                        {
+                            foreach (var n in beat.Notes)
+                                sameTimeNotes.Add((beat, n));
+                            preStaffOffset = Math.Max(preStaffOffset, SlotEnvelopeCalculator.ComputeBeatChordLeftReachInSpaces(
+                                track, beat, LayoutHelpers.StemUp(voice, beat), key, autoConcertKey, _measureAccidentals));
+                        }
+                        break;
+                    }
+                    beatTime += beat.Duration.Length();
+                    if (beatTime > slot.TimePosition) break;
+                }
+            }
+
+            // A slot that already has an arpeggio draws only the wavy line, so the strum arrow is
+            // suppressed there to avoid two symbols in the same place.
+            if (cutDir == CuttingDirection.None || hasArp || sameTimeNotes.Count == 0)
+                continue;
+
+            var lx = slot.LeftX;
+
+            double minY = double.PositiveInfinity, maxY = double.NegativeInfinity;
+            double tabMin = double.PositiveInfinity, tabMax = double.NegativeInfinity;
+            bool anyFinger = false;
+            foreach (var (beat, note) in sameTimeNotes)
+            {
+                int pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                if (note.Effects.LeftHandFinger is >= 1 and <= 5)
+                    anyFinger = true;
+                double noteY = StaffPitch.StepToY(pos, staffTop, ss);
+                if (noteY < minY) minY = noteY;
+                if (noteY > maxY) maxY = noteY;
+
+                double noteTabY = tabTop + note.StringIndex * tss;
+                if (noteTabY < tabMin) tabMin = noteTabY;
+                if (noteTabY > tabMax) tabMax = noteTabY;
+            }
+
+            minY -= symbolPadY;
+            maxY += symbolPadY;
+            tabMin -= symbolPadTab;
+            tabMax += symbolPadTab;
+
+            var slotSymCenter = ss * SlotEnvelopeCalculator.SymbolCenterLeftInSpaces(preStaffOffset, anyFinger,
+                LeftFingerLabelMaxWidthInSpaces());
+            DrawCuttingArrow(dc, lx - slotSymCenter, minY, maxY, cutDir, ss, brush);
+            DrawCuttingArrow(dc, lx - notePad, tabMin, tabMax, cutDir, ss, brush);
+        }
+    }
+
+    private static void DrawCuttingArrow(IRenderSurface dc, double centerX, double topY, double bottomY,
+        CuttingDirection direction, double ss, Brush brush)
+    {
+        double height = bottomY - topY;
+        if (height <= 0) return;
+
+        double strokeThickness = ss * 0.12;
+        double arrowLargeSize = ss * 0.30;
+        double arrowSmallSize = ss * 0.45;
+
+        bool isUp = direction == CuttingDirection.Up;
+
+        var pen = new Pen(brush, strokeThickness) { LineJoin = PenLineJoin.Round };
+        pen.Freeze();
+        dc.DrawLine(pen, new Point(centerX, topY), new Point(centerX, bottomY));
+
+        double headTip = isUp ? topY - arrowSmallSize : bottomY + arrowSmallSize;
+        double headBase = isUp ? topY : bottomY;
+        var arrow = new StreamGeometry();
+        using (var aCtx = arrow.Open())
+        {
+            aCtx.BeginFigure(new Point(centerX, headTip), isFilled: true, isClosed: true);
+            aCtx.LineTo(new Point(centerX - arrowLargeSize, headBase), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX + arrowLargeSize, headBase), isStroked: true, isSmoothJoin: false);
+        }
+        arrow.Freeze();
+        dc.DrawGeometry(brush, null, arrow);
+    }
+
+    /// <summary>
+    /// 在和弦符號正左側放置左手指法標籤。
+    /// </summary>
+    private static (double x, double y) ComputeLeftFingerPosition(
+        FormattedText ft, double labelCenterY,
+        double leftBoundary, bool hasPrevSlot, double ss,
+        double currentRightBoundary, double fingerFontSize)
+    {
+        double gap = ss * 0.25;
+        double fingerX = currentRightBoundary - gap - ft.Width;
+
+        // Clamping to the left boundary applies only to the first slot; later slots may extend
+        // into the previous slot's space.
+        if (!hasPrevSlot && fingerX < leftBoundary)
+            fingerX = leftBoundary;
+
+        var fingerY = LeftFingerDrawYFromCenter(ft, labelCenterY, fingerFontSize);
+        return (fingerX, fingerY);
+    }
+
+    /// <summary>
+    /// 左手指法標籤中心 Y。若音位於線上，依 <see cref="LeftFingerShiftDirSign"/> 移開半個間距。
+    /// </summary>
+    private static double LeftFingerLabelCenterY(double noteY, int step, double ss, bool voiceStemUp)
+    {
+        // A note in a space keeps its label at the note height; only a note on a line is moved
+        // half a space into the neighbouring space.
+        if (!StaffPitch.IsOnLine(step))
+            return noteY;
+
+        var sgn = LeftFingerShiftDirSign(step, voiceStemUp);
+        return noteY + sgn * ss * 0.5;
+    }
+
+    /// <summary>
+    /// 無和弦符號時，將 "N" 左手指法標籤放在音符頭上方或下方（依音高決定）。
+    /// </summary>
+    private static (double x, double y) ComputeLeftFingerFallbackPosition(
+        FormattedText ft, double noteX, double noteY, double ss,
+        bool placeAbove, double staffTop, double fingerFontSize)
+    {
+        double gap = ss * 0.5;
+        double fingerX = noteX - ft.Width * 0.5;
+
+        double fingerY = placeAbove
+            ? noteY - gap - ft.Height
+            : noteY + gap;
+
+        // 標籤墨水幾何中心（起筆 y + Baseline − 半高）
+        double halfH = fingerFontSize * 0.7 / 2;
+        double labelInkCenter = fingerY + ft.Baseline - halfH;
+
+        bool onStaffLine = false;
+        // The label is checked against all five staff lines; if any line crosses its ink band it
+        // is snapped into a space on the same side as placeAbove.
+        for (int i = 0; i < 5; i++)
+        {
+            double lineY = staffTop + i * ss;
+            if (lineY >= labelInkCenter - halfH && lineY <= labelInkCenter + halfH)
+            {
+                onStaffLine = true;
+                break;
+            }
+        }
+
+        if (onStaffLine)
+        {
+            // dir = -1 → 'up' (center above staff), dir = +1 → 'down' (center below staff)
+            double snapped = SnapLabelCenterToSpace(labelInkCenter, staffTop, ss, 5, placeAbove ? -1 : 1);
+            fingerY = LeftFingerDrawYFromCenter(ft, snapped, fingerFontSize);
+        }
+
+        return (fingerX, fingerY);
+    }
+
+    /// <summary>
+    /// 將幾何中心 Y 換算為文字排版「起筆 y」。
+    /// </summary>
+    private static double LeftFingerDrawYFromCenter(FormattedText ft, double labelCenterY, double fingerFontSize) =>
+        labelCenterY - (ft.Baseline - fingerFontSize * 0.7 / 2);
+
+    /// <summary>
+    /// 線上音的標籤移動方向（+1 向下、-1 向上）；中間音域依聲部符桿方向決定。
+    /// </summary>
+    private static double LeftFingerShiftDirSign(int step, bool voiceStemUp)
+    {
+        // Steps above 38 always shift down and steps below 30 always shift up; the range in
+        // between follows the voice stem direction.
+        if (step > 38)
+            return 1.0;
+        if (step < 30)
+            return -1.0;
+        if (!voiceStemUp)
+            return 1.0;                                // down when voice stem is down
+        return -1.0;                                   // up when voice stem is up
+    }
+
+    // ---- 五線右手撥奏指法（p / i / m / a）----
+
+    private void DrawStaffRightFingers(IRenderSurface dc, Track track,
+        List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double staffTop, double ss, KeySignature key, bool autoConcertKey,
+        bool[] effectiveStemUp, Voice voice, Brush brush)
+    {
+        double dpi = Dpi;
+        double gap = ss * 0.5;
+        double pad = ss * 1.0;
+
+        for (int bi = 0; bi < voiceBeats.Count; bi++)
+        {
+            int slot = beatToSlot[bi];
+            if (slot < 0 || slot >= mh.Slots.Length) continue;
+            var beat = voiceBeats[bi];
+
+            bool stemUp = effectiveStemUp[bi];
+            var s = stemUp ? StaffSide.Above : StaffSide.Below;
+            double noteX = mh.Slots[slot].LeftX;
+
+            // outer edge already reserved on this side for this beat
+            double? fingerPrev = _outsideLedger.Get(StaffArea.Staff, s, voice, mh.MeasureIndex, bi);
+            foreach (var note in beat.Notes)
+            {
+                if (note.Effects.Fingering == Fingering.None) continue;
+                string label = RightFingerLabel(note.Effects.Fingering);
+                if (string.IsNullOrEmpty(label)) continue;
+
+                var ft = TextHelpers.Make(label, FontResources.TextFont, FontSizes.Tab.RightFinger, brush, dpi,
+                    weight: FontWeights.SemiBold);
+                int notePos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                double noteY = StaffPitch.StepToY(notePos, staffTop, ss);
+
+                // FormattedText 的起筆 y 是行框頂端，不是字形墨水範圍；以 Baseline 與字高換算墨水上下緣的位移。
+                double inkHeight = FontSizes.Tab.RightFinger * 0.7;
+                double inkTopOffset = ft.Baseline - inkHeight;   // ink top relative to ft.Y (ft.Y is line box top)
+                double inkBottomOffset = ft.Baseline;            // ink bottom relative to ft.Y
+                double fingerX = noteX - ft.Width / 2;
+
+                double fingerY, outerEdge;
+                if (s == StaffSide.Above)
+                {
+                    fingerY = noteY - pad - inkBottomOffset;     // ink bottom placed `pad` above note
+                    if (fingerPrev != null)
+                        fingerY = Math.Min(fingerY, fingerPrev.Value - gap - inkBottomOffset);
+                    outerEdge = fingerY + inkTopOffset;
+                }
+                else
+                {
+                    fingerY = noteY + pad - inkTopOffset;       // ink top placed `pad` below note
+                    if (fingerPrev != null)
+                        fingerY = Math.Max(fingerY, fingerPrev.Value + gap - inkTopOffset);
+                    outerEdge = fingerY + inkBottomOffset;
+                }
+
+                dc.DrawText(ft, new Point(fingerX, fingerY));
+                _outsideLedger.Update(StaffArea.Staff, s, voice, mh.MeasureIndex, bi, outerEdge);
+                fingerPrev = outerEdge;
+            }
+        }
+    }
+
+    private static string RightFingerLabel(Fingering f) => f switch
+    {
+        Fingering.Thumb => "p",
+        Fingering.Index => "i",
+        Fingering.Middle => "m",
+        Fingering.Ring => "a",
+        _ => string.Empty
+    };
+
+    // ---- 五線滑音符號「S」+ 斜線 ----
+
+    private void DrawStaffSlides(IRenderSurface dc, Track track,
+        List<Beat> voiceBeats, int[] beatToSlot, BeamGroup[] beatToGroup,
+        MeasureHit mh, double staffTop, double ss, KeySignature key, bool autoConcertKey,
+        bool[] effectiveStemUp, Voice voice, Brush brush)
+    {
+        var slidePen = new Pen(brush, ss * 0.15);
+        slidePen.Freeze();
+        double dpi = Dpi;
+
+        for (int bi = 0; bi + 1 < voiceBeats.Count; bi++)
+        {
+            int slotA = beatToSlot[bi];
+            int slotB = beatToSlot[bi + 1];
+            if (slotA < 0 || slotB < 0 || slotA >= mh.Slots.Length || slotB >= mh.Slots.Length) continue;
+
+            var beatA = voiceBeats[bi];
+            var beatB = voiceBeats[bi + 1];
+            bool stemUp = effectiveStemUp[bi];
+
+            double axX = mh.Slots[slotA].LeftX;
+            double axB = mh.Slots[slotB].LeftX;
+
+            double slidePrev = stemUp ? double.PositiveInfinity : double.NegativeInfinity;
+            bool hasSlide = false;
+
+            foreach (var noteA in beatA.Notes)
+            {
+                if (noteA.Effects.Slide == SlideType.None) continue;
+                var noteB = beatB.Notes.FirstOrDefault(n => n.StringIndex == noteA.StringIndex);
+                // A slide needs the next beat to have a note on the same string at a different
+                // fret; otherwise nothing is drawn.
+                if (noteB == null || noteB.Fret == noteA.Fret) continue;
+
+                int stepA = PitchConverter.ToStaffPosition(noteA.StringIndex, noteA.Fret, noteA.Effects.Harmonic,
+                    noteA.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                int stepB = PitchConverter.ToStaffPosition(noteB.StringIndex, noteB.Fret, noteB.Effects.Harmonic,
+                    noteB.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                double yA = StaffPitch.StepToY(stepA, staffTop, ss);
+                double yB = StaffPitch.StepToY(stepB, staffTop, ss);
+
+                double lineGap = ss * 0.4;
+                double dx = axB - axX, dy = yB - yA;
+                double len = Math.Sqrt(dx * dx + dy * dy);
+                // The line is shortened by lineGap at both ends, so a span shorter than two gaps
+                // would reverse direction and is skipped.
+                if (len < lineGap * 2) continue;
+                double ox = dx / len, oy = dy / len;
+                var p1 = new Point(axX + ox * lineGap, yA + oy * lineGap);
+                var p2 = new Point(axB - ox * lineGap, yB - oy * lineGap);
+                dc.DrawLine(slidePen, p1, p2);
+                hasSlide = true;
+                // This tracks the outermost slide end on the stem side, which places the S label
+                // when neither beat has a stem tip.
+                slidePrev = stemUp ? Math.Min(slidePrev, Math.Min(p1.Y, p2.Y)) : Math.Max(slidePrev, Math.Max(p1.Y, p2.Y));
+            }
+
+            if (!hasSlide) continue;
+
+            var sText = TextHelpers.Make("S", FontResources.TextFont, FontSizes.Tab.LegatoLabel, brush, dpi,
+                weight: FontWeights.SemiBold);
+            var sInk = GlyphPlacement.GetVisualBounds(sText);
+            double halfH = sInk.Height / 2;
+
+            double? midStemTipA = ComputeStemTipY(beatA, beatToGroup[bi], axX, staffTop, ss, track, key, autoConcertKey, stemUp);
+            double? midStemTipB = ComputeStemTipY(beatB, beatToGroup[bi + 1], axB, staffTop, ss, track, key, autoConcertKey, stemUp);
+
+            double absMidX = (axX + axB) / 2;
+            if (midStemTipA.HasValue || midStemTipB.HasValue)
+                absMidX += ss * 0.59 * (stemUp ? 1.0 : -1.0);
+
+            double absMidY;
+
+            if (stemUp)
+            {
+                double extreme = double.PositiveInfinity;
+                if (midStemTipA.HasValue) extreme = Math.Min(extreme, midStemTipA.Value);
+                if (midStemTipB.HasValue) extreme = Math.Min(extreme, midStemTipB.Value);
+                if (double.IsPositiveInfinity(extreme)) extreme = slidePrev;
+                absMidY = extreme - ss * 0.3 - halfH;
+            }
+            else
+            {
+                double extreme = double.NegativeInfinity;
+                if (midStemTipA.HasValue) extreme = Math.Max(extreme, midStemTipA.Value);
+                if (midStemTipB.HasValue) extreme = Math.Max(extreme, midStemTipB.Value);
+                if (double.IsNegativeInfinity(extreme)) extreme = slidePrev;
+                absMidY = extreme + ss * 0.3 + halfH;
+            }
+
+            double? bracketEdgeAtLabel =
+                ComputeTupletBracketEdgeForLabel(
+                    track, voiceBeats, beatToSlot, beatToGroup, mh, bi, bi + 1, staffTop, ss, key, autoConcertKey, stemUp);
+            if (bracketEdgeAtLabel.HasValue)
+                absMidY = ClampLabelCenterToBracket(absMidY, sText, bracketEdgeAtLabel.Value, ss, stemUp);
+
+            GlyphPlacement.DrawSmuflCentered(dc, sText, absMidX, absMidY);
+
+            // Stem up: register S ink top bound.
+            if (stemUp)
+            {
+                double stySAbove = absMidY - halfH;
+                _outsideLedger.Update(StaffArea.Staff, StaffSide.Above, voice, mh.MeasureIndex, bi, stySAbove);
+                _outsideLedger.Update(StaffArea.Staff, StaffSide.Above, voice, mh.MeasureIndex, bi + 1, stySAbove);
+            }
+        }
+    }
+
+    // ---- 五線推弦音弧線與標籤 ----
+
+    private void DrawStaffBends(IRenderSurface dc, Track track,
+        List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double staffTop, double ss, KeySignature key, bool autoConcertKey,
+        bool[] effectiveStemUp, Voice voice, Brush brush)
+    {
+        var bendPen = new Pen(brush, ss * 0.15);
+        bendPen.Freeze();
+
+        double dpi = Dpi;
+
+        for (int bi = 0; bi < voiceBeats.Count; bi++)
+        {
+            int slot = beatToSlot[bi];
+            if (slot < 0 || slot >= mh.Slots.Length) continue;
+            var beat = voiceBeats[bi];
+            bool stemUp = effectiveStemUp[bi];
+            double dir = stemUp ? -1 : 1;
+            double noteX = mh.Slots[slot].LeftX;
+
+            foreach (var note in beat.Notes)
+            {
+                var bend = note.Effects.Bend;
+                if (bend == null) continue;
+                // A bend whose peak, origin and destination amounts are all zero or less has no
+                // visible shape and is skipped.
+                if (bend.PeakQuarter <= 0 && bend.OriginQuarter <= 0 && bend.DestinationQuarter <= 0)
+                    continue;
+
+                int notePos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                double noteY = StaffPitch.StepToY(notePos, staffTop, ss);
+
+                double barTopY = noteY + dir * ss * 0.5;
+                // One quarter of a bend amount equals 1.5/4 space, so a full bend of 4 quarters
+                // rises 1.5 spaces from the bar top.
+                double inNoteHeadHalfHeight = ss * 1.5 / 4;
+
+                double GetY(double value) => barTopY + dir * value * inNoteHeadHalfHeight;
+
+                // 弧線總寬：取 1.2 間距與至下一拍距離 70% 之較小者，再乘 DurationPercent%
+                double maxWidth = ss * 1.2;
+                double availableW = maxWidth;
+                if (bi + 1 < voiceBeats.Count)
+                {
+                    int nextSlot = beatToSlot[bi + 1];
+                    if (nextSlot >= 0 && nextSlot < mh.Slots.Length)
+                        availableW = (mh.Slots[nextSlot].LeftX - noteX) * 0.7;
+                }
+                double displayWidth = Math.Min(maxWidth, availableW);
+                // DurationPercent is clamped to 1–100. Example: width 1.2 spaces at 50% gives 0.6
+                // spaces, split into two 0.3 segments if released, each then raised to the
+                // 0.4-space minimum.
+                double percentLimited = displayWidth * Math.Clamp(bend.DurationPercent, 1, 100) / 100.0;
+
+                // A release phase exists only when the destination is lower than the peak; the
+                // down arc returns in the opposite direction.
+                bool hasRelease = bend.PeakQuarter > bend.DestinationQuarter;
+                int segCount = hasRelease ? 2 : 1;
+                double segWidth = Math.Max(ss * 0.4, percentLimited / segCount);
+
+                double cx = noteX, cy = barTopY;
+                double bendPeakY = GetY(bend.PeakQuarter);
+                double bendDestY = GetY(bend.DestinationQuarter);
+
+                double labelY = cy;    // percentage-label reference line y
+
+                // Up phase
+                if (bend.PeakQuarter > 0)
+                {
+                    double x1 = cx + segWidth;
+                    DrawBendArc(dc, bendPen, brush, cx, cy, x1, bendPeakY, ss, dir);
+                    cx = x1;   // arc right endpoint is x1, not cx + segWidth
+                    labelY = bendPeakY;
+                }
+
+                // Draw down phase only when there is a release
+                if (hasRelease)
+                {
+                    double x2 = cx + segWidth;
+                    DrawBendArc(dc, bendPen, brush, cx, bendPeakY, x2, bendDestY, ss, -dir);
+                    cx = x2;
+                    labelY = bendPeakY;  // Percentage is drawn at the peak height
+                }
+
+                // Label vertically centred on the reference line, right of the arc end.
+                string label = FormatBendQuarter(bend.PeakQuarter);
+                if (!string.IsNullOrEmpty(label))
+                {
+                    var tb = TextHelpers.Make(label, FontResources.TextFont, FontSizes.Tab.BendLabel, brush, dpi,
+                        weight: FontWeights.SemiBold);
+                    double labelX = cx + ss * 0.15;
+                    double labelYPos = labelY - tb.Height * 0.5;
+                    dc.DrawText(tb, new Point(labelX, labelYPos));
+
+                    // Stem up: register the label top in the outside ledger.
+                    if (stemUp)
+                        _outsideLedger.Update(StaffArea.Staff, StaffSide.Above, voice, mh.MeasureIndex, bi, labelYPos);
+                }
+            }
+        }
+    }
+
+    private void DrawTabHarmonicMarkers(IRenderSurface dc, Track track, int measureIdx, Voice voice,
+        List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double tabTop, double tss, Brush brush)
+    {
+        double dpi = Dpi;
+        double topZone = tss * 1.0;
+
+        for (int bi = 0; bi < voiceBeats.Count; bi++)
+        {
+            int slot = beatToSlot[bi];
+            if (slot < 0 || slot >= mh.Slots.Length) continue;
+            var beat = voiceBeats[bi];
+            double noteX = mh.Slots[slot].LeftX;
+
+            bool hasArtificial = false, hasTapped = false;
+            foreach (var note in beat.Notes)
+            {
+                var harmonic = note.Effects.Harmonic;
+                if (harmonic == HarmonicType.None) continue;
+                // Notes that are the target of a tie are skipped, so a held harmonic is marked
+                // only once.
+                if (IsTieTargetNote(track, measureIdx, voice, voiceBeats, bi, note)) continue;
+
+                double noteY = tabTop + note.StringIndex * tss;
+                // The layout result is taken as always present for a harmonic note.
+                var markers = TabHarmonicMarkerLayout.Compute(note, tss, brush, dpi)!.Value;
+                if (harmonic == HarmonicType.Artificial) hasArtificial = true;
+                if (harmonic == HarmonicType.Tapped) hasTapped = true;
+
+                var tb1 = markers.Left;
+                if (tb1 != null)
+                {
+                    double y1 = noteY - tb1.Baseline / 2 - tb1.Baseline * 0.15;
+                    dc.DrawText(tb1, new Point(noteX + markers.LeftOffsetX, y1));
+                }
+
+                var tb2 = markers.Right;
+                // Right is used without a null check, unlike Left.
+                double y2 = noteY - tb2.Baseline / 2 - tb2.Baseline * 0.15;
+                dc.DrawText(tb2, new Point(noteX + markers.RightOffsetX, y2));
+            }
+
+            if (hasArtificial || hasTapped)
+            {
+                // When both kinds appear on one beat, only A.H. is shown.
+                string label = hasArtificial ? "A.H." : "T.H.";
+                var labelTb = MakeTabHarmonicLabel(label, brush);
+                double ly = tabTop - topZone - labelTb.Baseline;
+                double lx = noteX - (labelTb.Width / 2);
+                dc.DrawText(labelTb, new Point(lx, ly));
+            }
+        }
+    }
+}

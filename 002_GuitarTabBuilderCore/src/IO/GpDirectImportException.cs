@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+using GuitarTabBuilder.Core.Domain;
+
+namespace GuitarTabBuilder.Core.IO;
+
+/// <summary>
+/// Raised when a direct native-format tab import fails; the message states why.
+/// </summary>
+public sealed class GpDirectImportException : Exception
+{
+    public GpDirectImportException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace GuitarTabBuilder.Core.Models;
+
+/// <summary>
+/// None is the default value of the enum.
+/// </summary>
+public enum HarmonicType
+{
+    None,
+    Natural,
+    Artificial,
+    Tap
+}

@@ -1,0 +1,11 @@
+namespace GuitarTabBuilder.Core.Models;
+
+public enum StemDirection
+{
+    /// <summary>
+    /// Auto is the default value of the enum.
+    /// </summary>
+    Auto,
+    Up,
+    Down
+}
