@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using GuitarTabBuilder.Core.Domain;
 
 namespace GuitarTabBuilder.Core.IO;
 

@@ -733,7 +733,7 @@ public static class ScoreFile
     /// Enums are written as names, which is what the string comparisons in the migrations rely on.
     /// Null properties are omitted, so an unset field is written as a missing key.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() },

@@ -1,5 +1,3 @@
-using GuitarTabBuilder.Core.Color;
-
 namespace GuitarTabBuilder.Core.Music;
 
 /// <summary>

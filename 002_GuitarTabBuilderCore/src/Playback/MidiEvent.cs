@@ -1,5 +1,3 @@
-using GuitarTabBuilder.Core.Domain;
-
 namespace GuitarTabBuilder.Core.Playback;
 
 /// <summary>A single MIDI event.</summary>

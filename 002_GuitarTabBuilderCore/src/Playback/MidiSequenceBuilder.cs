@@ -35,7 +35,7 @@ public static class MidiSequenceBuilder
         // All voice-pool channels get the track's program at time 0. Channel reassignment can
         // later move notes to any channel of a pool, so every channel must already sound the same
         // instrument.
-        int program = soundFont.ProgramFor(track.Timbre);
+        int program = soundFont.ProgramFor(track.Timbre ?? GuitarTimbre.Steel);
         foreach (int ch in PlaybackConstants.AllVoiceChannels)
         {
             acc.Add(new MidiEvent(0, ch, MidiEventKind.ProgramChange, program, 0));
@@ -1123,7 +1123,7 @@ public static class MidiSequenceBuilder
                 // Consecutive let-ring beats in one voice form one interval, from the first beat's
                 // start to the last beat's end. A run still open at the end of the measure closes
                 // at the last beat's end.
-                if (beats[i].LetRing != LetRing.None)
+                if (beats[i].LetRing != LetRingKind.None)
                 {
                     runStart ??= i;
                 }
@@ -1500,7 +1500,7 @@ public static class MidiSequenceBuilder
     {
         // Straight (non-swung) time passes through unchanged, so a measure with no swing keeps
         // evenly spaced beats.
-        if (feel == SwingFeelKind.None)
+        if (feel == SwingFeelKind.Straight)
         {
             return straightQuarters;
         }

@@ -1,0 +1,69 @@
+namespace GuitarTabBuilder.Core.Music;
+
+/// <summary>
+/// An exact fraction of a whole note, always in lowest terms with a positive denominator.
+/// <c>default(Rational)</c> is 0: an unset denominator reads as 1.
+/// </summary>
+public readonly struct Rational : IComparable<Rational>, IEquatable<Rational>
+{
+    private readonly long _den;
+
+    public long Numerator { get; }
+    public long Denominator => _den == 0 ? 1 : _den;
+
+    public static Rational Zero => default;
+
+    public Rational(long numerator, long denominator)
+    {
+        if (denominator == 0) throw new DivideByZeroException("Rational denominator is 0.");
+        if (denominator < 0) { numerator = -numerator; denominator = -denominator; }
+        long g = Gcd(Math.Abs(numerator), denominator);
+        Numerator = numerator / g;
+        _den = denominator / g;
+    }
+
+    private static long Gcd(long a, long b)
+    {
+        while (b != 0) (a, b) = (b, a % b);
+        return a == 0 ? 1 : a;
+    }
+
+    private static Rational From(Int128 num, Int128 den)
+    {
+        if (den < 0) { num = -num; den = -den; }
+        Int128 a = Int128.Abs(num), b = den;
+        while (b != 0) (a, b) = (b, a % b);
+        if (a == 0) a = 1;
+        return new Rational(checked((long)(num / a)), checked((long)(den / a)));
+    }
+
+    public double ToDouble() => (double)Numerator / Denominator;
+
+    public int CompareTo(Rational other) =>
+        ((Int128)Numerator * other.Denominator).CompareTo((Int128)other.Numerator * Denominator);
+
+    public bool Equals(Rational other) => Numerator == other.Numerator && Denominator == other.Denominator;
+    public override bool Equals(object? obj) => obj is Rational r && Equals(r);
+    public override int GetHashCode() => HashCode.Combine(Numerator, Denominator);
+    public override string ToString() => $"{Numerator}/{Denominator}";
+
+    public static implicit operator Rational(long value) => new(value, 1);
+
+    public static Rational operator +(Rational a, Rational b) =>
+        From((Int128)a.Numerator * b.Denominator + (Int128)b.Numerator * a.Denominator, (Int128)a.Denominator * b.Denominator);
+    public static Rational operator -(Rational a, Rational b) =>
+        From((Int128)a.Numerator * b.Denominator - (Int128)b.Numerator * a.Denominator, (Int128)a.Denominator * b.Denominator);
+    public static Rational operator *(Rational a, Rational b) =>
+        From((Int128)a.Numerator * b.Numerator, (Int128)a.Denominator * b.Denominator);
+    public static Rational operator /(Rational a, Rational b) =>
+        b.Numerator == 0
+            ? throw new DivideByZeroException("Division by a zero Rational.")
+            : From((Int128)a.Numerator * b.Denominator, (Int128)a.Denominator * b.Numerator);
+
+    public static bool operator ==(Rational a, Rational b) => a.Equals(b);
+    public static bool operator !=(Rational a, Rational b) => !a.Equals(b);
+    public static bool operator <(Rational a, Rational b) => a.CompareTo(b) < 0;
+    public static bool operator >(Rational a, Rational b) => a.CompareTo(b) > 0;
+    public static bool operator <=(Rational a, Rational b) => a.CompareTo(b) <= 0;
+    public static bool operator >=(Rational a, Rational b) => a.CompareTo(b) >= 0;
+}
