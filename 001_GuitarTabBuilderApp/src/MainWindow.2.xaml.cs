@@ -552,7 +552,7 @@ public partial class MainWindow
                 };
                 if (digit is not null)
                 {
-                    ClearSelection();
+                    _document?.ClearSelections();
                     // The selection is cleared first so the digit applies to the cursor note
                     // alone, then the note is sounded as a preview.
                     _editor.InputFretDigit(digit.Value);

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using GuitarTabBuilder.App.Controls;
 using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Editing;
 using GuitarTabBuilder.App.Input;

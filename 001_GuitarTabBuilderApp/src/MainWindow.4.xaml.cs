@@ -549,7 +549,7 @@ public partial class MainWindow : FluentWindow
         OpenButtonPopupMenu(
             button,
             _toolbarTupletKinds.Select(k => (
-                Header: k.TagKey,
+                Header: k.Label,
                 Tag: k.Kind.ActualCount.ToString(),
                 IsChecked: current == k.Kind,
                 IsEnabled: _editor.IsTupletEnabledForCurrentSelection(k.Kind),

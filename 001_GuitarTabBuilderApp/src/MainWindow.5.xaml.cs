@@ -135,11 +135,11 @@ public partial class MainWindow : FluentWindow
         var jnPath = GuitarTabBuilder.App.Playback.SoundFontAssets.FindJnSoundFontPath();
         // Use JN only when it is selected and its file was found. Otherwise the score plays
         // through FluidR3 and the status bar says so.
-        var wantsJn = _currentSoundFont == SoundFontKind.JN_Strings_S90SM && jnPath is not null;
-        if (_currentSoundFont == SoundFontKind.JN_Strings_S90SM && jnPath is null)
+        var wantsJn = _currentSoundFont == SoundFontKind.AcousticGuitarsJN && jnPath is not null;
+        if (_currentSoundFont == SoundFontKind.AcousticGuitarsJN && jnPath is null)
             ShowTransientStatus(Strings.Get("Playback.SoundFont.JnMissing"));
 
-        var target = wantsJn ? SoundFontKind.JN_Strings_S90SM : SoundFontKind.FluidR3_GM;
+        var target = wantsJn ? SoundFontKind.AcousticGuitarsJN : SoundFontKind.FluidR3;
         var path = wantsJn ? jnPath! : GuitarTabBuilder.App.Playback.SoundFontAssets.FluidR3Path;
         // The fallback FluidR3 path is checked too; a missing file aborts with a warning before
         // the engine is created or loaded.
@@ -171,7 +171,7 @@ public partial class MainWindow : FluentWindow
         {
             // The measure argument is null, so only the beat changes and the measure stays where
             // it is.
-            _document.Cursor.Set(measure: null, beat: 0);
+            _document.Cursor.Set(measureIndex: null, beatIndex: 0);
         }
 
         // Start playback from the beat found at the cursor's slot.
@@ -251,7 +251,7 @@ public partial class MainWindow : FluentWindow
     {
         if (_document == null || measureIndex == null) return;
         var m = measureIndex.Value;
-        _document.Cursor.Set(measure: m, beat: 0);
+        _document.Cursor.Set(measureIndex: m, beatIndex: 0);
         if (_document.Cursor.ShowAllVoices)
             // Reapply click rule to match current cursor voice so the highlight and position line up.
             ApplyClickSelection(true, m);
@@ -286,7 +286,7 @@ public partial class MainWindow : FluentWindow
 
         // The current voice may have a rest or gap at this slot, so use any other voice whose beat
         // starts there.
-        foreach (var v in new[] { Voice.Voice1, Voice.Voice2, Voice.Voice3 })
+        foreach (var v in new[] { Voice.Melody, Voice.Bass, Voice.Other })
         {
             if (v == cursor.CurrentVoice) continue;
             var altBeat = LayoutHelpers.SlotToBeatIndex(ts!, cursor.MeasureIndex, v, ttsig, cursor.BeatIndex);
@@ -357,7 +357,7 @@ public partial class MainWindow : FluentWindow
                 if (voiceChanged) cursor.CurrentVoice = bt.Voice;
                 // When only the voice changed, Set is not called, so the change has to be
                 // announced explicitly.
-                if (beatChanged) cursor.Set(measure: bt.MeasureIndex, beat: d);
+                if (beatChanged) cursor.Set(measureIndex: bt.MeasureIndex, beatIndex: d);
                 else cursor.NotifyChanged();
             }
             finally { _suppressCursorChangedRender = false; }
@@ -607,10 +607,10 @@ public partial class MainWindow : FluentWindow
         var startMs = _playback.CurrentTimeMs;
         // Choose the SoundFont the same way as OnPlaybackToggle, so the rebuilt sequence uses the
         // profile of the font that is actually loaded.
-        var target = (_currentSoundFont == SoundFontKind.JN_Strings_S90SM
+        var target = (_currentSoundFont == SoundFontKind.AcousticGuitarsJN
                       && GuitarTabBuilder.App.Playback.SoundFontAssets.FindJnSoundFontPath() != null)
-            ? SoundFontKind.JN_Strings_S90SM
-            : SoundFontKind.FluidR3_GM;
+            ? SoundFontKind.AcousticGuitarsJN
+            : SoundFontKind.FluidR3;
         var seq = MidiSequenceBuilder.Build(_document.Score, SoundFontProfile.For(target));
         if (seq.Events.Count == 0) return;
         _currentSequence = seq;

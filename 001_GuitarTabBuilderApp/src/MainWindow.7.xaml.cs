@@ -3,19 +3,9 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Dialogs;
-using GuitarTabBuilder.Core.IO.LilyPond;
 using GuitarTabBuilder.App.Playback;
 using GuitarTabBuilder.App.Rendering;
-using GuitarTabBuilder.App.ViewModels;
-using GuitarTabBuilder.App.Views;
-using GuitarTabBuilder.Core.Layout;
 using GuitarTabBuilder.Core.Models;
-using GuitarTabBuilder.Core.Expression;
-using GuitarTabBuilder.Core.IO.Json;
-using GuitarTabBuilder.Core.IO.MusicXml;
-using GuitarTabBuilder.Core.IO.Pdf;
-using GuitarTabBuilder.Core.IO.Png;
-using GuitarTabBuilder.Core.IO.Tablature;
 using Wpf.Ui.Controls;
 
 namespace GuitarTabBuilder.App;
@@ -51,9 +41,9 @@ public partial class MainWindow
     private void OnCycleSlideOut(object sender, RoutedEventArgs e) => _editor?.CycleSlideOut();
     private void OnTrill(object sender, RoutedEventArgs e) => HandleTrill();
     /// <summary>
-    /// Auto is stored as StemDirection.None.
+    /// Auto is stored as StemDirection.Auto.
     /// </summary>
-    private void OnSetStemAuto(object sender, RoutedEventArgs e) => _editor?.SetStemDirection(StemDirection.None);
+    private void OnSetStemAuto(object sender, RoutedEventArgs e) => _editor?.SetStemDirection(StemDirection.Auto);
     private void OnSetStemUp(object sender, RoutedEventArgs e) => _editor?.SetStemDirection(StemDirection.Up);
     private void OnSetStemDown(object sender, RoutedEventArgs e) => _editor?.SetStemDirection(StemDirection.Down);
 
@@ -163,10 +153,10 @@ public partial class MainWindow
     /// </summary>
     private void InitializeSectionMarkMenuHeaders()
     {
-        SetSectionMarkHeader(MenuMarkerSectionMarkSegno, SectionMarkKind.Segno);
-        SetSectionMarkHeader(MenuMarkerSectionMarkCoda, SectionMarkKind.Coda);
-        SetSectionMarkHeader(MenuMarkerSectionMarkDoubleSegno, SectionMarkKind.DoubleSegno);
-        SetSectionMarkHeader(MenuMarkerSectionMarkDoubleCoda, SectionMarkKind.DoubleCoda);
+        ApplySectionMarkGlyph(MenuMarkerSectionMarkSegno, SectionMarkKind.Segno);
+        ApplySectionMarkGlyph(MenuMarkerSectionMarkCoda, SectionMarkKind.Coda);
+        ApplySectionMarkGlyph(MenuMarkerSectionMarkDoubleSegno, SectionMarkKind.DoubleSegno);
+        ApplySectionMarkGlyph(MenuMarkerSectionMarkDoubleCoda, SectionMarkKind.DoubleCoda);
     }
 
     /// <summary>
@@ -241,7 +231,7 @@ public partial class MainWindow
         ToolbarSectionConnect.IsEnabled = !showAll;
         ToolbarSectionNoteEffect.IsEnabled = !showAll;
         ToolbarSectionBeatEffect.IsEnabled = !showAll;
-        ToolbarSectionStem.IsEnabled = !showAll && _document.Cursor.CurrentVoice == Voice.Voice2;
+        ToolbarSectionStem.IsEnabled = !showAll && _document.Cursor.CurrentVoice == Voice.Other;
         ToolbarSectionLeftFinger.IsEnabled = !showAll;
         ToolbarSectionRightFinger.IsEnabled = !showAll;
     }
@@ -296,11 +286,11 @@ public partial class MainWindow
         var inDir = _editor.CurrentNoteSlideIn();
         var outDir = _editor.CurrentNoteSlideOut();
         MenuEffectSlideInNone.IsChecked = inDir == SlideInType.None;
-        MenuEffectSlideInFromBelow.IsChecked = inDir == SlideInType.IntoFromBelow;
-        MenuEffectSlideInFromAbove.IsChecked = inDir == SlideInType.IntoFromAbove;
+        MenuEffectSlideInFromBelow.IsChecked = inDir == SlideInType.FromBelow;
+        MenuEffectSlideInFromAbove.IsChecked = inDir == SlideInType.FromAbove;
         MenuEffectSlideOutNone.IsChecked = outDir == SlideOutType.None;
-        MenuEffectSlideOutDownwards.IsChecked = outDir == SlideOutType.OutDownwards;
-        MenuEffectSlideOutUpwards.IsChecked = outDir == SlideOutType.OutUpwards;
+        MenuEffectSlideOutDownwards.IsChecked = outDir == SlideOutType.Downwards;
+        MenuEffectSlideOutUpwards.IsChecked = outDir == SlideOutType.Upwards;
         var tapKind = _editor.CurrentNoteTap();
         MenuEffectTapNone.IsChecked = tapKind == TapKind.None;
         MenuEffectTapRightHand.IsChecked = tapKind == TapKind.RightHand;
@@ -354,9 +344,9 @@ public partial class MainWindow
         // Toolbar split button shows the SMuFL glyph that matches the current selection.
         UpdateToolbarDynamicsGlyph();
         // Stem is voice-2 only.
-        MenuEffectStem.IsEnabled = _document?.Cursor.CurrentVoice == Voice.Voice2;
+        MenuEffectStem.IsEnabled = _document?.Cursor.CurrentVoice == Voice.Other;
         var stem = _editor.CurrentBeatStemDirection();
-        MenuEffectStemAuto.IsChecked = stem == StemDirection.None;
+        MenuEffectStemAuto.IsChecked = stem == StemDirection.Auto;
         MenuEffectStemUp.IsChecked = stem == StemDirection.Up;
         MenuEffectStemDown.IsChecked = stem == StemDirection.Down;
     }

@@ -11,7 +11,6 @@ using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Playback;
 using GuitarTabBuilder.App.Localization;
 using GuitarTabBuilder.App.Rendering;
-using GuitarTabBuilder.Core.Editing;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Playback;
@@ -276,7 +275,7 @@ public partial class MainWindow : FluentWindow
         // Zoom presets are parsed with the invariant culture so a tag like "1.5" reads the same in
         // every locale. The preset zoom is not persisted.
         if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var z)) return;
-        SetZoom(z, persist: false);
+        SetZoom(z, fromFitWindow: false);
     }
     private void OnLanguageEnglish(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.English);
     private void OnLanguageJapanese(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.Japanese);
@@ -365,20 +364,20 @@ public partial class MainWindow : FluentWindow
     /// effect always matches what ActiveSoundFontPath loads.
     /// </summary>
     private SoundFontKind ActiveSoundFontKind()
-        => _currentSoundFont == SoundFontKind.JN
+        => _currentSoundFont == SoundFontKind.AcousticGuitarsJN
            && GuitarTabBuilder.App.Playback.SoundFontAssets.FindJnSoundFontPath() != null
-            ? SoundFontKind.JN
-            : SoundFontKind.FluidR3Gm;
+            ? SoundFontKind.AcousticGuitarsJN
+            : SoundFontKind.FluidR3;
 
     private void OnSelectSoundFont(object sender, RoutedEventArgs e)
     {
         if (sender is not System.Windows.Controls.MenuItem mi) return;
         if (mi.Tag is not string tag) return;
-        var requested = tag == "JN" ? SoundFontKind.JN : SoundFontKind.FluidR3Gm;
+        var requested = tag == "JN" ? SoundFontKind.AcousticGuitarsJN : SoundFontKind.FluidR3;
         // Asking for JN when its file cannot be found shows the guide dialog and keeps the current
         // choice. ApplySoundFont then resets the menu checkmarks, because clicking the item may
         // already have toggled them.
-        if (requested == SoundFontKind.JN
+        if (requested == SoundFontKind.AcousticGuitarsJN
             && GuitarTabBuilder.App.Playback.SoundFontAssets.FindJnSoundFontPath() == null)
         {
             new JnSoundFontGuideDialog { Owner = this }.ShowDialog();
@@ -395,8 +394,8 @@ public partial class MainWindow : FluentWindow
     private void ApplySoundFont(SoundFontKind kind)
     {
         _currentSoundFont = kind;
-        MenuSoundFontFluidR3.IsChecked = kind == SoundFontKind.FluidR3Gm;
-        MenuSoundFontJN.IsChecked = kind == SoundFontKind.JN;
+        MenuSoundFontFluidR3.IsChecked = kind == SoundFontKind.FluidR3;
+        MenuSoundFontJN.IsChecked = kind == SoundFontKind.AcousticGuitarsJN;
         PreloadSoundFont();
     }
 
@@ -423,7 +422,7 @@ public partial class MainWindow : FluentWindow
     private string ActiveSoundFontPath()
     {
         var jn = GuitarTabBuilder.App.Playback.SoundFontAssets.FindJnSoundFontPath();
-        if (_currentSoundFont == SoundFontKind.JN && jn != null) return jn;
+        if (_currentSoundFont == SoundFontKind.AcousticGuitarsJN && jn != null) return jn;
         return GuitarTabBuilder.App.Playback.SoundFontAssets.FluidR3Path;
     }
 
@@ -472,7 +471,7 @@ public partial class MainWindow : FluentWindow
         // Application.Current.MainWindow first, so the application never has zero open windows in
         // between.
         var fresh = new MainWindow();
-        fresh.SetZoom(_zoom, persist: false);
+        fresh.SetZoom(_zoom, fromFitWindow: false);
         fresh._fileLock = lock_;          // transfer the same Mutex to the new window
         fresh.ApplyDocument(doc);
         Application.Current.MainWindow = fresh;

@@ -1,5 +1,4 @@
 using System.Windows;
-using GuitarTabBuilder.Core.Management;
 using Wpf.Ui.Controls;
 using Border = System.Windows.Controls.Border;
 using Button = System.Windows.Controls.Button;

@@ -39,54 +39,54 @@ public partial class MainWindow
         // The "off" entry is checked whenever there is no repeat end, whatever the stored pass
         // count. The x2 to x5 entries are checked only when a repeat end exists and its pass count
         // matches exactly, so a count outside 2 to 5 leaves none of them checked.
-        AddRepeatEndOption("Menu.Insert.Marker.RepeatEnd.Off", 0, !endOn, repeatEnd);
-        AddRepeatEndOption("Menu.Insert.Marker.RepeatEnd.x2", 2, endOn && passes == 2, repeatEnd);
-        AddRepeatEndOption("Menu.Insert.Marker.RepeatEnd.x3", 3, endOn && passes == 3, repeatEnd);
-        AddRepeatEndOption("Menu.Insert.Marker.RepeatEnd.x4", 4, endOn && passes == 4, repeatEnd);
-        AddRepeatEndOption("Menu.Insert.Marker.RepeatEnd.x5", 5, endOn && passes == 5, repeatEnd);
+        AddRepeatEndMenuItem("Menu.Insert.Marker.RepeatEnd.Off", 0, !endOn, new MarkerPopupContext { sender = this, repeatEnd = repeatEnd });
+        AddRepeatEndMenuItem("Menu.Insert.Marker.RepeatEnd.x2", 2, endOn && passes == 2, new MarkerPopupContext { sender = this, repeatEnd = repeatEnd });
+        AddRepeatEndMenuItem("Menu.Insert.Marker.RepeatEnd.x3", 3, endOn && passes == 3, new MarkerPopupContext { sender = this, repeatEnd = repeatEnd });
+        AddRepeatEndMenuItem("Menu.Insert.Marker.RepeatEnd.x4", 4, endOn && passes == 4, new MarkerPopupContext { sender = this, repeatEnd = repeatEnd });
+        AddRepeatEndMenuItem("Menu.Insert.Marker.RepeatEnd.x5", 5, endOn && passes == 5, new MarkerPopupContext { sender = this, repeatEnd = repeatEnd });
         menu.Items.Add(repeatEnd);
         menu.Items.Add(new Separator());
         var voltaSub = new MenuItem { Header = Strings.Get("Menu.Insert.Marker.Volta") };
         // The current measure can hold several volta numbers, so the whole set is passed to each
         // option to decide its checked state. Value 0 stands for the "none" entry.
         var currentVoltaSet = _editor.CurrentMeasureVoltaNumbers();
-        AddVoltaOption(Strings.Get("Menu.Insert.Marker.Volta.None"), 0, voltaSub, currentVoltaSet);
-        AddVoltaOption("1", 1, voltaSub, currentVoltaSet);
-        AddVoltaOption("2", 2, voltaSub, currentVoltaSet);
-        AddVoltaOption("3", 3, voltaSub, currentVoltaSet);
-        AddVoltaOption("4", 4, voltaSub, currentVoltaSet);
-        AddVoltaOption("5", 5, voltaSub, currentVoltaSet);
+        AddVoltaMenuItem(Strings.Get("Menu.Insert.Marker.Volta.None"), 0, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
+        AddVoltaMenuItem("1", 1, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
+        AddVoltaMenuItem("2", 2, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
+        AddVoltaMenuItem("3", 3, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
+        AddVoltaMenuItem("4", 4, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
+        AddVoltaMenuItem("5", 5, new MarkerPopupContext { sender = this, voltaSub = voltaSub, currentVoltaSet = currentVoltaSet });
         menu.Items.Add(voltaSub);
         var jumpSub = new MenuItem { Header = Strings.Get("Menu.Insert.Marker.Jump") };
         var currentJump = _editor.CurrentMeasureJump();
-        AddJumpOption("Menu.Insert.Marker.Jump.None", JumpDirectiveKind.None, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DaCapo", JumpDirectiveKind.DaCapo, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DaCapoAlFine", JumpDirectiveKind.DaCapoAlFine, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DaCapoAlCoda", JumpDirectiveKind.DaCapoAlCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DaCapoAlDoubleCoda", JumpDirectiveKind.DaCapoAlDoubleCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalSegno", JumpDirectiveKind.DalSegno, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalSegnoAlFine", JumpDirectiveKind.DalSegnoAlFine, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalSegnoAlCoda", JumpDirectiveKind.DalSegnoAlCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalSegnoAlDoubleCoda", JumpDirectiveKind.DalSegnoAlDoubleCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalDoubleSegno", JumpDirectiveKind.DalDoubleSegno, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalDoubleSegnoAlFine", JumpDirectiveKind.DalDoubleSegnoAlFine, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalDoubleSegnoAlCoda", JumpDirectiveKind.DalDoubleSegnoAlCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.DalDoubleSegnoAlDoubleCoda", JumpDirectiveKind.DalDoubleSegnoAlDoubleCoda, jumpSub, currentJump);
-        AddJumpOption("Menu.Insert.Marker.Jump.Fine", JumpDirectiveKind.Fine, jumpSub, currentJump);
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.None", JumpDirectiveKind.None, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DaCapo", JumpDirectiveKind.DaCapo, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DaCapoAlFine", JumpDirectiveKind.DaCapoAlFine, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DaCapoAlCoda", JumpDirectiveKind.DaCapoAlCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DaCapoAlDoubleCoda", JumpDirectiveKind.DaCapoAlDoubleCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalSegno", JumpDirectiveKind.DalSegno, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalSegnoAlFine", JumpDirectiveKind.DalSegnoAlFine, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalSegnoAlCoda", JumpDirectiveKind.DalSegnoAlCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalSegnoAlDoubleCoda", JumpDirectiveKind.DalSegnoAlDoubleCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalDoubleSegno", JumpDirectiveKind.DalDoubleSegno, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalDoubleSegnoAlFine", JumpDirectiveKind.DalDoubleSegnoAlFine, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalDoubleSegnoAlCoda", JumpDirectiveKind.DalDoubleSegnoAlCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.DalDoubleSegnoAlDoubleCoda", JumpDirectiveKind.DalDoubleSegnoAlDoubleCoda, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
+        AddJumpMenuItem("Menu.Insert.Marker.Jump.Fine", JumpDirectiveKind.Fine, new MarkerPopupContext { sender = this, jumpSub = jumpSub, currentJump = currentJump });
         menu.Items.Add(jumpSub);
         var toCodaSub = new MenuItem { Header = Strings.Get("Menu.Insert.Marker.ToCoda") };
         var currentToCoda = _editor.CurrentMeasureToCodaDirective();
-        AddToCodaOption("Menu.Insert.Marker.ToCoda.None", ToCodaDirectiveKind.None, toCodaSub, currentToCoda);
-        AddToCodaOption("Menu.Insert.Marker.ToCoda.ToCoda", ToCodaDirectiveKind.ToCoda, toCodaSub, currentToCoda);
-        AddToCodaOption("Menu.Insert.Marker.ToCoda.ToDoubleCoda", ToCodaDirectiveKind.ToDoubleCoda, toCodaSub, currentToCoda);
+        AddToCodaMenuItem("Menu.Insert.Marker.ToCoda.None", ToCodaDirectiveKind.None, new MarkerPopupContext { sender = this, toCodaSub = toCodaSub, currentToCoda = currentToCoda });
+        AddToCodaMenuItem("Menu.Insert.Marker.ToCoda.ToCoda", ToCodaDirectiveKind.ToCoda, new MarkerPopupContext { sender = this, toCodaSub = toCodaSub, currentToCoda = currentToCoda });
+        AddToCodaMenuItem("Menu.Insert.Marker.ToCoda.ToDoubleCoda", ToCodaDirectiveKind.ToDoubleCoda, new MarkerPopupContext { sender = this, toCodaSub = toCodaSub, currentToCoda = currentToCoda });
         menu.Items.Add(toCodaSub);
         var sectionMarkSub = new MenuItem { Header = Strings.Get("Menu.Insert.Marker.SectionMark") };
         var currentSectionMark = _editor.CurrentMeasureSectionMark();
-        AddSectionMarkOption("Menu.Insert.Marker.SectionMark.None", SectionMarkKind.None, sectionMarkSub, currentSectionMark);
-        AddSectionMarkOption("Menu.Insert.Marker.SectionMark.Segno", SectionMarkKind.Segno, sectionMarkSub, currentSectionMark);
-        AddSectionMarkOption("Menu.Insert.Marker.SectionMark.Coda", SectionMarkKind.Coda, sectionMarkSub, currentSectionMark);
-        AddSectionMarkOption("Menu.Insert.Marker.SectionMark.DoubleSegno", SectionMarkKind.DoubleSegno, sectionMarkSub, currentSectionMark);
-        AddSectionMarkOption("Menu.Insert.Marker.SectionMark.DoubleCoda", SectionMarkKind.DoubleCoda, sectionMarkSub, currentSectionMark);
+        AddSectionMarkMenuItem("Menu.Insert.Marker.SectionMark.None", SectionMarkKind.None, new MarkerPopupContext { sender = this, sectionMarkSub = sectionMarkSub, currentSectionMark = currentSectionMark });
+        AddSectionMarkMenuItem("Menu.Insert.Marker.SectionMark.Segno", SectionMarkKind.Segno, new MarkerPopupContext { sender = this, sectionMarkSub = sectionMarkSub, currentSectionMark = currentSectionMark });
+        AddSectionMarkMenuItem("Menu.Insert.Marker.SectionMark.Coda", SectionMarkKind.Coda, new MarkerPopupContext { sender = this, sectionMarkSub = sectionMarkSub, currentSectionMark = currentSectionMark });
+        AddSectionMarkMenuItem("Menu.Insert.Marker.SectionMark.DoubleSegno", SectionMarkKind.DoubleSegno, new MarkerPopupContext { sender = this, sectionMarkSub = sectionMarkSub, currentSectionMark = currentSectionMark });
+        AddSectionMarkMenuItem("Menu.Insert.Marker.SectionMark.DoubleCoda", SectionMarkKind.DoubleCoda, new MarkerPopupContext { sender = this, sectionMarkSub = sectionMarkSub, currentSectionMark = currentSectionMark });
         menu.Items.Add(sectionMarkSub);
     }
 
@@ -98,13 +98,13 @@ public partial class MainWindow
         }
 
         var sub = new MenuItem { Header = Strings.Get("Menu.Note.LeftFinger") };
-        AddFingerOption("1", "1", sub);
-        AddFingerOption("2", "2", sub);
-        AddFingerOption("3", "3", sub);
-        AddFingerOption("4", "4", sub);
+        AddLeftFingerItem("1", "1", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddLeftFingerItem("2", "2", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddLeftFingerItem("3", "3", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddLeftFingerItem("4", "4", new FingerSubMenuCtx { sender = this, sub = sub });
         // The thumb is shown as "T" but stored as finger value "5". The clear entry uses "0".
-        AddFingerOption("T", "5", sub);
-        AddFingerOption(Strings.Get("Menu.Note.LeftFinger.Clear"), "0", sub);
+        AddLeftFingerItem("T", "5", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddLeftFingerItem(Strings.Get("Menu.Note.LeftFinger.Clear"), "0", new FingerSubMenuCtx { sender = this, sub = sub });
         sub.Items.Add(new Separator());
         var clearAll = new MenuItem { Header = Strings.Get("Menu.Note.LeftFinger.ClearAll") };
         clearAll.Click += OnClearAllLeftFingers;
@@ -121,12 +121,12 @@ public partial class MainWindow
 
         var sub = new MenuItem { Header = Strings.Get("Menu.Note.RightFinger") };
         // The shown label is the short letter, and the second argument is the value name passed to
-        // the option builder. The clear entry uses "None".
-        AddRightFingerOption("p", "Thumb", sub);
-        AddRightFingerOption("i", "Index", sub);
-        AddRightFingerOption("m", "Middle", sub);
-        AddRightFingerOption("a", "Annular", sub);
-        AddRightFingerOption(Strings.Get("Menu.Note.RightFinger.Clear"), "None", sub);
+        // the item builder. The clear entry uses "None".
+        AddRightFingerItem("p", "Thumb", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddRightFingerItem("i", "Index", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddRightFingerItem("m", "Middle", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddRightFingerItem("a", "Annular", new FingerSubMenuCtx { sender = this, sub = sub });
+        AddRightFingerItem(Strings.Get("Menu.Note.RightFinger.Clear"), "None", new FingerSubMenuCtx { sender = this, sub = sub });
         sub.Items.Add(new Separator());
         var clearAll = new MenuItem { Header = Strings.Get("Menu.Note.RightFinger.ClearAll") };
         clearAll.Click += OnClearAllRightFingers;
@@ -372,13 +372,13 @@ public partial class MainWindow
         AddSwingFeelChangeOptionIfDifferent(
             sub, measureIndex, effective, current, SwingFeelKind.Straight, "Menu.Note.SwingFeel.Straight");
         AddSwingFeelChangeOptionIfDifferent(
-            sub, measureIndex, effective, current, SwingFeelKind.Triplet, "Menu.Note.SwingFeel.Triplet");
+            sub, measureIndex, effective, current, SwingFeelKind.SwingTriplet, "Menu.Note.SwingFeel.Triplet");
         AddSwingFeelChangeOptionIfDifferent(
-            sub, measureIndex, effective, current, SwingFeelKind.Dotted, "Menu.Note.SwingFeel.Dotted");
+            sub, measureIndex, effective, current, SwingFeelKind.SwingDotted, "Menu.Note.SwingFeel.Dotted");
         AddSwingFeelChangeOptionIfDifferent(
-            sub, measureIndex, effective, current, SwingFeelKind.SixteenthTriplet, "Menu.Note.SwingFeel.SixteenthTriplet");
+            sub, measureIndex, effective, current, SwingFeelKind.SixteenthSwingTriplet, "Menu.Note.SwingFeel.SixteenthTriplet");
         AddSwingFeelChangeOptionIfDifferent(
-            sub, measureIndex, effective, current, SwingFeelKind.SixteenthDotted, "Menu.Note.SwingFeel.SixteenthDotted");
+            sub, measureIndex, effective, current, SwingFeelKind.SixteenthSwingDotted, "Menu.Note.SwingFeel.SixteenthDotted");
         menu.Items.Add(sub);
     }
 

@@ -60,13 +60,13 @@ namespace GuitarTabBuilder.App
             // voice 2 uses 1, voice 3 uses 2. Channel 9 stays free for the drum-kit hit below.
             int channel = cursor.CurrentVoice switch
             {
-                Voice.Voice2 => 1,
-                Voice.Voice3 => 2,
+                Voice.Bass => 1,
+                Voice.Other => 2,
                 _ => 0
             };
 
             var profile = SoundFontProfile.For(_currentSoundFont);
-            int program = profile.ProgramFor(track.Timbre);
+            int program = profile.ProgramFor(track.Timbre ?? GuitarTimbre.Steel);
             int deadVel = _document.Score.PlaybackSettings.EffectDead;
 
             // The branch order sets precedence: a drum kit wins over a dead-note program, and both
@@ -225,11 +225,11 @@ namespace GuitarTabBuilder.App
                 case CommandId.NoteLeftFinger3:       _editor!.SetLeftFinger(3); return true;
                 case CommandId.NoteLeftFinger4:       _editor!.SetLeftFinger(4); return true;
                 case CommandId.NoteLeftFinger5:       _editor!.SetLeftFinger(5); return true;
-                case CommandId.NoteRightFingerClear:  _editor!.SetRightHandFinger(Fingering.Unknown); return true;
-                case CommandId.NoteRightFingerThumb:  _editor!.SetRightHandFinger(Fingering.P); return true;
-                case CommandId.NoteRightFingerIndex:  _editor!.SetRightHandFinger(Fingering.I); return true;
-                case CommandId.NoteRightFingerMiddle: _editor!.SetRightHandFinger(Fingering.M); return true;
-                case CommandId.NoteRightFingerAnnular:_editor!.SetRightHandFinger(Fingering.A); return true;
+                case CommandId.NoteRightFingerClear:  _editor!.SetRightHandFinger(Fingering.None); return true;
+                case CommandId.NoteRightFingerThumb:  _editor!.SetRightHandFinger(Fingering.Thumb); return true;
+                case CommandId.NoteRightFingerIndex:  _editor!.SetRightHandFinger(Fingering.Index); return true;
+                case CommandId.NoteRightFingerMiddle: _editor!.SetRightHandFinger(Fingering.Middle); return true;
+                case CommandId.NoteRightFingerAnnular:_editor!.SetRightHandFinger(Fingering.Annular); return true;
 
                 // ── Effects ─────────────────────────────────────────────────────
                 case CommandId.EffectTie:              _editor!.ToggleTie(); return true;
@@ -239,7 +239,7 @@ namespace GuitarTabBuilder.App
                 case CommandId.EffectStaccato:         _editor!.ToggleStaccato(); return true;
                 case CommandId.EffectNaturalHarmonic:  HandleNaturalHarmonic(); return true;
                 case CommandId.EffectArtificialHarmonic: HandleTouchHarmonic(HarmonicType.Artificial); return true;
-                case CommandId.EffectTapHarmonic:      HandleTouchHarmonic(HarmonicType.Tapped); return true;
+                case CommandId.EffectTapHarmonic:      HandleTouchHarmonic(HarmonicType.Tap); return true;
                 case CommandId.EffectVibrato:          _editor!.ToggleVibrato(); return true;
                 case CommandId.EffectSlide:            _editor!.ToggleShiftSlide(); return true;
                 case CommandId.EffectSlideLegato:      _editor!.ToggleLegatoSlide(); return true;
@@ -272,10 +272,10 @@ namespace GuitarTabBuilder.App
                 case CommandId.EffectDecrescendo:      _editor!.SetHairpin(HairpinKind.Decrescendo); return true;
 
                 // ── Cursor ──────────────────────────────────────────────────────
-                case CommandId.CursorUp:               ClearSelection(); _editor!.MoveCursorString(-1); return true;
-                case CommandId.CursorDown:             ClearSelection(); _editor!.MoveCursorString(1); return true;
-                case CommandId.CursorLeft:             ClearSelection(); _editor!.MoveCursorBeat(-1); return true;
-                case CommandId.CursorRight:            ClearSelection(); _editor!.MoveCursorBeat(1); return true;
+                case CommandId.CursorUp:               _document?.ClearSelections(); _editor!.MoveCursorString(-1); return true;
+                case CommandId.CursorDown:             _document?.ClearSelections(); _editor!.MoveCursorString(1); return true;
+                case CommandId.CursorLeft:             _document?.ClearSelections(); _editor!.MoveCursorBeat(-1); return true;
+                case CommandId.CursorRight:            _document?.ClearSelections(); _editor!.MoveCursorBeat(1); return true;
 
                 // ── Scroll ──────────────────────────────────────────────────────
                 case CommandId.ScrollUp:               ScrollScoreVertically(-150); return true;

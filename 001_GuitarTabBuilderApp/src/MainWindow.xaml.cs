@@ -48,7 +48,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     };
     double _zoom = 1.0;
     bool _dragging;
-    (int m, int b, int n) _dragAnchor;
+    (int mIdx, int slotIdx, int sIdx) _dragAnchor;
     System.Windows.Point  _dragStartPoint;
 
     // Transient status message (used to report URL copy success and the like
@@ -183,7 +183,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         var restoredSoundFont = prefs.SoundFont;
         // A saved JN sound font choice is only honoured if its file is still found; otherwise
         // playback falls back to FluidR3 and the user is told once the window has loaded.
-        if (restoredSoundFont == SoundFontKind.FluidR3JN
+        if (restoredSoundFont == SoundFontKind.AcousticGuitarsJN
             && SoundFontAssets.FindJnSoundFontPath() == null)
         {
             restoredSoundFont = SoundFontKind.FluidR3;
@@ -198,7 +198,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     void ConfigureToolbarSegnoButton()
     {
         var geometry = TextHelpers
-            .Make("\uE047", FontResources.Bravura, 20, Brushes.Black)
+            .Make("\uE047", FontResources.Bravura, 20, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip)
             .BuildGeometry(new Point(0, 0));
         // Glyph geometry can be unavailable, for example if the font lacks it; the button then
         // keeps its XAML content.

@@ -10,5 +10,5 @@ public sealed record AppPreferences(
     SoundFontKind SoundFont,
     EffectToolbarPosition EffectToolbarPosition = EffectToolbarPosition.Left)
 {
-    public static AppPreferences Default { get; } = new(AppTheme.Light, SoundFontKind.Realistic, EffectToolbarPosition.Left);
+    public static AppPreferences Default { get; } = new(AppTheme.Light, SoundFontKind.FluidR3, EffectToolbarPosition.Left);
 }

@@ -115,10 +115,10 @@ public partial class NewScoreDialog : Window
     private static IReadOnlyList<SwingFeelOption> BuildSwingFeelOptions() =>
     [
         new SwingFeelOption(SwingFeelKind.Straight, Strings.Get("Menu.Note.SwingFeel.Straight")),
-        new SwingFeelOption(SwingFeelKind.Triplet, Strings.Get("Menu.Note.SwingFeel.Triplet")),
-        new SwingFeelOption(SwingFeelKind.Dotted, Strings.Get("Menu.Note.SwingFeel.Dotted")),
-        new SwingFeelOption(SwingFeelKind.SixteenthTriplet, Strings.Get("Menu.Note.SwingFeel.SixteenthTriplet")),
-        new SwingFeelOption(SwingFeelKind.SixteenthDotted, Strings.Get("Menu.Note.SwingFeel.SixteenthDotted")),
+        new SwingFeelOption(SwingFeelKind.SwingTriplet, Strings.Get("Menu.Note.SwingFeel.Triplet")),
+        new SwingFeelOption(SwingFeelKind.SwingDotted, Strings.Get("Menu.Note.SwingFeel.Dotted")),
+        new SwingFeelOption(SwingFeelKind.SixteenthSwingTriplet, Strings.Get("Menu.Note.SwingFeel.SixteenthTriplet")),
+        new SwingFeelOption(SwingFeelKind.SixteenthSwingDotted, Strings.Get("Menu.Note.SwingFeel.SixteenthDotted")),
     ];
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed class EditorCursor
     public DurationBase CurrentDuration { get; set; } = DurationBase.Quarter;
     public int CurrentDots { get; set; } = 0; // 0 = no dot, 1 = dotted, 2 = double-dotted
     public Tuplet? CurrentTuplet { get; set; } = null; // ratio context for entering tuplet notes; null = straight
-    public Voice CurrentVoice { get; set; } = Voice.One; // which polyphonic layer entry/selection targets
+    public Voice CurrentVoice { get; set; } = Voice.Melody; // which polyphonic layer entry/selection targets
 
     public bool ShowAllVoices { get; set; } = false;
 

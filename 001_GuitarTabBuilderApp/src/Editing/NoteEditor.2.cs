@@ -446,9 +446,9 @@ public sealed partial class NoteEditor
         ToggleNoteEffectOnCurrent("Cycle tap", e =>
             e.Tap = e.Tap switch
             {
-                TapKind.None => TapKind.Motion,
-                TapKind.Motion => TapKind.Glyph,
-                TapKind.Glyph => TapKind.None,
+                TapKind.None => TapKind.RightHand,
+                TapKind.RightHand => TapKind.LeftHand,
+                TapKind.LeftHand => TapKind.None,
                 _ => TapKind.None,
             });
 
@@ -473,9 +473,9 @@ public sealed partial class NoteEditor
         ToggleNoteEffectOnCurrent("Cycle slide-in", e =>
             e.SlideIn = e.SlideIn switch
             {
-                SlideInType.None => SlideInType.ShiftSlide,
-                SlideInType.ShiftSlide => SlideInType.LegatoSlide,
-                SlideInType.LegatoSlide => SlideInType.None,
+                SlideInType.None => SlideInType.FromBelow,
+                SlideInType.FromBelow => SlideInType.FromAbove,
+                SlideInType.FromAbove => SlideInType.None,
                 _ => SlideInType.None,
             });
 
@@ -492,9 +492,9 @@ public sealed partial class NoteEditor
         ToggleNoteEffectOnCurrent("Cycle slide-out", e =>
             e.SlideOut = e.SlideOut switch
             {
-                SlideOutType.None => SlideOutType.ShiftSlide,
-                SlideOutType.ShiftSlide => SlideOutType.LegatoSlide,
-                SlideOutType.LegatoSlide => SlideOutType.None,
+                SlideOutType.None => SlideOutType.Downwards,
+                SlideOutType.Downwards => SlideOutType.Upwards,
+                SlideOutType.Upwards => SlideOutType.None,
                 _ => SlideOutType.None,
             });
 

@@ -288,7 +288,7 @@ public sealed partial class NoteEditor
   {
     LetRingKind current = CurrentBeatLetRing();
     // Toggle behavior: if any beat has it, turn off; otherwise LetRing (full).
-    SetLetRing(current == LetRingKind.None ? LetRingKind.LetRing : LetRingKind.None);
+    SetLetRing(current == LetRingKind.None ? LetRingKind.AcrossMeasures : LetRingKind.None);
   }
 
   public bool CurrentBeatPalmMute()
@@ -314,8 +314,8 @@ public sealed partial class NoteEditor
         if (targets.Count == 0) return;
         // If any beat in the range lacks palm mute, all of them get it. Only when every beat
         // already has it are they all cleared.
-        bool target = !targets.All(b => b.PalmMute);
-        foreach (Beat b in targets) b.PalmMute = target;
+        bool targetOn = !targets.All(b => b.PalmMute);
+        foreach (Beat b in targets) b.PalmMute = targetOn;
         _doc.IsModified = true;
         C.NotifyChanged();
         return;
@@ -414,7 +414,7 @@ public sealed partial class NoteEditor
   /// selection holds mixed stem directions.
   public StemDirection? CurrentBeatStemDirection()
   {
-    if (C.CurrentVoice != Voice.Aux) return null;
+    if (C.CurrentVoice != Voice.Other) return null;
     if (Track is not { } track ||
         C.MeasureIndex < 0 || C.MeasureIndex >= track.Measures.Count)
       return null;
@@ -441,7 +441,7 @@ public sealed partial class NoteEditor
     if (C.ShowAllVoices) return;
     // Stem direction is written only on the Aux voice, so the command returns before any history
     // entry when another voice is selected.
-    if (C.CurrentVoice != Voice.Aux) return;
+    if (C.CurrentVoice != Voice.Other) return;
     ExecuteWithHistory("Set stem direction", () =>
     {
       BeatStringRange? range = GetEffectiveRange();
@@ -526,7 +526,7 @@ public sealed partial class NoteEditor
     DynamicsKind? effective = null;
     for (int m = 0; m <= mi; m++)
     {
-      foreach (Voice v in new[] { Voice.V1, Voice.V2, Voice.Aux })
+      foreach (Voice v in new[] { Voice.Melody, Voice.Bass, Voice.Other })
       {
         var beats = track.Measures[m].GetBeats(v);
         Rational t = Rational.Zero;

@@ -180,7 +180,7 @@ public sealed partial class NoteEditor
 
     /// <summary>Returns the rehearsal text of the current-cursor measure, or <c>null</c> if no rehearsal mark is set.</summary>
     public string? GetCurrentMeasureRehearsalText()
-        => GetCurrentMeasureMarkers().FirstOrDefault(mm => mm.Kind == MeasureMarkerKind.Rehearsal)?.Text;
+        => GetCurrentMeasureMarkers().FirstOrDefault(mm => mm.Kind == MeasureMarkerKind.RehearsalLetter)?.Text;
 
     /// <summary>
     /// Sets or clears the rehearsal-mark text of the current-cursor measure. Any existing
@@ -192,10 +192,10 @@ public sealed partial class NoteEditor
         // Markers are rebuilt from the full list, so other marker kinds stay in their existing
         // order. The new rehearsal entry is always added last.
         var all = GetCurrentMeasureMarkers().ToList();
-        all.RemoveAll(mm => mm.Kind == MeasureMarkerKind.Rehearsal);
+        all.RemoveAll(mm => mm.Kind == MeasureMarkerKind.RehearsalLetter);
         // Both null and empty text clear the mark, so an empty rehearsal string is never stored.
         if (!string.IsNullOrEmpty(text))
-            all.Add(new MeasureMarker { Kind = MeasureMarkerKind.Rehearsal, Text = text });
+            all.Add(new MeasureMarker { Kind = MeasureMarkerKind.RehearsalLetter, Text = text });
         SetCurrentMeasureMarkers(all);
     }
 
@@ -525,7 +525,7 @@ public sealed partial class NoteEditor
         // The cursor slot is resolved from the time offset at the end of the pasted beats rather
         // than from a list index, because slots and list beats do not map one to one.
         int newIdx = LayoutHelpers.CursorBeatIndexForTime(track, C.MeasureIndex, EffectiveTs(C.MeasureIndex), stopRat);
-        C.Set(beat: newIdx);
+        C.Set(beatIndex: newIdx);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
-using GuitarTabBuilder.Core.Serialization;
 using GuitarTabBuilder.Core.Style;
 using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Rendering;

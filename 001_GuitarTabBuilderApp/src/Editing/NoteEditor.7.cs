@@ -443,9 +443,9 @@ public sealed partial class NoteEditor
     /// The cycle starts at Voice2, unlike AllVoices, so the order of these entries sets the order
     /// voices are cycled in.
     /// </summary>
-    private static readonly Voice[] CycleOrder = [Voice.Voice2, Voice.Voice1, Voice.Voice3];
+    private static readonly Voice[] CycleOrder = [Voice.Bass, Voice.Melody, Voice.Other];
 
-    private static readonly Voice[] AllVoices = [Voice.Voice1, Voice.Voice2, Voice.Voice3];
+    private static readonly Voice[] AllVoices = [Voice.Melody, Voice.Bass, Voice.Other];
 
     /// <summary>
     /// Clear the dynamics from the beats in the selection, or, when nothing

@@ -4,7 +4,6 @@ using System.Linq;
 using GuitarTabBuilder.App.Diagnostics;
 using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Rendering;
-using GuitarTabBuilder.Core.Editing;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 

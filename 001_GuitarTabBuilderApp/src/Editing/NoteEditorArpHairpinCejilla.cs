@@ -100,7 +100,7 @@ public sealed partial class NoteEditor
     // the Pres voice).
     public string? CurrentBeatBassNoteAscii()
     {
-        if (C.CurrentVoice != Voice.Pres) return null;
+        if (C.CurrentVoice != Voice.Bass) return null;
         var track = Track;
         if (track == null) return null;
         if (C.MeasureIndex < 0 || C.MeasureIndex >= track.Measures.Count) return null;
@@ -138,7 +138,7 @@ public sealed partial class NoteEditor
         // If a non-rest Pres beat covers the start of the current beat, the window is widened to
         // that Pres beat's end. Notes from other voices sounding under a held bass then count
         // toward the chord.
-        var presBeat = measure.GetBeats(Voice.Pres);
+        var presBeat = measure.GetBeats(Voice.Bass);
         var prel = Rational.Zero;
         foreach (var pb in presBeat)
         {
@@ -174,7 +174,7 @@ public sealed partial class NoteEditor
                         if (bassMidi == null || m < bassMidi.Value) bassMidi = m;
                         // Track the lowest Pres-voice note separately; it takes precedence as the bass
                         // over the lowest note across all voices.
-                        if (v == Voice.Pres)
+                        if (v == Voice.Bass)
                             if (bassPresMidi == null || m < bassPresMidi.Value) bassPresMidi = m;
                     }
                 }
@@ -601,7 +601,7 @@ public sealed partial class NoteEditor
             e => e.Slide.IsLegatoKind(),
             e => e.Slide = SlideType.None,
             (p, c) => p.Fret != c.Fret,
-            (e, p, c) => e.Slide = c.Fret > p.Fret ? SlideType.HammerOn : SlideType.PullOff);
+            (e, p, c) => e.Slide = c.Fret > p.Fret ? SlideType.LegatoUp : SlideType.LegatoDown);
     }
 
     // ||| Beat-Level Effects |||

@@ -17,7 +17,7 @@ public static class LayoutHelpers
     /// </summary>
     private static readonly Voice[] AllVoices =
     {
-        Voice.Melody, Voice.Bass, Voice.Counter,
+        Voice.Melody, Voice.Bass, Voice.Other,
     };
 
     /// <summary>
@@ -34,14 +34,14 @@ public static class LayoutHelpers
     /// </summary>
     public static bool StemUp(Voice voice, Beat beat)
     {
-        if (voice == Voice.Counter)
+        if (voice == Voice.Other)
         {
             // Auto and any other value fall back to the Counter default, which is stems down.
             return beat.Stem switch
             {
                 StemDirection.Up => true,
                 StemDirection.Down => false,
-                _ => StemUpForVoice(Voice.Counter),
+                _ => StemUpForVoice(Voice.Other),
             };
         }
         // Melody and Bass ignore beat.Stem entirely.

@@ -112,9 +112,9 @@ public static class MeasureAccidentalDisplay
 	private static IEnumerable<Beat> OrderBeatsByTime(Measure measure)
 	{
 		List<(Rational Time, int Priority, Beat Beat)> entries = new List<(Rational, int, Beat)>();
-		AddVoice(entries, measure.GetBeats(Voice.Primary), 0);
-		AddVoice(entries, measure.GetBeats(Voice.Secondary), 1);
-		AddVoice(entries, measure.GetBeats(Voice.Third), 2);
+		AddVoice(entries, measure.GetBeats(Voice.Melody), 0);
+		AddVoice(entries, measure.GetBeats(Voice.Bass), 1);
+		AddVoice(entries, measure.GetBeats(Voice.Other), 2);
 		// The sort is not stable, so ties in both time and priority could reorder; within one
 		// voice times only tie where a beat has zero length.
 		entries.Sort((a, b) =>

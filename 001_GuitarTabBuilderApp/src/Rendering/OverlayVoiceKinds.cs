@@ -26,11 +26,11 @@ internal static class OverlayVoiceKinds
 		}
 		switch (voice)
 		{
-			case Voice.Primary:
+			case Voice.Melody:
 				return OverlayVoiceKind.Melody;
-			case Voice.Secondary:
+			case Voice.Bass:
 				return OverlayVoiceKind.Bass;
-			case Voice.Third:
+			case Voice.Other:
 				return OverlayVoiceKind.Other;
 			default:
 				throw new ArgumentOutOfRangeException(nameof(voice), voice,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using GuitarTabBuilder.App.Services;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 
@@ -23,8 +22,8 @@ public sealed partial class ScoreView : FrameworkElement
         // any other voice starts centered, and this is also the fallback for every early return.
         int restVoiceOffsetSteps = voice switch
         {
-            Voice.Voice1 => 4,
-            Voice.Voice2 => -4,
+            Voice.Melody => 4,
+            Voice.Bass => -4,
             _ => 0
         };
 
@@ -59,12 +58,12 @@ public sealed partial class ScoreView : FrameworkElement
         int resultSteps = restVoiceOffsetSteps;
         // Selects which edge of the adjacent note's range the rest aligns to: true uses the top
         // (Max), false the bottom (Min). Voice2 is the only voice that starts on the bottom.
-        bool resultValid = voice != Voice.Voice2;
+        bool resultValid = voice != Voice.Bass;
 
         if (adjacent is int adjBeat && slotStepRanges.TryGetValue((voice, beatToSlot[adjBeat]), out var info))
         {
             // Voice3 follows the adjacent note's stem direction.
-            if (voice == Voice.Voice3)
+            if (voice == Voice.Other)
             {
                 resultValid = effectiveStemUp[adjBeat];
             }
@@ -76,7 +75,7 @@ public sealed partial class ScoreView : FrameworkElement
             // Keep the offset on an even step, rounding toward the side the rest is placed on.
             resultSteps = raw % 2 == 0 ? raw : (resultValid ? raw + 1 : raw - 1);
         }
-        else if (voice == Voice.Voice3)
+        else if (voice == Voice.Other)
         {
             // A Voice3 rest with no adjacent note in its own voice is not lane-fitted and keeps
             // offset 0.
@@ -90,7 +89,7 @@ public sealed partial class ScoreView : FrameworkElement
         double restRestNoteClearanceSteps = aboveStaff + restRestNoteLaneGapSteps;
         double restNoteBelowRestClearanceSteps = belowStaff + restRestNoteLaneGapSteps;
 
-        if (voice == Voice.Voice3)
+        if (voice == Voice.Other)
         {
             // Fit the rest above Voice2's notes and below Voice1's notes at this slot; when there is
             // no room between them, center it between the two.
@@ -98,12 +97,12 @@ public sealed partial class ScoreView : FrameworkElement
             const double restBelowRestNoteMargin = 1.0;
             double? minRestTipBelowBlockingRestTip = null;
             double? minBlockingNoteTop = null;
-            if (slotStepRanges.TryGetValue((Voice.Voice2, inSlot), out var voice2SlotExtent))
+            if (slotStepRanges.TryGetValue((Voice.Bass, inSlot), out var voice2SlotExtent))
             {
                 minRestTipBelowBlockingRestTip = voice2SlotExtent.Max + restBelowRestNoteMargin;
             }
 
-            if (slotStepRanges.TryGetValue((Voice.Voice1, inSlot), out var voice1SlotExtent))
+            if (slotStepRanges.TryGetValue((Voice.Melody, inSlot), out var voice1SlotExtent))
             {
                 minBlockingNoteTop = voice1SlotExtent.Min - restBelowRestNoteMargin;
             }
@@ -175,10 +174,10 @@ public sealed partial class ScoreView : FrameworkElement
         // resultSteps.
         return voice switch
         {
-            Voice.Voice1 when nearestRestBoundAbove is { } aboveBound =>
+            Voice.Melody when nearestRestBoundAbove is { } aboveBound =>
                 System.Math.Max(resultSteps,
                     CeilToLineStep(OccupiedTopOfNoteBelowRest(aboveBound) + restRestNoteClearanceSteps) - restRestNoteCenterStep),
-            Voice.Voice2 when nearestRestBoundBelow is { } belowBound =>
+            Voice.Bass when nearestRestBoundBelow is { } belowBound =>
                 System.Math.Min(resultSteps,
                     FloorToLineStep(OccupiedBottomOfNoteAboveRest(belowBound) - restNoteBelowRestClearanceSteps) - restRestNoteCenterStep),
             _ => resultSteps
@@ -479,14 +478,14 @@ public sealed partial class ScoreView : FrameworkElement
         // Voice3 beams share slots with the other voices: where the beam stack would crowd the
         // other voice's notes at a shared slot, pull the beam back toward Voice3's own notes,
         // but never below the minimum stem length of any beat in the group.
-        if (group.Voice == Voice.Voice3)
+        if (group.Voice == Voice.Other)
         {
             double stackThickSs = BeamStackThicknessPx(beams, beamSpacing, beamThick);
             double gapSs = ss * 0.5;
             double headOffsetSs = ss * 0.5;
             // An up-stem Voice3 beam rises toward Voice1's notes and a down-stem one falls toward
             // Voice2's notes. Each is checked against that voice's notehead nearest the beam.
-            var otherVoice = group.StemUp ? Voice.Voice1 : Voice.Voice2;
+            var otherVoice = group.StemUp ? Voice.Melody : Voice.Bass;
             var otherVoiceBeats = measure.GetBeats(otherVoice);
 
             double maxShareStretch = 0.0;

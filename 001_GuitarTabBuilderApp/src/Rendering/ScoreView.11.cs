@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Media;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
-using GuitarTabBuilder.Core.Rendering;
 using GuitarTabBuilder.Core.Style;
 
 namespace GuitarTabBuilder.App.Rendering;
@@ -186,7 +185,7 @@ public sealed partial class ScoreView : FrameworkElement
         // The shift only runs for unbeamed beats in voice 1 or 2, and only when slot step data and
         // a valid slot index are supplied. Beamed beats keep their noteheads in place so their
         // stems still meet the beam.
-        if (voice is Voice.Voice2 or Voice.Voice1
+        if (voice is Voice.Bass or Voice.Melody
             && beamGroup is null && slotStepInfos is not null
             && slotIdx >= 0)
         {
@@ -196,7 +195,7 @@ public sealed partial class ScoreView : FrameworkElement
                 if (other == voice) continue;
                 // Voice 1 skips voice 2 as a collision source. When both voices share a slot, only
                 // voice 2 moves aside; checking in both directions would push both voices away.
-                if (voice == Voice.Voice1 && other == Voice.Voice2) continue;
+                if (voice == Voice.Melody && other == Voice.Bass) continue;
                 if (slotStepInfos.TryGetValue((other, slotIdx), out var info))
                     foreach (var s2 in info.Steps)
                         otherSteps.Add(s2);
@@ -294,8 +293,8 @@ public sealed partial class ScoreView : FrameworkElement
         double? edgeOverride = null;
         // The override is set only when voice 2 was shifted this beat and voice 1 has step data
         // for the same slot. With ss = 10 the stem edge sits 10 px above voice 1's highest step.
-        if (useSeconds2 && voice == Voice.Voice2 && slotStepInfos is not null && slotIdx >= 0
-            && slotStepInfos.TryGetValue((Voice.Voice1, slotIdx), out var v1Info))
+        if (useSeconds2 && voice == Voice.Bass && slotStepInfos is not null && slotIdx >= 0
+            && slotStepInfos.TryGetValue((Voice.Melody, slotIdx), out var v1Info))
         {
             edgeOverride = StaffPitch.StepToY(v1Info.Max, staffTop, ss) - ss;
         }
@@ -363,10 +362,10 @@ public sealed partial class ScoreView : FrameworkElement
                 var hasFlagA = !string.IsNullOrEmpty(FlagGlyphFor(beat.Duration.Base, stemUp));
                 // The stem ends are recomputed with no override. A voice-2 stem shortened by
                 // edgeOverride still anchors its articulations at the unclamped stem end.
-                var (stemTopY, stemBottomY, _) = ScoreView.ComputeStemEnds(slotX, ss, staffTop, highAST, lowAST, stemUp, null, null, hasFlagA);
+                var (stemTopY, stemBottomY, _) = ComputeStemEnds(slotX, ss, staffTop, highAST, lowAST, stemUp, null, null, hasFlagA);
                 stemYAtAnnotX = stemUp ? stemTopY : stemBottomY;
                 // Anchor past the flag end so an articulation never overlaps the flag.
-                stemYAtAnnotX += dir * ss * ScoreView.FlagVisualReachSs(beat.Duration.Base, stemUp);
+                stemYAtAnnotX += dir * ss * FlagVisualReachSs(beat.Duration.Base, stemUp);
             }
             var artFontSize = RenderConstants.ArticulationGlyphSize;
             var spaceGap = ss * 0.8;   // clear space after every articulation glyph, both stem sides
@@ -544,7 +543,7 @@ public sealed partial class ScoreView : FrameworkElement
 
                 var slideGlyphFt = TextHelpers.Make("S", FontResources.TextFont,
                     FontSizes.Tab.LegatoLabel, InkBrush, dpi,
-                    fontWeight: FontWeights.SemiBold);
+                    weight: FontWeights.SemiBold);
                 var slideGlyphHalfHeight = GlyphPlacement.GetVisualBounds(slideGlyphFt).Height * 0.5;
                 // Extra vertical room for a sloped segment: half the glyph width scaled by the slope.
                 var rotatedYExtent = Math.Abs(dyg / dxg) * slideGlyphFt.Width * 0.5;
@@ -568,7 +567,7 @@ public sealed partial class ScoreView : FrameworkElement
                 new Point(graceX, graceYred), new Point(mainNoteX, mainNoteY), stemUp, ss);
             // The H or P label is drawn only for a legato transition between different frets. A
             // lower grace fret means a hammer-on, a higher one a pull-off.
-            if (note.Effects.GraceTransition == GraceTransition.Legato && gf != note.Fret)
+            if (note.Effects.GraceTransition == GraceTransition.HammerPull && gf != note.Fret)
             {
                 var transGlyph = gf < note.Fret ? "H" : "P";
                 var (apexX, apexY) = ComputeArcApex(graceX, graceYred, mainNoteX, mainNoteY, ss, stemUp);
@@ -610,7 +609,7 @@ public sealed partial class ScoreView : FrameworkElement
             var x2 = x1 + slope;
             // A Shift slide-out falls toward higher Y; every other slide-out type rises, using the
             // same endpoints mirrored.
-            if (note.Effects.SlideOut == SlideOutType.Shift)
+            if (note.Effects.SlideOut == SlideOutType.Downwards)
                 dc.DrawLine(pen, new Point(x1, y - yOffset), new Point(x2, y + yOffset));
             else
                 dc.DrawLine(pen, new Point(x1, y + yOffset), new Point(x2, y - yOffset));

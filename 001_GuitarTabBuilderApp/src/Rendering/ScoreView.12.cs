@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using GuitarTabBuilder.Core.Harmony;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Style;
@@ -89,7 +88,7 @@ public sealed partial class ScoreView : FrameworkElement
     List<(int Step, Accidental Acc, Note Note)> BuildStaffNotesInfo(
         Track track, Beat beat, KeySignature key, bool autoConcertKey)
     {
-        var info = new List<(int, Accidental, Note)>(beat.Notes.Count);
+        var info = new List<(int Step, Accidental Acc, Note Note)>(beat.Notes.Count);
         foreach (var note in beat.Notes)
         {
             var (step, keyAcc) = PitchConverter.ToStaffPosition(

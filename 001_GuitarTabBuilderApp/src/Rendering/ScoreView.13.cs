@@ -74,7 +74,7 @@ public sealed partial class ScoreView : FrameworkElement
             foreach (var (beat, note) in sameTimeNotes)
             {
                 int pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
-                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 // Only finger numbers 1 to 5 count as a left-hand label that needs room to the
                 // left of the chord.
                 if (note.Effects.LeftHandFinger is >= 1 and <= 5)
@@ -228,7 +228,7 @@ public sealed partial class ScoreView : FrameworkElement
             foreach (var (beat, note) in sameTimeNotes)
             {
                 int pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
-                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 if (note.Effects.LeftHandFinger is >= 1 and <= 5)
                     anyFinger = true;
                 double noteY = StaffPitch.StepToY(pos, staffTop, ss);
@@ -410,7 +410,7 @@ public sealed partial class ScoreView : FrameworkElement
                 var ft = TextHelpers.Make(label, FontResources.TextFont, FontSizes.Tab.RightFinger, brush, dpi,
                     weight: FontWeights.SemiBold);
                 int notePos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
-                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 double noteY = StaffPitch.StepToY(notePos, staffTop, ss);
 
                 // FormattedText 的起筆 y 是行框頂端，不是字形墨水範圍；以 Baseline 與字高換算墨水上下緣的位移。
@@ -447,7 +447,7 @@ public sealed partial class ScoreView : FrameworkElement
         Fingering.Thumb => "p",
         Fingering.Index => "i",
         Fingering.Middle => "m",
-        Fingering.Ring => "a",
+        Fingering.Annular => "a",
         _ => string.Empty
     };
 
@@ -487,9 +487,9 @@ public sealed partial class ScoreView : FrameworkElement
                 if (noteB == null || noteB.Fret == noteA.Fret) continue;
 
                 int stepA = PitchConverter.ToStaffPosition(noteA.StringIndex, noteA.Fret, noteA.Effects.Harmonic,
-                    noteA.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    noteA.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 int stepB = PitchConverter.ToStaffPosition(noteB.StringIndex, noteB.Fret, noteB.Effects.Harmonic,
-                    noteB.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    noteB.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 double yA = StaffPitch.StepToY(stepA, staffTop, ss);
                 double yB = StaffPitch.StepToY(stepB, staffTop, ss);
 
@@ -591,7 +591,7 @@ public sealed partial class ScoreView : FrameworkElement
                     continue;
 
                 int notePos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
-                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).step;
+                    note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 double noteY = StaffPitch.StepToY(notePos, staffTop, ss);
 
                 double barTopY = noteY + dir * ss * 0.5;
@@ -691,7 +691,7 @@ public sealed partial class ScoreView : FrameworkElement
                 // The layout result is taken as always present for a harmonic note.
                 var markers = TabHarmonicMarkerLayout.Compute(note, tss, brush, dpi)!.Value;
                 if (harmonic == HarmonicType.Artificial) hasArtificial = true;
-                if (harmonic == HarmonicType.Tapped) hasTapped = true;
+                if (harmonic == HarmonicType.Tap) hasTapped = true;
 
                 var tb1 = markers.Left;
                 if (tb1 != null)

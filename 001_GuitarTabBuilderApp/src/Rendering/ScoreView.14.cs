@@ -353,7 +353,7 @@ public sealed partial class ScoreView : FrameworkElement
 
             // A downward slide-out goes from above the line to below it, and the return skips the
             // upward stroke.
-            if (note.Effects.SlideOut == SlideOutType.Downward)
+            if (note.Effects.SlideOut == SlideOutType.Downwards)
             {
                 dc.DrawLine(pen, new Point(startX, y - rise), new Point(endX, y + rise));
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using GuitarTabBuilder.Core.Audio;
-using GuitarTabBuilder.Core.Glyphs;
-using GuitarTabBuilder.Core.Layout;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 
@@ -153,7 +150,7 @@ public sealed partial class ScoreView : FrameworkElement
         /// </summary>
         public DurationBase MinDuration;
         public bool StemUp;
-        public Voice? Voice;
+        public Voice Voice;
         // Beam-line endpoints: the reference line connects (X1, Y1) to (X2, Y2).
         public double BeamX1;
         public double BeamY1;

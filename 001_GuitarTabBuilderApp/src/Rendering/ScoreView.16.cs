@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using GuitarTabBuilder.App.Logging;
-using GuitarTabBuilder.Core.Layout;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using Brush = System.Windows.Media.Brush;

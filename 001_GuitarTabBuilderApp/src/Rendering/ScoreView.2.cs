@@ -1,6 +1,5 @@
 using GuitarTabBuilder.App.Export;
 using GuitarTabBuilder.App.Playback;
-using GuitarTabBuilder.Core.Layout;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using System.Windows;
@@ -52,10 +51,10 @@ public sealed partial class ScoreView : FrameworkElement
                         if (effects.Bend is { } bend)
                             maxBendUpperReserveInSpaces = Math.Max(maxBendUpperReserveInSpaces,
                                 ComputeTabBendUpperReserveInSpaces(bend, note.StringIndex, effectiveStemUp[beatIndex]));
-                        if (effects.Tap == TapKind.Left) needsTapLeftOnBeat = true;
-                        else if (effects.Tap == TapKind.Right) needsTapRightOnBeat = true;
+                        if (effects.Tap == TapKind.LeftHand) needsTapLeftOnBeat = true;
+                        else if (effects.Tap == TapKind.RightHand) needsTapRightOnBeat = true;
                         if (!needsHarmonicLabel
-                            && (effects.Harmonic == HarmonicType.Artificial || effects.Harmonic == HarmonicType.Tapped)
+                            && (effects.Harmonic == HarmonicType.Artificial || effects.Harmonic == HarmonicType.Tap)
                             && !IsTieTargetNote(track, measureIndexScan, voice, beats, beatIndex, note))
                             needsHarmonicLabel = true;
                         // Only the two top wires (index 0 and 1) are checked for legato and slide
@@ -78,8 +77,8 @@ public sealed partial class ScoreView : FrameworkElement
             int measureIndex = firstMeasure + barOffset;
             if (measureIndex < 0 || measureIndex >= track.Measures.Count) continue;
             var measure = track.Measures[measureIndex];
-            var localKey = track.EffectiveKeySignatureAt(songKey, measureIndex)
-                .EffectiveKey(track.CapoFret, autoConcertKey);
+            var localKey = PitchConverter.EffectiveKey(track.EffectiveKeySignatureAt(songKey, measureIndex)
+                , track.CapoFret, autoConcertKey);
             foreach (var voice in AllVoices)
             {
                 foreach (var beat in measure.GetBeats(voice))

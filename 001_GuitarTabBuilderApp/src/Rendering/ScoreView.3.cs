@@ -72,7 +72,7 @@ public sealed partial class ScoreView : FrameworkElement
 
         var highlight = OverlayBrushPalette.Get(OverlayLayer.NoteHighlight, ActiveOverlayVoice);
         double spacing = PageMetrics.TabSpace;
-        var activeVoice = EditCursor?.CurrentVoice ?? Voice.First;
+        var activeVoice = EditCursor?.CurrentVoice ?? Voice.Melody;
         int firstMeasure = hasNote ? noteSel!.StartMeasureIndex : beatSel!.StartMeasureIndex;
         int lastMeasure = hasNote ? noteSel!.EndMeasureIndex : beatSel!.EndMeasureIndex;
 
@@ -254,7 +254,7 @@ public sealed partial class ScoreView : FrameworkElement
         }
 
         // Swing-feel: (<pair> = <pair>) format.
-        if (score.SwingFeel != SwingFeelKind.None)
+        if (score.SwingFeel != SwingFeelKind.Straight)
         {
             // Placed to the right of the tempo marking.
             double swingFeelX = tempoX + 12;
@@ -343,7 +343,7 @@ public sealed partial class ScoreView : FrameworkElement
         x += openParen.Width;
 
         // The triplet kinds choose a different glyph for the left-hand pair.
-        bool rightIsTriplet = kind is SwingFeelKind.Triplet or SwingFeelKind.TripletDotted;
+        bool rightIsTriplet = kind is SwingFeelKind.SixteenthSwingTriplet or SwingFeelKind.SixteenthSwingDotted;
         // Left side: the same glyph drawn twice.
         var leftPairGlyph = TextHelpers.Make(rightIsTriplet ? "\ue1d9" : "\ueca7",
             FontResources.Bravura, glyphSize, InkBrush, dpi, null, null, TextAlignment.Left);
@@ -359,11 +359,11 @@ public sealed partial class ScoreView : FrameworkElement
 
         var rightNote = kind switch
         {
-            SwingFeelKind.DottedTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.Dotted        => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.Triplet       => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
-            SwingFeelKind.TripletDotted => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
-            SwingFeelKind.None          => DrawSwingFeelStraightRightPair(dc, x, baselineY, dpi, leftPairGlyph, spacing),
+            SwingFeelKind.SwingTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
+            SwingFeelKind.SwingDotted        => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingTriplet       => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingDotted => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
+            SwingFeelKind.Straight          => DrawSwingFeelStraightRightPair(dc, x, baselineY, dpi, leftPairGlyph, spacing),
             _ => x,
         };
         // Unknown kinds draw nothing on the right side and continue from the current x.

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Models;
-using GuitarTabBuilder.Core.Persistence;
 using GuitarTabBuilder.Core.Style;
 
 namespace GuitarTabBuilder.App.Rendering;
@@ -208,7 +207,7 @@ public sealed partial class ScoreView : FrameworkElement
             // measure is drawn in the following system, not at this right edge.
             bool repeatStartNext = !isLastMeasure && (nextInSystem?.RepeatStart ?? false);
             bool sectionBreak = next != null && next.Markers.Any(mm =>
-                (mm.Kind == MeasureMarkerKind.Section || mm.Kind == MeasureMarkerKind.Rehearsal)
+                (mm.Kind == MeasureMarkerKind.SectionName || mm.Kind == MeasureMarkerKind.RehearsalLetter)
                 && !string.IsNullOrEmpty(mm.Text));
 
             if (isLastMeasure)

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using GuitarTabBuilder.Core.Engraving;
-using GuitarTabBuilder.App.Theming;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Style;
-using FontStyle = GuitarTabBuilder.Core.Style.FontStyle;
-using FontWeight = GuitarTabBuilder.Core.Style.FontWeight;
 
 namespace GuitarTabBuilder.App.Rendering;
 
@@ -17,7 +13,7 @@ public sealed partial class ScoreView : FrameworkElement
 {
     /// <summary>Does any beat in any voice at <paramref name="slotTime"/> carry a let-ring?</summary>
     private static bool SlotHasLetRing(Measure measure, Rational slotTime) =>
-        SlotHasBeatFlag(measure, slotTime, b => b.LetRing != LetRing.None);
+        SlotHasBeatFlag(measure, slotTime, b => b.LetRing != LetRingKind.None);
 
     /// <summary>
     /// Draw the layers below the staff: first the stem-down extent is registered in the
@@ -535,9 +531,9 @@ public sealed partial class ScoreView : FrameworkElement
                 if (kind == FermataKind.None) continue;
                 string glyph = kind switch
                 {
-                    FermataKind.VeryShortBellow => "\uE4C4",
-                    FermataKind.ShortBellow     => "\uE4C6",
-                    FermataKind.LongBellow      => "\uE4C8",
+                    FermataKind.Short => "\uE4C4",
+                    FermataKind.Long     => "\uE4C6",
+                    FermataKind.VeryLong      => "\uE4C8",
                     _                            => "\uE4C0",
                 };
                 var ft = TextHelpers.Make(glyph, FontResources.Bravura, fontSize, InkBrush, dpi);
@@ -578,18 +574,18 @@ public sealed partial class ScoreView : FrameworkElement
     /// </summary>
     private static string JumpDirectiveLabel(JumpDirectiveKind kind) => kind switch
     {
-        JumpDirectiveKind.DC               => "D.C.",
-        JumpDirectiveKind.DCAlFine         => "D.C. al Fine",
-        JumpDirectiveKind.DCAlCoda         => "D.C. al Coda",
-        JumpDirectiveKind.DCAlDoubleCoda   => "D.C. al Double Coda",
-        JumpDirectiveKind.DS               => "D.S.",
-        JumpDirectiveKind.DSAlFine         => "D.S. al Fine",
-        JumpDirectiveKind.DSAlCoda         => "D.S. al Coda",
-        JumpDirectiveKind.DSAlDoubleCoda   => "D.S. al Double Coda",
-        JumpDirectiveKind.DSSegno          => "D.S.S.",
-        JumpDirectiveKind.DSSAlFine        => "D.S.S. al Fine",
-        JumpDirectiveKind.DSSAlCoda        => "D.S.S. al Coda",
-        JumpDirectiveKind.DSSAlDoubleCoda  => "D.S.S. al Double Coda",
+        JumpDirectiveKind.DaCapo               => "D.C.",
+        JumpDirectiveKind.DaCapoAlFine         => "D.C. al Fine",
+        JumpDirectiveKind.DaCapoAlCoda         => "D.C. al Coda",
+        JumpDirectiveKind.DaCapoAlDoubleCoda   => "D.C. al Double Coda",
+        JumpDirectiveKind.DalSegno               => "D.S.",
+        JumpDirectiveKind.DalSegnoAlFine         => "D.S. al Fine",
+        JumpDirectiveKind.DalSegnoAlCoda         => "D.S. al Coda",
+        JumpDirectiveKind.DalSegnoAlDoubleCoda   => "D.S. al Double Coda",
+        JumpDirectiveKind.DalDoubleSegno          => "D.S.S.",
+        JumpDirectiveKind.DalDoubleSegnoAlFine        => "D.S.S. al Fine",
+        JumpDirectiveKind.DalDoubleSegnoAlCoda        => "D.S.S. al Coda",
+        JumpDirectiveKind.DalDoubleSegnoAlDoubleCoda  => "D.S.S. al Double Coda",
         JumpDirectiveKind.Fine             => "Fine",
         _ => "",
     };

@@ -1,4 +1,3 @@
-using GuitarTabBuilder.Core.Formatting;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.App.Playback;
@@ -262,7 +261,7 @@ public sealed partial class ScoreView
 		double boxStroke,
 		List<(double Left, double Right)> itemXRanges = null)
 	{
-		string rehearsalText = FindMarkerText(measure.Markers, MeasureMarkerKind.Rehearsal);
+		string rehearsalText = FindMarkerText(measure.Markers, MeasureMarkerKind.RehearsalLetter);
 		string nameText = FindMarkerText(measure.Markers, MeasureMarkerKind.SectionName);
 		bool sectionMarkActive = measure.SectionMark != SectionMarkKind.None;
 
@@ -278,12 +277,12 @@ public sealed partial class ScoreView
 			switch (measure.SectionMark)
 			{
 				case SectionMarkKind.Segno:
-				case SectionMarkKind.SegnoSecondary:
+				case SectionMarkKind.DoubleSegno:
 					sectionLabel = "\uE047";
 					sectionFontSize = FontSizes.AboveStaff.Segno;
 					break;
 				case SectionMarkKind.Coda:
-				case SectionMarkKind.CodaSecondary:
+				case SectionMarkKind.DoubleCoda:
 					sectionLabel = "\uE048";
 					sectionFontSize = FontSizes.AboveStaff.Coda;
 					break;
@@ -294,7 +293,7 @@ public sealed partial class ScoreView
 			}
 			// A secondary mark draws the same glyph twice, advancing cursorX by glyph width plus
 			// horizGap each time.
-			bool isSecondary = measure.SectionMark is SectionMarkKind.CodaSecondary or SectionMarkKind.SegnoSecondary;
+			bool isSecondary = measure.SectionMark is SectionMarkKind.DoubleCoda or SectionMarkKind.DoubleSegno;
 			int copies = isSecondary ? 2 : 1;
 			for (int i = 0; i < copies; i++)
 			{
@@ -454,7 +453,7 @@ public sealed partial class ScoreView
 		{
 			if (mh.MeasureIndex < 0 || mh.MeasureIndex >= track.Measures.Count) continue;
 			var measure = track.Measures[mh.MeasureIndex];
-			bool hasText = FindMarkerText(measure.Markers, MeasureMarkerKind.Rehearsal) != null
+			bool hasText = FindMarkerText(measure.Markers, MeasureMarkerKind.RehearsalLetter) != null
 				|| FindMarkerText(measure.Markers, MeasureMarkerKind.SectionName) != null;
 			bool hasSwingChange = measure.SwingFeelChange.HasValue;
 			bool hasTempoChange = false;
@@ -512,9 +511,9 @@ public sealed partial class ScoreView
 					nextBottomY = dirTopY - dacVerticalGap;
 				}
 			}
-			if ((measure.ToCodaDirective & ToCodaDirectiveKind.TrasVaAlCoda) != 0)
+			if ((measure.ToCodaDirective & ToCodaDirectiveKind.ToDoubleCoda) != 0)
 			{
-				string codaLabel = ToCodaDirectiveLabel(ToCodaDirectiveKind.TrasVaAlCoda);
+				string codaLabel = ToCodaDirectiveLabel(ToCodaDirectiveKind.ToDoubleCoda);
 				if (codaLabel.Length > 0)
 				{
 					var ftDir = TextHelpers.Make(codaLabel, FontSizes.AboveStaff.JumpDirective, InkBrush, dpi);
@@ -654,7 +653,7 @@ public sealed partial class ScoreView
 		if (track != null && measureIdx > 0 && !isFirstOfSystem && measureIdx < track.Measures.Count)
 		{
 			var sc = track.Measures[measureIdx].SectionMark;
-			if (sc == SectionMarkKind.Coda || sc == SectionMarkKind.CodaSecondary)
+			if (sc == SectionMarkKind.Coda || sc == SectionMarkKind.DoubleCoda)
 			{
 				// A coda mark inside a system adds one space to the start pad. It also adds 1 ss
 				// through extraRepeatStartPx, so that measure grows by two spaces in all.
@@ -687,7 +686,7 @@ public sealed partial class ScoreView
 		if (track != null && measureIdx > 0 && !isFirstOfSystem && measureIdx < track.Measures.Count)
 		{
 			var scMm1 = track.Measures[measureIdx].SectionMark;
-			if (scMm1 == SectionMarkKind.Coda || scMm1 == SectionMarkKind.CodaSecondary)
+			if (scMm1 == SectionMarkKind.Coda || scMm1 == SectionMarkKind.DoubleCoda)
 				extraRepeatStartPx = ss * 1.0;
 		}
 		// The required width is the minimum natural width. The slot weights are returned

@@ -116,7 +116,7 @@ public sealed partial class ScoreView : FrameworkElement
 
                 // When there is no edit cursor, voice one counts as active and no measure counts
                 // as being edited. During export every voice is drawn at full opacity.
-                Voice currentVoice = EditCursor?.CurrentVoice ?? Voice.One;
+                Voice currentVoice = EditCursor?.CurrentVoice ?? Voice.Melody;
                 bool showAllVoices = (EditCursor?.ShowAllVoices ?? false) || _exporting;
                 int cursorMeasure = EditCursor?.MeasureIndex ?? -1;
                 TimeSignature timeSig = TrackChangeExtensions.EffectiveTimeSignatureAt(track, score.TimeSignature, measureIdx);

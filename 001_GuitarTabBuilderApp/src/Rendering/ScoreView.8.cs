@@ -5,7 +5,6 @@ using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Style;
-using GuitarTabBuilder.Core.Layout;
 using System.Windows;
 using System.Windows.Media;
 
@@ -41,7 +40,7 @@ public sealed partial class ScoreView : FrameworkElement
             }
         }
 
-        var activeVoice = EditCursor?.CurrentVoice ?? Voice.V1;
+        var activeVoice = EditCursor?.CurrentVoice ?? Voice.Melody;
         // During export every voice is treated as active, so nothing is drawn dimmed.
         bool showAll = (EditCursor?.ShowAllVoices ?? false) || _exporting;
         var staffSpace = PageMetrics.StaffSpace;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Media;
 using GuitarTabBuilder.App.Documents;
 using GuitarTabBuilder.App.Playback;
-using GuitarTabBuilder.Core.Formats;
 using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Style;
@@ -206,7 +205,7 @@ public sealed partial class ScoreView : FrameworkElement
         var dpi = Dpi;
 
         var labelFt = TextHelpers.Make("tr.", FontResources.TextFont,
-            RenderConstants.TrillLabelFontSize, InkBrush, dpi, fontStyle: FontStyles.Italic);
+            RenderConstants.TrillLabelFontSize, InkBrush, dpi, style: FontStyles.Italic);
         var wiggleFt = TextHelpers.Make("\uEAA4", FontResources.Bravura,
             RenderConstants.VibratoGlyphSize, InkBrush, dpi);
 
@@ -230,7 +229,7 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     var beat = voiceBeats[beatIdx];
                     if (beat.IsRest) continue;
-                    if (!beat.Notes.Any(n => n.Effects.Trill)) continue;
+                    if (!beat.Notes.Any(n => n.Effects.TrillFret != null)) continue;
                     DrawSingleTrill(dc, track, voice, loc, measureIdx, voiceBeats, voiceStemUpBeats[beatIdx],
                         slotMap, beatIdx, key, score.AutoConcertKey, ss, tss, labelFt, wiggleFt);
                 }
@@ -289,14 +288,14 @@ public sealed partial class ScoreView : FrameworkElement
         IRenderSurface dc, Track track, Beat beat, double startX, double staffTop, double tabTop,
         double ss, double tss, KeySignature key, bool autoConcertKey)
     {
-        var note = beat.Notes.FirstOrDefault(n => n.Effects.Trill);
+        var note = beat.Notes.FirstOrDefault(n => n.Effects.TrillFret != null);
         // Nothing is drawn unless the trill note has an auxiliary fret. Only the first trill note
         // in the beat is considered.
         if (note?.Effects.TrillFret is not int auxFret) return;
         var dpi = Dpi;
 
         var pos = PitchConverter.ToStaffPosition(note.StringIndex, auxFret, HarmonicType.None, 0, track.Tuning, track.CapoFret, autoConcertKey, key);
-        var auxStaffPos = pos.StaffPosition;
+        var auxStaffPos = pos.Step;
         var auxY = StaffPitch.StepToY(auxStaffPos, staffTop, ss);
         var mainHeadWidth = ss * 0.59;
         var auxHalfWidth = mainHeadWidth * 0.5;
@@ -352,7 +351,7 @@ public sealed partial class ScoreView : FrameworkElement
                 track.Tuning, track.CapoFret, autoConcertKey, key);
             // A larger staff position maps to a lower Y here, so the maximum position gives the
             // note nearest the staff top, which is where the trill label must clear.
-            if (pos.StaffPosition > lowest) lowest = pos.StaffPosition;
+            if (pos.Step > lowest) lowest = pos.Step;
         }
 
         var bottomNoteY = StaffPitch.StepToY(lowest, staffTop, ss);
@@ -433,8 +432,8 @@ public sealed partial class ScoreView : FrameworkElement
         {
             var pos = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret, n.Effects.Harmonic, n.Effects.HarmonicTouchFret,
                 track.Tuning, track.CapoFret, autoConcertKey, key);
-            if (pos.StaffPosition < lowest) lowest = pos.StaffPosition;
-            if (pos.StaffPosition > highest) highest = pos.StaffPosition;
+            if (pos.Step < lowest) lowest = pos.Step;
+            if (pos.Step > highest) highest = pos.Step;
         }
         // With stems up the mark goes beyond the note nearest the staff top, and otherwise beyond
         // the one nearest the bottom.
@@ -522,9 +521,9 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     var pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic, note.Effects.HarmonicTouchFret,
                         track.Tuning, track.CapoFret, autoConcertKey, key);
-                    if (pos.StaffPosition < lowest) lowest = pos.StaffPosition;
-                    if (pos.StaffPosition > highest) highest = pos.StaffPosition;
-                    positions.Add(pos.StaffPosition);
+                    if (pos.Step < lowest) lowest = pos.Step;
+                    if (pos.Step > highest) highest = pos.Step;
+                    positions.Add(pos.Step);
                 }
                 result[(voice, si)] = new SlotStepInfo(lowest, highest, positions);
             }

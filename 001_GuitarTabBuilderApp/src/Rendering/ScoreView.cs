@@ -178,7 +178,7 @@ namespace GuitarTabBuilder.App.Rendering
 
         private IReadOnlyDictionary<Beat, Dictionary<int, Accidental>>? _measureAccidentals;
         private bool _exporting;
-        private static readonly Voice[] AllVoices = { Voice.Voice1, Voice.Voice2, Voice.Voice3 };
+        private static readonly Voice[] AllVoices = { Voice.Melody, Voice.Bass, Voice.Other };
 
         protected override Size MeasureOverride(Size availableSize)
         {

@@ -32,9 +32,9 @@ public static class SlotEnvelopeCalculator
         // Voice1 is checked for cross-voice clusters against Voice0 only, while Voice2 is checked
         // against Voice0 and Voice1 together. Entries stay null for slots where those voices have
         // no sounding notes.
-        var voiceSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions, new[] { Voice.Voice0 });
+        var voiceSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions, new[] { Voice.Melody });
         var mainMinusStemUpSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions,
-            new[] { Voice.Voice0, Voice.Voice1 });
+            new[] { Voice.Melody, Voice.Bass });
         var slotHasUp = new bool[positions.Length];
         var chordLeftReachInSpaces = new double[positions.Length];
         var hasLeftFinger = new bool[positions.Length];
@@ -57,8 +57,8 @@ public static class SlotEnvelopeCalculator
                 {
                     HashSet<int>? crossVoiceSteps = voice switch
                     {
-                        Voice.Voice1 => slotIdx < voiceSteps.Length ? voiceSteps[slotIdx] : null,
-                        Voice.Voice2 when slotIdx < mainMinusStemUpSteps.Length => mainMinusStemUpSteps[slotIdx],
+                        Voice.Bass => slotIdx < voiceSteps.Length ? voiceSteps[slotIdx] : null,
+                        Voice.Other when slotIdx < mainMinusStemUpSteps.Length => mainMinusStemUpSteps[slotIdx],
                         _ => null,
                     };
                     var env = ComputeForBeat(track, beat, key, autoConcertKey, voice, pixelsPerDip,
@@ -139,7 +139,7 @@ public static class SlotEnvelopeCalculator
                         foreach (Note n in b.Notes)
                         {
                             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
-                                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Position;
+                                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                             steps[slotIdx].Add(step);
                         }
                     }
@@ -226,7 +226,7 @@ public static class SlotEnvelopeCalculator
         foreach (Note n in beat.Notes)
         {
             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
-                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Position;
+                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
             // Positions at or above 40 or at or below 28 need ledger lines, whether they are above
             // or below the staff. The first such note is enough to widen both sides to 0.8.
             bool ledgerStepUp = step >= 40;
@@ -260,7 +260,7 @@ public static class SlotEnvelopeCalculator
 
         // Voice0 is never checked for cross-voice clusters, and the lower voices only add right
         // reach here.
-        bool hasCrossVoiceCollision = (voice == Voice.Voice2 || voice == Voice.Voice1)
+        bool hasCrossVoiceCollision = (voice == Voice.Other || voice == Voice.Bass)
             && HasCrossVoiceCluster(track, beat, key, autoConcertKey, otherVoiceSteps);
         if (hasCrossVoiceCollision) right = Math.Max(right, 1.77);
 
@@ -310,7 +310,7 @@ public static class SlotEnvelopeCalculator
         foreach (Note n in beat.Notes)
         {
             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
-                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Position;
+                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
             sorted.Add(step);
         }
         sorted.Sort();
@@ -332,7 +332,7 @@ public static class SlotEnvelopeCalculator
         foreach (Note n in beat.Notes)
         {
             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
-                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Position;
+                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
             if (LayoutHelpers.HasChromaticCollision(step, otherVoiceSteps))
                 return true;
         }
@@ -466,7 +466,7 @@ public static class SlotEnvelopeCalculator
         foreach (Note n in beat.Notes)
         {
             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
-                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Position;
+                n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
             sorted.Add(step);
         }
         sorted.Sort();
@@ -494,7 +494,7 @@ public static class SlotEnvelopeCalculator
     public static FormattedText MakeLeftFingerLabel(int finger, double fontSize, System.Windows.Media.Brush brush, double pixelsPerDip)
     {
         // Finger 5 is labelled "T"; the others show their digit.
-        return TextHelpers.Make(finger == 5 ? "T" : finger.ToString(), FontResources.TextFont, fontSize, brush, pixelsPerDip, fontWeight: FontWeights.SemiBold);
+        return TextHelpers.Make(finger == 5 ? "T" : finger.ToString(), FontResources.TextFont, fontSize, brush, pixelsPerDip, weight: FontWeights.SemiBold);
     }
 
     /// <summary>
@@ -546,5 +546,5 @@ public static class SlotEnvelopeCalculator
         return columns;
     }
 
-    private static readonly Voice[] AllVoices = { Voice.Voice0, Voice.Voice1, Voice.Voice2 };
+    private static readonly Voice[] AllVoices = { Voice.Melody, Voice.Bass, Voice.Other };
 }
