@@ -1,0 +1,45 @@
+using GuitarTabBuilder.Core.Models;
+using GuitarTabBuilder.Core.Music;
+using GuitarTabBuilder.Core.Playback;
+using static GuitarTabBuilder.Core.Tests.Build;
+
+namespace GuitarTabBuilder.Core.Tests;
+
+public class PlaybackTests
+{
+    [Fact]
+    public void Build_plays_a_repeated_measure_twice_at_the_right_times_and_pitches()
+    {
+        // Low E open (40) then B string fret 1 (60), repeated, then high E open (64); 120 BPM = 500 ms a quarter.
+        var repeated = Measure(Beat(DurationBase.Half, (5, 0)), Beat(DurationBase.Half, (1, 1)));
+        repeated.RepeatStart = repeated.RepeatEnd = true;
+        var score = Score(repeated, Measure(Beat(DurationBase.Whole, (0, 0))));
+        score.Tempo = 120;
+
+        var seq = MidiSequenceBuilder.Build(score, SoundFontProfile.For(SoundFontKind.FluidR3));
+
+        var noteOns = seq.Events.Where(e => e.Kind == MidiEventKind.NoteOn).Select(e => (e.TimeMs, e.Data1));
+        Assert.Equal([(0.0, 40), (1000.0, 60), (2000.0, 40), (3000.0, 60), (4000.0, 64)], noteOns);
+        Assert.Equal(6000, seq.TotalDurationMs, 6);
+    }
+
+    private static Measure M(int volta = 0, JumpDirectiveKind jump = JumpDirectiveKind.None) => new()
+    {
+        VoltaNumbers = volta > 0 ? [volta] : [],
+        JumpDirective = jump,
+    };
+
+    [Fact]
+    public void Expand_follows_voltas_and_da_capo_al_fine()
+    {
+        // |: 0 | 1. 1 :| 2. 2 | 3  plays 0 1 0 2 3.
+        var volta = new Track { Measures = [M(), M(volta: 1), M(volta: 2), M()] };
+        volta.Measures[0].RepeatStart = true;
+        volta.Measures[1].RepeatEnd = true;
+        Assert.Equal([0, 1, 0, 2, 3], PlaybackProgressionExpander.Expand(volta));
+
+        // 0 | 1 Fine | 2 D.C. al Fine: Fine is played through the first time and ends the second.
+        var dc = new Track { Measures = [M(), M(jump: JumpDirectiveKind.Fine), M(jump: JumpDirectiveKind.DaCapoAlFine)] };
+        Assert.Equal([0, 1, 2, 0, 1], PlaybackProgressionExpander.Expand(dc));
+    }
+}
