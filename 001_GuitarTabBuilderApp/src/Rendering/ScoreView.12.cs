@@ -288,6 +288,31 @@ public sealed partial class ScoreView : FrameworkElement
         }
     }
 
+    // Y of the beat's stem tip as drawn: on a beamed beat the outer face of the beam stack where it
+    // meets this stem (as in DrawStemToBeam), otherwise the far end from ComputeStemEnds. Null for
+    // rests, empty beats and whole notes, which have no stem. stemX is the slot x of the beat.
+    double? ComputeStemTipY(Beat beat, BeamGroup? group, double stemX, double staffTop, double ss,
+        Track track, KeySignature key, bool autoConcertKey, bool stemUp)
+    {
+        if (beat.IsRest || beat.Notes.Count == 0 || beat.Duration.Base == DurationBase.Whole) return null;
+
+        if (group is not null)
+        {
+            double x = group.StemUp ? stemX + ss * 0.59 : stemX - ss * 0.59;
+            double dx = group.BeamX2 - group.BeamX1;
+            double frac = Math.Abs(dx) >= double.Epsilon ? (x - group.BeamX1) / dx : 0.0;
+            double beamY = group.BeamY1 + frac * (group.BeamY2 - group.BeamY1);
+            double stack = BeamStackThicknessPx(BeamCountFor(group.MinDuration), ss * 0.4, ss * 0.25);
+            return group.StemUp ? beamY - stack : beamY + stack;
+        }
+
+        // Sorted ascending, so the first entry is the lowest step and the last the highest.
+        var notes = BuildStaffNotesInfo(track, beat, key, autoConcertKey);
+        bool hasFlag = !string.IsNullOrEmpty(FlagGlyphFor(beat.Duration.Base, stemUp));
+        var (stemTop, stemBottom, _) = ComputeStemEnds(stemX, ss, staffTop, notes[0].Step, notes[^1].Step, stemUp, hasFlag: hasFlag);
+        return stemUp ? stemTop : stemBottom;
+    }
+
     void DrawStem(IRenderSurface dc,
         double slotX, double ss, double staffTop,
         int minStep, int maxStep, bool stemUp,
@@ -435,6 +460,14 @@ public sealed partial class ScoreView : FrameworkElement
             }
         }
     }
+
+
+    // Slur arcs on the tab (SlurStart note to the next SlurEnd note of the voice), placed like the
+    // hammer-on arcs: 0.55 tab spaces off the strings, so they clear the fret digits.
+    void DrawTabSlurArcs(IRenderSurface dc, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double tabTop, double tss, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
+        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => tabTop + n.StringIndex * tss, tss * 0.55, tss, StaffArea.Tab,
+            beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
 
 
     void DrawTabSlides(
@@ -623,5 +656,35 @@ public sealed partial class ScoreView : FrameworkElement
         }
         g.Freeze();
         dc.DrawGeometry(null, pen, g);
+    }
+
+    // Paints the golpe mark (beat.Golpe; finger and thumb share the ✱ glyph) GolpeGap above the
+    // beat's highest notehead or the staff, whichever is higher, and GolpeGap above the tab.
+    void DrawGolpe(
+        IRenderSurface dc, Track track, List<Beat> voiceBeats, int[] beatToSlot,
+        MeasureHit mh, double staffTop, double tabTop, double ss, double tss,
+        KeySignature key, bool autoConcertKey,
+        Brush brush)
+    {
+        var ft = TextHelpers.Make("✱", FontResources.TextFont, FontSizes.Tab.Golpe, brush, Dpi);
+
+        for (int i = 0; i < voiceBeats.Count; i++)
+        {
+            int slotIdx = beatToSlot[i];
+            if (slotIdx < 0 || slotIdx >= mh.Slots.Length) continue;
+            var beat = voiceBeats[i];
+            if (beat.Golpe == GolpeKind.None) continue;
+            double x = mh.Slots[slotIdx].LeftX;
+
+            // A golpe on a rest sits over the staff; otherwise over the top of the highest notehead
+            // (half a space above its centre) when that is higher.
+            double staffEdgeY = staffTop;
+            if (!beat.IsRest && beat.Notes.Count > 0)
+                staffEdgeY = Math.Min(staffEdgeY,
+                    StaffPitch.StepToY(BuildStaffNotesInfo(track, beat, key, autoConcertKey)[^1].Step, staffTop, ss) - ss * 0.5);
+
+            GlyphPlacement.DrawSmuflCenteredX(dc, ft, x, staffEdgeY - ss * RenderConstants.GolpeGapInSpaces, BravuraAnchor.VisualBottom);
+            GlyphPlacement.DrawSmuflCenteredX(dc, ft, x, tabTop - tss * RenderConstants.GolpeGapInSpaces, BravuraAnchor.VisualBottom);
+        }
     }
 }

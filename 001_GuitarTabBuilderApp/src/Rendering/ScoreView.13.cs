@@ -378,6 +378,91 @@ public sealed partial class ScoreView : FrameworkElement
         return -1.0;                                   // up when voice stem is up
     }
 
+    /// <summary>
+    /// 將標籤中心對齊到 <paramref name="lineCount"/> 線譜某一間的中央，使其離開線：
+    /// direction -1 取上方的間、+1 取下方的間、0 取最近的間。離外側線超過半個間距的中心不動。
+    /// </summary>
+    private static double SnapLabelCenterToSpace(double centerY, double top, double space, int lineCount, int direction)
+    {
+        // Beyond half a space outside the outer lines there is no line left to avoid.
+        if (centerY < top - space * 0.5 || centerY > top + (lineCount - 0.5) * space)
+            return centerY;
+
+        // Space k is centred half a space below line k; space -1 is the half space above the top line.
+        double k = (centerY - top) / space - 0.5;
+        k = direction < 0 ? Math.Floor(k) : direction > 0 ? Math.Ceiling(k) : Math.Round(k);
+        return top + (k + 0.5) * space;
+    }
+
+    // ---- 五線左手指法（1-4 / T）----
+
+    private void DrawStaffLeftFingers(IRenderSurface dc, Track track,
+        List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double staffTop, double ss, KeySignature key, bool autoConcertKey,
+        bool[] effectiveStemUp, Voice voice, Brush brush)
+    {
+        double dpi = Dpi;
+        double fontSize = FontSizes.Tab.LeftFinger;
+        double halfH = fontSize * RenderConstants.LeftFingerCapHeightRatio / 2;
+        double pad = ss * RenderConstants.LeftFingerObstacleVerticalPadInSpaces;
+
+        // Slots whose arpeggio or cutting symbol leaves a finger column between it and the chord
+        // (SlotEnvelopeCalculator.SymbolCenterLeftInSpaces).
+        var symbolSlots = new bool[mh.Slots.Length];
+        foreach (var v in AllVoices)
+        {
+            var beats = track.Measures[mh.MeasureIndex].GetBeats(v);
+            int[] slots = MapVoiceBeatsToSlots(beats, mh);
+            for (int k = 0; k < beats.Count; k++)
+                if (slots[k] >= 0 && slots[k] < symbolSlots.Length
+                    && (beats[k].Arpeggio != ArpeggioDirection.None || beats[k].Cutting != CuttingDirection.None))
+                    symbolSlots[slots[k]] = true;
+        }
+
+        for (int bi = 0; bi < voiceBeats.Count; bi++)
+        {
+            int slot = beatToSlot[bi];
+            if (slot < 0 || slot >= mh.Slots.Length) continue;
+            bool stemUp = effectiveStemUp[bi];
+            double noteX = mh.Slots[slot].LeftX;
+            List<StaffLeftObstacle>? obstacles = null;
+
+            foreach (var note in voiceBeats[bi].Notes)
+            {
+                int finger = note.Effects.LeftHandFinger;
+                if (finger is < 1 or > 5) continue;
+                var ft = SlotEnvelopeCalculator.MakeLeftFingerLabel(finger, fontSize, brush, dpi);
+                int step = StaffStep(track, note, key, autoConcertKey);
+                double noteY = StaffPitch.StepToY(step, staffTop, ss);
+
+                // The layout reserves the column left of the chord only in symbol slots and, for
+                // non-grace notes, in the first slot; elsewhere the label goes above or below the
+                // notehead.
+                if (!symbolSlots[slot] && !(slot == 0 && note.Effects.GraceFret == null))
+                {
+                    bool above = LeftFingerShiftDirSign(step, stemUp) < 0;
+                    var (fx, fy) = ComputeLeftFingerFallbackPosition(ft, noteX, noteY, ss, above, staffTop, fontSize);
+                    dc.DrawText(ft, new Point(fx, fy));
+                    // Right-hand fingers and later marks on this side stack beyond the label's ink.
+                    _outsideLedger.Update(StaffArea.Staff, above ? StaffSide.Above : StaffSide.Below, voice, mh.MeasureIndex, bi,
+                        above ? fy + ft.Baseline - 2 * halfH : fy + ft.Baseline);
+                    continue;
+                }
+
+                double centerY = LeftFingerLabelCenterY(noteY, step, ss, stemUp);
+                obstacles ??= CollectSlotLeftObstacles(track, mh.MeasureIndex, mh.Slots[slot].TimePosition, noteX,
+                    staffTop, ss, key, autoConcertKey, voice, stemUp, dpi);
+                // The label ends left of the leftmost notehead or accidental at its height.
+                double rightBoundary = noteX;
+                foreach (var (left, top, bottom) in obstacles)
+                    if (top - pad < centerY + halfH && bottom + pad > centerY - halfH)
+                        rightBoundary = Math.Min(rightBoundary, left);
+                var (x, y) = ComputeLeftFingerPosition(ft, centerY, mh.Left, slot > 0, ss, rightBoundary, fontSize);
+                dc.DrawText(ft, new Point(x, y));
+            }
+        }
+    }
+
     // ---- 五線右手撥奏指法（p / i / m / a）----
 
     private void DrawStaffRightFingers(IRenderSurface dc, Track track,
@@ -660,6 +745,98 @@ public sealed partial class ScoreView : FrameworkElement
                     if (stemUp)
                         _outsideLedger.Update(StaffArea.Staff, StaffSide.Above, voice, mh.MeasureIndex, bi, labelYPos);
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// 一段推弦弧線：從 (x0, y0) 水平出發，轉向 (x1, y1)，箭頭尖端落在 (x1, y1)，朝 dir（-1 向上、+1 向下）。
+    /// </summary>
+    private static void DrawBendArc(IRenderSurface dc, Pen pen, Brush brush,
+        double x0, double y0, double x1, double y1, double ss, double dir)
+    {
+        // A short rise shortens the head so the curve never turns back.
+        double headLength = Math.Min(ss * RenderConstants.BendArrowHeadLengthInSpaces, Math.Abs(y1 - y0));
+        double headHalfWidth = ss * RenderConstants.BendArrowHeadWidthInSpaces / 2;
+        double headBaseY = y1 - dir * headLength;
+
+        var curve = new StreamGeometry();
+        using (var ctx = curve.Open())
+        {
+            ctx.BeginFigure(new Point(x0, y0), isFilled: false, isClosed: false);
+            ctx.QuadraticBezierTo(new Point(x1, y0), new Point(x1, headBaseY), isStroked: true, isSmoothJoin: false);
+        }
+        curve.Freeze();
+        dc.DrawGeometry(null!, pen, curve);
+
+        var head = new StreamGeometry();
+        using (var ctx = head.Open())
+        {
+            ctx.BeginFigure(new Point(x1, y1), isFilled: true, isClosed: true);
+            ctx.LineTo(new Point(x1 - headHalfWidth, headBaseY), isStroked: true, isSmoothJoin: false);
+            ctx.LineTo(new Point(x1 + headHalfWidth, headBaseY), isStroked: true, isSmoothJoin: false);
+        }
+        head.Freeze();
+        dc.DrawGeometry(brush, null!, head);
+    }
+
+    /// <summary>
+    /// 推弦量標籤（四分之一音為單位）：1 → ¼、2 → ½、4 → full、6 → 1½；0 以下為空字串。
+    /// </summary>
+    private static string FormatBendQuarter(int quarters)
+    {
+        if (quarters <= 0) return string.Empty;
+        if (quarters == 4) return "full";
+        string fraction = (quarters % 4) switch { 1 => "¼", 2 => "½", 3 => "¾", _ => string.Empty };
+        return quarters < 4 ? fraction : $"{quarters / 4}{fraction}";
+    }
+
+    private FormattedText MakeBendLabel(int quarters, Brush brush) =>
+        TextHelpers.Make(FormatBendQuarter(quarters), FontResources.TextFont, FontSizes.Tab.BendLabel, brush, Dpi,
+            weight: FontWeights.SemiBold);
+
+    /// <summary>
+    /// TAB 推弦箭頭從琴格數字旁半個間距處起算的高度：全音（4 個四分之一音）為 BendCurveHeightInSpaces。
+    /// </summary>
+    private static double TabBendRise(int quarters, double tss) =>
+        tss * RenderConstants.BendCurveHeightInSpaces * quarters / 4;
+
+    // ---- TAB 推弦箭頭與標籤 ----
+
+    private void DrawTabBends(IRenderSurface dc, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
+        double tabTop, double tss, bool[] effectiveStemUp, Brush brush)
+    {
+        var bendPen = new Pen(brush, tss * RenderConstants.BendCurveThicknessInSpaces);
+        bendPen.Freeze();
+        double width = tss * RenderConstants.BendCurveWidthInSpaces;
+        double labelGap = tss * RenderConstants.BendLabelGapRatio;
+
+        for (int bi = 0; bi < voiceBeats.Count; bi++)
+        {
+            int slot = beatToSlot[bi];
+            if (slot < 0 || slot >= mh.Slots.Length) continue;
+            // As on the staff, the arrow rises for stem-up voices and drops for stem-down ones.
+            double dir = effectiveStemUp[bi] ? -1 : 1;
+            double noteX = mh.Slots[slot].LeftX;
+
+            foreach (var note in voiceBeats[bi].Notes)
+            {
+                var bend = note.Effects.Bend;
+                if (bend == null || bend.PeakQuarter <= 0) continue;
+
+                double startY = tabTop + note.StringIndex * tss + dir * tss * 0.5;
+                double peakY = startY + dir * TabBendRise(bend.PeakQuarter, tss);
+                // A release (destination below the peak) shares the width with the up arrow.
+                bool hasRelease = bend.PeakQuarter > bend.DestinationQuarter;
+                double upEndX = noteX + (hasRelease ? width / 2 : width);
+                DrawBendArc(dc, bendPen, brush, noteX, startY, upEndX, peakY, tss, dir);
+                if (hasRelease)
+                    DrawBendArc(dc, bendPen, brush, upEndX, peakY, noteX + width,
+                        startY + dir * TabBendRise(bend.DestinationQuarter, tss), tss, -dir);
+
+                // The amount stands just beyond the arrow tip.
+                GlyphPlacement.DrawSmuflCenteredX(dc, MakeBendLabel(bend.PeakQuarter, brush), upEndX, peakY + dir * labelGap,
+                    dir < 0 ? BravuraAnchor.VisualBottom : BravuraAnchor.VisualTop);
             }
         }
     }

@@ -230,6 +230,101 @@ public sealed partial class ScoreView : FrameworkElement
         }
     }
 
+    /// <summary>
+    /// Draws slur arcs on the staff, from each note flagged SlurStart to the next note flagged
+    /// SlurEnd in the voice, placed like the tie arcs.
+    /// </summary>
+    private void DrawStaffSlurArcs(IRenderSurface dc, Track track, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh, double staffTop, double ss,
+        KeySignature key, bool autoConcertKey, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
+        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * 0.85, ss, StaffArea.Staff,
+            beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
+
+    /// <summary>
+    /// Draws the arc of each legato slide (legato or glissando kind) to the next note on the same
+    /// string, over the slide line that DrawStaffSlides draws, placed like the tie arcs.
+    /// </summary>
+    private void DrawStaffLegatoSlideArcs(IRenderSurface dc, Track track, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh, double staffTop, double ss,
+        KeySignature key, bool autoConcertKey, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
+        DrawNoteArcs(dc, EnumerateLegatoSlides(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * 0.85, ss, StaffArea.Staff,
+            beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
+
+    /// <summary>
+    /// The slurs of one voice in one measure: each note flagged SlurStart with the first note
+    /// flagged SlurEnd in a later beat.
+    /// </summary>
+    private static IEnumerable<(int First, Note StartNote, int Last, Note EndNote)> EnumerateSlurs(List<Beat> voiceBeats)
+    {
+        for (int first = 0; first < voiceBeats.Count; first++)
+        {
+            foreach (Note startNote in voiceBeats[first].Notes.Where(n => n.Effects.SlurStart))
+            {
+                for (int last = first + 1; last < voiceBeats.Count; last++)
+                {
+                    if (voiceBeats[last].Notes.FirstOrDefault(n => n.Effects.SlurEnd) is Note endNote)
+                    {
+                        yield return (first, startNote, last, endNote);
+                        break;
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The legato slides of one voice in one measure: each note whose slide is of legato kind with
+    /// the note on the same string in the next beat.
+    /// </summary>
+    private static IEnumerable<(int First, Note StartNote, int Last, Note EndNote)> EnumerateLegatoSlides(List<Beat> voiceBeats)
+    {
+        for (int b = 0; b + 1 < voiceBeats.Count; b++)
+        {
+            foreach (Note note in voiceBeats[b].Notes)
+            {
+                Note? next = voiceBeats[b + 1].Notes.FirstOrDefault(n => n.StringIndex == note.StringIndex);
+
+                // As with the slide line, a slide to the same fret draws nothing.
+                if (note.Effects.Slide.IsLegatoKind() && next is not null && next.Fret != note.Fret)
+                {
+                    yield return (b, note, b + 1, next);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Draws one arc per note pair, from beat First to beat Last, bowing away from the stem with its
+    /// ends <paramref name="offset"/> off the notes (at <paramref name="noteY"/>), and records its
+    /// apex in the ledger for every beat it spans. Pairs whose beats have no slot are skipped.
+    /// </summary>
+    private static void DrawNoteArcs(IRenderSurface dc, IEnumerable<(int First, Note StartNote, int Last, Note EndNote)> pairs,
+        Func<Note, double> noteY, double offset, double space, StaffArea area,
+        int[] beatToSlot, MeasureHit mh, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger)
+    {
+        foreach (var (first, startNote, last, endNote) in pairs)
+        {
+            int slotA = beatToSlot[first];
+            int slotB = beatToSlot[last];
+
+            if (slotA < 0 || slotA >= mh.Slots.Length || slotB < 0 || slotB >= mh.Slots.Length)
+            {
+                continue;
+            }
+
+            bool curveDown = !effectiveStemUp[first];
+            double shift = curveDown ? offset : -offset;
+            var start = new Point(mh.Slots[slotA].LeftX, noteY(startNote) + shift);
+            var end = new Point(mh.Slots[slotB].LeftX, noteY(endNote) + shift);
+            LegatoArcRenderer.DrawArc(dc, brush, start, end, curveDown, space);
+            double apexY = LegatoArcRenderer.ComputeArcApexY(start, end, curveDown, space);
+            ledger.UpdateRange(area, curveDown ? StaffSide.Below : StaffSide.Above, voice,
+                Enumerable.Range(first, last - first + 1).Select(b => (mh.MeasureIndex, b)), apexY);
+        }
+    }
+
+    /// <summary>Staff step of a note as drawn: tuning, capo, harmonic and key applied.</summary>
+    private static int StaffStep(Track track, Note note, KeySignature key, bool autoConcertKey) =>
+        PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic, note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
+
     /// <summary>Draws a fret number on its tab string over a white mask.</summary>
     private void DrawTabFretNumber(IRenderSurface dc, Note note, double x, double tabTop, double tss, double fontSize, double dpi, Brush brush, bool tiedFromPrevMeasure = false)
     {
@@ -387,6 +482,44 @@ public sealed partial class ScoreView : FrameworkElement
         var pen = new Pen(brush, tss * 0.09);
         pen.Freeze();
         dc.DrawGeometry(null, pen, geometry);
+    }
+
+    /// <summary>
+    /// Draws a "T" above the tab over each tapped beat. A left-hand tap is drawn smaller inside a
+    /// circle; a beat with both kinds shows only that one, as the staff-tab gap reserve assumes.
+    /// </summary>
+    private void DrawTabTapLabels(IRenderSurface dc, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh, double tabTop, double tss, Brush brush)
+    {
+        double bottomY = tabTop - (tss * RenderConstants.TapLabelGapAboveTabInSpaces);
+
+        for (int b = 0; b < voiceBeats.Count; b++)
+        {
+            int slot = beatToSlot[b];
+            List<Note> notes = voiceBeats[b].Notes;
+
+            if (slot < 0 || slot >= mh.Slots.Length || notes.All(n => n.Effects.Tap == TapKind.None))
+            {
+                continue;
+            }
+
+            double x = mh.Slots[slot].LeftX;
+            bool leftHand = notes.Any(n => n.Effects.Tap == TapKind.LeftHand);
+            FormattedText ft = MakeTapLabelText(leftHand, brush);
+
+            if (!leftHand)
+            {
+                GlyphPlacement.DrawSmuflCenteredX(dc, ft, x, bottomY, BravuraAnchor.VisualBottom);
+
+                continue;
+            }
+
+            double radius = TapCircleRadius(GlyphPlacement.GetVisualBounds(ft));
+            var pen = new Pen(brush, tss * RenderConstants.TapCircleStrokeThicknessInSpaces);
+            pen.Freeze();
+            var center = new Point(x, bottomY - radius);
+            dc.DrawEllipse(null!, pen, center, radius, radius);
+            GlyphPlacement.DrawSmuflCentered(dc, ft, center.X, center.Y);
+        }
     }
 
     /// <summary>Adds the editor cursor (slot background and string bar) to the overlay layer.</summary>

@@ -180,6 +180,22 @@ public sealed partial class ScoreView : FrameworkElement
         return 0.7 * spaceToTabRatio + probe.Height / PageMetrics.StaffSpace + 0.5;
     }
 
+    /// <summary>
+    /// Headroom a tab bend from wire <paramref name="stringIndex"/> needs above the tab top, in staff
+    /// spaces: how far its arrow tip and amount label (as `DrawTabBends` places them) reach over the
+    /// top line, plus the same half-space margin the other label reserves keep. A stem-down bend
+    /// drops below its wire and needs none.
+    /// </summary>
+    private double ComputeTabBendUpperReserveInSpaces(BendInfo bend, int stringIndex, bool stemUp)
+    {
+        if (!stemUp || bend.PeakQuarter <= 0) return 0.0;
+        double tss = PageMetrics.TabSpace;
+        var label = MakeBendLabel(bend.PeakQuarter, InkBrush);
+        double reachAboveTabTop = tss * 0.5 + TabBendRise(bend.PeakQuarter, tss) + tss * RenderConstants.BendLabelGapRatio
+            + GlyphPlacement.GetVisualBounds(label).Height - stringIndex * tss;
+        return Math.Max(0.0, reachAboveTabTop / PageMetrics.StaffSpace + 0.5);
+    }
+
     private TabPerBeatLabelReserve ComputeTabPerBeatLabelReserve()
     {
         double staffSpace = PageMetrics.StaffSpace;
