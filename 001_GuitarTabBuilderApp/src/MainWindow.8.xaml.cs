@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -8,6 +9,7 @@ using System.Windows.Threading;
 using GuitarTabBuilder.App.Diagnostics;
 using GuitarTabBuilder.App.Dialogs;
 using GuitarTabBuilder.App.Documents;
+using GuitarTabBuilder.App.Editing;
 using GuitarTabBuilder.App.Playback;
 using GuitarTabBuilder.App.Localization;
 using GuitarTabBuilder.App.Rendering;
@@ -198,6 +200,88 @@ public partial class MainWindow : FluentWindow
     }
 
     /// <summary>
+    /// Installs the document, or clears the window when it is null: a fresh editor, the view fed
+    /// with its score, cursor and selections, and the title, menus and status bar brought up to
+    /// date. The previous document is unhooked first.
+    /// </summary>
+    private void ApplyDocument(ScoreDocument? doc)
+    {
+        if (_document != null)
+        {
+            _document.PropertyChanged -= OnDocumentChanged;
+            _document.Cursor.Changed -= OnCursorChanged;
+            _document.SelectionChanged -= OnCursorChanged;
+        }
+        _document = doc;
+        _editor = doc is null ? null : new NoteEditor(doc);
+        if (doc != null)
+        {
+            doc.PropertyChanged += OnDocumentChanged;
+            doc.Cursor.Changed += OnCursorChanged;
+            // A selection change refreshes the same way a cursor move does.
+            doc.SelectionChanged += OnCursorChanged;
+        }
+        _scoreView.EditCursor = doc?.Cursor;
+        ScoreScroll.Visibility = doc is null ? Visibility.Collapsed : Visibility.Visible;
+        EmptyHint.Visibility = doc is null ? Visibility.Visible : Visibility.Collapsed;
+        // A null property name stands for every property: score, lyric mode and title.
+        OnDocumentChanged(this, new PropertyChangedEventArgs(null));
+        OnCursorChanged();
+    }
+
+    /// <summary>
+    /// Follows ScoreDocument.PropertyChanged. Undo/Redo replace the score object, so the view and
+    /// the page metrics take the new one.
+    /// </summary>
+    private void OnDocumentChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        var doc = _document;
+        if (e.PropertyName is null or nameof(ScoreDocument.Score))
+        {
+            _scoreView.Score = doc?.Score;
+            if (doc != null) PageMetrics.ApplyStylesheet(doc.Score.Stylesheet);
+        }
+        if (e.PropertyName is null or nameof(ScoreDocument.IsLyricEditMode))
+        {
+            _scoreView.IsLyricEditMode = doc?.IsLyricEditMode ?? false;
+            // Leaving lyric mode keeps what was typed in the box; otherwise the box follows the mode.
+            if (e.PropertyName != null && doc?.IsLyricEditMode == false) HideLyricEditOverlay(saveCurrent: true);
+            else RefreshLyricEditOverlay();
+        }
+        Title = doc is null ? Strings.Get("App.Name") : $"{doc.DisplayName} - {Strings.Get("App.Name")}";
+        _scoreView.InvalidateMeasure();
+        _scoreView.InvalidateVisual();
+        UpdateUndoRedoMenu();
+        UpdateDurationText();
+    }
+
+    /// <summary>
+    /// The refresh after the cursor or the selection moves: the view, the lyric box, every menu
+    /// check and the status bar.
+    /// </summary>
+    private void OnCursorChanged()
+    {
+        // Playback sets the flag while it moves the cursor beat by beat; the playhead shows the
+        // position, so the score is not re-rendered each time.
+        if (!_suppressCursorChangedRender)
+        {
+            _scoreView.Selection = _document?.Selection;
+            _scoreView.NoteSelection = _document?.NoteSelection;
+            _scoreView.InvalidateMeasure();
+            _scoreView.InvalidateVisual();
+        }
+        if (_document?.IsLyricEditMode == true) RefreshLyricEditOverlay();
+        UpdateNoteEffectMenuChecks();
+        UpdateMarkerMenuChecks();
+        UpdateEffectToolbarAvailability();
+        UpdateDurationMenuChecks();
+        UpdateVoiceMenuChecks();
+        UpdateUndoRedoMenu();
+        UpdateStatusBar();
+        UpdateDurationText();
+    }
+
+    /// <summary>
     /// An unknown base maps to the Quarter key, so a string lookup always gets a valid key.
     /// </summary>
     private static string DurationKeyFor(DurationBase d) => d switch
@@ -222,6 +306,68 @@ public partial class MainWindow : FluentWindow
         Voice.Other => "Voice.Other",
         _ => "Voice.Melody",
     };
+
+    /// <summary>
+    /// Zoom and voice; a transient message takes their place until its timer runs out.
+    /// </summary>
+    private void UpdateStatusBar()
+    {
+        var text = Strings.Get("Status.Zoom") + $"{_zoom * 100:0}%";
+        if (_document != null)
+        {
+            var cursor = _document.Cursor;
+            text += "    " + Strings.Get("Status.Voice")
+                + Strings.Get(cursor.ShowAllVoices ? "Voice.All" : VoiceKeyFor(cursor.CurrentVoice));
+        }
+        StatusText.Text = _transientStatusText ?? text;
+    }
+
+    /// <summary>
+    /// The note value at the cursor with its dot and tuplet, and the playing time of the score.
+    /// </summary>
+    private void UpdateDurationText()
+    {
+        if (_document == null)
+        {
+            DurationText.Text = string.Empty;
+            return;
+        }
+        var d = _document.GetEffectiveDuration();
+        var text = Strings.Get("Status.Duration") + Strings.Get(DurationKeyFor(d.Base));
+        if (d.Dots == 1) text += Strings.Get("Status.Modifier.Dotted");
+        else if (d.Dots == 2) text += Strings.Get("Status.Modifier.DoubleDotted");
+        // Sextuplets have no modifier text.
+        if (d.Tuplet == Tuplet.Triplet) text += Strings.Get("Status.Modifier.Triplet");
+        else if (d.Tuplet == Tuplet.Quintuplet) text += Strings.Get("Status.Modifier.Quintuplet");
+        else if (d.Tuplet == Tuplet.Septuplet) text += Strings.Get("Status.Modifier.Septuplet");
+        var total = TimeSpan.FromMilliseconds(MidiSequenceBuilder.ComputeTotalDurationMs(_document.Score));
+        DurationText.Text = text + "    " + Strings.Get("Status.TotalDuration") + total.ToString(@"m\:ss");
+    }
+
+    /// <summary>
+    /// Shows a message in the status bar for RenderConstants.TransientStatusDurationMs; a newer
+    /// message restarts the time.
+    /// </summary>
+    private void ShowTransientStatus(string message)
+    {
+        _transientStatusText = message;
+        if (_transientStatusTimer == null)
+        {
+            _transientStatusTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromMilliseconds(RenderConstants.TransientStatusDurationMs),
+            };
+            _transientStatusTimer.Tick += (_, _) =>
+            {
+                _transientStatusTimer.Stop();
+                _transientStatusText = null;
+                UpdateStatusBar();
+            };
+        }
+        _transientStatusTimer.Stop();
+        _transientStatusTimer.Start();
+        UpdateStatusBar();
+    }
     /// <summary>
     /// The menu item's Tag must hold a Voice enum name. A missing or unparseable tag is ignored.
     /// </summary>
@@ -465,8 +611,8 @@ public partial class MainWindow : FluentWindow
         // the fresh window.
         _fileLock = null;
         Strings.LanguageChanged -= OnLanguageChanged;
-        if (_document != null)
-            _document.PropertyChanged -= OnDocumentChanged;
+        // Leaving no document here also keeps closing this window from asking to discard it.
+        ApplyDocument(null);
         // The fresh window is built before this one closes and is set as
         // Application.Current.MainWindow first, so the application never has zero open windows in
         // between.

@@ -273,4 +273,22 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // puts the mutex in the machine-wide namespace rather than the per-session one.
         return "Global\\GuitarTabBuilder_" + Convert.ToHexString(hash, 0, 16);
     }
+
+    /// <summary>Takes the file's mutex; null when another instance already holds the file.</summary>
+    System.Threading.Mutex? TryCreateFileLock(string path)
+    {
+        var mutex = new System.Threading.Mutex(true, ComputeFileLockMutexName(path), out bool createdNew);
+        if (createdNew) return mutex;
+        mutex.Dispose();
+        return null;
+    }
+
+    /// <summary>Releases and frees the lock of the open file, if any.</summary>
+    void ReleaseFileLock()
+    {
+        if (_fileLock is null) return;
+        try { _fileLock.ReleaseMutex(); } catch (ApplicationException) { /* mutex is not held by this thread */ }
+        _fileLock.Dispose();
+        _fileLock = null;
+    }
 }
