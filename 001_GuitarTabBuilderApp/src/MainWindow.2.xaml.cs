@@ -65,6 +65,43 @@ public partial class MainWindow
         ToolbarDynamicsGlyph.Text = d.ToLatinLabel();
     }
 
+    private void OnToolbarDynamicsClick(object sender, RoutedEventArgs e)
+    {
+        if (_editor is null || sender is not Button button) return;
+        var current = _editor.CurrentBeatDynamics();
+        // None first, then pp to ff, as in the Insert menu; each item's Tag names its level.
+        OpenButtonPopupMenu(button, Enum.GetValues<DynamicsKind>()
+            .Select(k => (Strings.Get($"Menu.Insert.Dynamics.{k}"), k.ToString(), current == k, true, (RoutedEventHandler)OnSetDynamics))
+            .Prepend((Strings.Get("Menu.Insert.Dynamics.Clear"), "", current == null, true, OnClearDynamics)));
+    }
+
+    private void OnToolbarFermataClick(object sender, RoutedEventArgs e)
+    {
+        if (_editor is null || sender is not Button button) return;
+        var current = _editor.CurrentBeatFermata();
+        OpenButtonPopupMenu(
+            button,
+            new (string Header, string Tag, bool IsChecked, bool IsEnabled, RoutedEventHandler Handler)[]
+            {
+                (Strings.Get("Menu.Effect.Fermata.None"), "None", current == FermataKind.None, true, OnSetFermataNone),
+                (Strings.Get("Menu.Effect.Fermata.Normal"), "Normal", current == FermataKind.Normal, true, OnSetFermataNormal),
+                (Strings.Get("Menu.Effect.Fermata.Short"), "Short", current == FermataKind.Short, true, OnSetFermataShort),
+                (Strings.Get("Menu.Effect.Fermata.Long"), "Long", current == FermataKind.Long, true, OnSetFermataLong),
+                (Strings.Get("Menu.Effect.Fermata.VeryLong"), "VeryLong", current == FermataKind.VeryLong, true, OnSetFermataVeryLong),
+            });
+    }
+
+    /// <summary>
+    /// The item's Tag names a DynamicsKind member; any other text is ignored.
+    /// </summary>
+    private void OnSetDynamics(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement fe && fe.Tag is string tag && Enum.TryParse<DynamicsKind>(tag, out var kind))
+            _editor?.SetDynamics(kind);
+    }
+
+    private void OnClearDynamics(object sender, RoutedEventArgs e) => _editor?.ClearDynamics();
+
     private void OnMeasureTempoChange(object sender, RoutedEventArgs e)
     {
         if (_document is null || _editor is null) return;

@@ -423,6 +423,64 @@ public partial class MainWindow : FluentWindow
         if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var z)) return;
         SetZoom(z, fromFitWindow: false);
     }
+
+    /// <summary>
+    /// The View menu's header, rest and dynamics checks are read from the score as it opens.
+    /// </summary>
+    private void OnViewMenuOpened(object sender, RoutedEventArgs e)
+    {
+        var score = _document?.Score;
+        MenuShowTitle.IsChecked = score?.HeaderDisplay.ShowTitle == true;
+        MenuShowTempo.IsChecked = score?.HeaderDisplay.ShowTempo == true;
+        MenuShowTuning.IsChecked = score?.HeaderDisplay.ShowTuning == true;
+        MenuShowCapo.IsChecked = score?.HeaderDisplay.ShowCapo == true;
+        MenuShowKey.IsChecked = score?.HeaderDisplay.ShowKey == true;
+        MenuHideOtherRests.IsChecked = score?.HideOtherRests == true;
+        MenuHideBassRests.IsChecked = score?.HideBassRests == true;
+        MenuHideMelodyRests.IsChecked = score?.HideMelodyRests == true;
+        MenuViewShowDynamics.IsChecked = score?.ShowDynamics == true;
+    }
+
+    private void OnToggleShowTitle(object sender, RoutedEventArgs e) => _editor?.SetHeaderDisplay(h => h.ShowTitle = !h.ShowTitle, "Toggle header title");
+    private void OnToggleShowTempo(object sender, RoutedEventArgs e) => _editor?.SetHeaderDisplay(h => h.ShowTempo = !h.ShowTempo, "Toggle header tempo");
+    private void OnToggleShowTuning(object sender, RoutedEventArgs e) => _editor?.SetHeaderDisplay(h => h.ShowTuning = !h.ShowTuning, "Toggle header tuning");
+    private void OnToggleShowCapo(object sender, RoutedEventArgs e) => _editor?.SetHeaderDisplay(h => h.ShowCapo = !h.ShowCapo, "Toggle header capo");
+    private void OnToggleShowKey(object sender, RoutedEventArgs e) => _editor?.SetHeaderDisplay(h => h.ShowKey = !h.ShowKey, "Toggle header key");
+
+    private void OnToggleHideOtherRests(object sender, RoutedEventArgs e)
+    {
+        if (_document != null) _editor?.SetHideVoiceRests(Voice.Other, !_document.Score.HideOtherRests);
+    }
+
+    private void OnToggleHideBassRests(object sender, RoutedEventArgs e)
+    {
+        if (_document != null) _editor?.SetHideVoiceRests(Voice.Bass, !_document.Score.HideBassRests);
+    }
+
+    private void OnToggleHideMelodyRests(object sender, RoutedEventArgs e)
+    {
+        if (_document != null) _editor?.SetHideVoiceRests(Voice.Melody, !_document.Score.HideMelodyRests);
+    }
+
+    private void OnClearIndividualRestHidden(object sender, RoutedEventArgs e) => _editor?.ClearAllIndividualRestHidden();
+
+    private void OnToggleShowDynamics(object sender, RoutedEventArgs e)
+    {
+        if (_document != null) _editor?.SetShowDynamics(!_document.Score.ShowDynamics);
+    }
+
+    private void OnFixMeasuresPerSystemAll4(object sender, RoutedEventArgs e) => _editor?.ApplyFixedMeasuresPerSystemAll(4);
+    private void OnFixMeasuresPerSystemAll3(object sender, RoutedEventArgs e) => _editor?.ApplyFixedMeasuresPerSystemAll(3);
+    private void OnFixMeasuresPerSystemAll2(object sender, RoutedEventArgs e) => _editor?.ApplyFixedMeasuresPerSystemAll(2);
+    private void OnFixMeasuresPerSystemAll1(object sender, RoutedEventArgs e) => _editor?.ApplyFixedMeasuresPerSystemAll(1);
+
+    private void OnResetAllSystemLayout(object sender, RoutedEventArgs e)
+    {
+        if (_editor == null) return;
+        var res = System.Windows.MessageBox.Show(this, Strings.Get("Dialog.Confirm.ResetAllSystemLayout"),
+            Strings.Get("Dialog.Confirm.Title"), MessageBoxButton.YesNo, MessageBoxImage.Question);
+        if (res == MessageBoxResult.Yes) _editor.ResetAllSystemLayoutFlags();
+    }
     private void OnLanguageEnglish(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.English);
     private void OnLanguageJapanese(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.Japanese);
 
