@@ -224,6 +224,7 @@ public partial class MainWindow : FluentWindow
         _scoreView.EditCursor = doc?.Cursor;
         ScoreScroll.Visibility = doc is null ? Visibility.Collapsed : Visibility.Visible;
         EmptyHint.Visibility = doc is null ? Visibility.Visible : Visibility.Collapsed;
+        UpdateToolbarDynamicsGlyph();
         // A null property name stands for every property: score, lyric mode and title.
         OnDocumentChanged(this, new PropertyChangedEventArgs(null));
         OnCursorChanged();

@@ -1,15 +1,22 @@
+using System.Globalization;
 using System.Windows;
+using System.Windows.Media;
+using GuitarTabBuilder.App.AppState;
+using GuitarTabBuilder.App.Localization;
+using GuitarTabBuilder.App.Rendering;
+using GuitarTabBuilder.Core.Music;
 using Wpf.Ui.Controls;
 using Border = System.Windows.Controls.Border;
 using Button = System.Windows.Controls.Button;
+using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
 using Dock = System.Windows.Controls.Dock;
 using DockPanel = System.Windows.Controls.DockPanel;
 using Grid = System.Windows.Controls.Grid;
 using ItemsControl = System.Windows.Controls.ItemsControl;
 using Menu = System.Windows.Controls.Menu;
 using MenuItem = System.Windows.Controls.MenuItem;
+using Orientation = System.Windows.Controls.Orientation;
 using Panel = System.Windows.Controls.Panel;
-using RowDefinition = System.Windows.Controls.RowDefinition;
 using ScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;
 using TextBlock = System.Windows.Controls.TextBlock;
@@ -24,8 +31,8 @@ public partial class MainWindow : FluentWindow
 {
     /// <summary>
     /// Every field below is assigned only in InitializeComponent, which builds the whole layout in
-    /// code. Nothing here sets a menu Header or button text, so these fields are the only way to
-    /// reach the controls afterwards.
+    /// code, with each item's text and Tag, so these fields are the only way to reach the controls
+    /// afterwards.
     /// </summary>
     private TitleBar AppTitleBar;
 
@@ -343,8 +350,8 @@ public partial class MainWindow : FluentWindow
     // ドキュメント領域
     private Grid DocumentArea;
     /// <summary>
-    /// This is row 0 of DocumentArea, sized Auto. The score scroll and EmptyHint share row 1, which
-    /// takes the remaining height.
+    /// This sits in column 0 or 2 of DocumentArea, both sized Auto, as the toolbar position says.
+    /// The score scroll and EmptyHint share column 1, which takes the remaining width.
     /// </summary>
     private ScrollViewer EffectToolbarScroll;
     /// <summary>
@@ -393,6 +400,8 @@ public partial class MainWindow : FluentWindow
     /// </summary>
     private void InitializeComponent()
     {
+        Width = WindowStateConstants.InitialWindowWidth;
+        Height = WindowStateConstants.InitialWindowHeight;
         AllowDrop = true;
         DragEnter += OnWindowDragEnter;
         DragOver += OnWindowDragEnter;
@@ -409,296 +418,297 @@ public partial class MainWindow : FluentWindow
         DockPanel.SetDock(menu, Dock.Top);
         root.Children.Add(menu);
 
-        var fileMenu = AddMenuItem(menu);
-        MenuFileNew = AddMenuItem(fileMenu, OnFileNew);
-        MenuFileOpen = AddMenuItem(fileMenu, OnFileOpen);
-        MenuFileGpImport = AddMenuItem(fileMenu, OnFileGpImport);
-        MenuFileMusicXmlImport = AddMenuItem(fileMenu, OnFileMusicXmlImport);
-        MenuFileSave = AddMenuItem(fileMenu, OnFileSave);
-        MenuFileSaveAs = AddMenuItem(fileMenu, OnFileSaveAs);
-        MenuFileClose = AddMenuItem(fileMenu, OnFileClose);
-        MenuFilePdfExport = AddMenuItem(fileMenu, OnFilePdfExport);
-        MenuScoreProperties = AddMenuItem(fileMenu, OnScoreProperties);
-        MenuSettings = AddMenuItem(fileMenu, OnOpenSettings);
-        MenuStylesheetImport = AddMenuItem(fileMenu, OnStylesheetImport);
-        MenuStylesheetExport = AddMenuItem(fileMenu, OnStylesheetExport);
-        MenuKeyboardShortcuts = AddMenuItem(fileMenu, OnOpenKeyboardShortcuts);
-        MenuFileAssociation = AddMenuItem(fileMenu, OnOpenFileAssociation);
-        MenuFileExit = AddMenuItem(fileMenu, OnFileExit);
+        var fileMenu = AddMenuItem(menu, "Menu.File");
+        MenuFileNew = AddMenuItem(fileMenu, "Menu.File.New", OnFileNew);
+        MenuFileOpen = AddMenuItem(fileMenu, "Menu.File.Open", OnFileOpen);
+        MenuFileGpImport = AddMenuItem(fileMenu, "Menu.File.GpImport", OnFileGpImport);
+        MenuFileMusicXmlImport = AddMenuItem(fileMenu, "Menu.File.MusicXmlImport", OnFileMusicXmlImport);
+        MenuFileSave = AddMenuItem(fileMenu, "Menu.File.Save", OnFileSave);
+        MenuFileSaveAs = AddMenuItem(fileMenu, "Menu.File.SaveAs", OnFileSaveAs);
+        MenuFileClose = AddMenuItem(fileMenu, "Menu.File.Close", OnFileClose);
+        MenuFilePdfExport = AddMenuItem(fileMenu, "Menu.File.PdfExport", OnFilePdfExport);
+        MenuScoreProperties = AddMenuItem(fileMenu, "Menu.File.ScoreProperties", OnScoreProperties);
+        MenuSettings = AddMenuItem(fileMenu, "Menu.File.Settings", OnOpenSettings);
+        MenuStylesheetImport = AddMenuItem(fileMenu, "Menu.File.StylesheetImport", OnStylesheetImport);
+        MenuStylesheetExport = AddMenuItem(fileMenu, "Menu.File.StylesheetExport", OnStylesheetExport);
+        MenuKeyboardShortcuts = AddMenuItem(fileMenu, "Menu.File.KeyboardShortcuts", OnOpenKeyboardShortcuts);
+        MenuFileAssociation = AddMenuItem(fileMenu, "Menu.File.FileAssociation", OnOpenFileAssociation);
+        MenuFileExit = AddMenuItem(fileMenu, "Menu.File.Exit", OnFileExit);
 
-        MenuEdit = AddMenuItem(menu);
-        MenuEditUndo = AddMenuItem(MenuEdit, OnEditUndo);
-        MenuEditRedo = AddMenuItem(MenuEdit, OnEditRedo);
-        MenuEditCut = AddMenuItem(MenuEdit, OnEditCut);
-        MenuEditCopy = AddMenuItem(MenuEdit, OnEditCopy);
-        MenuEditPaste = AddMenuItem(MenuEdit, OnEditPaste);
-        MenuEditPasteInsert = AddMenuItem(MenuEdit, OnEditPasteInsert);
+        MenuEdit = AddMenuItem(menu, "Menu.Edit");
+        MenuEditUndo = AddMenuItem(MenuEdit, "Menu.Edit.Undo", OnEditUndo);
+        MenuEditRedo = AddMenuItem(MenuEdit, "Menu.Edit.Redo", OnEditRedo);
+        MenuEditCut = AddMenuItem(MenuEdit, "Menu.Edit.Cut", OnEditCut);
+        MenuEditCopy = AddMenuItem(MenuEdit, "Menu.Edit.Copy", OnEditCopy);
+        MenuEditPaste = AddMenuItem(MenuEdit, "Menu.Edit.Paste", OnEditPaste);
+        MenuEditPasteInsert = AddMenuItem(MenuEdit, "Menu.Edit.PasteInsert", OnEditPasteInsert);
 
-        MenuView = AddMenuItem(menu);
+        MenuView = AddMenuItem(menu, "Menu.View");
         MenuView.SubmenuOpened += OnViewMenuOpened;
-        MenuViewZoom = AddMenuItem(MenuView);
-        MenuZoomIn = AddMenuItem(MenuViewZoom, OnZoomIn);
-        MenuZoomOut = AddMenuItem(MenuViewZoom, OnZoomOut);
-        MenuFitWindowWidth = AddMenuItem(MenuViewZoom, OnFitWindowWidth);
-        MenuZoomFitPage = AddMenuItem(MenuViewZoom, OnFitPage);
-        for (int i = 0; i < 6; i++)
+        MenuViewZoom = AddMenuItem(MenuView, "Menu.View.Zoom");
+        MenuZoomIn = AddMenuItem(MenuViewZoom, "Menu.View.Zoom.In", OnZoomIn);
+        MenuZoomOut = AddMenuItem(MenuViewZoom, "Menu.View.Zoom.Out", OnZoomOut);
+        MenuFitWindowWidth = AddMenuItem(MenuViewZoom, "Menu.View.Zoom.FitWindowWidth", OnFitWindowWidth);
+        MenuZoomFitPage = AddMenuItem(MenuViewZoom, "Menu.View.Zoom.FitPage", OnFitPage);
+        foreach (var zoom in new[] { 0.5, 0.75, 1.0, 1.25, 1.5, 2.0 })
         {
-            AddMenuItem(MenuViewZoom, OnZoomPreset);
+            AddMenuItem(MenuViewZoom, null, OnZoomPreset, zoom.ToString(CultureInfo.InvariantCulture), $"{zoom * 100}%");
         }
-        MenuViewNextPage = AddMenuItem(MenuView, OnNextPage);
-        MenuViewPrevPage = AddMenuItem(MenuView, OnPrevPage);
-        MenuViewHeaderShow = AddMenuItem(MenuView);
-        MenuShowTitle = AddMenuItem(MenuViewHeaderShow, OnToggleShowTitle);
-        MenuShowTempo = AddMenuItem(MenuViewHeaderShow, OnToggleShowTempo);
-        MenuShowTuning = AddMenuItem(MenuViewHeaderShow, OnToggleShowTuning);
-        MenuShowCapo = AddMenuItem(MenuViewHeaderShow, OnToggleShowCapo);
-        MenuShowKey = AddMenuItem(MenuViewHeaderShow, OnToggleShowKey);
-        MenuEditVoice = AddMenuItem(MenuView);
-        MenuVoiceBass = AddMenuItem(MenuEditVoice, OnVoiceSelect);
-        MenuVoiceMelody = AddMenuItem(MenuEditVoice, OnVoiceSelect);
-        MenuVoiceOther = AddMenuItem(MenuEditVoice, OnVoiceSelect);
-        MenuVoiceAll = AddMenuItem(MenuEditVoice, OnVoiceSelectAll);
-        MenuLyricMode = AddMenuItem(MenuView, OnToggleLyricMode);
-        MenuViewHideRests = AddMenuItem(MenuView);
-        MenuHideOtherRests = AddMenuItem(MenuViewHideRests, OnToggleHideOtherRests);
-        MenuHideBassRests = AddMenuItem(MenuViewHideRests, OnToggleHideBassRests);
-        MenuHideMelodyRests = AddMenuItem(MenuViewHideRests, OnToggleHideMelodyRests);
-        MenuClearIndividualRestHidden = AddMenuItem(MenuViewHideRests, OnClearIndividualRestHidden);
-        MenuViewShowDynamics = AddMenuItem(MenuView, OnToggleShowDynamics);
-        MenuViewFixMeasuresPerSystem = AddMenuItem(MenuView);
-        AddMenuItem(MenuViewFixMeasuresPerSystem, OnFixMeasuresPerSystemAll4);
-        AddMenuItem(MenuViewFixMeasuresPerSystem, OnFixMeasuresPerSystemAll3);
-        AddMenuItem(MenuViewFixMeasuresPerSystem, OnFixMeasuresPerSystemAll2);
-        AddMenuItem(MenuViewFixMeasuresPerSystem, OnFixMeasuresPerSystemAll1);
-        MenuViewResetAllSystemLayout = AddMenuItem(MenuView, OnResetAllSystemLayout);
-        var languageMenu = AddMenuItem(MenuView);
-        MenuLangJa = AddMenuItem(languageMenu, OnLanguageJapanese);
-        MenuLangEn = AddMenuItem(languageMenu, OnLanguageEnglish);
-        var themeMenu = AddMenuItem(MenuView);
-        MenuThemeLight = AddMenuItem(themeMenu, OnSelectTheme);
-        MenuThemeDark = AddMenuItem(themeMenu, OnSelectTheme);
+        MenuViewNextPage = AddMenuItem(MenuView, "Menu.View.NextPage", OnNextPage);
+        MenuViewPrevPage = AddMenuItem(MenuView, "Menu.View.PrevPage", OnPrevPage);
+        MenuViewHeaderShow = AddMenuItem(MenuView, "Menu.File.HeaderShow");
+        MenuShowTitle = AddMenuItem(MenuViewHeaderShow, "Menu.File.HeaderShow.Title", OnToggleShowTitle);
+        MenuShowTempo = AddMenuItem(MenuViewHeaderShow, "Menu.File.HeaderShow.Tempo", OnToggleShowTempo);
+        MenuShowTuning = AddMenuItem(MenuViewHeaderShow, "Menu.File.HeaderShow.Tuning", OnToggleShowTuning);
+        MenuShowCapo = AddMenuItem(MenuViewHeaderShow, "Menu.File.HeaderShow.Capo", OnToggleShowCapo);
+        MenuShowKey = AddMenuItem(MenuViewHeaderShow, "Menu.File.HeaderShow.Key", OnToggleShowKey);
+        MenuEditVoice = AddMenuItem(MenuView, "Menu.Note.Voice");
+        MenuVoiceBass = AddMenuItem(MenuEditVoice, "Voice.Bass", OnVoiceSelect, "Bass");
+        MenuVoiceMelody = AddMenuItem(MenuEditVoice, "Voice.Melody", OnVoiceSelect, "Melody");
+        MenuVoiceOther = AddMenuItem(MenuEditVoice, "Voice.Other", OnVoiceSelect, "Other");
+        MenuVoiceAll = AddMenuItem(MenuEditVoice, "Voice.All", OnVoiceSelectAll);
+        MenuLyricMode = AddMenuItem(MenuView, "Menu.File.LyricMode", OnToggleLyricMode);
+        MenuViewHideRests = AddMenuItem(MenuView, "Menu.Insert.HideRests");
+        MenuHideOtherRests = AddMenuItem(MenuViewHideRests, "Menu.Insert.HideRests.Other", OnToggleHideOtherRests);
+        MenuHideBassRests = AddMenuItem(MenuViewHideRests, "Menu.Insert.HideRests.Bass", OnToggleHideBassRests);
+        MenuHideMelodyRests = AddMenuItem(MenuViewHideRests, "Menu.Insert.HideRests.Melody", OnToggleHideMelodyRests);
+        MenuClearIndividualRestHidden = AddMenuItem(MenuViewHideRests, "Menu.Insert.HideRests.ClearIndividual", OnClearIndividualRestHidden);
+        MenuViewShowDynamics = AddMenuItem(MenuView, "Menu.View.ShowDynamics", OnToggleShowDynamics);
+        MenuViewFixMeasuresPerSystem = AddMenuItem(MenuView, "Menu.View.FixMeasuresPerSystem");
+        MenuViewFixMeasuresPerSystem.ToolTip = Strings.Get("Menu.View.FixMeasuresPerSystem.Tooltip");
+        AddMenuItem(MenuViewFixMeasuresPerSystem, "Menu.View.FixMeasuresPerSystem.N4", OnFixMeasuresPerSystemAll4);
+        AddMenuItem(MenuViewFixMeasuresPerSystem, "Menu.View.FixMeasuresPerSystem.N3", OnFixMeasuresPerSystemAll3);
+        AddMenuItem(MenuViewFixMeasuresPerSystem, "Menu.View.FixMeasuresPerSystem.N2", OnFixMeasuresPerSystemAll2);
+        AddMenuItem(MenuViewFixMeasuresPerSystem, "Menu.View.FixMeasuresPerSystem.N1", OnFixMeasuresPerSystemAll1);
+        MenuViewResetAllSystemLayout = AddMenuItem(MenuView, "Menu.View.ResetAllSystemLayout", OnResetAllSystemLayout);
+        var languageMenu = AddMenuItem(MenuView, "Menu.View.Language");
+        MenuLangJa = AddMenuItem(languageMenu, "Menu.View.Language.Ja", OnLanguageJapanese);
+        MenuLangEn = AddMenuItem(languageMenu, "Menu.View.Language.En", OnLanguageEnglish);
+        var themeMenu = AddMenuItem(MenuView, "Menu.View.Theme");
+        MenuThemeLight = AddMenuItem(themeMenu, "Menu.View.Theme.Light", OnSelectTheme, "Light");
+        MenuThemeDark = AddMenuItem(themeMenu, "Menu.View.Theme.Dark", OnSelectTheme, "Dark");
 
-        MenuInsert = AddMenuItem(menu);
-        MenuEditInsertBlankBeat = AddMenuItem(MenuInsert, OnEditInsertBlankBeat);
-        MenuToggleRest = AddMenuItem(MenuInsert, OnToggleRest);
-        MenuInsertDynamics = AddMenuItem(MenuInsert);
-        MenuDynamicsClear = AddMenuItem(MenuInsertDynamics, OnClearDynamics);
-        MenuDynamicsPp = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuDynamicsP = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuDynamicsMp = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuDynamicsMf = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuDynamicsF = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuDynamicsFf = AddMenuItem(MenuInsertDynamics, OnSetDynamics);
-        MenuEditMeasure = AddMenuItem(MenuInsert);
-        MenuMeasureInsertAfter = AddMenuItem(MenuEditMeasure, OnMeasureInsertAfter);
-        MenuMeasureInsertBefore = AddMenuItem(MenuEditMeasure, OnMeasureInsertBefore);
-        MenuMeasureDelete = AddMenuItem(MenuEditMeasure, OnMeasureDelete);
-        MenuMeasureTempoChange = AddMenuItem(MenuEditMeasure, OnMeasureTempoChange);
-        MenuMeasureTimeSigChange = AddMenuItem(MenuEditMeasure, OnMeasureTimeSigChange);
-        MenuMeasureKeySigChange = AddMenuItem(MenuEditMeasure, OnMeasureKeySigChange);
-        MenuMeasureSwingFeelChange = AddMenuItem(MenuEditMeasure);
-        MenuMeasureSwingFeelChangeNone = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureSwingFeelChangeStraight = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureSwingFeelChangeTriplet = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureSwingFeelChangeDotted = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureSwingFeelChange16Triplet = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureSwingFeelChange16Dotted = AddMenuItem(MenuMeasureSwingFeelChange, OnMeasureSwingFeelChange);
-        MenuMeasureGrowSystem = AddMenuItem(MenuEditMeasure, OnMeasureGrowSystem);
-        MenuMeasureShrinkSystem = AddMenuItem(MenuEditMeasure, OnMeasureShrinkSystem);
-        MenuMeasureResetSystem = AddMenuItem(MenuEditMeasure, OnMeasureResetSystem);
-        MenuMarkerRehearsal = AddMenuItem(MenuInsert, OnMarkerRehearsal);
-        MenuMarkerSection = AddMenuItem(MenuInsert, OnMarkerSection);
-        MenuMarkerRepeatStart = AddMenuItem(MenuInsert, OnMarkerRepeatStart);
-        MenuMarkerRepeatEnd = AddMenuItem(MenuInsert);
-        MenuMarkerRepeatEndOff = AddMenuItem(MenuMarkerRepeatEnd, OnMarkerRepeatEnd);
-        MenuMarkerRepeatEndX2 = AddMenuItem(MenuMarkerRepeatEnd, OnMarkerRepeatEnd);
-        MenuMarkerRepeatEndX3 = AddMenuItem(MenuMarkerRepeatEnd, OnMarkerRepeatEnd);
-        MenuMarkerRepeatEndX4 = AddMenuItem(MenuMarkerRepeatEnd, OnMarkerRepeatEnd);
-        MenuMarkerRepeatEndX5 = AddMenuItem(MenuMarkerRepeatEnd, OnMarkerRepeatEnd);
-        MenuMarkerVolta = AddMenuItem(MenuInsert);
-        MenuMarkerVoltaNone = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerVolta1 = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerVolta2 = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerVolta3 = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerVolta4 = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerVolta5 = AddMenuItem(MenuMarkerVolta, OnMarkerVolta);
-        MenuMarkerJump = AddMenuItem(MenuInsert);
-        MenuMarkerJumpNone = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDaCapo = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDaCapoAlFine = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDaCapoAlCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDaCapoAlDoubleCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalSegno = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalSegnoAlFine = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalSegnoAlCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalSegnoAlDoubleCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalDoubleSegno = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalDoubleSegnoAlFine = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalDoubleSegnoAlCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpDalDoubleSegnoAlDoubleCoda = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerJumpFine = AddMenuItem(MenuMarkerJump, OnMarkerJump);
-        MenuMarkerToCoda = AddMenuItem(MenuInsert);
-        MenuMarkerToCodaNone = AddMenuItem(MenuMarkerToCoda, OnMarkerToCoda);
-        MenuMarkerToCodaToCoda = AddMenuItem(MenuMarkerToCoda, OnMarkerToCoda);
-        MenuMarkerToCodaToDoubleCoda = AddMenuItem(MenuMarkerToCoda, OnMarkerToCoda);
-        MenuMarkerSectionMark = AddMenuItem(MenuInsert);
-        MenuMarkerSectionMarkNone = AddMenuItem(MenuMarkerSectionMark, OnMarkerSectionMark);
-        MenuMarkerSectionMarkSegno = AddMenuItem(MenuMarkerSectionMark, OnMarkerSectionMark);
-        MenuMarkerSectionMarkCoda = AddMenuItem(MenuMarkerSectionMark, OnMarkerSectionMark);
-        MenuMarkerSectionMarkDoubleSegno = AddMenuItem(MenuMarkerSectionMark, OnMarkerSectionMark);
-        MenuMarkerSectionMarkDoubleCoda = AddMenuItem(MenuMarkerSectionMark, OnMarkerSectionMark);
-        MenuInsertChordSymbol = AddMenuItem(MenuInsert, OnEditBeatChordSymbol);
+        MenuInsert = AddMenuItem(menu, "Menu.Insert");
+        MenuEditInsertBlankBeat = AddMenuItem(MenuInsert, "Menu.Insert.BlankBeat", OnEditInsertBlankBeat);
+        MenuToggleRest = AddMenuItem(MenuInsert, "Menu.Insert.ToggleRest", OnToggleRest);
+        MenuInsertDynamics = AddMenuItem(MenuInsert, "Menu.Insert.Dynamics");
+        MenuDynamicsClear = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.Clear", OnClearDynamics);
+        MenuDynamicsPp = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.Pp", OnSetDynamics, "Pp");
+        MenuDynamicsP = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.P", OnSetDynamics, "P");
+        MenuDynamicsMp = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.Mp", OnSetDynamics, "Mp");
+        MenuDynamicsMf = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.Mf", OnSetDynamics, "Mf");
+        MenuDynamicsF = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.F", OnSetDynamics, "F");
+        MenuDynamicsFf = AddMenuItem(MenuInsertDynamics, "Menu.Insert.Dynamics.Ff", OnSetDynamics, "Ff");
+        MenuEditMeasure = AddMenuItem(MenuInsert, "Menu.Insert.Measure");
+        MenuMeasureInsertAfter = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.InsertAfter", OnMeasureInsertAfter);
+        MenuMeasureInsertBefore = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.InsertBefore", OnMeasureInsertBefore);
+        MenuMeasureDelete = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.Delete", OnMeasureDelete);
+        MenuMeasureTempoChange = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.TempoChange", OnMeasureTempoChange);
+        MenuMeasureTimeSigChange = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.TimeSigChange", OnMeasureTimeSigChange);
+        MenuMeasureKeySigChange = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.KeySigChange", OnMeasureKeySigChange);
+        MenuMeasureSwingFeelChange = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.SwingFeelChange");
+        MenuMeasureSwingFeelChangeNone = AddMenuItem(MenuMeasureSwingFeelChange, "Context.SwingFeelChange.None", OnMeasureSwingFeelChange, "None");
+        MenuMeasureSwingFeelChangeStraight = AddMenuItem(MenuMeasureSwingFeelChange, "Menu.Note.SwingFeel.Straight", OnMeasureSwingFeelChange, "Straight");
+        MenuMeasureSwingFeelChangeTriplet = AddMenuItem(MenuMeasureSwingFeelChange, "Menu.Note.SwingFeel.Triplet", OnMeasureSwingFeelChange, "SwingTriplet");
+        MenuMeasureSwingFeelChangeDotted = AddMenuItem(MenuMeasureSwingFeelChange, "Menu.Note.SwingFeel.Dotted", OnMeasureSwingFeelChange, "SwingDotted");
+        MenuMeasureSwingFeelChange16Triplet = AddMenuItem(MenuMeasureSwingFeelChange, "Menu.Note.SwingFeel.SixteenthTriplet", OnMeasureSwingFeelChange, "SixteenthSwingTriplet");
+        MenuMeasureSwingFeelChange16Dotted = AddMenuItem(MenuMeasureSwingFeelChange, "Menu.Note.SwingFeel.SixteenthDotted", OnMeasureSwingFeelChange, "SixteenthSwingDotted");
+        MenuMeasureGrowSystem = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.GrowSystem", OnMeasureGrowSystem);
+        MenuMeasureShrinkSystem = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.ShrinkSystem", OnMeasureShrinkSystem);
+        MenuMeasureResetSystem = AddMenuItem(MenuEditMeasure, "Menu.Insert.Measure.ResetSystem", OnMeasureResetSystem);
+        MenuMarkerRehearsal = AddMenuItem(MenuInsert, "Menu.Insert.Marker.Rehearsal", OnMarkerRehearsal);
+        MenuMarkerSection = AddMenuItem(MenuInsert, "Menu.Insert.Marker.Section", OnMarkerSection);
+        MenuMarkerRepeatStart = AddMenuItem(MenuInsert, "Menu.Insert.Marker.RepeatStart", OnMarkerRepeatStart);
+        MenuMarkerRepeatEnd = AddMenuItem(MenuInsert, "Menu.Insert.Marker.RepeatEnd");
+        MenuMarkerRepeatEndOff = AddMenuItem(MenuMarkerRepeatEnd, "Menu.Insert.Marker.RepeatEnd.Off", OnMarkerRepeatEnd, "0");
+        MenuMarkerRepeatEndX2 = AddMenuItem(MenuMarkerRepeatEnd, "Menu.Insert.Marker.RepeatEnd.x2", OnMarkerRepeatEnd, "2");
+        MenuMarkerRepeatEndX3 = AddMenuItem(MenuMarkerRepeatEnd, "Menu.Insert.Marker.RepeatEnd.x3", OnMarkerRepeatEnd, "3");
+        MenuMarkerRepeatEndX4 = AddMenuItem(MenuMarkerRepeatEnd, "Menu.Insert.Marker.RepeatEnd.x4", OnMarkerRepeatEnd, "4");
+        MenuMarkerRepeatEndX5 = AddMenuItem(MenuMarkerRepeatEnd, "Menu.Insert.Marker.RepeatEnd.x5", OnMarkerRepeatEnd, "5");
+        MenuMarkerVolta = AddMenuItem(MenuInsert, "Menu.Insert.Marker.Volta");
+        MenuMarkerVoltaNone = AddMenuItem(MenuMarkerVolta, "Menu.Insert.Marker.Volta.None", OnMarkerVolta, "0");
+        MenuMarkerVolta1 = AddMenuItem(MenuMarkerVolta, null, OnMarkerVolta, "1", "1");
+        MenuMarkerVolta2 = AddMenuItem(MenuMarkerVolta, null, OnMarkerVolta, "2", "2");
+        MenuMarkerVolta3 = AddMenuItem(MenuMarkerVolta, null, OnMarkerVolta, "3", "3");
+        MenuMarkerVolta4 = AddMenuItem(MenuMarkerVolta, null, OnMarkerVolta, "4", "4");
+        MenuMarkerVolta5 = AddMenuItem(MenuMarkerVolta, null, OnMarkerVolta, "5", "5");
+        MenuMarkerJump = AddMenuItem(MenuInsert, "Menu.Insert.Marker.Jump");
+        MenuMarkerJumpNone = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.None", OnMarkerJump, "None");
+        MenuMarkerJumpDaCapo = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DaCapo", OnMarkerJump, "DaCapo");
+        MenuMarkerJumpDaCapoAlFine = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DaCapoAlFine", OnMarkerJump, "DaCapoAlFine");
+        MenuMarkerJumpDaCapoAlCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DaCapoAlCoda", OnMarkerJump, "DaCapoAlCoda");
+        MenuMarkerJumpDaCapoAlDoubleCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DaCapoAlDoubleCoda", OnMarkerJump, "DaCapoAlDoubleCoda");
+        MenuMarkerJumpDalSegno = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalSegno", OnMarkerJump, "DalSegno");
+        MenuMarkerJumpDalSegnoAlFine = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalSegnoAlFine", OnMarkerJump, "DalSegnoAlFine");
+        MenuMarkerJumpDalSegnoAlCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalSegnoAlCoda", OnMarkerJump, "DalSegnoAlCoda");
+        MenuMarkerJumpDalSegnoAlDoubleCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalSegnoAlDoubleCoda", OnMarkerJump, "DalSegnoAlDoubleCoda");
+        MenuMarkerJumpDalDoubleSegno = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalDoubleSegno", OnMarkerJump, "DalDoubleSegno");
+        MenuMarkerJumpDalDoubleSegnoAlFine = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalDoubleSegnoAlFine", OnMarkerJump, "DalDoubleSegnoAlFine");
+        MenuMarkerJumpDalDoubleSegnoAlCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalDoubleSegnoAlCoda", OnMarkerJump, "DalDoubleSegnoAlCoda");
+        MenuMarkerJumpDalDoubleSegnoAlDoubleCoda = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.DalDoubleSegnoAlDoubleCoda", OnMarkerJump, "DalDoubleSegnoAlDoubleCoda");
+        MenuMarkerJumpFine = AddMenuItem(MenuMarkerJump, "Menu.Insert.Marker.Jump.Fine", OnMarkerJump, "Fine");
+        MenuMarkerToCoda = AddMenuItem(MenuInsert, "Menu.Insert.Marker.ToCoda");
+        MenuMarkerToCodaNone = AddMenuItem(MenuMarkerToCoda, "Menu.Insert.Marker.ToCoda.None", OnMarkerToCoda, "None");
+        MenuMarkerToCodaToCoda = AddMenuItem(MenuMarkerToCoda, "Menu.Insert.Marker.ToCoda.ToCoda", OnMarkerToCoda, "ToCoda");
+        MenuMarkerToCodaToDoubleCoda = AddMenuItem(MenuMarkerToCoda, "Menu.Insert.Marker.ToCoda.ToDoubleCoda", OnMarkerToCoda, "ToDoubleCoda");
+        MenuMarkerSectionMark = AddMenuItem(MenuInsert, "Menu.Insert.Marker.SectionMark");
+        MenuMarkerSectionMarkNone = AddMenuItem(MenuMarkerSectionMark, "Menu.Insert.Marker.SectionMark.None", OnMarkerSectionMark, "None");
+        MenuMarkerSectionMarkSegno = AddMenuItem(MenuMarkerSectionMark, "Menu.Insert.Marker.SectionMark.Segno", OnMarkerSectionMark, "Segno");
+        MenuMarkerSectionMarkCoda = AddMenuItem(MenuMarkerSectionMark, "Menu.Insert.Marker.SectionMark.Coda", OnMarkerSectionMark, "Coda");
+        MenuMarkerSectionMarkDoubleSegno = AddMenuItem(MenuMarkerSectionMark, "Menu.Insert.Marker.SectionMark.DoubleSegno", OnMarkerSectionMark, "DoubleSegno");
+        MenuMarkerSectionMarkDoubleCoda = AddMenuItem(MenuMarkerSectionMark, "Menu.Insert.Marker.SectionMark.DoubleCoda", OnMarkerSectionMark, "DoubleCoda");
+        MenuInsertChordSymbol = AddMenuItem(MenuInsert, "Menu.Insert.ChordSymbol", OnEditBeatChordSymbol);
 
-        MenuNote = AddMenuItem(menu);
-        MenuEditDuration = AddMenuItem(MenuNote);
-        MenuDurWhole = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDurHalf = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDurQuarter = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDurEighth = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDurSixteenth = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDur32nd = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDur64th = AddMenuItem(MenuEditDuration, OnDurationSelect);
-        MenuDurShorter = AddMenuItem(MenuEditDuration, OnDurationShorter);
-        MenuDurLonger = AddMenuItem(MenuEditDuration, OnDurationLonger);
-        MenuTriplet = AddMenuItem(MenuNote, OnToggleTriplet);
-        MenuQuintuplet = AddMenuItem(MenuNote, OnToggleQuintuplet);
-        MenuSextuplet = AddMenuItem(MenuNote, OnToggleSextuplet);
-        MenuSeptuplet = AddMenuItem(MenuNote, OnToggleSeptuplet);
-        MenuDots = AddMenuItem(MenuNote, OnToggleDots);
-        MenuDoubleDot = AddMenuItem(MenuNote, OnToggleDoubleDot);
-        MenuEffectLeftFinger = AddMenuItem(MenuNote);
-        MenuLeftFinger1 = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFinger2 = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFinger3 = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFinger4 = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFinger5 = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFingerClear = AddMenuItem(MenuEffectLeftFinger, OnSetLeftFinger);
-        MenuLeftFingerClearAll = AddMenuItem(MenuEffectLeftFinger, OnClearAllLeftFingers);
-        MenuEffectRightFinger = AddMenuItem(MenuNote);
-        MenuRightFingerP = AddMenuItem(MenuEffectRightFinger, OnSetRightFinger);
-        MenuRightFingerI = AddMenuItem(MenuEffectRightFinger, OnSetRightFinger);
-        MenuRightFingerM = AddMenuItem(MenuEffectRightFinger, OnSetRightFinger);
-        MenuRightFingerA = AddMenuItem(MenuEffectRightFinger, OnSetRightFinger);
-        MenuRightFingerClear = AddMenuItem(MenuEffectRightFinger, OnSetRightFinger);
-        MenuRightFingerClearAll = AddMenuItem(MenuEffectRightFinger, OnClearAllRightFingers);
+        MenuNote = AddMenuItem(menu, "Menu.Note");
+        MenuEditDuration = AddMenuItem(MenuNote, "Menu.Note.Duration");
+        MenuDurWhole = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Whole", OnDurationSelect, "Whole");
+        MenuDurHalf = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Half", OnDurationSelect, "Half");
+        MenuDurQuarter = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Quarter", OnDurationSelect, "Quarter");
+        MenuDurEighth = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Eighth", OnDurationSelect, "Eighth");
+        MenuDurSixteenth = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Sixteenth", OnDurationSelect, "Sixteenth");
+        MenuDur32nd = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.ThirtySecond", OnDurationSelect, "ThirtySecond");
+        MenuDur64th = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.SixtyFourth", OnDurationSelect, "SixtyFourth");
+        MenuDurShorter = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Shorter", OnDurationShorter);
+        MenuDurLonger = AddMenuItem(MenuEditDuration, "Menu.Note.Duration.Longer", OnDurationLonger);
+        MenuTriplet = AddMenuItem(MenuNote, "Menu.Note.Duration.Triplet", OnToggleTriplet);
+        MenuQuintuplet = AddMenuItem(MenuNote, "Menu.Note.Duration.Quintuplet", OnToggleQuintuplet);
+        MenuSextuplet = AddMenuItem(MenuNote, "Menu.Note.Duration.Sextuplet", OnToggleSextuplet);
+        MenuSeptuplet = AddMenuItem(MenuNote, "Menu.Note.Duration.Septuplet", OnToggleSeptuplet);
+        MenuDots = AddMenuItem(MenuNote, "Menu.Note.Duration.Dots", OnToggleDots);
+        MenuDoubleDot = AddMenuItem(MenuNote, "Menu.Note.Duration.DoubleDot", OnToggleDoubleDot);
+        MenuEffectLeftFinger = AddMenuItem(MenuNote, "Menu.Note.LeftFinger");
+        MenuLeftFinger1 = AddMenuItem(MenuEffectLeftFinger, null, OnSetLeftFinger, "1", "1");
+        MenuLeftFinger2 = AddMenuItem(MenuEffectLeftFinger, null, OnSetLeftFinger, "2", "2");
+        MenuLeftFinger3 = AddMenuItem(MenuEffectLeftFinger, null, OnSetLeftFinger, "3", "3");
+        MenuLeftFinger4 = AddMenuItem(MenuEffectLeftFinger, null, OnSetLeftFinger, "4", "4");
+        MenuLeftFinger5 = AddMenuItem(MenuEffectLeftFinger, null, OnSetLeftFinger, "5", "T");
+        MenuLeftFingerClear = AddMenuItem(MenuEffectLeftFinger, "Menu.Note.LeftFinger.Clear", OnSetLeftFinger, "0");
+        MenuLeftFingerClearAll = AddMenuItem(MenuEffectLeftFinger, "Menu.Note.LeftFinger.ClearAll", OnClearAllLeftFingers);
+        MenuEffectRightFinger = AddMenuItem(MenuNote, "Menu.Note.RightFinger");
+        MenuRightFingerP = AddMenuItem(MenuEffectRightFinger, null, OnSetRightFinger, "Thumb", "p");
+        MenuRightFingerI = AddMenuItem(MenuEffectRightFinger, null, OnSetRightFinger, "Index", "i");
+        MenuRightFingerM = AddMenuItem(MenuEffectRightFinger, null, OnSetRightFinger, "Middle", "m");
+        MenuRightFingerA = AddMenuItem(MenuEffectRightFinger, null, OnSetRightFinger, "Annular", "a");
+        MenuRightFingerClear = AddMenuItem(MenuEffectRightFinger, "Menu.Note.RightFinger.Clear", OnSetRightFinger, "None");
+        MenuRightFingerClearAll = AddMenuItem(MenuEffectRightFinger, "Menu.Note.RightFinger.ClearAll", OnClearAllRightFingers);
 
-        MenuEffect = AddMenuItem(menu);
-        MenuEffectTie = AddMenuItem(MenuEffect, OnToggleTie);
-        MenuEffectHammerPull = AddMenuItem(MenuEffect, OnToggleHammerPull);
-        MenuEffectSlur = AddMenuItem(MenuEffect, OnToggleSlur);
-        MenuEffectAccent = AddMenuItem(MenuEffect, OnToggleAccent);
-        MenuEffectStaccato = AddMenuItem(MenuEffect, OnToggleStaccato);
-        MenuEffectNaturalHarmonic = AddMenuItem(MenuEffect, OnNaturalHarmonic);
-        MenuEffectArtificialHarmonic = AddMenuItem(MenuEffect, OnArtificialHarmonic);
-        MenuEffectTapHarmonic = AddMenuItem(MenuEffect, OnTapHarmonic);
-        MenuEffectTap = AddMenuItem(MenuEffect);
-        MenuEffectTapNone = AddMenuItem(MenuEffectTap, OnSetTapNone);
-        MenuEffectTapRightHand = AddMenuItem(MenuEffectTap, OnSetTapRightHand);
-        MenuEffectTapLeftHand = AddMenuItem(MenuEffectTap, OnSetTapLeftHand);
-        MenuEffectDead = AddMenuItem(MenuEffect, OnToggleDead);
-        MenuEffectGhost = AddMenuItem(MenuEffect, OnToggleGhost);
-        MenuEffectVibrato = AddMenuItem(MenuEffect, OnToggleVibrato);
-        MenuEffectSlideGroup = AddMenuItem(MenuEffect);
-        MenuEffectSlideNone = AddMenuItem(MenuEffectSlideGroup, OnSetSlideNone);
-        MenuEffectSlideShift = AddMenuItem(MenuEffectSlideGroup, OnToggleSlide);
-        MenuEffectSlideLegato = AddMenuItem(MenuEffectSlideGroup, OnToggleLegatoSlide);
-        MenuEffectSlideIn = AddMenuItem(MenuEffect);
-        MenuEffectSlideInNone = AddMenuItem(MenuEffectSlideIn, OnSetSlideInNone);
-        MenuEffectSlideInFromBelow = AddMenuItem(MenuEffectSlideIn, OnSetSlideInFromBelow);
-        MenuEffectSlideInFromAbove = AddMenuItem(MenuEffectSlideIn, OnSetSlideInFromAbove);
-        MenuEffectSlideOut = AddMenuItem(MenuEffect);
-        MenuEffectSlideOutNone = AddMenuItem(MenuEffectSlideOut, OnSetSlideOutNone);
-        MenuEffectSlideOutDownwards = AddMenuItem(MenuEffectSlideOut, OnSetSlideOutDownwards);
-        MenuEffectSlideOutUpwards = AddMenuItem(MenuEffectSlideOut, OnSetSlideOutUpwards);
-        MenuEffectTrill = AddMenuItem(MenuEffect, OnTrill);
-        MenuEffectBend = AddMenuItem(MenuEffect);
-        MenuEffectGrace = AddMenuItem(MenuEffect, OnGraceNote);
-        MenuEffectStroke = AddMenuItem(MenuEffect);
-        MenuEffectStrokeNone = AddMenuItem(MenuEffectStroke, OnSetStrokeNone);
-        MenuEffectStrokeDown = AddMenuItem(MenuEffectStroke, OnToggleStrokeDown);
-        MenuEffectStrokeUp = AddMenuItem(MenuEffectStroke, OnToggleStrokeUp);
-        MenuEffectArpeggio = AddMenuItem(MenuEffect);
-        MenuEffectArpeggioNone = AddMenuItem(MenuEffectArpeggio, OnSetArpeggioNone);
-        MenuEffectArpeggioDown = AddMenuItem(MenuEffectArpeggio, OnToggleArpeggioDown);
-        MenuEffectArpeggioUp = AddMenuItem(MenuEffectArpeggio, OnToggleArpeggioUp);
-        MenuEffectCutting = AddMenuItem(MenuEffect);
-        MenuEffectCuttingNone = AddMenuItem(MenuEffectCutting, OnSetCuttingNone);
-        MenuEffectCuttingDown = AddMenuItem(MenuEffectCutting, OnToggleCuttingDown);
-        MenuEffectCuttingUp = AddMenuItem(MenuEffectCutting, OnToggleCuttingUp);
-        MenuEffectStem = AddMenuItem(MenuEffect);
-        MenuEffectStemAuto = AddMenuItem(MenuEffectStem, OnSetStemAuto);
-        MenuEffectStemUp = AddMenuItem(MenuEffectStem, OnSetStemUp);
-        MenuEffectStemDown = AddMenuItem(MenuEffectStem, OnSetStemDown);
-        MenuEffectLetRing = AddMenuItem(MenuEffect);
-        MenuEffectLetRingNone = AddMenuItem(MenuEffectLetRing, OnSetLetRingNone);
-        MenuEffectLetRingWithinMeasure = AddMenuItem(MenuEffectLetRing, OnSetLetRingWithinMeasure);
-        MenuEffectLetRingAcrossMeasures = AddMenuItem(MenuEffectLetRing, OnSetLetRingAcrossMeasures);
-        MenuEffectPalmMute = AddMenuItem(MenuEffect, OnTogglePalmMute);
-        MenuEffectFermata = AddMenuItem(MenuEffect);
-        MenuEffectFermataNone = AddMenuItem(MenuEffectFermata, OnSetFermataNone);
-        MenuEffectFermataNormal = AddMenuItem(MenuEffectFermata, OnSetFermataNormal);
-        MenuEffectFermataShort = AddMenuItem(MenuEffectFermata, OnSetFermataShort);
-        MenuEffectFermataLong = AddMenuItem(MenuEffectFermata, OnSetFermataLong);
-        MenuEffectFermataVeryLong = AddMenuItem(MenuEffectFermata, OnSetFermataVeryLong);
-        MenuEffectGolpe = AddMenuItem(MenuEffect);
-        MenuEffectGolpeFinger = AddMenuItem(MenuEffectGolpe, OnGolpeFinger);
-        MenuEffectGolpeThumb = AddMenuItem(MenuEffectGolpe, OnGolpeThumb);
-        MenuEffectCejilla = AddMenuItem(MenuEffect, OnEditBeatCejilla);
-        MenuEffectCrescendo = AddMenuItem(MenuEffect, OnSetCrescendo);
-        MenuEffectDecrescendo = AddMenuItem(MenuEffect, OnSetDecrescendo);
+        MenuEffect = AddMenuItem(menu, "Menu.Effect");
+        MenuEffectTie = AddMenuItem(MenuEffect, "Menu.Effect.Tie", OnToggleTie);
+        MenuEffectHammerPull = AddMenuItem(MenuEffect, "Menu.Effect.HammerPull", OnToggleHammerPull);
+        MenuEffectSlur = AddMenuItem(MenuEffect, "Menu.Effect.Slur", OnToggleSlur);
+        MenuEffectAccent = AddMenuItem(MenuEffect, "Menu.Effect.Accent", OnToggleAccent);
+        MenuEffectStaccato = AddMenuItem(MenuEffect, "Menu.Effect.Staccato", OnToggleStaccato);
+        MenuEffectNaturalHarmonic = AddMenuItem(MenuEffect, "Menu.Effect.NaturalHarmonic", OnNaturalHarmonic);
+        MenuEffectArtificialHarmonic = AddMenuItem(MenuEffect, "Menu.Effect.ArtificialHarmonic", OnArtificialHarmonic);
+        MenuEffectTapHarmonic = AddMenuItem(MenuEffect, "Menu.Effect.TapHarmonic", OnTapHarmonic);
+        MenuEffectTap = AddMenuItem(MenuEffect, "Menu.Effect.Tap");
+        MenuEffectTapNone = AddMenuItem(MenuEffectTap, "Menu.Effect.Sub.None", OnSetTapNone);
+        MenuEffectTapRightHand = AddMenuItem(MenuEffectTap, "Menu.Effect.Tap.RightHand", OnSetTapRightHand);
+        MenuEffectTapLeftHand = AddMenuItem(MenuEffectTap, "Menu.Effect.Tap.LeftHand", OnSetTapLeftHand);
+        MenuEffectDead = AddMenuItem(MenuEffect, "Menu.Effect.Dead", OnToggleDead);
+        MenuEffectGhost = AddMenuItem(MenuEffect, "Menu.Effect.Ghost", OnToggleGhost);
+        MenuEffectVibrato = AddMenuItem(MenuEffect, "Menu.Effect.Vibrato", OnToggleVibrato);
+        MenuEffectSlideGroup = AddMenuItem(MenuEffect, "Menu.Effect.Slide");
+        MenuEffectSlideNone = AddMenuItem(MenuEffectSlideGroup, "Menu.Effect.Sub.None", OnSetSlideNone);
+        MenuEffectSlideShift = AddMenuItem(MenuEffectSlideGroup, "Menu.Effect.SlideShift", OnToggleSlide);
+        MenuEffectSlideLegato = AddMenuItem(MenuEffectSlideGroup, "Menu.Effect.SlideLegato", OnToggleLegatoSlide);
+        MenuEffectSlideIn = AddMenuItem(MenuEffect, "Menu.Effect.SlideIn");
+        MenuEffectSlideInNone = AddMenuItem(MenuEffectSlideIn, "Menu.Effect.Sub.None", OnSetSlideInNone);
+        MenuEffectSlideInFromBelow = AddMenuItem(MenuEffectSlideIn, "Menu.Effect.SlideIn.FromBelow", OnSetSlideInFromBelow);
+        MenuEffectSlideInFromAbove = AddMenuItem(MenuEffectSlideIn, "Menu.Effect.SlideIn.FromAbove", OnSetSlideInFromAbove);
+        MenuEffectSlideOut = AddMenuItem(MenuEffect, "Menu.Effect.SlideOut");
+        MenuEffectSlideOutNone = AddMenuItem(MenuEffectSlideOut, "Menu.Effect.Sub.None", OnSetSlideOutNone);
+        MenuEffectSlideOutDownwards = AddMenuItem(MenuEffectSlideOut, "Menu.Effect.SlideOut.Downwards", OnSetSlideOutDownwards);
+        MenuEffectSlideOutUpwards = AddMenuItem(MenuEffectSlideOut, "Menu.Effect.SlideOut.Upwards", OnSetSlideOutUpwards);
+        MenuEffectTrill = AddMenuItem(MenuEffect, "Menu.Effect.Trill", OnTrill);
+        MenuEffectBend = AddMenuItem(MenuEffect, "Menu.Effect.Bend");
+        MenuEffectGrace = AddMenuItem(MenuEffect, "Menu.Effect.Grace", OnGraceNote);
+        MenuEffectStroke = AddMenuItem(MenuEffect, "Menu.Effect.Stroke");
+        MenuEffectStrokeNone = AddMenuItem(MenuEffectStroke, "Menu.Effect.Sub.None", OnSetStrokeNone);
+        MenuEffectStrokeDown = AddMenuItem(MenuEffectStroke, "Menu.Effect.Sub.Down", OnToggleStrokeDown);
+        MenuEffectStrokeUp = AddMenuItem(MenuEffectStroke, "Menu.Effect.Sub.Up", OnToggleStrokeUp);
+        MenuEffectArpeggio = AddMenuItem(MenuEffect, "Menu.Effect.Arpeggio");
+        MenuEffectArpeggioNone = AddMenuItem(MenuEffectArpeggio, "Menu.Effect.Sub.None", OnSetArpeggioNone);
+        MenuEffectArpeggioDown = AddMenuItem(MenuEffectArpeggio, "Menu.Effect.Sub.Down", OnToggleArpeggioDown);
+        MenuEffectArpeggioUp = AddMenuItem(MenuEffectArpeggio, "Menu.Effect.Sub.Up", OnToggleArpeggioUp);
+        MenuEffectCutting = AddMenuItem(MenuEffect, "Menu.Effect.Cutting");
+        MenuEffectCuttingNone = AddMenuItem(MenuEffectCutting, "Menu.Effect.Sub.None", OnSetCuttingNone);
+        MenuEffectCuttingDown = AddMenuItem(MenuEffectCutting, "Menu.Effect.Sub.Down", OnToggleCuttingDown);
+        MenuEffectCuttingUp = AddMenuItem(MenuEffectCutting, "Menu.Effect.Sub.Up", OnToggleCuttingUp);
+        MenuEffectStem = AddMenuItem(MenuEffect, "Menu.Effect.StemDirection");
+        MenuEffectStemAuto = AddMenuItem(MenuEffectStem, "Menu.Effect.StemAuto", OnSetStemAuto);
+        MenuEffectStemUp = AddMenuItem(MenuEffectStem, "Menu.Effect.StemUp", OnSetStemUp);
+        MenuEffectStemDown = AddMenuItem(MenuEffectStem, "Menu.Effect.StemDown", OnSetStemDown);
+        MenuEffectLetRing = AddMenuItem(MenuEffect, "Menu.Effect.LetRing");
+        MenuEffectLetRingNone = AddMenuItem(MenuEffectLetRing, "Menu.Effect.LetRing.None", OnSetLetRingNone);
+        MenuEffectLetRingWithinMeasure = AddMenuItem(MenuEffectLetRing, "Menu.Effect.LetRing.WithinMeasure", OnSetLetRingWithinMeasure);
+        MenuEffectLetRingAcrossMeasures = AddMenuItem(MenuEffectLetRing, "Menu.Effect.LetRing.AcrossMeasures", OnSetLetRingAcrossMeasures);
+        MenuEffectPalmMute = AddMenuItem(MenuEffect, "Menu.Effect.PalmMute", OnTogglePalmMute);
+        MenuEffectFermata = AddMenuItem(MenuEffect, "Menu.Effect.Fermata");
+        MenuEffectFermataNone = AddMenuItem(MenuEffectFermata, "Menu.Effect.Fermata.None", OnSetFermataNone);
+        MenuEffectFermataNormal = AddMenuItem(MenuEffectFermata, "Menu.Effect.Fermata.Normal", OnSetFermataNormal);
+        MenuEffectFermataShort = AddMenuItem(MenuEffectFermata, "Menu.Effect.Fermata.Short", OnSetFermataShort);
+        MenuEffectFermataLong = AddMenuItem(MenuEffectFermata, "Menu.Effect.Fermata.Long", OnSetFermataLong);
+        MenuEffectFermataVeryLong = AddMenuItem(MenuEffectFermata, "Menu.Effect.Fermata.VeryLong", OnSetFermataVeryLong);
+        MenuEffectGolpe = AddMenuItem(MenuEffect, "Menu.Effect.Golpe");
+        MenuEffectGolpeFinger = AddMenuItem(MenuEffectGolpe, "Menu.Effect.GolpeFinger", OnGolpeFinger);
+        MenuEffectGolpeThumb = AddMenuItem(MenuEffectGolpe, "Menu.Effect.GolpeThumb", OnGolpeThumb);
+        MenuEffectCejilla = AddMenuItem(MenuEffect, "Menu.Effect.Cejilla", OnEditBeatCejilla);
+        MenuEffectCrescendo = AddMenuItem(MenuEffect, "Menu.Effect.Crescendo", OnSetCrescendo);
+        MenuEffectDecrescendo = AddMenuItem(MenuEffect, "Menu.Effect.Decrescendo", OnSetDecrescendo);
 
-        var playbackMenu = AddMenuItem(menu);
-        MenuPlaybackToggle = AddMenuItem(playbackMenu, OnPlaybackToggle);
-        var soundFontMenu = AddMenuItem(playbackMenu);
-        MenuSoundFontFluidR3 = AddMenuItem(soundFontMenu, OnSelectSoundFont);
-        MenuSoundFontJN = AddMenuItem(soundFontMenu, OnSelectSoundFont);
-        MenuPlaybackVelocity = AddMenuItem(playbackMenu, OnOpenVelocitySettings);
+        var playbackMenu = AddMenuItem(menu, "Menu.Playback");
+        MenuPlaybackToggle = AddMenuItem(playbackMenu, "Menu.Playback.Toggle", OnPlaybackToggle);
+        var soundFontMenu = AddMenuItem(playbackMenu, "Menu.Playback.SoundFont");
+        MenuSoundFontFluidR3 = AddMenuItem(soundFontMenu, "Menu.Playback.SoundFont.FluidR3", OnSelectSoundFont, "FluidR3");
+        MenuSoundFontJN = AddMenuItem(soundFontMenu, "Menu.Playback.SoundFont.JN", OnSelectSoundFont, "JN");
+        MenuPlaybackVelocity = AddMenuItem(playbackMenu, "Menu.Playback.Velocity", OnOpenVelocitySettings);
 
-        var helpMenu = AddMenuItem(menu);
-        MenuHelpReadMe = AddMenuItem(helpMenu, OnHelpReadMe);
-        MenuHelpAbout = AddMenuItem(helpMenu, OnHelpAbout);
-        MenuHelpOpenAppDataFolder = AddMenuItem(helpMenu, OnHelpOpenAppDataFolder);
+        var helpMenu = AddMenuItem(menu, "Menu.Help");
+        MenuHelpReadMe = AddMenuItem(helpMenu, "Menu.Help.ReadMe", OnHelpReadMe);
+        MenuHelpAbout = AddMenuItem(helpMenu, "Menu.Help.About", OnHelpAbout);
+        MenuHelpOpenAppDataFolder = AddMenuItem(helpMenu, "Menu.Help.OpenAppDataFolder", OnHelpOpenAppDataFolder);
 
         // メインツールバー
         var toolbar = new WrapPanel();
         DockPanel.SetDock(toolbar, Dock.Top);
         root.Children.Add(toolbar);
 
-        EffectToolbarToggleButton = AddToolbarButton(toolbar, OnToggleEffectToolbarPosition);
-        EffectToolbarToggleIcon = new TextBlock();
+        EffectToolbarToggleButton = AddToolbarButton(toolbar, "Toolbar.Position.ToggleHint", OnToggleEffectToolbarPosition);
+        EffectToolbarToggleIcon = new TextBlock { FontFamily = new FontFamily("Segoe MDL2 Assets") };
         EffectToolbarToggleButton.Content = EffectToolbarToggleIcon;
 
-        AddToolbarButton(toolbar, OnFileNew);
-        AddToolbarButton(toolbar, OnFileOpen);
-        AddToolbarButton(toolbar, OnFileSave);
-        ToolbarFileCloseButton = AddToolbarButton(toolbar, OnFileClose);
-        AddToolbarButton(toolbar, OnEditUndo);
-        AddToolbarButton(toolbar, OnEditRedo);
-        AddToolbarButton(toolbar, OnEditCut);
-        AddToolbarButton(toolbar, OnEditCopy);
-        AddToolbarButton(toolbar, OnEditPaste);
+        AddToolbarButton(toolbar, "Menu.File.New", OnFileNew);
+        AddToolbarButton(toolbar, "Menu.File.Open", OnFileOpen);
+        AddToolbarButton(toolbar, "Menu.File.Save", OnFileSave);
+        ToolbarFileCloseButton = AddToolbarButton(toolbar, "Menu.File.Close", OnFileClose);
+        AddToolbarButton(toolbar, "Menu.Edit.Undo", OnEditUndo);
+        AddToolbarButton(toolbar, "Menu.Edit.Redo", OnEditRedo);
+        AddToolbarButton(toolbar, "Menu.Edit.Cut", OnEditCut);
+        AddToolbarButton(toolbar, "Menu.Edit.Copy", OnEditCopy);
+        AddToolbarButton(toolbar, "Menu.Edit.Paste", OnEditPaste);
 
-        ToolbarVoiceAllButton = AddToolbarButton(toolbar, OnVoiceSelectAll);
-        ToolbarVoiceAllBorder = new Border();
+        ToolbarVoiceAllButton = AddToolbarButton(toolbar, "Voice.All", OnVoiceSelectAll);
+        ToolbarVoiceAllBorder = MakeVoiceButtonBorder("Voice.All", RenderConstants.OverlayVoiceColorAll);
         ToolbarVoiceAllButton.Content = ToolbarVoiceAllBorder;
-        ToolbarVoiceBassButton = AddToolbarButton(toolbar, OnVoiceSelect);
-        ToolbarVoiceBassBorder = new Border();
+        ToolbarVoiceBassButton = AddToolbarButton(toolbar, "Voice.Bass", OnVoiceSelect, "Bass");
+        ToolbarVoiceBassBorder = MakeVoiceButtonBorder("Voice.Bass", RenderConstants.OverlayVoiceColorBass);
         ToolbarVoiceBassButton.Content = ToolbarVoiceBassBorder;
-        ToolbarVoiceMelodyButton = AddToolbarButton(toolbar, OnVoiceSelect);
-        ToolbarVoiceMelodyBorder = new Border();
+        ToolbarVoiceMelodyButton = AddToolbarButton(toolbar, "Voice.Melody", OnVoiceSelect, "Melody");
+        ToolbarVoiceMelodyBorder = MakeVoiceButtonBorder("Voice.Melody", RenderConstants.OverlayVoiceColorMelody);
         ToolbarVoiceMelodyButton.Content = ToolbarVoiceMelodyBorder;
-        ToolbarVoiceOtherButton = AddToolbarButton(toolbar, OnVoiceSelect);
-        ToolbarVoiceOtherBorder = new Border();
+        ToolbarVoiceOtherButton = AddToolbarButton(toolbar, "Voice.Other", OnVoiceSelect, "Other");
+        ToolbarVoiceOtherBorder = MakeVoiceButtonBorder("Voice.Other", RenderConstants.OverlayVoiceColorOther);
         ToolbarVoiceOtherButton.Content = ToolbarVoiceOtherBorder;
 
-        AddToolbarButton(toolbar, OnPlaybackToggle);
-        AddToolbarButton(toolbar, OnZoomOut);
-        AddToolbarButton(toolbar, OnFitWindowWidth);
-        AddToolbarButton(toolbar, OnFitPage);
-        AddToolbarButton(toolbar, OnZoomIn);
-        AddToolbarButton(toolbar, OnPrevPage);
-        AddToolbarButton(toolbar, OnNextPage);
-        LyricModeToggleButton = AddToolbarButton(toolbar, OnToggleLyricMode);
+        AddToolbarButton(toolbar, "Menu.Playback.Toggle", OnPlaybackToggle);
+        AddToolbarButton(toolbar, "Menu.View.Zoom.Out", OnZoomOut);
+        AddToolbarButton(toolbar, "Menu.View.Zoom.FitWindowWidth", OnFitWindowWidth);
+        AddToolbarButton(toolbar, "Menu.View.Zoom.FitPage", OnFitPage);
+        AddToolbarButton(toolbar, "Menu.View.Zoom.In", OnZoomIn);
+        AddToolbarButton(toolbar, "Menu.View.PrevPage", OnPrevPage);
+        AddToolbarButton(toolbar, "Menu.View.NextPage", OnNextPage);
+        LyricModeToggleButton = AddToolbarButton(toolbar, "Menu.File.LyricMode", OnToggleLyricMode);
 
         // ステータスバー
         var statusBar = new WrapPanel();
@@ -711,97 +721,101 @@ public partial class MainWindow : FluentWindow
 
         // ドキュメント領域
         DocumentArea = new Grid();
-        DocumentArea.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        DocumentArea.RowDefinitions.Add(new RowDefinition());
+        DocumentArea.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        DocumentArea.ColumnDefinitions.Add(new ColumnDefinition());
+        DocumentArea.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         root.Children.Add(DocumentArea);
 
-        var effectPanel = new WrapPanel();
+        // A side toolbar: the sections stack down, and so do their buttons.
+        var effectPanel = new WrapPanel { Orientation = Orientation.Vertical };
         EffectToolbarScroll = new ScrollViewer { Content = effectPanel };
-        Grid.SetRow(EffectToolbarScroll, 0);
         DocumentArea.Children.Add(EffectToolbarScroll);
 
-        ToolbarSectionDuration = new WrapPanel();
+        ToolbarSectionDuration = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionDuration);
-        for (int i = 0; i < 7; i++)
+        foreach (var duration in Enum.GetValues<DurationBase>())
         {
-            AddToolbarButton(ToolbarSectionDuration, OnDurationSelect);
+            AddToolbarButton(ToolbarSectionDuration, $"Menu.Note.Duration.{duration}", OnDurationSelect, duration.ToString());
         }
-        ToolbarTupletButton = AddToolbarButton(ToolbarSectionDuration, OnToolbarTupletClick);
-        AddToolbarButton(ToolbarSectionDuration, OnToggleDots);
-        AddToolbarButton(ToolbarSectionDuration, OnToggleDoubleDot);
+        ToolbarTupletButton = AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.Triplet", OnToolbarTupletClick);
+        AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.Dots", OnToggleDots);
+        AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.DoubleDot", OnToggleDoubleDot);
 
-        ToolbarSectionConnect = new WrapPanel();
+        ToolbarSectionConnect = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionConnect);
-        AddToolbarButton(ToolbarSectionConnect, OnToggleTie);
-        AddToolbarButton(ToolbarSectionConnect, OnToggleSlur);
-        AddToolbarButton(ToolbarSectionConnect, OnToggleHammerPull);
-        AddToolbarButton(ToolbarSectionConnect, OnSlideToolbarClick);
-        AddToolbarButton(ToolbarSectionConnect, OnCycleTap);
-        AddToolbarButton(ToolbarSectionConnect, OnBendToolbarClick);
-        AddToolbarButton(ToolbarSectionConnect, OnGraceNote);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Tie", OnToggleTie);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Slur", OnToggleSlur);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.HammerPull", OnToggleHammerPull);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Slide", OnSlideToolbarClick);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Tap", OnCycleTap);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Bend", OnBendToolbarClick);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Grace", OnGraceNote);
 
-        ToolbarSectionNoteEffect = new WrapPanel();
+        ToolbarSectionNoteEffect = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionNoteEffect);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnToggleAccent);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnToggleStaccato);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnNaturalHarmonic);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnArtificialHarmonic);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnTapHarmonic);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnToggleVibrato);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnToggleGhost);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnToggleDead);
-        AddToolbarButton(ToolbarSectionNoteEffect, OnTrill);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Accent", OnToggleAccent);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Staccato", OnToggleStaccato);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.NaturalHarmonic", OnNaturalHarmonic);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.ArtificialHarmonic", OnArtificialHarmonic);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.TapHarmonic", OnTapHarmonic);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Vibrato", OnToggleVibrato);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Ghost", OnToggleGhost);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Dead", OnToggleDead);
+        AddToolbarButton(ToolbarSectionNoteEffect, "Menu.Effect.Trill", OnTrill);
 
-        ToolbarSectionBeatEffect = new WrapPanel();
+        ToolbarSectionBeatEffect = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionBeatEffect);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnTogglePalmMute);
-        ToolbarLetRingButton = AddToolbarButton(ToolbarSectionBeatEffect, OnToolbarLetRingClick);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnEditBeatCejilla);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleStrokeDown);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleStrokeUp);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleArpeggioDown);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleArpeggioUp);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleCuttingDown);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnToggleCuttingUp);
-        ToolbarCrescendoButton = AddToolbarButton(ToolbarSectionBeatEffect, OnSetCrescendo);
-        ToolbarDecrescendoButton = AddToolbarButton(ToolbarSectionBeatEffect, OnSetDecrescendo);
-        ToolbarDynamicsButton = AddToolbarButton(ToolbarSectionBeatEffect, OnToolbarDynamicsClick);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.PalmMute", OnTogglePalmMute);
+        ToolbarLetRingButton = AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.LetRing", OnToolbarLetRingClick);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.Cejilla", OnEditBeatCejilla);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.StrokeDown", OnToggleStrokeDown);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.StrokeUp", OnToggleStrokeUp);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.ArpeggioDown", OnToggleArpeggioDown);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.ArpeggioUp", OnToggleArpeggioUp);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.CuttingDown", OnToggleCuttingDown);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.CuttingUp", OnToggleCuttingUp);
+        ToolbarCrescendoButton = AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.Crescendo", OnSetCrescendo);
+        ToolbarDecrescendoButton = AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.Decrescendo", OnSetDecrescendo);
+        ToolbarDynamicsButton = AddToolbarButton(ToolbarSectionBeatEffect, "Toolbar.Dynamics.Tooltip", OnToolbarDynamicsClick);
         ToolbarDynamicsGlyph = new TextBlock();
         ToolbarDynamicsButton.Content = ToolbarDynamicsGlyph;
-        ToolbarFermataButton = AddToolbarButton(ToolbarSectionBeatEffect, OnToolbarFermataClick);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnGolpeFinger);
-        AddToolbarButton(ToolbarSectionBeatEffect, OnGolpeThumb);
+        ToolbarFermataButton = AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.Fermata", OnToolbarFermataClick);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.GolpeFinger", OnGolpeFinger);
+        AddToolbarButton(ToolbarSectionBeatEffect, "Menu.Effect.GolpeThumb", OnGolpeThumb);
 
-        ToolbarSectionStem = new WrapPanel();
+        ToolbarSectionStem = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionStem);
-        StemUpButton = AddToolbarButton(ToolbarSectionStem, OnSetStemUp);
-        StemDownButton = AddToolbarButton(ToolbarSectionStem, OnSetStemDown);
+        StemUpButton = AddToolbarButton(ToolbarSectionStem, "Cmd.StemDirection.Up", OnSetStemUp);
+        StemDownButton = AddToolbarButton(ToolbarSectionStem, "Cmd.StemDirection.Down", OnSetStemDown);
 
-        var markerSection = new WrapPanel();
+        var markerSection = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(markerSection);
-        AddToolbarButton(markerSection, OnMarkerRehearsal);
-        AddToolbarButton(markerSection, OnMarkerSection);
-        AddToolbarButton(markerSection, OnMarkerRepeatStart);
-        AddToolbarButton(markerSection, OnToolbarMarkerRepeatEnd);
-        AddToolbarButton(markerSection, OnToolbarMarkerVolta);
-        AddToolbarButton(markerSection, OnToolbarMarkerJump);
-        AddToolbarButton(markerSection, OnToolbarMarkerToCoda);
-        ToolbarSegnoButton = AddToolbarButton(markerSection, OnToolbarMarkerSectionMark);
-        ChordSymbolToolbarButton = AddToolbarButton(markerSection, OnEditBeatChordSymbol);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.Rehearsal", OnMarkerRehearsal);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.Section", OnMarkerSection);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.RepeatStart", OnMarkerRepeatStart);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.RepeatEnd", OnToolbarMarkerRepeatEnd);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.Volta", OnToolbarMarkerVolta);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.Jump", OnToolbarMarkerJump);
+        AddToolbarButton(markerSection, "Menu.Insert.Marker.ToCoda", OnToolbarMarkerToCoda);
+        ToolbarSegnoButton = AddToolbarButton(markerSection, "Menu.Insert.Marker.SectionMark", OnToolbarMarkerSectionMark);
+        ChordSymbolToolbarButton = AddToolbarButton(markerSection, "Menu.Insert.ChordSymbol", OnEditBeatChordSymbol);
 
-        ToolbarSectionLeftFinger = new WrapPanel();
+        ToolbarSectionLeftFinger = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionLeftFinger);
-        for (int i = 0; i < 6; i++)
-        {
-            AddToolbarButton(ToolbarSectionLeftFinger, OnSetLeftFinger);
-        }
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.1", OnSetLeftFinger, "1", "1");
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.2", OnSetLeftFinger, "2", "2");
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.3", OnSetLeftFinger, "3", "3");
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.4", OnSetLeftFinger, "4", "4");
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.5", OnSetLeftFinger, "5", "T");
+        AddToolbarButton(ToolbarSectionLeftFinger, "Cmd.LeftFinger.Clear", OnSetLeftFinger, "0");
 
-        ToolbarSectionRightFinger = new WrapPanel();
+        ToolbarSectionRightFinger = new WrapPanel { Orientation = Orientation.Vertical };
         effectPanel.Children.Add(ToolbarSectionRightFinger);
-        for (int i = 0; i < 5; i++)
-        {
-            AddToolbarButton(ToolbarSectionRightFinger, OnSetRightFinger);
-        }
+        AddToolbarButton(ToolbarSectionRightFinger, "Cmd.RightFinger.Thumb", OnSetRightFinger, "Thumb", "p");
+        AddToolbarButton(ToolbarSectionRightFinger, "Cmd.RightFinger.Index", OnSetRightFinger, "Index", "i");
+        AddToolbarButton(ToolbarSectionRightFinger, "Cmd.RightFinger.Middle", OnSetRightFinger, "Middle", "m");
+        AddToolbarButton(ToolbarSectionRightFinger, "Cmd.RightFinger.Annular", OnSetRightFinger, "Annular", "a");
+        AddToolbarButton(ToolbarSectionRightFinger, "Cmd.RightFinger.Clear", OnSetRightFinger, "None");
 
         // 楽譜表示
         ScoreHost = new Border();
@@ -810,28 +824,30 @@ public partial class MainWindow : FluentWindow
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             Content = ScoreHost,
         };
-        Grid.SetRow(ScoreScroll, 1);
+        Grid.SetColumn(ScoreScroll, 1);
         DocumentArea.Children.Add(ScoreScroll);
 
         EmptyHint = new TextBlock
         {
+            Text = Strings.Get("Hint.Empty"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        Grid.SetRow(EmptyHint, 1);
+        Grid.SetColumn(EmptyHint, 1);
         DocumentArea.Children.Add(EmptyHint);
 
         Content = root;
     }
 
     /// <summary>
-    /// Creates a menu item, attaches the optional click handler, and appends it to the parent. The
-    /// order of calls in InitializeComponent is the order items appear on screen, so reordering
-    /// calls reorders the menu.
+    /// Creates a menu item with the text of its Strings key and its Tag, attaches the optional
+    /// click handler, and appends it to the parent. Items with no key (numbers, zoom presets) show
+    /// the header given instead. The order of calls in InitializeComponent is the order items
+    /// appear on screen, so reordering calls reorders the menu.
     /// </summary>
-    private static MenuItem AddMenuItem(ItemsControl parent, RoutedEventHandler? click = null)
+    private static MenuItem AddMenuItem(ItemsControl parent, string? key, RoutedEventHandler? click = null, string? tag = null, string? header = null)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Header = key is null ? header : Strings.Get(key), Tag = tag };
         // A null handler marks a submenu parent such as the dynamics, volta or fermata groups.
         // Those items only open their children and take no click of their own.
         if (click != null)
@@ -849,16 +865,30 @@ public partial class MainWindow : FluentWindow
 
     /// <summary>
     /// Unlike AddMenuItem, a handler is required here, since every toolbar button does something
-    /// when clicked. The button is returned so callers can keep it in a field or replace its
-    /// Content.
+    /// when clicked. The key's text, without access-key underscores, is the ToolTip and, unless a
+    /// short label is given, the Content. The button is returned so callers can keep it in a field
+    /// or replace its Content; a replaced Content keeps the ToolTip.
     /// </summary>
-    private static Button AddToolbarButton(Panel parent, RoutedEventHandler click)
+    private static Button AddToolbarButton(Panel parent, string key, RoutedEventHandler click, string? tag = null, string? label = null)
     {
-        var button = new Button();
+        var text = Strings.Get(key).Replace("_", string.Empty);
+        var button = new Button { Content = label ?? text, ToolTip = text, Tag = tag };
         // The handler is attached before the button is added to the panel. The button is therefore
         // never in the tree without a click handler.
         button.Click += click;
         parent.Children.Add(button);
         return button;
     }
+
+    /// <summary>
+    /// A voice button's content: its label inside a border in the voice's colour, which
+    /// UpdateVoiceMenuChecks thickens for the current voice.
+    /// </summary>
+    private static Border MakeVoiceButtonBorder(string key, Color color) => new()
+    {
+        BorderBrush = new SolidColorBrush(color),
+        CornerRadius = RenderConstants.ToolbarVoiceButtonCornerRadius,
+        Padding = RenderConstants.ToolbarVoiceButtonContentPadding,
+        Child = new TextBlock { Text = Strings.Get(key), FontSize = RenderConstants.ToolbarVoiceButtonLabelFontSize },
+    };
 }
