@@ -375,6 +375,9 @@ public partial class MainWindow : FluentWindow
     private WrapPanel ToolbarSectionStem;
     private Button StemUpButton;
     private Button StemDownButton;
+    private Button ToolbarMarkerVoltaButton;
+    private Button ToolbarMarkerJumpButton;
+    private Button ToolbarMarkerToCodaButton;
     private Button ToolbarSegnoButton;
     private Button ChordSymbolToolbarButton;
     /// <summary>
@@ -794,9 +797,9 @@ public partial class MainWindow : FluentWindow
         AddToolbarButton(markerSection, "Menu.Insert.Marker.Section", OnMarkerSection);
         AddToolbarButton(markerSection, "Menu.Insert.Marker.RepeatStart", OnMarkerRepeatStart);
         AddToolbarButton(markerSection, "Menu.Insert.Marker.RepeatEnd", OnToolbarMarkerRepeatEnd);
-        AddToolbarButton(markerSection, "Menu.Insert.Marker.Volta", OnToolbarMarkerVolta);
-        AddToolbarButton(markerSection, "Menu.Insert.Marker.Jump", OnToolbarMarkerJump);
-        AddToolbarButton(markerSection, "Menu.Insert.Marker.ToCoda", OnToolbarMarkerToCoda);
+        ToolbarMarkerVoltaButton = AddToolbarButton(markerSection, "Menu.Insert.Marker.Volta", OnToolbarMarkerVolta);
+        ToolbarMarkerJumpButton = AddToolbarButton(markerSection, "Menu.Insert.Marker.Jump", OnToolbarMarkerJump);
+        ToolbarMarkerToCodaButton = AddToolbarButton(markerSection, "Menu.Insert.Marker.ToCoda", OnToolbarMarkerToCoda);
         ToolbarSegnoButton = AddToolbarButton(markerSection, "Menu.Insert.Marker.SectionMark", OnToolbarMarkerSectionMark);
         ChordSymbolToolbarButton = AddToolbarButton(markerSection, "Menu.Insert.ChordSymbol", OnEditBeatChordSymbol);
 

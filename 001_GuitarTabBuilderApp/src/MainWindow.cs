@@ -188,10 +188,12 @@ namespace GuitarTabBuilder.App
                     _editor!.ToggleCurrentMeasureRepeatStart(); return true;
                 case CommandId.InsertMarkerRepeatEnd:
                     _editor!.ToggleCurrentMeasureRepeatEnd(); return true;
-                case CommandId.InsertMarkerVolta:     OnMarkerVolta(this, e); return true;
-                case CommandId.InsertMarkerJump:      OnMarkerJump(this, e); return true;
-                case CommandId.InsertMarkerToCoda:    OnMarkerToCoda(this, e); return true;
-                case CommandId.InsertMarkerSectionMark: OnMarkerSectionMark(this, e); return true;
+                // These four open the marker toolbar's choice popups: their handlers act on the
+                // clicked item's Tag.
+                case CommandId.InsertMarkerVolta:     OnToolbarMarkerVolta(ToolbarMarkerVoltaButton, e); return true;
+                case CommandId.InsertMarkerJump:      OnToolbarMarkerJump(ToolbarMarkerJumpButton, e); return true;
+                case CommandId.InsertMarkerToCoda:    OnToolbarMarkerToCoda(ToolbarMarkerToCodaButton, e); return true;
+                case CommandId.InsertMarkerSectionMark: OnToolbarMarkerSectionMark(ToolbarSegnoButton, e); return true;
 
                 // ── Note: duration ─────────────────────────────────────────────
                 case CommandId.NoteDurationWhole:     _editor!.SetDuration(DurationBase.Whole); return true;
@@ -225,11 +227,13 @@ namespace GuitarTabBuilder.App
                 case CommandId.NoteLeftFinger3:       _editor!.SetLeftFinger(3); return true;
                 case CommandId.NoteLeftFinger4:       _editor!.SetLeftFinger(4); return true;
                 case CommandId.NoteLeftFinger5:       _editor!.SetLeftFinger(5); return true;
+                case CommandId.NoteLeftFingerClearAll: _editor!.ClearAllLeftFingers(); return true;
                 case CommandId.NoteRightFingerClear:  _editor!.SetRightHandFinger(Fingering.None); return true;
                 case CommandId.NoteRightFingerThumb:  _editor!.SetRightHandFinger(Fingering.Thumb); return true;
                 case CommandId.NoteRightFingerIndex:  _editor!.SetRightHandFinger(Fingering.Index); return true;
                 case CommandId.NoteRightFingerMiddle: _editor!.SetRightHandFinger(Fingering.Middle); return true;
                 case CommandId.NoteRightFingerAnnular:_editor!.SetRightHandFinger(Fingering.Annular); return true;
+                case CommandId.NoteRightFingerClearAll: _editor!.ClearAllRightHandFingers(); return true;
 
                 // ── Effects ─────────────────────────────────────────────────────
                 case CommandId.EffectTie:              _editor!.ToggleTie(); return true;
