@@ -541,6 +541,9 @@ public partial class MainWindow
     private void OnPreviewKeyDownImpl(KeyEventArgs e)
     {
         Diagnostics.Log.Write($"PreviewKeyDown key={e.Key} ({(int)e.Key}) modifiers={Keyboard.Modifiers} originalSource={e.OriginalSource?.GetType().Name} focused={Keyboard.FocusedElement?.GetType().Name ?? "null"}");
+        // With Alt held, and for F10, the real key arrives in SystemKey, as the shortcut dialog
+        // records it.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
         // 歌詞モード入力中は、歌詞モード切替以外のキーは TextBox に任せる
         if (_lyricEditTextBox.IsKeyboardFocusWithin)
         {
@@ -550,7 +553,7 @@ public partial class MainWindow
             // An unassigned binding normalizes to the same value as a key press that normalizes to
             // None, so IsAssigned must be checked first or unrelated keys would toggle lyric mode.
             if (lyricModeBinding.IsAssigned &&
-                lyricModeBinding.Normalize() == new Input.KeyBinding(e.Key, Keyboard.Modifiers).Normalize())
+                lyricModeBinding.Normalize() == new Input.KeyBinding(key, Keyboard.Modifiers).Normalize())
             {
                 OnToggleLyricMode(this, e);
                 e.Handled = true;
@@ -559,7 +562,7 @@ public partial class MainWindow
         }
 
         // 登録済みショートカットを優先
-        var cmd = KeyBindingService.Current.Lookup(e.Key, Keyboard.Modifiers, scopeFilter: null);
+        var cmd = KeyBindingService.Current.Lookup(key, Keyboard.Modifiers, scopeFilter: null);
         if (cmd is not null && TryExecuteCommand(cmd.Value, e))
         {
             e.Handled = true;
