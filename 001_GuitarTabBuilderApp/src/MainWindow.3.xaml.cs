@@ -420,8 +420,14 @@ namespace GuitarTabBuilder.App
                 AppendSeparatorIfNeeded(menu);
                 AddDynamicsContextMenu(menu);
                 AppendSeparatorIfNeeded(menu);
+                AddLeftFingerContextMenu(menu);
+                AddRightFingerContextMenu(menu);
+                AppendSeparatorIfNeeded(menu);
             }
 
+            // Markers act on the measure, so they are offered in both modes.
+            AddMeasureMarkersContextMenu(menu);
+            AppendSeparatorIfNeeded(menu);
             BuildMeasureMenuItems(menu, measureIndex, clickedSlot);
             // The measure section trims its own trailing separators, and this trims again for the
             // whole menu. The empty check below then sees only real items.
