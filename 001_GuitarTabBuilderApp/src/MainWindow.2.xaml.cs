@@ -503,7 +503,7 @@ public partial class MainWindow
 
     private void OnFileExit(object sender, RoutedEventArgs e)
     {
-        if (!ConfirmDiscardIfModified()) return;
+        // OnClosing asks about unsaved changes.
         Close();
     }
 
