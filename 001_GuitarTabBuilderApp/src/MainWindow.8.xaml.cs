@@ -245,9 +245,10 @@ public partial class MainWindow : FluentWindow
         if (e.PropertyName is null or nameof(ScoreDocument.IsLyricEditMode))
         {
             _scoreView.IsLyricEditMode = doc?.IsLyricEditMode ?? false;
-            // Leaving lyric mode keeps what was typed in the box; otherwise the box follows the mode.
+            // Leaving lyric mode keeps what was typed in the box. Otherwise the box follows the
+            // mode once layout has run, since the lyric band changes the layout.
             if (e.PropertyName != null && doc?.IsLyricEditMode == false) HideLyricEditOverlay(saveCurrent: true);
-            else RefreshLyricEditOverlay();
+            else Dispatcher.BeginInvoke(RefreshLyricEditOverlay, DispatcherPriority.Loaded);
         }
         Title = doc is null ? Strings.Get("App.Name") : $"{doc.DisplayName} - {Strings.Get("App.Name")}";
         _scoreView.InvalidateMeasure();
