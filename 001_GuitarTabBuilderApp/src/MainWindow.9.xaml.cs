@@ -29,6 +29,9 @@ namespace GuitarTabBuilder.App;
 /// </summary>
 public partial class MainWindow : FluentWindow
 {
+    // Like the fields XAML generates, these are set in InitializeComponent, which the nullable
+    // analysis of the constructor does not follow.
+#nullable disable
     /// <summary>
     /// Every field below is assigned only in InitializeComponent, which builds the whole layout in
     /// code, with each item's text and Tag, so these fields are the only way to reach the controls
@@ -394,9 +397,10 @@ public partial class MainWindow : FluentWindow
     private ScrollViewer ScoreScroll;
     private Border ScoreHost;
     /// <summary>
-    /// Added after ScoreScroll in the same row, so it is drawn on top of the score area.
+    /// Added after ScoreScroll in the same cell, so it is drawn on top of the score area.
     /// </summary>
     private TextBlock EmptyHint;
+#nullable restore
 
     /// <summary>
     /// 画面レイアウトを構築し、各コントロールにイベントを接続する
@@ -719,7 +723,7 @@ public partial class MainWindow : FluentWindow
         root.Children.Add(statusBar);
         DurationText = new TextBlock();
         statusBar.Children.Add(DurationText);
-        StatusText = new TextBlock();
+        StatusText = new TextBlock { Margin = new Thickness(24, 0, 0, 0) };
         statusBar.Children.Add(StatusText);
 
         // ドキュメント領域
@@ -740,7 +744,7 @@ public partial class MainWindow : FluentWindow
         {
             AddToolbarButton(ToolbarSectionDuration, $"Menu.Note.Duration.{duration}", OnDurationSelect, duration.ToString());
         }
-        ToolbarTupletButton = AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.Triplet", OnToolbarTupletClick);
+        ToolbarTupletButton = AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.Triplet", OnToolbarTupletClick, label: _toolbarTupletKinds[0].Label);
         AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.Dots", OnToggleDots);
         AddToolbarButton(ToolbarSectionDuration, "Menu.Note.Duration.DoubleDot", OnToggleDoubleDot);
 
