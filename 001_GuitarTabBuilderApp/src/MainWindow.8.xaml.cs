@@ -370,6 +370,7 @@ public partial class MainWindow : FluentWindow
         _transientStatusTimer.Start();
         UpdateStatusBar();
     }
+
     /// <summary>
     /// The menu item's Tag must hold a Voice enum name. A missing or unparseable tag is ignored.
     /// </summary>
@@ -483,6 +484,7 @@ public partial class MainWindow : FluentWindow
             Strings.Get("Dialog.Confirm.Title"), MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (res == MessageBoxResult.Yes) _editor.ResetAllSystemLayoutFlags();
     }
+
     private void OnLanguageEnglish(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.English);
     private void OnLanguageJapanese(object sender, RoutedEventArgs e) => Strings.SetLanguage(AppLanguage.Japanese);
 
