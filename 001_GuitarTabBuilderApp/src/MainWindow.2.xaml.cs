@@ -65,6 +65,43 @@ public partial class MainWindow
         ToolbarDynamicsGlyph.Text = d.ToLatinLabel();
     }
 
+    private void OnToolbarDynamicsClick(object sender, RoutedEventArgs e)
+    {
+        if (_editor is null || sender is not Button button) return;
+        var current = _editor.CurrentBeatDynamics();
+        // None first, then pp to ff, as in the Insert menu; each item's Tag names its level.
+        OpenButtonPopupMenu(button, Enum.GetValues<DynamicsKind>()
+            .Select(k => (Strings.Get($"Menu.Insert.Dynamics.{k}"), k.ToString(), current == k, true, (RoutedEventHandler)OnSetDynamics))
+            .Prepend((Strings.Get("Menu.Insert.Dynamics.Clear"), "", current == null, true, OnClearDynamics)));
+    }
+
+    private void OnToolbarFermataClick(object sender, RoutedEventArgs e)
+    {
+        if (_editor is null || sender is not Button button) return;
+        var current = _editor.CurrentBeatFermata();
+        OpenButtonPopupMenu(
+            button,
+            new (string Header, string Tag, bool IsChecked, bool IsEnabled, RoutedEventHandler Handler)[]
+            {
+                (Strings.Get("Menu.Effect.Fermata.None"), "None", current == FermataKind.None, true, OnSetFermataNone),
+                (Strings.Get("Menu.Effect.Fermata.Normal"), "Normal", current == FermataKind.Normal, true, OnSetFermataNormal),
+                (Strings.Get("Menu.Effect.Fermata.Short"), "Short", current == FermataKind.Short, true, OnSetFermataShort),
+                (Strings.Get("Menu.Effect.Fermata.Long"), "Long", current == FermataKind.Long, true, OnSetFermataLong),
+                (Strings.Get("Menu.Effect.Fermata.VeryLong"), "VeryLong", current == FermataKind.VeryLong, true, OnSetFermataVeryLong),
+            });
+    }
+
+    /// <summary>
+    /// The item's Tag names a DynamicsKind member; any other text is ignored.
+    /// </summary>
+    private void OnSetDynamics(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement fe && fe.Tag is string tag && Enum.TryParse<DynamicsKind>(tag, out var kind))
+            _editor?.SetDynamics(kind);
+    }
+
+    private void OnClearDynamics(object sender, RoutedEventArgs e) => _editor?.ClearDynamics();
+
     private void OnMeasureTempoChange(object sender, RoutedEventArgs e)
     {
         if (_document is null || _editor is null) return;
@@ -466,7 +503,7 @@ public partial class MainWindow
 
     private void OnFileExit(object sender, RoutedEventArgs e)
     {
-        if (!ConfirmDiscardIfModified()) return;
+        // OnClosing asks about unsaved changes.
         Close();
     }
 
@@ -504,6 +541,9 @@ public partial class MainWindow
     private void OnPreviewKeyDownImpl(KeyEventArgs e)
     {
         Diagnostics.Log.Write($"PreviewKeyDown key={e.Key} ({(int)e.Key}) modifiers={Keyboard.Modifiers} originalSource={e.OriginalSource?.GetType().Name} focused={Keyboard.FocusedElement?.GetType().Name ?? "null"}");
+        // With Alt held, and for F10, the real key arrives in SystemKey, as the shortcut dialog
+        // records it.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
         // 歌詞モード入力中は、歌詞モード切替以外のキーは TextBox に任せる
         if (_lyricEditTextBox.IsKeyboardFocusWithin)
         {
@@ -513,7 +553,7 @@ public partial class MainWindow
             // An unassigned binding normalizes to the same value as a key press that normalizes to
             // None, so IsAssigned must be checked first or unrelated keys would toggle lyric mode.
             if (lyricModeBinding.IsAssigned &&
-                lyricModeBinding.Normalize() == new Input.KeyBinding(e.Key, Keyboard.Modifiers).Normalize())
+                lyricModeBinding.Normalize() == new Input.KeyBinding(key, Keyboard.Modifiers).Normalize())
             {
                 OnToggleLyricMode(this, e);
                 e.Handled = true;
@@ -522,7 +562,7 @@ public partial class MainWindow
         }
 
         // 登録済みショートカットを優先
-        var cmd = KeyBindingService.Current.Lookup(e.Key, Keyboard.Modifiers, scopeFilter: null);
+        var cmd = KeyBindingService.Current.Lookup(key, Keyboard.Modifiers, scopeFilter: null);
         if (cmd is not null && TryExecuteCommand(cmd.Value, e))
         {
             e.Handled = true;
