@@ -155,7 +155,7 @@ public class ClipboardTests
         Assert.Equal([0], Frets(doc, 1, Voice.Bass));
     }
 
-    [Fact(Skip = "J4: fixed on the mainwindow branch")]
+    [Fact]
     public void Deleting_a_note_selection_touches_only_the_selected_strings()
     {
         var (doc, ed) = Open(Measure(Beat(Q, (0, 1), (1, 2), (2, 3)), Beat(Q, (0, 4), (1, 5), (2, 6)), Beat(Q, (0, 7))));
