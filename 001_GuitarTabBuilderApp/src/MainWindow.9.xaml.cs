@@ -754,7 +754,7 @@ public partial class MainWindow : FluentWindow
         AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Slur", OnToggleSlur);
         AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.HammerPull", OnToggleHammerPull);
         AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Slide", OnSlideToolbarClick);
-        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Tap", OnCycleTap);
+        AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Tap", OnTapToolbarClick);
         AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Bend", OnBendToolbarClick);
         AddToolbarButton(ToolbarSectionConnect, "Menu.Effect.Grace", OnGraceNote);
 
