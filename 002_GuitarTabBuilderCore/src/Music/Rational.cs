@@ -34,7 +34,14 @@ public readonly struct Rational : IComparable<Rational>, IEquatable<Rational>
         Int128 a = Int128.Abs(num), b = den;
         while (b != 0) (a, b) = (b, a % b);
         if (a == 0) a = 1;
-        return new Rational(checked((long)(num / a)), checked((long)(den / a)));
+        return new Rational(checked((long)(num / a)), checked((long)(den / a)), reduced: true);
+    }
+
+    // Takes a fraction already in lowest terms with a positive denominator.
+    private Rational(long numerator, long denominator, bool reduced)
+    {
+        Numerator = numerator;
+        _den = denominator;
     }
 
     public double ToDouble() => (double)Numerator / Denominator;
