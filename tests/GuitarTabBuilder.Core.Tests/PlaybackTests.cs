@@ -32,11 +32,11 @@ public class PlaybackTests
     [Fact]
     public void Expand_follows_voltas_and_da_capo_al_fine()
     {
-        // |: 0 | 1. 1 :| 2. 2 | 3  plays 0 1 0 2 3.
-        var volta = new Track { Measures = [M(), M(volta: 1), M(volta: 2), M()] };
+        // |: 0 | 1. 1 :| 2. 2 :| 3. 3 | 4  plays 0 1 0 2 0 3 4: a skipped ending does not end a pass.
+        var volta = new Track { Measures = [M(), M(volta: 1), M(volta: 2), M(volta: 3), M()] };
         volta.Measures[0].RepeatStart = true;
-        volta.Measures[1].RepeatEnd = true;
-        Assert.Equal([0, 1, 0, 2, 3], PlaybackProgressionExpander.Expand(volta));
+        volta.Measures[1].RepeatEnd = volta.Measures[2].RepeatEnd = true;
+        Assert.Equal([0, 1, 0, 2, 0, 3, 4], PlaybackProgressionExpander.Expand(volta));
 
         // 0 | 1 Fine | 2 D.C. al Fine: Fine is played through the first time and ends the second.
         var dc = new Track { Measures = [M(), M(jump: JumpDirectiveKind.Fine), M(jump: JumpDirectiveKind.DaCapoAlFine)] };

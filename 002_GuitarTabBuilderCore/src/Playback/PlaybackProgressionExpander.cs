@@ -75,7 +75,7 @@ public static class PlaybackProgressionExpander
 			}
 
 			// A measure inside a loop is skipped when its volta list does not include the current
-			// pass; it is still visited so RepeatEnd and jump checks run.
+			// pass; it is still visited so jump checks run, but only a played measure ends a pass.
 			bool appendThis = !inLoop[i] || effVolta[i].Count == 0 || effVolta[i].Contains(passIndex);
 			if (appendThis)
 				result.Add(i);
@@ -109,7 +109,7 @@ public static class PlaybackProgressionExpander
 
 			// Repeat end: this measure ended a loop body. If we're still short of the number of passes the loop needs (see
 			// <see cref="ComputeRequiredPasses"/>), jump back to the loop's start and try again.
-			if (m.RepeatEnd)
+			if (m.RepeatEnd && appendThis)
 			{
 				// Required passes are recomputed on every visit from the current currStart, so it
 				// must already point at the loop start.
