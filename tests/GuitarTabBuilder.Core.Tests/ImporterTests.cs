@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using GuitarTabBuilder.Core.IO;
+using GuitarTabBuilder.Core.Models;
 using GuitarTabBuilder.Core.Music;
 
 namespace GuitarTabBuilder.Core.Tests;
@@ -61,26 +62,29 @@ public class ImporterTests
         Assert.Throws<GpDirectImportException>(() => GpDirectImporter.Import(dir.File("b.gp")));
     }
 
-    private static string TabNote(string step, int octave, string type, int str, int fret, bool chord = false, bool dot = false) =>
+    private static string TabNote(string step, int octave, string type, int str, int fret, bool chord = false, bool dot = false, string technical = "") =>
         $"<note>{(chord ? "<chord/>" : "")}<pitch><step>{step}</step><octave>{octave}</octave></pitch><duration>1</duration>" +
         $"<voice>5</voice><type>{type}</type>{(dot ? "<dot/>" : "")}<staff>2</staff>" +
-        $"<notations><technical><string>{str}</string><fret>{fret}</fret></technical></notations></note>";
+        $"<notations><technical><string>{str}</string><fret>{fret}</fret>{technical}</technical></notations></note>";
+
+    private static Score ImportMusicXml(string measures)
+    {
+        using var dir = new Build.TempDir();
+        var path = dir.File("song.musicxml");
+        File.WriteAllText(path, "<score-partwise version=\"3.1\"><part id=\"P1\">" + measures + "</part></score-partwise>");
+        return MusicXmlImporter.Import(path);
+    }
 
     [Fact]
     public void MusicXml_import_reads_tab_staff_notes_and_durations()
     {
         // Staff 1 (standard notation) must be skipped; only the TAB staff (2) is read.
-        var xml = "<score-partwise version=\"3.1\"><part id=\"P1\"><measure number=\"1\">" +
+        var score = ImportMusicXml("<measure number=\"1\">" +
             "<attributes><divisions>2</divisions><time><beats>3</beats><beat-type>4</beat-type></time></attributes>" +
             "<note><pitch><step>C</step><octave>5</octave></pitch><duration>6</duration><type>half</type><staff>1</staff></note>" +
             TabNote("G", 3, "quarter", 3, 0, dot: true) + TabNote("B", 3, "quarter", 2, 0, chord: true, dot: true) +
             TabNote("D", 4, "eighth", 2, 3) + TabNote("A", 2, "quarter", 5, 0) +
-            "</measure></part></score-partwise>";
-        using var dir = new Build.TempDir();
-        var path = dir.File("song.musicxml");
-        File.WriteAllText(path, xml);
-
-        var score = MusicXmlImporter.Import(path);
+            "</measure>");
 
         Assert.Equal(new TimeSignature(3, 4), score.TimeSignature);
         var beats = score.Tracks[0].Measures[0].MelodyBeats;
@@ -88,6 +92,27 @@ public class ImporterTests
         Assert.Equal([(1, 3)], beats[1].Notes.Select(n => (n.StringIndex, n.Fret)));
         Assert.Equal([(4, 0)], beats[2].Notes.Select(n => (n.StringIndex, n.Fret)));
         Assert.Equal([new Rational(3, 8), new Rational(1, 8), new Rational(1, 4)], beats.Select(b => b.Duration.Length()));
+    }
+
+    [Fact]
+    public void MusicXml_import_flags_a_pull_off_only_where_it_starts()
+    {
+        // 7 pull-off 5, then 8: the 5 ends the pull-off and the 8 is struck again.
+        var score = ImportMusicXml("<measure number=\"1\"><attributes><divisions>1</divisions></attributes>" +
+            TabNote("B", 3, "quarter", 1, 7, technical: "<pull-off type=\"start\">P</pull-off>") +
+            TabNote("A", 3, "quarter", 1, 5, technical: "<pull-off type=\"stop\"/>") +
+            TabNote("C", 4, "half", 1, 8) + "</measure>");
+
+        Assert.Equal([true, false, false], score.Tracks[0].Measures[0].MelodyBeats.Select(b => b.Notes[0].Effects.PullOff));
+    }
+
+    [Fact]
+    public void MusicXml_import_reads_DC_al_Fine_words_as_a_jump_not_as_Fine()
+    {
+        var score = ImportMusicXml("<measure number=\"1\">" + TabNote("E", 4, "whole", 1, 0) +
+            "<direction><direction-type><words>D.C. al Fine</words></direction-type></direction></measure>");
+
+        Assert.Equal(JumpDirectiveKind.DaCapoAlFine, score.Tracks[0].Measures[0].JumpDirective);
     }
 
     [Fact]

@@ -327,14 +327,6 @@ public static class MusicXmlImporter
             return;
         }
 
-        // EndsWith(" fine") also matches "D.C. al Fine", so that text gives Fine rather than
-        // DaCapoAlFine.
-        if (lower == "fine" || lower.EndsWith(" fine"))
-        {
-            measure.JumpDirective = JumpDirectiveKind.Fine;
-            return;
-        }
-
         if (lower.StartsWith("d.c."))
         {
             measure.JumpDirective = lower.Contains("al coda")
@@ -352,6 +344,12 @@ public static class MusicXmlImporter
                     : lower.Contains("al fine")
                             ? JumpDirectiveKind.DalSegnoAlFine
                             : JumpDirectiveKind.DalSegno;
+            return;
+        }
+
+        if (lower == "fine" || lower.EndsWith(" fine"))
+        {
+            measure.JumpDirective = JumpDirectiveKind.Fine;
         }
     }
 
@@ -728,8 +726,8 @@ public static class MusicXmlImporter
                 "a" => Fingering.Annular,
                 _ => Fingering.None,
             };
-            if (tech.Element("hammer-on") != null) note.Effects.HammerOn = true;
-            if (tech.Element("pull-off") != null) note.Effects.PullOff = true;
+            if (tech.Elements("hammer-on").Any(h => (string?)h.Attribute("type") == "start")) note.Effects.HammerOn = true;
+            if (tech.Elements("pull-off").Any(p => (string?)p.Attribute("type") == "start")) note.Effects.PullOff = true;
         }
 
         // articulations
