@@ -202,10 +202,11 @@ public partial class MainWindow : FluentWindow
     /// <summary>
     /// Installs the document, or clears the window when it is null: a fresh editor, the view fed
     /// with its score, cursor and selections, and the title, menus and status bar brought up to
-    /// date. The previous document is unhooked first.
+    /// date. Playback of the previous document is stopped and the document unhooked first.
     /// </summary>
     private void ApplyDocument(ScoreDocument? doc)
     {
+        StopPlaybackIfPlaying();
         if (_document != null)
         {
             _document.PropertyChanged -= OnDocumentChanged;
@@ -272,7 +273,8 @@ public partial class MainWindow : FluentWindow
             _scoreView.InvalidateMeasure();
             _scoreView.InvalidateVisual();
         }
-        if (_document?.IsLyricEditMode == true) RefreshLyricEditOverlay();
+        // The box is placed once layout has run, since a committed lyric can change the layout.
+        if (_document?.IsLyricEditMode == true) Dispatcher.BeginInvoke(RefreshLyricEditOverlay, DispatcherPriority.Loaded);
         UpdateNoteEffectMenuChecks();
         UpdateMarkerMenuChecks();
         UpdateEffectToolbarAvailability();
