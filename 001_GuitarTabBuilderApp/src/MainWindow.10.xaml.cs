@@ -215,9 +215,11 @@ namespace GuitarTabBuilder.App
             {
                 return;
             }
-            // A Header that is not a string, such as one already composed, is rebuilt from empty
-            // text plus the suffix.
-            string header = mi.Header as string ?? "";
+            // A Header that is not a string has already been composed, so it keeps its text.
+            if (mi.Header is not string header)
+            {
+                return;
+            }
             mi.Header = BuildSectionMarkHeader(header, suffix!, subscript);
         }
     }
