@@ -250,8 +250,7 @@ public partial class ShortcutSettingsDialog : Window {
         return key is Key.LeftCtrl or Key.RightCtrl
             or Key.LeftAlt or Key.RightAlt
             or Key.LeftShift or Key.RightShift
-            or Key.LWin or Key.RWin
-            or Key.System;
+            or Key.LWin or Key.RWin;
     }
 
     /// <summary>
