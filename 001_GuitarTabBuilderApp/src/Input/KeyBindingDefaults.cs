@@ -78,8 +78,9 @@ public static class KeyBindingDefaults
         Add(CommandId.NoteLeftFinger4, Key.D4, Alt);
         Add(CommandId.NoteLeftFinger5, Key.D5, Alt);
         Add(CommandId.NoteLeftFingerClear, Key.D0, Alt);
-        Add(CommandId.NoteRightFingerThumb, Key.P, Alt);
-        Add(CommandId.NoteRightFingerIndex, Key.I, Alt);
+        // Alt+P and Alt+I open the Playback and Insert menus, so thumb and index take T and X.
+        Add(CommandId.NoteRightFingerThumb, Key.T, Alt);
+        Add(CommandId.NoteRightFingerIndex, Key.X, Alt);
         Add(CommandId.NoteRightFingerMiddle, Key.M, Alt);
         Add(CommandId.NoteRightFingerAnnular, Key.A, Alt);
         Add(CommandId.NoteRightFingerClear, Key.C, Alt);
