@@ -156,7 +156,7 @@ public class ClipboardTests
     }
 
     [Fact]
-    public void Deleting_a_note_selection_touches_only_the_selected_strings()
+    public void Deleting_a_note_selection_empties_its_whole_beats_as_they_are_highlighted()
     {
         var (doc, ed) = Open(Measure(Beat(Q, (0, 1), (1, 2), (2, 3)), Beat(Q, (0, 4), (1, 5), (2, 6)), Beat(Q, (0, 7))));
         doc.NoteSelection = NoteSelection.FromTwoPoints(0, 0, 0, 0, 1, 1);
@@ -165,8 +165,8 @@ public class ClipboardTests
         Assert.True(doc.HasRangeSelection);
         ed.DeleteSelection();
 
-        Assert.Equal([(2, 3), (2, 6), (0, 7)], doc.Beats(0).Select(b => (b.Notes.Single().StringIndex, b.Notes[0].Fret)));
-        Assert.DoesNotContain(doc.Beats(0), b => b.IsRest);
+        Assert.Equal([-1, -1, 7], Frets(doc, 0));
+        Assert.True(doc.Beats(0)[0].IsRest && doc.Beats(0)[1].IsRest);
     }
 
     [Fact]

@@ -764,7 +764,8 @@ public sealed partial class NoteEditor
     /// </summary>
     private BeatStringRange? GetEffectiveRange()
     {
-        // A beat-range Selection covers every string; a NoteSelection keeps its own string span.
+        // Every range built here carries the same fixed hand and string values, so selections are
+        // compared by beat position only.
         int hand = 0;
         int stringIdx = 5;
         // A multi-beat Selection wins over NoteSelection. A Selection covering only one beat is
@@ -776,7 +777,7 @@ public sealed partial class NoteEditor
         if (_doc.NoteSelection is { } ns)
             return new BeatStringRange(ns.StartMeasureIndex, ns.StartBeatIndex,
                 ns.EndMeasureIndex, ns.EndBeatIndex,
-                ns.MinString, ns.MaxString);
+                hand, stringIdx);
         return null;
     }
 
