@@ -287,7 +287,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     void ReleaseFileLock()
     {
         if (_fileLock is null) return;
-        try { _fileLock.ReleaseMutex(); } catch (ApplicationException) { /* mutex is not held by this thread */ }
+        _fileLock.ReleaseMutex();
         _fileLock.Dispose();
         _fileLock = null;
     }

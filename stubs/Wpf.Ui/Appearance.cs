@@ -1,5 +1,4 @@
-// Stand-in for the WPF-UI package (Wpf.Ui), which is not served here: only the members the App
-// uses, written from its callers.
+// Stand-in for the WPF-UI package (Wpf.Ui): only the members the App uses.
 using System.Windows;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
@@ -8,10 +7,8 @@ namespace Wpf.Ui.Appearance;
 
 public enum ApplicationTheme
 {
-    Unknown,
     Light,
     Dark,
-    HighContrast,
 }
 
 public static class ApplicationThemeManager
@@ -20,12 +17,11 @@ public static class ApplicationThemeManager
     /// Colours every open window of the application light or dark. The backdrop and accent have no
     /// counterpart in plain WPF and are ignored.
     /// </summary>
-    public static void Apply(ApplicationTheme theme, WindowBackdropType backdrop = WindowBackdropType.Mica, bool updateAccent = true)
+    public static void Apply(ApplicationTheme theme, WindowBackdropType backdrop, bool updateAccent)
     {
         bool dark = theme == ApplicationTheme.Dark;
         var background = new SolidColorBrush(dark ? Color.FromRgb(0x20, 0x20, 0x20) : Color.FromRgb(0xF3, 0xF3, 0xF3));
         var foreground = dark ? Brushes.White : Brushes.Black;
-        if (Application.Current == null) return;
         foreach (Window window in Application.Current.Windows)
         {
             window.Background = background;

@@ -29,16 +29,12 @@ public sealed class FontSizes
             if (p.PropertyType == typeof(double))
             {
                 double d = (double)value!;
-                if (double.IsNaN(d) || d <= 0) p.SetValue(target, fallback);
+                if (d <= 0) p.SetValue(target, fallback);
             }
             else if (p.PropertyType == typeof(FontSpec))
             {
                 if (value is not FontSpec spec) p.SetValue(target, fallback);
-                else
-                {
-                    if (double.IsNaN(spec.Size) || spec.Size <= 0) spec.Size = ((FontSpec)fallback!).Size;
-                    spec.Family ??= "";
-                }
+                else if (spec.Size <= 0) spec.Size = ((FontSpec)fallback!).Size;
             }
             else if (p.PropertyType.IsClass && p.PropertyType != typeof(string))
             {

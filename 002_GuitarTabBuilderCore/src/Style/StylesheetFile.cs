@@ -26,7 +26,6 @@ public static class StylesheetFile
     {
         var stylesheet = JsonSerializer.Deserialize<Stylesheet>(File.ReadAllText(path), ScoreFile.JsonOptions)
             ?? throw new InvalidDataException("Stylesheet JSON is empty or invalid.");
-        stylesheet.FontSizes ??= new FontSizes();
         stylesheet.FontSizes.FillUnspecified();
         return stylesheet;
     }
