@@ -28,26 +28,10 @@ public readonly struct Rational : IComparable<Rational>, IEquatable<Rational>
         return a == 0 ? 1 : a;
     }
 
-    private static Rational From(Int128 num, Int128 den)
-    {
-        if (den < 0) { num = -num; den = -den; }
-        Int128 a = Int128.Abs(num), b = den;
-        while (b != 0) (a, b) = (b, a % b);
-        if (a == 0) a = 1;
-        return new Rational(checked((long)(num / a)), checked((long)(den / a)), reduced: true);
-    }
-
-    // Takes a fraction already in lowest terms with a positive denominator.
-    private Rational(long numerator, long denominator, bool reduced)
-    {
-        Numerator = numerator;
-        _den = denominator;
-    }
-
     public double ToDouble() => (double)Numerator / Denominator;
 
     public int CompareTo(Rational other) =>
-        ((Int128)Numerator * other.Denominator).CompareTo((Int128)other.Numerator * Denominator);
+        (Numerator * other.Denominator).CompareTo(other.Numerator * Denominator);
 
     public bool Equals(Rational other) => Numerator == other.Numerator && Denominator == other.Denominator;
     public override bool Equals(object? obj) => obj is Rational r && Equals(r);
@@ -57,15 +41,13 @@ public readonly struct Rational : IComparable<Rational>, IEquatable<Rational>
     public static implicit operator Rational(long value) => new(value, 1);
 
     public static Rational operator +(Rational a, Rational b) =>
-        From((Int128)a.Numerator * b.Denominator + (Int128)b.Numerator * a.Denominator, (Int128)a.Denominator * b.Denominator);
+        new(a.Numerator * b.Denominator + b.Numerator * a.Denominator, a.Denominator * b.Denominator);
     public static Rational operator -(Rational a, Rational b) =>
-        From((Int128)a.Numerator * b.Denominator - (Int128)b.Numerator * a.Denominator, (Int128)a.Denominator * b.Denominator);
+        new(a.Numerator * b.Denominator - b.Numerator * a.Denominator, a.Denominator * b.Denominator);
     public static Rational operator *(Rational a, Rational b) =>
-        From((Int128)a.Numerator * b.Numerator, (Int128)a.Denominator * b.Denominator);
+        new(a.Numerator * b.Numerator, a.Denominator * b.Denominator);
     public static Rational operator /(Rational a, Rational b) =>
-        b.Numerator == 0
-            ? throw new DivideByZeroException("Division by a zero Rational.")
-            : From((Int128)a.Numerator * b.Denominator, (Int128)a.Denominator * b.Numerator);
+        new(a.Numerator * b.Denominator, a.Denominator * b.Numerator);
 
     public static bool operator ==(Rational a, Rational b) => a.Equals(b);
     public static bool operator !=(Rational a, Rational b) => !a.Equals(b);
