@@ -1,12 +1,10 @@
-// Stand-in for the WPF-UI package (Wpf.Ui), which is not served here: only the members the App
-// uses, written from its callers.
+// Stand-in for the WPF-UI package (Wpf.Ui): only the members the App uses.
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui.Controls")]
-[assembly: XmlnsPrefix("http://schemas.lepo.co/wpfui/2022/xaml", "ui")]
 
 namespace Wpf.Ui.Controls;
 
@@ -35,9 +33,5 @@ public class HyperlinkButton : Button
 
 public enum WindowBackdropType
 {
-    None,
-    Auto,
     Mica,
-    Acrylic,
-    Tabbed,
 }
