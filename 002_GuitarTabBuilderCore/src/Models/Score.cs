@@ -32,7 +32,7 @@ public sealed class Score
 
     // Returns "" without a title, the title alone without an author, otherwise
     // "Title by Author".
-    public static string BuildRunningHeaderDefault(string title, string? author)
+    public static string BuildRunningHeaderDefault(string title, string author)
     {
         // Null inputs are treated like empty ones through the null-conditional Trim.
         var t = title?.Trim();
