@@ -19,7 +19,7 @@ public static class KeyBindingsFile
         Converters = { new JsonStringEnumConverter() },
     };
 
-    private static string FilePath => Path.Combine(
+    private static string FilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         WindowStateConstants.AppFolderName,
         "key-bindings.json");

@@ -767,7 +767,7 @@ public sealed partial class ScoreView : FrameworkElement
             ctx.QuadraticBezierTo(new Point(x1, y0), new Point(x1, headBaseY), isStroked: true, isSmoothJoin: false);
         }
         curve.Freeze();
-        dc.DrawGeometry(null!, pen, curve);
+        dc.DrawGeometry(null, pen, curve);
 
         var head = new StreamGeometry();
         using (var ctx = head.Open())
@@ -777,7 +777,7 @@ public sealed partial class ScoreView : FrameworkElement
             ctx.LineTo(new Point(x1 + headHalfWidth, headBaseY), isStroked: true, isSmoothJoin: false);
         }
         head.Freeze();
-        dc.DrawGeometry(brush, null!, head);
+        dc.DrawGeometry(brush, null, head);
     }
 
     /// <summary>

@@ -517,7 +517,7 @@ public sealed partial class ScoreView : FrameworkElement
             var pen = new Pen(brush, tss * RenderConstants.TapCircleStrokeThicknessInSpaces);
             pen.Freeze();
             var center = new Point(x, bottomY - radius);
-            dc.DrawEllipse(null!, pen, center, radius, radius);
+            dc.DrawEllipse(null, pen, center, radius, radius);
             GlyphPlacement.DrawSmuflCentered(dc, ft, center.X, center.Y);
         }
     }

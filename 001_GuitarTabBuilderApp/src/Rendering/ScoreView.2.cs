@@ -77,8 +77,8 @@ public sealed partial class ScoreView : FrameworkElement
             int measureIndex = firstMeasure + barOffset;
             if (measureIndex < 0 || measureIndex >= track.Measures.Count) continue;
             var measure = track.Measures[measureIndex];
-            var localKey = PitchConverter.EffectiveKey(track.EffectiveKeySignatureAt(songKey, measureIndex)
-                , track.CapoFret, autoConcertKey);
+            var localKey = PitchConverter.EffectiveKey(track.EffectiveKeySignatureAt(songKey, measureIndex),
+                track.CapoFret, autoConcertKey);
             foreach (var voice in AllVoices)
             {
                 foreach (var beat in measure.GetBeats(voice))

@@ -359,11 +359,11 @@ public sealed partial class ScoreView : FrameworkElement
 
         var rightNote = kind switch
         {
-            SwingFeelKind.SwingTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.SwingDotted        => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.SixteenthSwingTriplet       => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
-            SwingFeelKind.SixteenthSwingDotted => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
-            SwingFeelKind.Straight          => DrawSwingFeelStraightRightPair(dc, x, baselineY, dpi, leftPairGlyph, spacing),
+            SwingFeelKind.SwingTriplet          => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
+            SwingFeelKind.SwingDotted           => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingDotted  => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
+            SwingFeelKind.Straight              => DrawSwingFeelStraightRightPair(dc, x, baselineY, dpi, leftPairGlyph, spacing),
             _ => x,
         };
         // Unknown kinds draw nothing on the right side and continue from the current x.

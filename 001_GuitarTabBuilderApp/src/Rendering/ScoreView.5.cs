@@ -531,9 +531,9 @@ public sealed partial class ScoreView : FrameworkElement
                 if (kind == FermataKind.None) continue;
                 string glyph = kind switch
                 {
-                    FermataKind.Short => "\uE4C4",
-                    FermataKind.Long     => "\uE4C6",
-                    FermataKind.VeryLong      => "\uE4C8",
+                    FermataKind.Short            => "\uE4C4",
+                    FermataKind.Long             => "\uE4C6",
+                    FermataKind.VeryLong         => "\uE4C8",
                     _                            => "\uE4C0",
                 };
                 var ft = TextHelpers.Make(glyph, FontResources.Bravura, fontSize, InkBrush, dpi);
@@ -574,19 +574,19 @@ public sealed partial class ScoreView : FrameworkElement
     /// </summary>
     private static string JumpDirectiveLabel(JumpDirectiveKind kind) => kind switch
     {
-        JumpDirectiveKind.DaCapo               => "D.C.",
-        JumpDirectiveKind.DaCapoAlFine         => "D.C. al Fine",
-        JumpDirectiveKind.DaCapoAlCoda         => "D.C. al Coda",
-        JumpDirectiveKind.DaCapoAlDoubleCoda   => "D.C. al Double Coda",
-        JumpDirectiveKind.DalSegno               => "D.S.",
-        JumpDirectiveKind.DalSegnoAlFine         => "D.S. al Fine",
-        JumpDirectiveKind.DalSegnoAlCoda         => "D.S. al Coda",
-        JumpDirectiveKind.DalSegnoAlDoubleCoda   => "D.S. al Double Coda",
-        JumpDirectiveKind.DalDoubleSegno          => "D.S.S.",
-        JumpDirectiveKind.DalDoubleSegnoAlFine        => "D.S.S. al Fine",
-        JumpDirectiveKind.DalDoubleSegnoAlCoda        => "D.S.S. al Coda",
-        JumpDirectiveKind.DalDoubleSegnoAlDoubleCoda  => "D.S.S. al Double Coda",
-        JumpDirectiveKind.Fine             => "Fine",
+        JumpDirectiveKind.DaCapo                     => "D.C.",
+        JumpDirectiveKind.DaCapoAlFine               => "D.C. al Fine",
+        JumpDirectiveKind.DaCapoAlCoda               => "D.C. al Coda",
+        JumpDirectiveKind.DaCapoAlDoubleCoda         => "D.C. al Double Coda",
+        JumpDirectiveKind.DalSegno                   => "D.S.",
+        JumpDirectiveKind.DalSegnoAlFine             => "D.S. al Fine",
+        JumpDirectiveKind.DalSegnoAlCoda             => "D.S. al Coda",
+        JumpDirectiveKind.DalSegnoAlDoubleCoda       => "D.S. al Double Coda",
+        JumpDirectiveKind.DalDoubleSegno             => "D.S.S.",
+        JumpDirectiveKind.DalDoubleSegnoAlFine       => "D.S.S. al Fine",
+        JumpDirectiveKind.DalDoubleSegnoAlCoda       => "D.S.S. al Coda",
+        JumpDirectiveKind.DalDoubleSegnoAlDoubleCoda => "D.S.S. al Double Coda",
+        JumpDirectiveKind.Fine                       => "Fine",
         _ => "",
     };
 
