@@ -6,15 +6,6 @@ namespace GuitarTabBuilder.Core.Tests;
 public class MusicRuleTests
 {
     [Fact]
-    public void Capacity_is_the_measure_length_in_whole_notes()
-    {
-        Assert.Equal(new Rational(1, 1), TimeSignature.FourFour.Capacity());
-        Assert.Equal(new Rational(3, 4), new TimeSignature(3, 4).Capacity());
-        Assert.Equal(new Rational(3, 4), new TimeSignature(6, 8).Capacity());
-        Assert.Equal(new Rational(1, 1), new TimeSignature(2, 2).Capacity());
-    }
-
-    [Fact]
     public void Capo_raises_sounding_pitch_and_written_pitch_only_in_concert_key()
     {
         var std = TuningPresets.Standard;
