@@ -15,10 +15,7 @@ public sealed record Tuning
     public static Tuning Custom(IEnumerable<Pitch> pitches, string name) =>
         new() { Name = name, StringPitches = pitches.ToArray() };
 
-    private static readonly string[] NoteNames =
-        ["C", "C#", "D", "D#", "E", "F", "F#", "G", "G#", "A", "A#", "B"];
-
     /// <summary>The note names read low to high, as in the preset names: "D-A-D-G-A-D".</summary>
     [JsonIgnore]
-    public string PitchesText => string.Join("-", StringPitches.Reverse().Select(p => NoteNames[(int)p.NoteName]));
+    public string PitchesText => string.Join("-", StringPitches.Reverse().Select(p => ChordSymbolFormatter.MidiToRootAscii(p.MidiNumber, KeySignature.CMajor)));
 }
