@@ -685,6 +685,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
 
     public void Dispose()
     {
+        WasapiOut? toStop = null;
         lock (this.mutex)
         {
             Diagnostics.Log.Write($"PlaybackEngine.Dispose: outputState={this.output?.PlaybackState.ToString() ?? "null"}");
@@ -698,10 +699,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
                 // Detach the dead-device handler first so we don't trip it
                 // with a graceful disposal.
                 this.output.PlaybackStopped -= this.OnWasapiPlaybackStopped;
-                // Stop is called before Dispose because the handler is already detached, so the
-                // output can be shut down without marking it dead.
-                this.output.Stop();
-                this.output.Dispose();
+                toStop = this.output;
             }
 
             this.output = null;
@@ -709,6 +707,13 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
             this.synthesizer = null;
             this.loadedSoundFontPath = null;
         }
+
+        // Stopping joins the audio thread, which may be waiting for the lock in Read, so it runs
+        // after the lock is released.
+        // Stop is called before Dispose because the handler is already detached, so the
+        // output can be shut down without marking it dead.
+        toStop?.Stop();
+        toStop?.Dispose();
     }
 }
 
