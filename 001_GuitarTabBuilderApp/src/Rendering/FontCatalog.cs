@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using GuitarTabBuilder.Core.Models;
@@ -183,15 +184,15 @@ namespace GuitarTabBuilder.App.Rendering
         {
             // The cache is keyed by instance. Changing a cached FormattedText's size or width
             // after its first measure returns the earlier bounds.
-            if (_boundsCache.TryGetValue(ft, out Rect cached))
+            if (_boundsCache.TryGetValue(ft, out StrongBox<Rect>? cached))
             {
-                return cached;
+                return cached.Value;
             }
 
             // Geometry is built at (0,0), so the cached bounds are relative to the text origin and
             // can be added to any draw point.
             Rect bounds = ft.BuildGeometry(new Point(0d, 0d))?.Bounds ?? Rect.Empty;
-            _boundsCache[ft] = bounds;
+            _boundsCache.AddOrUpdate(ft, new StrongBox<Rect>(bounds));
             return bounds;
         }
 
@@ -218,7 +219,7 @@ namespace GuitarTabBuilder.App.Rendering
         /// Cached visible bounding boxes (rect with origin at the FormattedText origin),
         /// keyed by FormattedText, so repeated draws of the same text skip BuildGeometry.
         /// </summary>
-        private static readonly Dictionary<FormattedText, Rect> _boundsCache = new();
+        private static readonly ConditionalWeakTable<FormattedText, StrongBox<Rect>> _boundsCache = new();
     }
 
     /// <summary>Header block geometry: title, credit lines, tempo / swing line and the tuning / capo / key info block.</summary>
