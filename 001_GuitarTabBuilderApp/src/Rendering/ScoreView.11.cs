@@ -106,8 +106,8 @@ public sealed partial class ScoreView : FrameworkElement
         {
             return d switch
             {
-                DurationBase.Whole => "\uE0D9",
-                DurationBase.Half  => "\uE0D8",
+                DurationBase.Whole => "\uE0D8",
+                DurationBase.Half  => "\uE0D9",
                 _                  => "\uE0DB"
             };
         }
