@@ -38,6 +38,12 @@ public class PlaybackTests
         volta.Measures[1].RepeatEnd = volta.Measures[2].RepeatEnd = true;
         Assert.Equal([0, 1, 0, 2, 0, 3, 4], PlaybackProgressionExpander.Expand(volta));
 
+        // |: 0 | 1. 1 :| 2. 2 | 3 | 4 :|  plays 0 1 0 2 3 4 3 4: an end barline with no start repeats from after the last loop.
+        var implicitStart = new Track { Measures = [M(), M(volta: 1), M(volta: 2), M(), M()] };
+        implicitStart.Measures[0].RepeatStart = true;
+        implicitStart.Measures[1].RepeatEnd = implicitStart.Measures[4].RepeatEnd = true;
+        Assert.Equal([0, 1, 0, 2, 3, 4, 3, 4], PlaybackProgressionExpander.Expand(implicitStart));
+
         // 0 | 1 Fine | 2 D.C. al Fine: Fine is played through the first time and ends the second.
         var dc = new Track { Measures = [M(), M(jump: JumpDirectiveKind.Fine), M(jump: JumpDirectiveKind.DaCapoAlFine)] };
         Assert.Equal([0, 1, 2, 0, 1], PlaybackProgressionExpander.Expand(dc));

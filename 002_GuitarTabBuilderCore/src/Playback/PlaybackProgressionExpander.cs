@@ -41,6 +41,7 @@ public static class PlaybackProgressionExpander
 		int? doubleCodaIdx = FindFirstSectionMark(track, SectionMarkKind.DoubleCoda);
 
 		int currStart = 0;
+		int nextImplicitStart = 0; // first measure after the last loop range reached, as ComputeInRepeatRangeFlags starts it
 		// Example: in a loop of measures 2..4 with voltas 1 on 3 and 2 on 4, pass 1 plays 2,3 and
 		// pass 2 plays 2,4.
 		int passIndex = 1;        // the pass the CURRENT loop iteration represents (1-based)
@@ -68,11 +69,15 @@ public static class PlaybackProgressionExpander
 
 			// The currStart != i test keeps a repeat-back from resetting passIndex to 1 when it
 			// lands on the loop's own start.
-			if (m.RepeatStart && currStart != i)
+			if ((m.RepeatStart || i == nextImplicitStart) && currStart != i)
 			{
 				currStart = i;
 				passIndex = 1;
 			}
+			// Set on every visit, also when a volta skips this measure, so a loop ended by a skipped
+			// ending still moves the implicit start on.
+			if (m.RepeatEnd)
+				nextImplicitStart = ExtendEndPastTrailingVoltaGroup(track, i) + 1;
 
 			// A measure inside a loop is skipped when its volta list does not include the current
 			// pass; it is still visited so jump checks run, but only a played measure ends a pass.
