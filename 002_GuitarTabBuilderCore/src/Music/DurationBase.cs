@@ -2,6 +2,7 @@ namespace GuitarTabBuilder.Core.Music;
 
 /// <summary>
 /// Written note value before dot and tuplet overrides.
+/// Ordered from longest to shortest.
 /// </summary>
 public enum DurationBase
 {
