@@ -55,10 +55,10 @@ public static class Smufl
     public const string ArticStaccatoAbove = "\uE4A2";
     public const string ArticStaccatoBelow = "\uE4A3";
     /// <summary>SMuFL notehead diamond white (whole).</summary>
-    public const string NoteheadDiamondWhole = "\uE0D9";
+    public const string NoteheadDiamondWhole = "\uE0D8";
 
     /// <summary>SMuFL notehead diamond white (half).</summary>
-    public const string NoteheadDiamondHalf = "\uE0D8";
+    public const string NoteheadDiamondHalf = "\uE0D9";
 
     /// <summary>SMuFL notehead diamond black (quarter).</summary>
     public const string NoteheadDiamondBlack = "\uE0DB";
