@@ -335,7 +335,7 @@ public static class GpDirectImporter
             {
                 // The capo is kept within 0..13. Its negated value is later used to transpose
                 // every key signature.
-                track.CapoFret = Math.Clamp(capo.Value, 0, 13);
+                track.CapoFret = Math.Clamp(capo.Value, 0, MusicConstants.MaxCapoFret);
             }
 
             // Tuning: Property name="Tuning" / Pitches（MIDI ノート番号列）
@@ -351,7 +351,7 @@ public static class GpDirectImporter
                     .ToList();
                 // Only six-string tunings are taken; any other count leaves the track on standard
                 // tuning.
-                if (midis.Count == 6)
+                if (midis.Count == MusicConstants.GuitarStringCount)
                 {
                     // The pitches are reversed so the tuning order matches the StringIndex = 5 -
                     // gpString mapping used in ParseNote.
@@ -373,8 +373,8 @@ public static class GpDirectImporter
 
             // Both collections feed one id → name map. An id present in both takes its name from
             // ChordCollection, because that collection is read second.
-            var transferScoreChordNames = new[] { "DiagramCollection", "ChordCollection" };
-            foreach (var collectionName in transferScoreChordNames)
+            var chordCollectionNames = new[] { "DiagramCollection", "ChordCollection" };
+            foreach (var collectionName in chordCollectionNames)
             {
                 var collection = propsElem.Elements("Property")
                     .FirstOrDefault(p => (string?)p.Attribute("name") == collectionName);
@@ -514,8 +514,8 @@ public static class GpDirectImporter
             {
                 // A missing count is read as 2, and any smaller value is raised to 2, so an end
                 // repeat always plays at least twice.
-                var count = (int?)repeatElem.Attribute("count") ?? 2;
-                measure.RepeatEndPasses = Math.Max(2, count);
+                var count = (int?)repeatElem.Attribute("count") ?? MusicConstants.DefaultRepeatPasses;
+                measure.RepeatEndPasses = Math.Max(MusicConstants.DefaultRepeatPasses, count);
             }
         }
 
@@ -896,17 +896,17 @@ public static class GpDirectImporter
 
         // A cejilla needs a barre fret in 1..12. Fret 0, values outside that range, or a missing
         // fret produce no text.
-        if (cejillaFret is >= 1 and <= 12)
+        if (cejillaFret is >= 1 and <= MusicConstants.MaxCejillaFret)
         {
             // String 0 or a missing string gives the "C." prefix and any other string gives "¢.";
             // fret 5 becomes "C.5" or "¢.5".
-            var cejillaPrefix = (cejillaString ?? 0) == 0 ? "C." : "¢.";
+            var cejillaPrefix = (cejillaString ?? 0) == 0 ? MusicConstants.CejillaFullPrefix : MusicConstants.CejillaHalfPrefix;
             beat.CejillaText = cejillaPrefix + cejillaFret.Value.ToString(CultureInfo.InvariantCulture);
         }
 
-        var chordElem = beatElem.Element("Chord")?.Value.Trim();
-        if (!string.IsNullOrEmpty(chordElem) &&
-            int.TryParse(chordElem, out var chordId) &&
+        var chordIdText = beatElem.Element("Chord")?.Value.Trim();
+        if (!string.IsNullOrEmpty(chordIdText) &&
+            int.TryParse(chordIdText, out var chordId) &&
             ctx.ChordNamesById.TryGetValue(chordId, out var chordName))
         {
             beat.ChordSymbol = chordName;
@@ -1074,11 +1074,11 @@ public static class GpDirectImporter
         }
 
         // 弦・フレットが範囲外のノートは取り込まない
-        if (gpString.Value < 0 || gpString.Value >= 6)
+        if (gpString.Value < 0 || gpString.Value >= MusicConstants.GuitarStringCount)
         {
             return null;
         }
-        if (fret.Value < 0 || fret.Value > 24)
+        if (fret.Value < 0 || fret.Value > MusicConstants.MaxFret)
         {
             return null;
         }
@@ -1135,7 +1135,7 @@ public static class GpDirectImporter
             // Thumb maps to 5 and fingers to 1..4. Any other non-empty token is stored as 0.
             note.Effects.LeftHandFinger = leftFinger switch
             {
-                "P" or "T" => 5,
+                "P" or "T" => MusicConstants.ThumbLeftHandFinger,
                 "1" or "I" => 1,
                 "2" or "M" => 2,
                 "3" or "A" => 3,

@@ -358,7 +358,7 @@ public static class MusicXmlImporter
         if (wordsList.Count == 0) return;
 
         // B I / B II etc: ローマ数字でセーハ位置を指定
-        var capoRoman = 0;
+        var cejillaFret = 0;
         foreach (var s in wordsList)
         {
             if (s.StartsWith("B ", StringComparison.Ordinal))
@@ -369,17 +369,17 @@ public static class MusicXmlImporter
                 var n = TryParseRoman(roman);
                 if (n > 0)
                 {
-                    capoRoman = n;
+                    cejillaFret = n;
                     break;
                 }
             }
         }
-        if (capoRoman > 0)
+        if (cejillaFret > 0)
         {
             var first = FindFirstNoteBeat(measure);
             if (first != null)
             {
-                first.CejillaText = "C." + capoRoman;
+                first.CejillaText = MusicConstants.CejillaFullPrefix + cejillaFret;
             }
         }
 
@@ -567,12 +567,12 @@ public static class MusicXmlImporter
         // grace の technical fret を保留しておく
         var notations = graceElem.Element("notations");
         var tech = notations?.Element("technical");
-        var measFret = (int?)tech?.Element("fret");
-        if (measFret != null)
+        var graceFret = (int?)tech?.Element("fret");
+        if (graceFret != null)
         {
             // A grace note with no fret is dropped and leaves any pending grace unchanged. A
             // second grace before the main note overwrites the first.
-            ctx.GracePendingFret = measFret;
+            ctx.GracePendingFret = graceFret;
             // grace の slash 属性から on-beat / before-beat を把握
             var slash = (string?)graceElem.Element("grace")?.Attribute("slash");
             // Only slash="no" counts as on-beat. A missing slash attribute gives before-beat.
@@ -617,11 +617,11 @@ public static class MusicXmlImporter
         // MusicXML の string は 1..6。StringIndex は 0..5
         var stringIndex = str.Value - 1;
         // Only strings 1 to 6 are accepted. A seventh string, or string 0, makes the note a rest.
-        if (stringIndex < 0 || stringIndex >= 6) return null;
+        if (stringIndex < 0 || stringIndex >= MusicConstants.GuitarStringCount) return null;
 
         // A fret outside 0 to 24 drops the note. As a single note it becomes a rest. As a chord
         // member it is skipped.
-        if (fret.Value < 0 || fret.Value > 24)
+        if (fret.Value < 0 || fret.Value > MusicConstants.MaxFret)
         {
             return null; // 不正 fret は捨てる
         }
@@ -646,10 +646,9 @@ public static class MusicXmlImporter
         }
 
         // notations > tied / slur / slide / glissando / technical / articulations / ornaments
-        var notationsX = noteElem.Element("notations");
-        if (notationsX != null)
+        if (notations != null)
         {
-            ApplyNoteEffects(notationsX, n);
+            ApplyNoteEffects(notations, n);
         }
 
         return n;
@@ -746,7 +745,7 @@ public static class MusicXmlImporter
             {
                 // The trill uses the fret two above, so fret 5 trills with 7. The result can go
                 // past 24.
-                note.Effects.TrillFret = note.Fret + 2; // デフォルト全音上
+                note.Effects.TrillFret = note.Fret + MusicConstants.DefaultTrillFretInterval; // デフォルト全音上
             }
             if (ornaments.Element("vibrato") != null) note.Effects.Vibrato = true;
         }

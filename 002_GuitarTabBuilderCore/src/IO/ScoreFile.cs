@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using GuitarTabBuilder.Core.Models;
+using GuitarTabBuilder.Core.Music;
 
 namespace GuitarTabBuilder.Core.IO;
 
@@ -62,7 +63,7 @@ public static class ScoreFile
         {
             // An out-of-range capo is clamped rather than rejected, so a value of 20 loads as 13
             // and -1 loads as 0.
-            track.CapoFret = Math.Clamp(track.CapoFret, 0, 13);
+            track.CapoFret = Math.Clamp(track.CapoFret, 0, MusicConstants.MaxCapoFret);
             foreach (var measure in track.Measures)
             {
                 SanitizeBeats(measure.MelodyBeats);
@@ -272,10 +273,10 @@ public static class ScoreFile
                 }
                 var volta = measure["Volta"];
                 measure.Remove("Volta");
-                int numberMask;
+                int voltaNumber;
                 try
                 {
-                    numberMask = volta is null ? 0 : volta.GetValue<int>();
+                    voltaNumber = volta is null ? 0 : volta.GetValue<int>();
                 }
                 catch
                 {
@@ -283,9 +284,9 @@ public static class ScoreFile
                     continue;
                 }
                 // Negative numbers are dropped as well as 0.
-                if (numberMask > 0)
+                if (voltaNumber > 0)
                 {
-                    measure["VoltaNumbers"] = new JsonArray(numberMask);
+                    measure["VoltaNumbers"] = new JsonArray(voltaNumber);
                 }
             }
         }

@@ -1,3 +1,5 @@
+using GuitarTabBuilder.Core.Music;
+
 namespace GuitarTabBuilder.Core.Models;
 
 /// <summary>
@@ -23,7 +25,7 @@ public sealed record BendInfo(
     int DurationPercent = 100)
 {
     /// <summary>Semitones of pitch increase at maximum.</summary>
-    public int SemitonesUp => PeakQuarter / 2;
+    public int SemitonesUp => PeakQuarter / MusicConstants.QuarterTonesPerSemitone;
 
     // ── Factory helpers ───────────────────────────────────────────────────
 
@@ -31,7 +33,7 @@ public sealed record BendInfo(
     public static BendInfo Up(int semitonesUp)
     {
         // Two quarter-steps per semitone, so a 2-semitone bend peaks at 4.
-        int peak = semitonesUp * 2;  // quarter-steps
+        int peak = semitonesUp * MusicConstants.QuarterTonesPerSemitone;  // quarter-steps
         // Destination equals peak, so InferShape on this result returns UpHold. DurationPercent
         // keeps its default of 100.
         return new BendInfo(0, peak, peak);

@@ -26,7 +26,7 @@ public sealed class Measure
     public bool RepeatEnd { get; set; }
 
     // 2 plays the body twice before falling through to the next barline.
-    public int RepeatEndPasses { get; set; } = 2;
+    public int RepeatEndPasses { get; set; } = MusicConstants.DefaultRepeatPasses;
 
     // Volta picks which passes this measure plays during. An empty list means
     // unbound (the measure plays every pass).

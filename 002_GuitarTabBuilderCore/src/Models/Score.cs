@@ -1,6 +1,7 @@
 using GuitarTabBuilder.Core.Music;
 using GuitarTabBuilder.Core.Style;
 using GuitarTabBuilder.Core.Playback;
+using GuitarTabBuilder.Core.IO;
 
 namespace GuitarTabBuilder.Core.Models;
 
@@ -9,7 +10,7 @@ public sealed class Score
     /// <summary>
     /// New scores are stamped with the current schema number.
     /// </summary>
-    public int SchemaVersion { get; set; } = 48;
+    public int SchemaVersion { get; set; } = ScoreFile.CurrentSchemaVersion;
     public string Title { get; set; } = "";
     // Ordered list of credit pairs (label + name). Empties drop on format, so
     // callers can build the list without pre-trimming.
@@ -216,7 +217,7 @@ public sealed class Score
     /// <summary>
     /// Score-wide starting tempo; per-beat tempo changes override it from their position on.
     /// </summary>
-    public double Tempo { get; set; } = 100;
+    public double Tempo { get; set; } = MusicConstants.DefaultTempo;
 
     public TimeSignature TimeSignature { get; set; } = TimeSignature.FourFour;
     public KeySignature KeySignature { get; set; } = KeySignature.CMajor;

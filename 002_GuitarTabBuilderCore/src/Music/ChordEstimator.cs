@@ -262,9 +262,9 @@ public static class ChordEstimator
             if (prevRel == 7 && curRel == 0)
                 score += ScoreVToICadence;
             else if (prevRel == 2 && curRel == 7)
-                score += 10;
+                score += ScoreWeakCadence;
             else if (prevRel == 5 && curRel == 0)
-                score += 10;
+                score += ScoreWeakCadence;
         }
 
         // -- Simplicity ---------------------------------------------------

@@ -23,7 +23,7 @@ public sealed record Duration
         // addition.
         long dotMul = 1L << Dots;
         long dotSum = (1L << (Dots + 1)) - 1;
-        var len = new Rational(dotSum, (long)baseDenom * dotMul);
+        var len = new Rational(dotSum, baseDenom * dotMul);
         // Triplet eighth: 1/8 × 2/3 = 1/12 of a whole note.
         if (Tuplet is { } t) len *= new Rational(t.NormalCount, t.ActualCount);
         return len;

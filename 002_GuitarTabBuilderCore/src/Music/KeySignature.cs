@@ -25,9 +25,9 @@ public readonly record struct KeySignature(int Sharps, KeyMode Mode = KeyMode.Ma
         foreach (var mode in new[] { KeyMode.Major, KeyMode.Minor })
         {
             result.Add(new KeySignature(0, mode));
-            for (var s = 1; s <= 7; s++)
+            for (var s = 1; s <= MaxSharps; s++)
                 result.Add(new KeySignature(s, mode));
-            for (var s = -1; s >= -7; s--)
+            for (var s = -1; s >= -MaxSharps; s--)
                 result.Add(new KeySignature(s, mode));
         }
         return result.ToArray();

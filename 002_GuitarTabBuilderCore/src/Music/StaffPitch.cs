@@ -38,7 +38,7 @@ public static class StaffPitch
     /// Step 38 lands at staffTop, and each step below it moves down half a staff space.
     /// </summary>
     public static double StepToY(int step, double staffTop, double staffSpace)
-        => staffTop + (TopLineStep - step) / 2.0 * staffSpace;
+        => staffTop + (TopLineStep - step) / StepsPerStaffSpace * staffSpace;
 
     public static bool IsOnLine(int step) => (TopLineStep - step) % 2 == 0;
 

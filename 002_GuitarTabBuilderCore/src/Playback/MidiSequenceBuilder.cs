@@ -52,8 +52,8 @@ public static class MidiSequenceBuilder
                     acc.Add(new MidiEvent(0, ch, MidiEventKind.ProgramChange, deadProgram, 0));
                     if (PlaybackConstants.DeadNoteChannelsBoosted.Contains(ch))
                     {
-                        // Boost volume to 127 to match the sf2-level gain offset (SoundFontProfile.DeadNoteGainDb).
-                        acc.Add(new MidiEvent(0, ch, MidiEventKind.ControlChange, 7, 127));
+                        // Boost volume to 127 to match the sf2-level gain offset.
+                        acc.Add(new MidiEvent(0, ch, MidiEventKind.ControlChange, PlaybackConstants.CcChannelVolumeMsb, PlaybackConstants.ChannelVolumeDeadBoost));
                     }
                 }
             }
@@ -63,7 +63,7 @@ public static class MidiSequenceBuilder
         double currentTempo = score.Tempo;
         TimeSignature timeSignature = score.TimeSignature;
         SwingFeelKind swingFeel = score.SwingFeel;
-        var voices = new VoiceState();
+        var melodyVoices = new VoiceState();
         var bassVoices = new VoiceState();
         var otherVoices = new VoiceState();
 
@@ -90,7 +90,7 @@ public static class MidiSequenceBuilder
             currentTempo = track.EffectiveTempoBefore(score.Tempo, measureIndex);
             double measureStart = time;
             // Measure length in quarters. For example, 6/8 gives 6 * (4 / 8) = 3, and 3/4 gives 3.
-            double measureQuarters = timeSignature.Numerator * (4.0 / timeSignature.Denominator);
+            double measureQuarters = timeSignature.Numerator * (PlaybackConstants.QuartersPerWhole / timeSignature.Denominator);
 
             // Per-measure timeline: each run of the measure gets its own timing,
             // because a fermata earlier in the measure lengthens every later position.
@@ -106,7 +106,7 @@ public static class MidiSequenceBuilder
             ResolveLetRingCarry(letRingCarry, needsCarry, measureStart, letRingIntervals, crossVoiceStrikes, acc);
 
             // Process the three voices: Melody, Bass, Other
-            ProcessVoice(measure.MelodyBeats, GuitarTabBuilder.Core.Models.Voice.Melody, measureIndex, measureStart, tempoTimeline, swingFeel, track, acc, beats, voices, arpeggioPoints, cuttingPoints, soundFont, score.PlaybackSettings, score.Stylesheet, dynamicsTimeline, fermataExtensions, crossVoiceStrikes, letRingIntervals, letRingCarry);
+            ProcessVoice(measure.MelodyBeats, GuitarTabBuilder.Core.Models.Voice.Melody, measureIndex, measureStart, tempoTimeline, swingFeel, track, acc, beats, melodyVoices, arpeggioPoints, cuttingPoints, soundFont, score.PlaybackSettings, score.Stylesheet, dynamicsTimeline, fermataExtensions, crossVoiceStrikes, letRingIntervals, letRingCarry);
             ProcessVoice(measure.BassBeats, GuitarTabBuilder.Core.Models.Voice.Bass, measureIndex, measureStart, tempoTimeline, swingFeel, track, acc, beats, bassVoices, arpeggioPoints, cuttingPoints, soundFont, score.PlaybackSettings, score.Stylesheet, dynamicsTimeline, fermataExtensions, crossVoiceStrikes, letRingIntervals, letRingCarry);
             ProcessVoice(measure.OtherBeats, GuitarTabBuilder.Core.Models.Voice.Other, measureIndex, measureStart, tempoTimeline, swingFeel, track, acc, beats, otherVoices, arpeggioPoints, cuttingPoints, soundFont, score.PlaybackSettings, score.Stylesheet, dynamicsTimeline, fermataExtensions, crossVoiceStrikes, letRingIntervals, letRingCarry);
 
@@ -177,7 +177,7 @@ public static class MidiSequenceBuilder
             timeSignature = track.EffectiveTimeSignatureAt(score.TimeSignature, measureIndex);
             swingFeel = track.EffectiveSwingFeelAt(score.SwingFeel, measureIndex);
             currentTempo = track.EffectiveTempoBefore(score.Tempo, measureIndex);
-            double measureQuarters = timeSignature.Numerator * (4.0 / timeSignature.Denominator);
+            double measureQuarters = timeSignature.Numerator * (PlaybackConstants.QuartersPerWhole / timeSignature.Denominator);
             var fermataExtensions = ComputeFermataExtensions(measure, measureQuarters, score.Stylesheet);
             var tempoTimeline = BuildTempoTimeline(measure, currentTempo, swingFeel, fermataExtensions);
             // Must mirror the timing steps in Build (fermata extensions, tempo timeline,
@@ -311,7 +311,7 @@ public static class MidiSequenceBuilder
             var evt = events[i];
             // Events with NoteId -1 are left out of pairing, so channel reassignment and strum
             // rolls never touch them.
-            if (evt.Kind == MidiEventKind.NoteOff && evt.NoteId != -1)
+            if (evt.Kind == MidiEventKind.NoteOff && evt.NoteId != MidiEvent.NoNoteId)
             {
                 // Keyed by NoteId and channel, because one shared NoteId appears on several
                 // dead-note channels. If a key repeats, the last NoteOff found wins.
@@ -322,7 +322,7 @@ public static class MidiSequenceBuilder
         for (int i = 0; i < events.Count; i++)
         {
             var evt = events[i];
-            if (evt.Kind == MidiEventKind.NoteOn && evt.NoteId != -1 && offByPair.TryGetValue((evt.NoteId, evt.Channel), out int offIndex))
+            if (evt.Kind == MidiEventKind.NoteOn && evt.NoteId != MidiEvent.NoNoteId && offByPair.TryGetValue((evt.NoteId, evt.Channel), out int offIndex))
             {
                 yield return (i, offIndex);
             }
@@ -348,7 +348,7 @@ public static class MidiSequenceBuilder
             // NoteOns within 0.001 ms of the point are counted as struck at it. NoteOns that share
             // a NoteId are grouped into one unit, so a hit duplicated across channels moves as
             // one.
-            if (Math.Abs(evt.TimeMs - pointMs) < 0.001)
+            if (Math.Abs(evt.TimeMs - pointMs) < PlaybackConstants.SameTimeNoteOnEpsilonMs)
             {
                 if (!byNoteId.TryGetValue(evt.NoteId, out StrumUnit? unit))
                 {
@@ -401,7 +401,7 @@ public static class MidiSequenceBuilder
                 if (offIndexByPair.TryGetValue((on.NoteId, on.Channel), out int offIndex))
                 {
                     // The NoteOff must remain at least 10 ms after the shifted NoteOn, so a staccato strum's note is not removed.
-                    double minOffTime = shiftedOn + 10;
+                    double minOffTime = shiftedOn + PlaybackConstants.RollMinGateMs;
                     // A NoteOff that is already later than the shifted NoteOn plus 10 ms is left
                     // alone, so a roll never lengthens a note's release beyond what it needs.
                     if (events[offIndex].TimeMs < minOffTime)
@@ -431,7 +431,7 @@ public static class MidiSequenceBuilder
             // down.
             ApplyStrumRoll(events, units,
                 ascendingKey: direction == GuitarTabBuilder.Core.Models.CuttingDirection.Down,
-                intervalMs: 8);
+                intervalMs: PlaybackConstants.CuttingStringIntervalMs);
         }
     }
 
@@ -449,7 +449,7 @@ public static class MidiSequenceBuilder
                 continue;
             }
 
-            double slotMs = 40.0;
+            double slotMs = PlaybackConstants.ArpeggioStringIntervalMs;
             // If no NoteOn follows anywhere in the song, the full 40 ms slot is used.
             if (!double.IsPositiveInfinity(nextEventMs))
             {
@@ -499,15 +499,15 @@ public static class MidiSequenceBuilder
         Dictionary<int, LetRingCarryEntry> letRingCarry)
     {
         IReadOnlyList<int> channelPool = VoiceToChannelPool(voice);
-        var (startMaps, endAdjustedQ, quarterMsMaps) = ComputeBeatTiming(beats, measureStartMs, tempoTimeline, swingFeel, stylesheet, fermataExtensions);
+        var (startMaps, endMs, quarterMsMaps) = ComputeBeatTiming(beats, measureStartMs, tempoTimeline, swingFeel, stylesheet, fermataExtensions);
         Rational cumulative = Rational.Zero;
         for (int i = 0; i < beats.Count; i++)
         {
             Beat beat = beats[i];
             double start = startMaps[i];
-            double endMap = endAdjustedQ[i];
+            double endMap = endMs[i];
             double nominalDurationMs = endMap - start;
-            Rational maplineBeatStart = cumulative;
+            Rational writtenBeatStart = cumulative;
             cumulative = cumulative + beat.Duration.Length();
             beatStamps.Add(new BeatTimestamp(measureIndex, voice, i, start, endMap));
 
@@ -518,14 +518,14 @@ public static class MidiSequenceBuilder
                 // Volume goes to 127 for an accented attack and also for a tie that continues an
                 // accented note, so the boost is not lost in the middle of a held note.
                 int volumeDesired = !beat.IsRest && (beat.Notes.Any(n => n.Effects.Accent)
-                    || SustainsAccentedTie(beat, state, track)) ? 127 : 100;
+                    || SustainsAccentedTie(beat, state, track)) ? PlaybackConstants.ChannelVolumeAccentBoost : PlaybackConstants.ChannelVolumeDefault;
                 // CC7 is only sent when the level changes, to every channel of this voice's pool,
                 // because a note may later be moved to any of them.
                 if (volumeDesired != state.LastChannelVolumeCc7)
                 {
                     foreach (int ch in channelPool)
                     {
-                        events.Add(new MidiEvent(start, ch, MidiEventKind.ControlChange, 7, volumeDesired));
+                        events.Add(new MidiEvent(start, ch, MidiEventKind.ControlChange, PlaybackConstants.CcChannelVolumeMsb, volumeDesired));
                     }
                     state.LastChannelVolumeCc7 = volumeDesired;
                 }
@@ -542,7 +542,7 @@ public static class MidiSequenceBuilder
 
             // Uses the beat's written (unswung, rational) position so that it matches the
             // positions stored by CollectDynamicsInVoice.
-            DynamicsKind? currentDynamic = GetEffectiveDynamic(dynamicsTimeline, measureIndex, maplineBeatStart);
+            DynamicsKind? currentDynamic = GetEffectiveDynamic(dynamicsTimeline, measureIndex, writtenBeatStart);
             int beatVelocity = ComputeBeatVelocity(beat, voice, settings, currentDynamic);
 
             // Record expression effects
@@ -566,21 +566,21 @@ public static class MidiSequenceBuilder
             if (beat.Golpe != GolpeKind.None)
             {
                 // A golpe is a fixed 60 ms hit on channel 9, whatever the beat's length.
-                double golpeOffMs = start + 60;
+                double golpeOffMs = start + PlaybackConstants.GolpeGateMs;
                 if (soundFont.HasDrumKit)
                 {
-                    int percussionKey = beat.Golpe == GolpeKind.Finger ? 33 : 32;
-                    _ = AddNotePair(events, start, golpeOffMs, 9, percussionKey, 127,
+                    int percussionKey = beat.Golpe == GolpeKind.Finger ? PlaybackConstants.DrumNoteGolpeFinger : PlaybackConstants.DrumNoteGolpeThumb;
+                    _ = AddNotePair(events, start, golpeOffMs, PlaybackConstants.DrumChannel, percussionKey, PlaybackConstants.VelocityGolpe,
                         sharedNoteId: null);
                 }
                 else if (soundFont.DeadNoteProgram is not null)
                 {
-                    int deadKey = beat.Golpe == GolpeKind.Finger ? 48 : 40; // C2 / E1
+                    int deadKey = beat.Golpe == GolpeKind.Finger ? PlaybackConstants.GolpeFallbackKeyFinger : PlaybackConstants.GolpeFallbackKeyThumb; // C2 / E1
                     // One hit repeated on every dead-note channel, sharing a single NoteId.
                     int golpeNoteId = events.Count;
                     foreach (int ch in PlaybackConstants.DeadNoteChannelsAll)
                     {
-                        AddNotePair(events, start, golpeOffMs, ch, deadKey, 127, sharedNoteId: golpeNoteId);
+                        AddNotePair(events, start, golpeOffMs, ch, deadKey, PlaybackConstants.VelocityGolpe, sharedNoteId: golpeNoteId);
                     }
                 }
             }
@@ -590,9 +590,9 @@ public static class MidiSequenceBuilder
                 if (note.Effects.Dead && soundFont.HasDrumKit)
                 {
                     // Dead note on a soundfont with a drum kit: a short percussion hit on the drum channel.
-                    double deadStart = start + ((endMap - start) * 0.18);
-                    _ = AddNotePair(events, start, deadStart, 9,
-                        37, settings.EffectDead);
+                    double deadOffMs = start + ((endMap - start) * PlaybackConstants.GateRatioDead);
+                    _ = AddNotePair(events, start, deadOffMs, PlaybackConstants.DrumChannel,
+                        PlaybackConstants.DrumNoteDead, settings.EffectDead);
                     state.PrevNoteByString.Remove(note.StringIndex);
                     continue;
                 }
@@ -605,11 +605,11 @@ public static class MidiSequenceBuilder
                     int deadKey = PitchConverter.ToSoundingMidi(note.StringIndex, note.Fret,
                         note.Effects.Harmonic, note.Effects.HarmonicTouchFret,
                         track.Tuning, track.CapoFret);
-                    double deadOffMs = start + 10;
-                    int chuggedNoteId = events.Count;
+                    double deadOffMs = start + PlaybackConstants.GateMsDeadFallback;
+                    int deadNoteId = events.Count;
                     foreach (int ch in PlaybackConstants.DeadNoteChannelsAll)
                     {
-                        _ = AddNotePair(events, start, deadOffMs, ch, deadKey, settings.EffectDead, sharedNoteId: chuggedNoteId);
+                        _ = AddNotePair(events, start, deadOffMs, ch, deadKey, settings.EffectDead, sharedNoteId: deadNoteId);
                     }
 
                     state.PrevNoteByString.Remove(note.StringIndex);
@@ -624,8 +624,8 @@ public static class MidiSequenceBuilder
                 bool duplicate = !voiceStringsThisBeat.Add(key);
 
                 // Staccato shortens the gate.
-                double effectiveGateRatio = note.Effects.Staccato ? 0.4 : gateRatio;
-                double offMs = note.Effects.Dead ? start + 10 : start + (nominalDurationMs * effectiveGateRatio);
+                double effectiveGateRatio = note.Effects.Staccato ? PlaybackConstants.GateRatioStaccato : gateRatio;
+                double offMs = note.Effects.Dead ? start + PlaybackConstants.GateMsDeadFallback : start + (nominalDurationMs * effectiveGateRatio);
 
                 // Let ring: pick the interval that covers this beat.
                 double letRingEnd = FindLetRingEndForBeat(letRingIntervals, start);
@@ -668,7 +668,7 @@ public static class MidiSequenceBuilder
                         int legatoVelocity = settings.EffectConnection;
                         // Shorten the previous note so it only briefly overlaps the new one.
                         events[prev.NoteOffEventIndex] =
-                            events[prev.NoteOffEventIndex] with { TimeMs = start + 30 };
+                            events[prev.NoteOffEventIndex] with { TimeMs = start + PlaybackConstants.HammerPullOverlapMs };
                         // The legato note stays on the previous note's channel so it lines up with
                         // the previous note's pitch-bend events.
                         int offIndex = AddNotePair(events, start, offMs,
@@ -715,7 +715,7 @@ public static class MidiSequenceBuilder
                         double prevNoteOffMs = events[prev.NoteOffEventIndex].TimeMs;
                         // Ends the glide at least 5 ms before the new strike, so the bend reset
                         // after it lands before the next note on that channel.
-                        double slideOutEndMs = Math.Min(prevNoteOffMs, start - 5);
+                        double slideOutEndMs = Math.Min(prevNoteOffMs, start - PlaybackConstants.ShiftSlideNoteOffLeadMs);
                         // Skipped when the notes have the same pitch, or when the previous note is
                         // too short to finish its glide before the 5 ms margin.
                         if (fretDelta != 0 && slideOutEndMs > prev.StartTimeMs)
@@ -736,7 +736,7 @@ public static class MidiSequenceBuilder
                 int velocity = ComputeNoteVelocity(note, beatVelocity, settings);
 
                 // A repeated pitch within the beat is delayed slightly and moved to the second channel of the pool.
-                double onTime = duplicate ? start + 15 : start;
+                double onTime = duplicate ? start + PlaybackConstants.UnisonStaggerMs : start;
 
                 // A duplicate goes to the pool's second channel and starts 15 ms late, so two
                 // equal keys in one beat do not cancel each other. This assumes every pool has at
@@ -751,13 +751,13 @@ public static class MidiSequenceBuilder
                 {
                     int gracePitch = PitchConverter.ToSoundingMidi(note.StringIndex,
                         graceFret, HarmonicType.None, 0, track.Tuning, track.CapoFret);
-                    double graceSlotMs = 70;
+                    double graceSlotMs = PlaybackConstants.GraceDurationMs;
                     double graceStart;
                     if (note.Effects.GraceOnBeat)
                     {
                         // An on-beat grace takes at most half of the main note, and the main note
                         // starts that much later.
-                        graceSlotMs = Math.Min(graceSlotMs, (offMs - onTime) * 0.5);
+                        graceSlotMs = Math.Min(graceSlotMs, (offMs - onTime) * PlaybackConstants.GraceOnBeatMaxFractionOfNote);
                         graceStart = onTime;
                         onTime += Math.Max(0, graceSlotMs);
                     }
@@ -783,27 +783,27 @@ public static class MidiSequenceBuilder
                     int trillPitch = PitchConverter.ToSoundingMidi(note.StringIndex,
                         trillFret, HarmonicType.None, 0, track.Tuning, track.CapoFret);
                     // 32nd-note slots at the beat's tempo.
-                    double trillSlotMs = quarterMsMaps[i] * 4 / 32;
+                    double trillSlotMs = quarterMsMaps[i] * PlaybackConstants.QuartersPerWhole / PlaybackConstants.TrillSubdivisionPerWhole;
                     double trillDurationMs = offMs - onTime;
                     // At least two segments, so a trill always sounds the trill pitch at least
                     // once. For example, 475 ms / 62.5 ms rounds to 8 segments. The segments
                     // alternate starting on the main pitch.
-                    int oscillations = Math.Max(2, (int)Math.Round(trillDurationMs / trillSlotMs));
-                    int lastNoteId = -1;
+                    int oscillations = Math.Max(PlaybackConstants.TrillMinSegments, (int)Math.Round(trillDurationMs / trillSlotMs));
+                    int lastNoteOffIndex = -1;
                     for (int s = 0; s < oscillations; s++)
                     {
                         double segStart = onTime + (trillDurationMs * s / oscillations);
                         double segEnd = onTime + (trillDurationMs * (s + 1) / oscillations);
                         int segPitch = s % 2 == 0 ? key : trillPitch;
-                        lastNoteId = AddNotePair(events, segStart, segEnd, channel, segPitch, velocity);
+                        lastNoteOffIndex = AddNotePair(events, segStart, segEnd, channel, segPitch, velocity);
                     }
 
                     if (willCarryPastThisMeasure)
                     {
-                        letRingCarry[note.StringIndex] = new LetRingCarryEntry(lastNoteId, letRingEnd);
+                        letRingCarry[note.StringIndex] = new LetRingCarryEntry(lastNoteOffIndex, letRingEnd);
                     }
 
-                    next[note.StringIndex] = new PrevNote(key, lastNoteId, channel, velocity, note.Effects,
+                    next[note.StringIndex] = new PrevNote(key, lastNoteOffIndex, channel, velocity, note.Effects,
                         onTime, AccentedAttack: note.Effects.Accent);
                 }
                 else
@@ -815,8 +815,8 @@ public static class MidiSequenceBuilder
                     {
                         // Slide-in (slide-from): glissando from below/above the destination note (fret-2 / fret+2).
                         int fretDelta = note.Effects.SlideIn == SlideInType.FromBelow
-                            ? Math.Max(0, note.Fret - 2) - note.Fret
-                            : note.Fret + 2 - note.Fret;
+                            ? Math.Max(0, note.Fret - PlaybackConstants.SlideInOutFretSpan) - note.Fret
+                            : note.Fret + PlaybackConstants.SlideInOutFretSpan - note.Fret;
                         EmitSlideInEvents(channel, onTime, offMs, fretDelta, events);
                     }
 
@@ -825,8 +825,8 @@ public static class MidiSequenceBuilder
                     {
                         // Slide-out (slide-to): glissando from the origin note in the range of fret+-2.
                         int fretDelta = note.Effects.SlideOut == SlideOutType.Downwards
-                            ? Math.Max(0, note.Fret - 2) - note.Fret
-                            : note.Fret + 2 - note.Fret;
+                            ? Math.Max(0, note.Fret - PlaybackConstants.SlideInOutFretSpan) - note.Fret
+                            : note.Fret + PlaybackConstants.SlideInOutFretSpan - note.Fret;
                         EmitSlideOutEvents(channel, onTime, offMs, fretDelta, events);
                     }
 
@@ -894,7 +894,7 @@ public static class MidiSequenceBuilder
                         multiplierByOnset[key] = multiplier;
                     }
                 }
-                onsetQ += beat.Duration.Length().ToDouble() * 4.0;
+                onsetQ += beat.Duration.Length().ToDouble() * PlaybackConstants.QuartersPerWhole;
             }
         }
 
@@ -948,53 +948,53 @@ public static class MidiSequenceBuilder
         return total;
     }
 
-    private static (double[] Start, double[] EndAdjustedQ, double[] QuarterMs) ComputeBeatTiming(
+    private static (double[] Start, double[] EndMs, double[] QuarterMs) ComputeBeatTiming(
         List<Beat> beats, double measureStartMs, IReadOnlyList<TempoSegment> tempoTimeline,
         SwingFeelKind swingFeel, Stylesheet stylesheet,
         IReadOnlyList<FermataExtension> fermataExtensions)
     {
         int count = beats.Count;
         var start = new double[count];
-        var endAdjustedQ = new double[count];
+        var endMs = new double[count];
         var quarterMs = new double[count];
 
         double mapTime = 0;
-        double cumulTuplet = 0;
+        double prevMappedEndQ = 0;
         for (int j = 0; j < count; j++)
         {
-            double nominal = beats[j].Duration.Length().ToDouble() * 4.0;
+            double nominal = beats[j].Duration.Length().ToDouble() * PlaybackConstants.QuartersPerWhole;
             // mapTime tracks the straight position, including tuplets, so later non-tuplet beats
             // are still swung from their true written position.
-            double inCurrentTuplet = mapTime;
-            double inNext = mapTime + nominal;
+            double straightStartQ = mapTime;
+            double straightEndQ = mapTime + nominal;
             // A tuplet beat is not swung: it continues straight from the previous beat's mapped end —
-            // `mapTime` (straight input) and `cumulTuplet` (mapped output) are independent accumulators.
+            // `mapTime` (straight input) and `prevMappedEndQ` (mapped output) are independent accumulators.
             double startQ;
             double endQuarter;
             if (!beats[j].Duration.Tuplet.HasValue)
             {
                 // Swing feel: map the straight note position to the played position.
-                startQ = SwingTimeMapQuarters(swingFeel, inCurrentTuplet);
-                endQuarter = SwingTimeMapQuarters(swingFeel, inNext);
+                startQ = SwingTimeMapQuarters(swingFeel, straightStartQ);
+                endQuarter = SwingTimeMapQuarters(swingFeel, straightEndQ);
             }
             else
             {
                 // A tuplet beat starts where the previous beat's mapped end fell and keeps its
                 // nominal length unswung.
-                startQ = cumulTuplet;
+                startQ = prevMappedEndQ;
                 endQuarter = startQ + nominal;
             }
             double atAdjusted = AdjustTimeQ(startQ, fermataExtensions);
             double endAdjusted = AdjustTimeQ(endQuarter, fermataExtensions);
             start[j] = AdjustedQToMs(atAdjusted, tempoTimeline, measureStartMs);
-            endAdjustedQ[j] = AdjustedQToMs(endAdjusted, tempoTimeline, measureStartMs);
+            endMs[j] = AdjustedQToMs(endAdjusted, tempoTimeline, measureStartMs);
             // Records the tempo active at the beat's onset. A trill uses it to size its 32nd-note
             // slots.
             quarterMs[j] = GetQuarterMsAtQ(tempoTimeline, atAdjusted);
-            cumulTuplet = endQuarter;
-            mapTime = inNext;
+            prevMappedEndQ = endQuarter;
+            mapTime = straightEndQ;
         }
-        return (start, endAdjustedQ, quarterMs);
+        return (start, endMs, quarterMs);
     }
 
     /// <summary>
@@ -1028,7 +1028,7 @@ public static class MidiSequenceBuilder
                         pieces.Add((voice, onset, newBpm));
                     }
                 }
-                onset += beat.Duration.Length().ToDouble() * 4.0;
+                onset += beat.Duration.Length().ToDouble() * PlaybackConstants.QuartersPerWhole;
             }
             voice++;
         }
@@ -1052,7 +1052,7 @@ public static class MidiSequenceBuilder
             // used by the beat positions, so AdjustedQToMs can compare the two directly.
             double adjustedQ = AdjustTimeQ(SwingTimeMapQuarters(swingFeel, offsetQ), fermataExtensions);
             // For example, 120 BPM gives 60000 / 120 = 500 ms per quarter.
-            double quarterMs = 60000.0 / bpm;
+            double quarterMs = PlaybackConstants.MsPerMinute / bpm;
             timeline.Add(new TempoSegment(adjustedQ, quarterMs));
         }
         return timeline;
@@ -1116,7 +1116,7 @@ public static class MidiSequenceBuilder
         var intervals = new List<(double StartMs, double EndMs)>();
         foreach (var beats in new[] { measure.MelodyBeats, measure.BassBeats, measure.OtherBeats })
         {
-            var (startMaps, endAdjustedQ, quarterMaps) = ComputeBeatTiming(beats, measureStartMs, tempoTimeline, swingFeel, stylesheet, fermataExtensions);
+            var (startMaps, endMs, quarterMaps) = ComputeBeatTiming(beats, measureStartMs, tempoTimeline, swingFeel, stylesheet, fermataExtensions);
             int? runStart = null;
             for (int i = 0; i < beats.Count; i++)
             {
@@ -1129,14 +1129,14 @@ public static class MidiSequenceBuilder
                 }
                 else if (runStart is int s)
                 {
-                    intervals.Add((startMaps[s], endAdjustedQ[i - 1]));
+                    intervals.Add((startMaps[s], endMs[i - 1]));
                     runStart = null;
                 }
             }
 
             if (runStart is int s2)
             {
-                intervals.Add((startMaps[s2], endAdjustedQ[beats.Count - 1]));
+                intervals.Add((startMaps[s2], endMs[beats.Count - 1]));
             }
         }
 
@@ -1342,8 +1342,8 @@ public static class MidiSequenceBuilder
     /// </summary>
     private static int SemitonesToPitchBendValue(double semitones)
     {
-        int value = (int)Math.Round(8192 + (4096 * semitones));
-        return Math.Clamp(value, 0, 16383);
+        int value = (int)Math.Round(PlaybackConstants.PitchBendCenter + (4096 * semitones));
+        return Math.Clamp(value, 0, PlaybackConstants.PitchBendMax);
     }
 
     /// <summary>
@@ -1387,9 +1387,9 @@ public static class MidiSequenceBuilder
             events.Add(MakePitchBendEvent(noteOnMs, channel, SemitonesToPitchBendValue(originSemitones)));
         }
 
-        for (int step = 1; step <= 8; step++)
+        for (int step = 1; step <= PlaybackConstants.BendRampSteps; step++)
         {
-            double frac = step / 8.0;
+            double frac = (double)step / PlaybackConstants.BendRampSteps;
             // The first half of the bend rises from the origin to the peak, the second half falls from the peak to the destination.
             double semitones;
             if (frac <= 0.5)
@@ -1414,7 +1414,7 @@ public static class MidiSequenceBuilder
         }
 
         // Reset the pitch bend after the note.
-        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, 8192));
+        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, PlaybackConstants.PitchBendCenter));
     }
 
     /// <summary>
@@ -1427,8 +1427,8 @@ public static class MidiSequenceBuilder
         // The slide lasts half the note or 150 ms, whichever is shorter. For example, a 200 ms
         // note slides over 100 ms, and a 1000 ms note over 150 ms. Steps go from the full offset
         // back to 0.
-        double slideEndMs = Math.Min((noteOnMs + noteOffMs) * 0.5, noteOnMs + 150) - noteOnMs;
-        if (slideEndMs <= 0 || fretDelta == 0)
+        double slideLengthMs = Math.Min((noteOnMs + noteOffMs) * 0.5, noteOnMs + PlaybackConstants.SlideBendDurationMs) - noteOnMs;
+        if (slideLengthMs <= 0 || fretDelta == 0)
         {
             return;
         }
@@ -1439,7 +1439,7 @@ public static class MidiSequenceBuilder
         for (int step = 1; step <= 8; step++)
         {
             double frac = step / 8.0;
-            double timeMs = noteOnMs + (slideEndMs * frac);
+            double timeMs = noteOnMs + (slideLengthMs * frac);
             events.Add(MakePitchBendEvent(timeMs, channel, SemitonesToPitchBendValue(fretDelta * (1 - frac))));
         }
     }
@@ -1452,7 +1452,7 @@ public static class MidiSequenceBuilder
     {
         // For example, a 200 ms note glides from 100 ms on, and a 1000 ms note during its last 150
         // ms.
-        double slideStartMs = Math.Max((noteOnMs + noteOffMs) * 0.5, noteOffMs - 150);
+        double slideStartMs = Math.Max((noteOnMs + noteOffMs) * 0.5, noteOffMs - PlaybackConstants.SlideBendDurationMs);
         double slideLength = noteOffMs - slideStartMs;
         if (slideLength <= 0 || fretDelta == 0)
         {
@@ -1467,7 +1467,7 @@ public static class MidiSequenceBuilder
         }
 
         // Reset the pitch bend right after the note.
-        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, 8192));
+        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, PlaybackConstants.PitchBendCenter));
     }
 
     /// <summary>
@@ -1477,18 +1477,18 @@ public static class MidiSequenceBuilder
     private static void EmitVibratoEvents(
         int channel, double noteOnMs, double noteOffMs, List<MidiEvent> events)
     {
-        double stepMs = 25.0;
+        double stepMs = PlaybackConstants.VibratoStepMs;
         for (double timeMs = noteOnMs + stepMs; timeMs < noteOffMs; timeMs += stepMs)
         {
             // Each cycle at 5 Hz takes 200 ms, and 25 ms steps give 8 samples per cycle. The ±0.2
             // semitone depth is about ±819 pitch-bend units.
-            double phase = ((timeMs - noteOnMs) / 1000.0) * 5.0 * 2 * Math.PI;
-            double semitones = 0.2 * Math.Sin(phase);
+            double phase = ((timeMs - noteOnMs) / 1000.0) * PlaybackConstants.VibratoFrequencyHz * 2 * Math.PI;
+            double semitones = PlaybackConstants.VibratoAmplitudeSemitones * Math.Sin(phase);
             events.Add(MakePitchBendEvent(timeMs, channel, SemitonesToPitchBendValue(semitones)));
         }
 
         // Reset the pitch bend after the note.
-        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, 8192));
+        events.Add(MakePitchBendEvent(noteOffMs + 1, channel, PlaybackConstants.PitchBendCenter));
     }
 
     /// <summary>
@@ -1507,33 +1507,31 @@ public static class MidiSequenceBuilder
 
         double divisionGroup = feel switch
         {
-            SwingFeelKind.SwingTriplet => 1.0,
-            SwingFeelKind.SwingDotted => 1.0,
-            SwingFeelKind.SixteenthSwingTriplet => 0.5,
-            SwingFeelKind.SixteenthSwingDotted => 0.5,
+            SwingFeelKind.SwingTriplet => MusicConstants.SwingPeriodEighth,
+            SwingFeelKind.SwingDotted => MusicConstants.SwingPeriodEighth,
+            SwingFeelKind.SixteenthSwingTriplet => MusicConstants.SwingPeriodSixteenth,
+            SwingFeelKind.SixteenthSwingDotted => MusicConstants.SwingPeriodSixteenth,
             _ => 1.0
         };
-        double staccatoRatio = feel switch
+        double swingMidRatio = feel switch
         {
-            SwingFeelKind.SwingTriplet => 2.0 / 3.0,
-            SwingFeelKind.SwingDotted => 3.0 / 4.0,
-            SwingFeelKind.SixteenthSwingTriplet => 2.0 / 3.0,
-            SwingFeelKind.SixteenthSwingDotted => 3.0 / 4.0,
+            SwingFeelKind.SwingTriplet => MusicConstants.SwingTripletMidRatio,
+            SwingFeelKind.SwingDotted => MusicConstants.SwingDottedMidRatio,
+            SwingFeelKind.SixteenthSwingTriplet => MusicConstants.SwingTripletMidRatio,
+            SwingFeelKind.SixteenthSwingDotted => MusicConstants.SwingDottedMidRatio,
             _ => 0.5
         };
 
-        double unit = divisionGroup;
-        double staccatoStart = staccatoRatio;
-        double groupIndex = Math.Floor(straightQuarters / unit);
-        double frac = (straightQuarters / unit) - groupIndex;
+        double groupIndex = Math.Floor(straightQuarters / divisionGroup);
+        double frac = (straightQuarters / divisionGroup) - groupIndex;
         // Within a group the first half is stretched to the swing ratio and the second half
         // squeezed into what is left. For example, with SwingTriplet (group 1 quarter, ratio 2/3),
         // straight 0.5 maps to 2/3 and straight 0.75 maps to 2/3 + 0.25 * (1/3) / 0.5 = 0.833.
         // Whole-group positions (0, 1, 2, ...) map to themselves.
-        double impressedFrac = frac <= 0.5
-            ? frac * (staccatoStart / 0.5)
-            : staccatoStart + ((frac - 0.5) * ((1 - staccatoStart) / 0.5));
-        return (groupIndex + impressedFrac) * unit;
+        double swungFrac = frac <= 0.5
+            ? frac * (swingMidRatio / 0.5)
+            : swingMidRatio + ((frac - 0.5) * ((1 - swingMidRatio) / 0.5));
+        return (groupIndex + swungFrac) * divisionGroup;
     }
 
     private static int ComputeBeatVelocity(
@@ -1651,10 +1649,10 @@ public static class MidiSequenceBuilder
     {
         if (beat.PalmMute)
         {
-            return 0.35;
+            return PlaybackConstants.GateRatioPalmMute;
         }
 
-        return 0.95;
+        return PlaybackConstants.GateRatioDefault;
     }
 
     private static int ComputeNoteVelocity(Note note, int beatVelocity, PlaybackSettings settings)

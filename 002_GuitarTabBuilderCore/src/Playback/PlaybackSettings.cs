@@ -18,7 +18,7 @@ public sealed class PlaybackSettings
 
 	public const int DefaultVoiceBaseOther = 70;
 
-	/// <summary>Default Dynamics Shift velocity offsets per <see cref="Models.Dynamic"/>.</summary>
+	/// <summary>Default Dynamics Shift velocity offsets per <see cref="Models.DynamicsKind"/>.</summary>
 	public const int DefaultDynamicsShiftPp = -48;
 	/// <summary>
 	/// Shifts are added to the voice base: with the default base 96, pp gives 48 and ff gives 127,
