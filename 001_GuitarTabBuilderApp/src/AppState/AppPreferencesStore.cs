@@ -18,8 +18,8 @@ public static class AppPreferencesStore
     /// </summary>
     private static string FilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "GuitarTabBuilder",
-        "app-preferences.json");
+        WindowStateConstants.AppFolderName,
+        WindowStateConstants.AppPreferencesFileName);
 
     public static AppPreferences Load()
     {

@@ -13,8 +13,8 @@ public static class Log
 
     public static string FilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "GuitarTabBuilder",
-        "debug.log");
+        DiagnosticsConstants.LogFolderName,
+        DiagnosticsConstants.LogFileName);
 
     public static bool Enabled { get; set; } = true;
 
@@ -29,7 +29,7 @@ public static class Log
             }
             // The size is checked only here, so the file can pass 5,242,880 bytes while the app
             // runs. It is then cleared at the next start.
-            if (File.Exists(FilePath) && new FileInfo(FilePath).Length > 5 * 1024 * 1024)
+            if (File.Exists(FilePath) && new FileInfo(FilePath).Length > DiagnosticsConstants.LogMaxBytesBeforeTrim)
             {
                 File.Delete(FilePath);
             }

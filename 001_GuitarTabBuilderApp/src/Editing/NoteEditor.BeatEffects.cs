@@ -22,14 +22,14 @@ public sealed partial class NoteEditor
     ExecuteWithHistory("Toggle vibrato", () =>
     {
       if (Track is not { } track) return;
-      List<(Note note, int mi, int staff, int slot)> targets = CollectNoteEffectTargetsWithPositions();
+      List<(Note note, int measureIdx, int beatIdxInMeasure, int stringIndex)> targets = CollectNoteEffectTargetsWithPositions();
       if (targets.Count == 0) return;
-      // Each tie chain is flipped as one unit, using its anchor's state. Tied notes therefore
+      // Each tie chain is flipped as one unit, using its head's state. Tied notes therefore
       // always end with the same vibrato value, even if their values differed before.
-      foreach (var (anchor, group) in CollectTieChainGroups(track, targets))
+      foreach (var (head, chain) in CollectTieChainGroups(track, targets))
       {
-        bool target = !anchor.Effects.Vibrato;
-        foreach (Note member in group) member.Effects.Vibrato = target;
+        bool target = !head.Effects.Vibrato;
+        foreach (Note member in chain) member.Effects.Vibrato = target;
       }
       _doc.IsModified = true;
       C.NotifyChanged();
@@ -410,7 +410,7 @@ public sealed partial class NoteEditor
         : FermataKind.None);
   }
 
-  /// Returns null unless the Aux voice is selected, and null when a
+  /// Returns null unless the Other voice is selected, and null when a
   /// selection holds mixed stem directions.
   public StemDirection? CurrentBeatStemDirection()
   {
@@ -434,12 +434,12 @@ public sealed partial class NoteEditor
     return beats[idx].Stem;
   }
 
-  /// Stem direction only applies to the Aux notation voice; the command is a
+  /// Stem direction only applies to the Other voice; the command is a
   /// no-op for the other voices.
   public void SetStemDirection(StemDirection dir)
   {
     if (C.ShowAllVoices) return;
-    // Stem direction is written only on the Aux voice, so the command returns before any history
+    // Stem direction is written only on the Other voice, so the command returns before any history
     // entry when another voice is selected.
     if (C.CurrentVoice != Voice.Other) return;
     ExecuteWithHistory("Set stem direction", () =>
@@ -518,11 +518,11 @@ public sealed partial class NoteEditor
     int mi = System.Math.Min(C.MeasureIndex, track.Measures.Count - 1);
     if (mi < 0) return null;
     Rational cursorStart = Rational.Zero;
-    var beats0 = CurrentBeats(track.Measures[mi]);
+    var cursorBeats = CurrentBeats(track.Measures[mi]);
     // RealBeatIndex may be negative, so it is clamped to 0; it is also capped at the beat count so
     // the running sum never indexes past the list.
-    int upTo = System.Math.Min(System.Math.Max(0, RealBeatIndex()), beats0.Count);
-    for (int i = 0; i < upTo; i++) cursorStart += beats0[i].Duration.Length();
+    int upTo = System.Math.Min(System.Math.Max(0, RealBeatIndex()), cursorBeats.Count);
+    for (int i = 0; i < upTo; i++) cursorStart += cursorBeats[i].Duration.Length();
     DynamicsKind? effective = null;
     for (int m = 0; m <= mi; m++)
     {

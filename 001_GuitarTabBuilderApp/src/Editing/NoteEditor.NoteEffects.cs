@@ -580,12 +580,12 @@ public sealed partial class NoteEditor
     public (int pluck, int offset) CurrentHarmonicTouchContext()
     {
         var n = FindCurrentNoteOnSameString();
-        if (n == null) return (0, 12);
+        if (n == null) return (0, MusicConstants.DefaultHarmonicTouchOffset);
         // Only artificial and tap harmonics store a touch point. Pluck 5 with touch 17 gives
         // offset 12; any other harmonic kind shows the default 12.
         var offset = n.Effects.Harmonic is HarmonicType.Artificial or HarmonicType.Tap
             ? n.Effects.HarmonicTouchFret - n.Fret
-            : 12;
+            : MusicConstants.DefaultHarmonicTouchOffset;
         return (n.Fret, offset);
     }
 

@@ -113,7 +113,7 @@ public sealed partial class NoteEditor
         // When there is no track or the cursor is out of range, the code returns defaults with a
         // pass count of 2, which matches the minimum the setter enforces.
         if (track == null || C.MeasureIndex < 0 || C.MeasureIndex >= track.Measures.Count)
-            return (false, false, new List<int>(), 2);
+            return (false, false, new List<int>(), MusicConstants.DefaultRepeatPasses);
         var m = track.Measures[C.MeasureIndex];
         // The volta list is copied, so callers such as ToggleCurrentMeasureVoltaNumber can change
         // it without touching the measure.
@@ -145,7 +145,7 @@ public sealed partial class NoteEditor
             m.VoltaNumbers = normalized;
             // Pass counts below 2 are raised to 2, even when repeatEnd is false. The stored value
             // is therefore never below 2.
-            m.RepeatEndPasses = Math.Max(2, repeatEndPasses);
+            m.RepeatEndPasses = Math.Max(MusicConstants.DefaultRepeatPasses, repeatEndPasses);
             _doc.IsModified = true;
         });
     }
@@ -231,16 +231,16 @@ public sealed partial class NoteEditor
         // Turning the repeat end off resets the pass count to 2, so switching it back on starts
         // from the default.
         if (passes <= 0)
-            SetCurrentMeasureRepeatState(start, false, voltas, 2);
+            SetCurrentMeasureRepeatState(start, false, voltas, MusicConstants.DefaultRepeatPasses);
         else
-            SetCurrentMeasureRepeatState(start, true, voltas, Math.Max(2, passes));
+            SetCurrentMeasureRepeatState(start, true, voltas, Math.Max(MusicConstants.DefaultRepeatPasses, passes));
     }
 
     /// <summary>Toggles a repeat-end bit on the current-cursor measure (shortcut form: off ↔ 2 passes).</summary>
     public void ToggleCurrentMeasureRepeatEnd()
     {
         var (_, end, _, _) = GetCurrentMeasureRepeatState();
-        SetCurrentMeasureRepeatEnd(end ? 0 : 2);
+        SetCurrentMeasureRepeatEnd(end ? 0 : MusicConstants.DefaultRepeatPasses);
     }
 
     /// <summary>
@@ -670,11 +670,11 @@ public sealed partial class NoteEditor
             voiceBeats.Insert(realIdx, blank);
 
             // Anchor cursor on the inserted blank beat, looked up by its time position.
-            var stopRat = Rational.Zero;
+            var blankStart = Rational.Zero;
             // Summing the durations before realIdx gives the start time of the blank beat, which
             // does not change after the insert.
-            for (int i = 0; i < realIdx; i++) stopRat = stopRat + voiceBeats[i].Duration.Length();
-            int newIdx = LayoutHelpers.CursorBeatIndexForTime(track, targetMeasureIdx, measureTs, stopRat);
+            for (int i = 0; i < realIdx; i++) blankStart = blankStart + voiceBeats[i].Duration.Length();
+            int newIdx = LayoutHelpers.CursorBeatIndexForTime(track, targetMeasureIdx, measureTs, blankStart);
             C.Set(targetMeasureIdx, newIdx);
 
             _doc.ClearSelections();
@@ -764,20 +764,20 @@ public sealed partial class NoteEditor
     /// </summary>
     private BeatStringRange? GetEffectiveRange()
     {
-        // Every range built here carries the same fixed hand and string values, so selections are
+        // Every range built here carries the same fixed min and max string values, so selections are
         // compared by beat position only.
-        int hand = 0;
-        int stringIdx = 5;
+        int minString = 0;
+        int maxString = 5;
         // A multi-beat Selection wins over NoteSelection. A Selection covering only one beat is
         // ignored in favour of NoteSelection.
         if (_doc.Selection is { HasMultipleBeats: true } mr)
             return new BeatStringRange(mr.StartMeasureIndex, mr.StartBeatIndex,
                 mr.EndMeasureIndex, mr.EndBeatIndex,
-                hand, stringIdx);
+                minString, maxString);
         if (_doc.NoteSelection is { } ns)
             return new BeatStringRange(ns.StartMeasureIndex, ns.StartBeatIndex,
                 ns.EndMeasureIndex, ns.EndBeatIndex,
-                hand, stringIdx);
+                minString, maxString);
         return null;
     }
 

@@ -473,18 +473,17 @@ public sealed partial class NoteEditor
                 for (int i = end; i >= start; i--)
                     track.Measures.RemoveAt(i);
                 // If the selection ran to the end, the cursor moves to the new last measure.
-                int newInx = Math.Min(start, track.Measures.Count - 1);
-                C.Set(newInx, 0);
+                C.Set(Math.Min(start, track.Measures.Count - 1), 0);
             }
             else
             {
                 // 全小節選択：1小節目の拍だけクリアして保持
                 for (int i = track.Measures.Count - 1; i >= 1; i--)
                     track.Measures.RemoveAt(i);
-                var rest = track.Measures[0];
-                rest.MelodyBeats.Clear();
-                rest.BassBeats.Clear();
-                rest.OtherBeats.Clear();
+                var firstMeasure = track.Measures[0];
+                firstMeasure.MelodyBeats.Clear();
+                firstMeasure.BassBeats.Clear();
+                firstMeasure.OtherBeats.Clear();
                 C.Set(0, 0);
             }
             _doc.IsModified = true;

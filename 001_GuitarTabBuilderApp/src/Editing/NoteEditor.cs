@@ -117,9 +117,9 @@ public sealed partial class NoteEditor
             if (curBeat is not null && C.MeasureIndex < track.Measures.Count)
             {
                 var measure = track.Measures[C.MeasureIndex];
-                var ts2 = EffectiveTs(C.MeasureIndex);
-                var beats2 = CurrentBeats(measure);
-                int realIdx2 = RealBeatIndex();
+                var ts = EffectiveTs(C.MeasureIndex);
+                var beats = CurrentBeats(measure);
+                int realIdx = RealBeatIndex();
 
                 if (delta > 0)
                 {
@@ -130,8 +130,8 @@ public sealed partial class NoteEditor
                     // that beat ends. With beats of 1/4 and 1/8 and the cursor on index 1, the end
                     // is 3/8. If no slot sits exactly at that time, the cursor goes to the next
                     // measure.
-                    for (int i = 0; i <= realIdx2; i++) beat_end += beats2[i].Duration.Length();
-                    if (TrySetCursorAtTime(track, C.MeasureIndex, beat_end, curBeat, ts2)) return;
+                    for (int i = 0; i <= realIdx; i++) beat_end += beats[i].Duration.Length();
+                    if (TrySetCursorAtTime(track, C.MeasureIndex, beat_end, curBeat, ts)) return;
 
                     int target = C.MeasureIndex + 1;
                     while (target >= track.Measures.Count)
@@ -147,14 +147,14 @@ public sealed partial class NoteEditor
                     // Izquierda: tiempo en el que empieza el beat anterior al
                     // del cursor. Desde el primer beat salta al compás
                     // anterior directamente en su último tiempo relevante.
-                    if (realIdx2 > 0)
+                    if (realIdx > 0)
                     {
                         var beat_start = Rational.Zero;
                         // The sum stops one beat early, so it gives the start of the previous
                         // beat, not the current one. With beats of 1/4, 1/8 and 1/8 and the cursor
                         // on index 2, the start is 1/4 + 1/8 = 3/8.
-                        for (int i = 0; i < realIdx2 - 1; i++) beat_start += beats2[i].Duration.Length();
-                        if (TrySetCursorAtTime(track, C.MeasureIndex, beat_start, curBeat, ts2)) return;
+                        for (int i = 0; i < realIdx - 1; i++) beat_start += beats[i].Duration.Length();
+                        if (TrySetCursorAtTime(track, C.MeasureIndex, beat_start, curBeat, ts)) return;
                     }
                     else if (C.MeasureIndex > 0)
                     {
@@ -181,21 +181,21 @@ public sealed partial class NoteEditor
                 // compás. Solo si ya no hay nada que atravesar se salta al
                 // compás siguiente/anterior.
                 var measure = track.Measures[C.MeasureIndex];
-                var ts2 = EffectiveTs(C.MeasureIndex);
-                var beats2 = CurrentBeats(measure);
-                var pos = LayoutHelpers.CursorTimeAt(track, C.MeasureIndex, ts2, C.BeatIndex);
+                var ts = EffectiveTs(C.MeasureIndex);
+                var beats = CurrentBeats(measure);
+                var pos = LayoutHelpers.CursorTimeAt(track, C.MeasureIndex, ts, C.BeatIndex);
 
                 if (delta > 0)
                 {
                     var t = Rational.Zero;
-                    foreach (var b in beats2)
+                    foreach (var b in beats)
                     {
                         // Finds the first beat start strictly after the gap's time. Only one
                         // attempt is made. If that start has no slot, the loop stops and the
                         // cursor goes to the next measure.
                         if (t > pos)
                         {
-                            if (TrySetCursorAtTime(track, C.MeasureIndex, t, null, ts2)) return;
+                            if (TrySetCursorAtTime(track, C.MeasureIndex, t, null, ts)) return;
                             break;
                         }
                         t += b.Duration.Length();
@@ -211,7 +211,7 @@ public sealed partial class NoteEditor
                     // cae en el último beat del compás de la izquierda.
                     var tStart = Rational.Zero;
                     Rational? target = null;
-                    foreach (var b in beats2)
+                    foreach (var b in beats)
                     {
                         // Tracks the last beat start before the gap. A beat starting exactly at
                         // the gap's time is not counted, so the cursor always moves left.
@@ -219,7 +219,7 @@ public sealed partial class NoteEditor
                         target = tStart;
                         tStart += b.Duration.Length();
                     }
-                    if (target is { } tgt && TrySetCursorAtTime(track, C.MeasureIndex, tgt, null, ts2)) return;
+                    if (target is { } tgt && TrySetCursorAtTime(track, C.MeasureIndex, tgt, null, ts)) return;
                     if (C.MeasureIndex > 0)
                     {
                         int prev = C.MeasureIndex - 1;
@@ -231,8 +231,8 @@ public sealed partial class NoteEditor
                             // After the loop, lastStart is the start time of the final beat in the
                             // previous measure.
                             foreach (var b in prevBeats) { lastStart = t; t += b.Duration.Length(); }
-                            var ts3 = EffectiveTs(prev);
-                            if (TrySetCursorAtTime(track, prev, lastStart, null, ts3)) return;
+                            var prevTs = EffectiveTs(prev);
+                            if (TrySetCursorAtTime(track, prev, lastStart, null, prevTs)) return;
                         }
                         // Used when the previous measure has no beats, or its last beat start has
                         // no slot.
@@ -250,8 +250,7 @@ public sealed partial class NoteEditor
             while (bi < 0 && ti > 0)
             {
                 ti--;
-                int b = VoiceBeatBoundFor(track, ti);
-                bi += b;
+                bi += VoiceBeatBoundFor(track, ti);
             }
             // At measure 0 the cursor cannot go further left, so it clamps to the first slot.
             if (bi < 0) bi = 0;
@@ -408,7 +407,7 @@ public sealed partial class NoteEditor
                     // 24, so the fret restarts as 5. This path is only taken when the previous
                     // digit went to the same measure, beat, string and voice.
                     int combined = n.Fret * 10 + digit;
-                    if (combined <= 24) n.Fret = combined;
+                    if (combined <= MusicConstants.MaxFret) n.Fret = combined;
                     else n.Fret = digit;
                         // Changing the fret may make an existing harmonic invalid, so it is
                         // checked against the new fret.
@@ -454,10 +453,7 @@ public sealed partial class NoteEditor
                 _doc.IsModified = true;
                 C.NotifyChanged();
             };
-        {
-            string description = $"Fret {digit}";
-            ExecuteWithHistory(description, action);
-        }
+        ExecuteWithHistory($"Fret {digit}", action);
     }
 
     public void Backspace()
@@ -584,7 +580,7 @@ public sealed partial class NoteEditor
             var existing = beats[realIdx];
             // Toggles between one dot and none. A beat with two dots becomes single-dotted, not
             // undotted.
-            int newDots = existing.Duration.Dots == 1 ? 0 : 1;
+            int newDots = existing.Duration.Dots == MusicConstants.SingleDot ? 0 : MusicConstants.SingleDot;
             existing.Duration = existing.Duration with { Dots = newDots };
             // Keeps the cursor's active dots in step, so the next new beat matches.
             C.CurrentDots = newDots;
@@ -607,7 +603,7 @@ public sealed partial class NoteEditor
             if (realIdx < 0) return;
             var existing = beats[realIdx];
             // Toggles between two dots and none. A single-dotted beat becomes double-dotted.
-            int newDots = existing.Duration.Dots == 2 ? 0 : 2;
+            int newDots = existing.Duration.Dots == MusicConstants.DoubleDot ? 0 : MusicConstants.DoubleDot;
             existing.Duration = existing.Duration with { Dots = newDots };
             C.CurrentDots = newDots;
             _doc.IsModified = true;

@@ -97,7 +97,7 @@ public sealed partial class NoteEditor
 
     // Bass note of the current beat's lowest-string note as ASCII root + accidentals
     // (e.g. "F#", "Bb"). Returns null when there's no bass note (rest, or not in
-    // the Pres voice).
+    // the Bass voice).
     public string? CurrentBeatBassNoteAscii()
     {
         if (C.CurrentVoice != Voice.Bass) return null;
@@ -135,12 +135,12 @@ public sealed partial class NoteEditor
         var beatStart = Rational.Zero;
         for (var i = 0; i < beatIdx; i++) beatStart += voiceBeats[i].Duration.Length();
         var beatEnd = beatStart + voiceBeats[beatIdx].Duration.Length();
-        // If a non-rest Pres beat covers the start of the current beat, the window is widened to
-        // that Pres beat's end. Notes from other voices sounding under a held bass then count
+        // If a non-rest Bass beat covers the start of the current beat, the window is widened to
+        // that Bass beat's end. Notes from other voices sounding under a held bass then count
         // toward the chord.
-        var presBeat = measure.GetBeats(Voice.Bass);
+        var bassBeats = measure.GetBeats(Voice.Bass);
         var prel = Rational.Zero;
-        foreach (var pb in presBeat)
+        foreach (var pb in bassBeats)
         {
             var pe = prel + pb.Duration.Length();
             if (prel <= beatStart && beatStart < pe && !pb.IsRest && pb.Notes.Count > 0)
@@ -153,7 +153,7 @@ public sealed partial class NoteEditor
 
         var pcs = new List<int>();
         int? bassMidi = null;
-        int? bassPresMidi = null;
+        int? bassVoiceMidi = null;
         foreach (var v in AllVoices)
         {
             var beats = measure.GetBeats(v);
@@ -170,12 +170,12 @@ public sealed partial class NoteEditor
                         var m = PitchConverter.ToWrittenMidi(n.StringIndex, n.Fret, n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, Score.AutoConcertKey);
                         // Double modulo keeps the pitch class in 0..11 even if the MIDI value is
                         // negative; e.g. -1 gives 11, not -1.
-                        pcs.Add(((m % 12) + 12) % 12);
+                        pcs.Add(((m % MusicConstants.SemitonesPerOctave) + MusicConstants.SemitonesPerOctave) % MusicConstants.SemitonesPerOctave);
                         if (bassMidi == null || m < bassMidi.Value) bassMidi = m;
-                        // Track the lowest Pres-voice note separately; it takes precedence as the bass
+                        // Track the lowest Bass-voice note separately; it takes precedence as the bass
                         // over the lowest note across all voices.
                         if (v == Voice.Bass)
-                            if (bassPresMidi == null || m < bassPresMidi.Value) bassPresMidi = m;
+                            if (bassVoiceMidi == null || m < bassVoiceMidi.Value) bassVoiceMidi = m;
                     }
                 }
                 // Beats are in time order, so once a beat starts at or after the window end, no
@@ -188,10 +188,10 @@ public sealed partial class NoteEditor
         // an empty context.
         if (pcs.Count == 0) return null;
 
-        // The lowest Pres-voice note wins as bass even if another voice plays lower; the overall
-        // lowest is used only when Pres has nothing sounding.
-        int? bassPc = bassPresMidi != null ? ((bassPresMidi.Value % 12) + 12) % 12
-                    : bassMidi != null ? ((bassMidi.Value % 12) + 12) % 12
+        // The lowest Bass-voice note wins as bass even if another voice plays lower; the overall
+        // lowest is used only when Bass has nothing sounding.
+        int? bassPc = bassVoiceMidi != null ? ((bassVoiceMidi.Value % MusicConstants.SemitonesPerOctave) + MusicConstants.SemitonesPerOctave) % MusicConstants.SemitonesPerOctave
+                    : bassMidi != null ? ((bassMidi.Value % MusicConstants.SemitonesPerOctave) + MusicConstants.SemitonesPerOctave) % MusicConstants.SemitonesPerOctave
                     : null;
 
         var prevChord = FindPreviousChordSymbol(track, C.MeasureIndex, beatStart);
@@ -467,7 +467,7 @@ public sealed partial class NoteEditor
     // ||| Left Hand Finger |||
     public void SetLeftFinger(int finger) => ToggleNoteEffectOnCurrent(
         $"Set left finger {finger}",
-        e => e.LeftHandFinger = finger is >= 1 and <= 5 ? finger : 0);
+        e => e.LeftHandFinger = finger is >= MusicConstants.MinLeftHandFinger and <= MusicConstants.MaxLeftHandFinger ? finger : 0);
 
     // ||| Right Hand Finger |||
     public void SetRightHandFinger(Fingering finger) => ToggleNoteEffectOnCurrent(

@@ -12,7 +12,7 @@ public static class CommandRegistry
     public sealed record CommandInfo(
         CommandId Id,
         CommandScope Scope,
-        /// <summary>i18n 키 — Lang.Get로 풀면 표시명이 된다.</summary>
+        /// <summary>i18n 키 — Strings.Get로 풀면 표시명이 된다.</summary>
         string DisplayKey,
         /// <summary>설정 다이얼로그의 카테고리 그룹 키 (Menu.File, Menu.Edit, Menu.Insert, Menu.Note, Menu.Effect, Menu.View, Menu.Playback, Cmd.Cursor). 같은 그룹의 항목끼리 모아서 보여준다.</summary>
         string CategoryKey);

@@ -15,8 +15,7 @@ namespace GuitarTabBuilder.App.Input
         {
             // Numpad operator keys collapse to their main keyboard counterparts
             // so the binding fires from either key.
-            Key normalizedKey = NormalizeKey(Key);
-            return new KeyBinding(normalizedKey, Modifiers);
+            return new KeyBinding(NormalizeKey(Key), Modifiers);
         }
 
         /// <summary>

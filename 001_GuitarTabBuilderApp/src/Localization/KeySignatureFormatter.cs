@@ -10,7 +10,6 @@ public static class KeySignatureFormatter
             ? "KeyMode.Major"
             : "KeyMode.Minor");
         // The tonic name is used as stored; only the mode word comes from the localized strings.
-        var tonicName = key.TonicName;
-        return tonicName + " " + modeWord;
+        return key.TonicName + " " + modeWord;
     }
 }
