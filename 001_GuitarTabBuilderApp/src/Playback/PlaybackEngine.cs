@@ -17,18 +17,18 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
     /// MeltySynth renders at this rate and the beat clock in Read derives block length from it, so
     /// the two must stay equal.
     /// </summary>
-    private const int SampleRate = 44100;
+    private const int SampleRate = PlaybackConstants.SampleRateHz;
     /// <summary>
     /// Read treats the buffer as interleaved stereo, halving count to get frames; changing this
     /// breaks the time advance.
     /// </summary>
-    private const int Channels = 2;
+    private const int Channels = PlaybackConstants.AudioChannels;
 
     /// <summary>
     /// WasapiOut latency in ms. This is the steady-state buffer depth; the
     /// audio mixer pre-renders ahead by this much.
     /// </summary>
-    private const int WasapiLatencyMs = 100;
+    private const int WasapiLatencyMs = PlaybackConstants.WasapiLatencyMs;
 
     /// <summary>
     /// IEEE float format lets Read hand MeltySynth's float output to WasapiOut without conversion.
@@ -189,7 +189,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
         var ct = this._watchdogCts.Token;
         // Cancellation after the delay still runs the continuation; CheckStartWatchdog tests the
         // token before and after taking the lock for that reason.
-        _ = Task.Delay(500, ct).ContinueWith(_ => this.CheckStartWatchdog(ct), TaskScheduler.Default);
+        _ = Task.Delay(PlaybackConstants.PlaybackWatchdogStartCheckMs, ct).ContinueWith(_ => this.CheckStartWatchdog(ct), TaskScheduler.Default);
     }
 
     private void CheckStartWatchdog(CancellationToken ct)
@@ -213,7 +213,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
 
             // The 0.5 ms margin makes any rendered block count as progress; one 100 ms buffer
             // moves the clock far past it.
-            if (this.currentTimeMs > this._watchdogTrackedStartMs + 0.5)
+            if (this.currentTimeMs > this._watchdogTrackedStartMs + PlaybackConstants.PlaybackWatchdogProgressEpsilonMs)
             {
                 return; // Audio advanced normally.
             }
@@ -351,8 +351,8 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
         {
             // Diagnostic only: every failure is logged and swallowed so it never blocks opening
             // the output.
-            using var enumeratorCtor = new MMDeviceEnumerator();
-            using var device = enumeratorCtor.GetDefaultAudioEndpoint(
+            using var enumerator = new MMDeviceEnumerator();
+            using var device = enumerator.GetDefaultAudioEndpoint(
                 DataFlow.Render,
                 Role.Multimedia);
             var fmt = device.AudioClient.MixFormat;
@@ -377,7 +377,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
             new[] { channel },
             EmptyBoostedSet,
             program, midiKey,
-            velocity ?? 96, durationMs ?? 800);
+            velocity ?? PlaybackConstants.PreviewNoteVelocity, durationMs ?? PlaybackConstants.PreviewNoteDurationMs);
     }
 
     /// <summary>
@@ -441,7 +441,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
                 if (boostedChannels.Contains(ch))
                 {
                     // CC7 (channel volume) = 127.
-                    this.synthesizer.ProcessMidiMessage(ch, 0xB0, 7, 127);
+                    this.synthesizer.ProcessMidiMessage(ch, 0xB0, PlaybackConstants.CcChannelVolumeMsb, PlaybackConstants.ChannelVolumeDeadBoost);
                 }
             }
 
@@ -521,7 +521,7 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
             {
                 // count covers both channels: 882 floats are 441 frames, which is 441 * 1000 /
                 // 44100 = 10 ms.
-                double blockDurationMs = (double)(count / 2) * 1000d / SampleRate;
+                double blockDurationMs = count / Channels * 1000d / SampleRate;
                 double newTime = this.currentTimeMs + blockDurationMs;
 
                 // Events up to the end of the block are applied before rendering, so timing is
@@ -572,14 +572,14 @@ public sealed class PlaybackEngine : ISampleProvider, IDisposable
         for (int i = 0; i < count; i++)
         {
             // Each sample moves by at most 0.0001 in either direction, about -80 dBFS.
-            buffer[offset + i] += (float)((this.keepAliveRandom.NextDouble() * 2d - 1d) * 0.0001);
+            buffer[offset + i] += (float)((this.keepAliveRandom.NextDouble() * 2d - 1d) * PlaybackConstants.KeepAliveNoisePeak);
         }
     }
 
     private void ResetAllChannelsPitchBend()
     {
         // Pitch bend 0 = center = 8192 (2 bytes: LSB then MSB).
-        const int Center = 8192;
+        const int Center = PlaybackConstants.PitchBendCenter;
         // Splits 8192 into two 7-bit values: lsb = 0, msb = 64.
         int lsb = Center & 0x7F;
         int msb = (Center >> 7) & 0x7F;

@@ -277,8 +277,8 @@ namespace GuitarTabBuilder.App.Rendering
 
             // The second row starts 36 below the page top, and the info block starts 22 below
             // that.
-            double secondRowY = 36d + titleExtraHeight;
-            double infoBlockY = secondRowY + 22d;
+            double secondRowY = RenderConstants.HeaderSecondRowOffsetY + titleExtraHeight;
+            double infoBlockY = secondRowY + RenderConstants.HeaderInfoBlockOffsetY;
 
             double creditBottom = 0d;
             double creditY = secondRowY;
@@ -300,7 +300,7 @@ namespace GuitarTabBuilder.App.Rendering
                 // Credit lines step 16 apart. The bottom is a running maximum because a line
                 // wrapped at content width can be taller than the step.
                 creditBottom = Math.Max(creditBottom, creditY + line.Height);
-                creditY += 16d;
+                creditY += RenderConstants.HeaderCreditLineHeight;
             }
 
             double tempoBottom = 0d;
@@ -320,7 +320,7 @@ namespace GuitarTabBuilder.App.Rendering
             {
                 // Lines step 14 apart, and the bottom of the last added line becomes infoBottom.
                 infoBottom = infoY + MeasureLineHeight(spec, dpi);
-                infoY += 14d;
+                infoY += RenderConstants.HeaderInfoLineHeight;
             }
 
             // Without a track, no info lines are counted even when their display flags are on.

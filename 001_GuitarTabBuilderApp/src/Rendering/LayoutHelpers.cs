@@ -492,16 +492,16 @@ public static class LayoutHelpers
     {
         var result = new TupletSegment?[beats.Count];
 
-        var runStart2 = Rational.Zero;
+        var runningTime = Rational.Zero;
         int k = 0;
         while (k < beats.Count)
         {
             var tup = beats[k].Duration.Tuplet;
             // Beats outside a tuplet only advance the running time, so a run's origin is its true
             // onset in the measure.
-            if (tup == null) { runStart2 += beats[k].Duration.Length(); k++; continue; }
+            if (tup == null) { runningTime += beats[k].Duration.Length(); k++; continue; }
 
-            var rs = runStart2;
+            var runStart = runningTime;
             var minCellLen = beats[k].Duration.Length();
             int j = k;
             // A run ends at the first beat whose tuplet ratio differs, or which has no tuplet.
@@ -509,16 +509,16 @@ public static class LayoutHelpers
             {
                 var cellLen = beats[j].Duration.Length();
                 if (cellLen < minCellLen) minCellLen = cellLen;
-                runStart2 += cellLen;
+                runningTime += cellLen;
                 j++;
             }
 
             var thisCount = tup.Value.ActualCount;
             // Example: eighth-note triplet cells of length 1/12 with ActualCount 3 give a segment
             // of 1/4. A run of six such cells then beams as two groups of three.
-            var desired = minCellLen * new Rational(thisCount, 1);
+            var segmentLength = minCellLen * new Rational(thisCount, 1);
 
-            var segment = new TupletSegment(rs, desired);
+            var segment = new TupletSegment(runStart, segmentLength);
             for (int m = k; m < j; m++)
                 result[m] = segment;
 

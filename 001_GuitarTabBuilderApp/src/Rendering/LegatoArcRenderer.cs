@@ -44,7 +44,7 @@ public static class LegatoArcRenderer
         double chordLen = System.Math.Sqrt(dx * dx + dy * dy);
         // A short chord is skipped. This also keeps chordLen from being 0 in the divisions below
         // whenever referenceSpace is positive.
-        if (chordLen < 0.5 * referenceSpace) return;
+        if (chordLen < RenderConstants.LegatoArcMinChordLengthInSpaces * referenceSpace) return;
 
         // Example: chord 20 with ref 8 gives 3.6, clamped up to 5.6.
         double apexOffset = ComputeArcHeight(chordLen, referenceSpace);
@@ -61,7 +61,7 @@ public static class LegatoArcRenderer
 
         // Control points at 30 % / 70 % along the chord, both shifted by
         // the perpendicular offset.
-        const double nearT = 0.3, farT = 0.7;
+        const double nearT = RenderConstants.LegatoArcControlPointStart, farT = RenderConstants.LegatoArcControlPointEnd;
         Point cp1 = new Point(start.X + dx * nearT + perpX, start.Y + dy * nearT + perpY);
         // Both control points share the same offset. The curve's midpoint therefore sits at three
         // quarters of apexOffset off the chord.
@@ -78,7 +78,7 @@ public static class LegatoArcRenderer
 
         // Stroke thickness proportional to the host staff's line spacing
         // so the arc reads the same weight on any staff.
-        double stroke = 0.12 * referenceSpace;
+        double stroke = RenderConstants.LegatoArcThicknessRatio * referenceSpace;
         var pen = new Pen(brush, stroke);
         // The fill brush is null, so only the stroke is drawn even though the figure is marked
         // filled.
@@ -91,9 +91,9 @@ public static class LegatoArcRenderer
     /// </summary>
     public static double ComputeArcHeight(double chordLen, double referenceSpace)
     {
-        double h = chordLen * 0.18;
-        double min = 0.7 * referenceSpace;
-        double max = 2.0 * referenceSpace;
+        double h = chordLen * RenderConstants.LegatoArcHeightRatio;
+        double min = RenderConstants.LegatoArcMinHeightInSpaces * referenceSpace;
+        double max = RenderConstants.LegatoArcMaxHeightInSpaces * referenceSpace;
         if (h < min) h = min;
         if (h > max) h = max;
         return h;
@@ -116,7 +116,7 @@ public static class LegatoArcRenderer
         double chordLen = System.Math.Sqrt(dx * dx + dy * dy);
         double midY = (start.Y + end.Y) * 0.5;
         // This uses the same length cutoff as DrawArc, so undrawn arcs report no offset.
-        if (chordLen < 0.5 * referenceSpace) return midY;
+        if (chordLen < RenderConstants.LegatoArcMinChordLengthInSpaces * referenceSpace) return midY;
         double apexOffset = ComputeArcHeight(chordLen, referenceSpace);
         double sign = curveDown ? 1.0 : -1.0;
         // The apex sits over the chord midpoint, offset along the

@@ -60,8 +60,7 @@ public static class MeasureAccidentalDisplay
 
 				// Notes in one beat update the shared state one after another, so a chord holding
 				// the same step twice prints the accidental only on the first of them.
-				Accidental display = ResolveDisplayAccidental(stateByStep, step, raw, key);
-				perString[note.StringIndex] = display;
+				perString[note.StringIndex] = ResolveDisplayAccidental(stateByStep, step, raw, key);
 			}
 			result[beat] = perString;
 		}

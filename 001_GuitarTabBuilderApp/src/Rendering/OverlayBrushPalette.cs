@@ -57,13 +57,13 @@ internal static class OverlayBrushPalette
 		switch (layer)
 		{
 			case OverlayLayer.CursorSlotBackground:
-				return 35;
+				return RenderConstants.OverlayAlphaCursorSlot;
 			case OverlayLayer.SelectionRange:
-				return 55;
+				return RenderConstants.OverlayAlphaSelectionRange;
 			case OverlayLayer.CursorStringBar:
-				return 110;
+				return RenderConstants.OverlayAlphaCursorStringBar;
 			case OverlayLayer.NoteHighlight:
-				return 130;
+				return RenderConstants.OverlayAlphaNoteHighlight;
 			default:
 				// Catch-all for new OverlayLayer members added later — silent fallback would
 				// otherwise paint every new layer at zero alpha and produce a confusing

@@ -33,8 +33,8 @@ public static class PageMetrics
 	/// <summary>
 	/// Fixed A4 size; ApplyStylesheet changes margins and staff sizes but never the page itself.
 	/// </summary>
-	public static readonly double PageWidth = 210.0 * MmToPx;
-	public static readonly double PageHeight = 297.0 * MmToPx;
+	public static readonly double PageWidth = PageWidthMm * MmToPx;
+	public static readonly double PageHeight = PageHeightMm * MmToPx;
 
 	public const double HeaderToSystemSafetyMm = 3.0;
 
@@ -68,12 +68,12 @@ public static class PageMetrics
 
 	public static double TabSpace => StaffSpace * TabToStaffSpaceRatio;
 
-	public static double StaffHeight => 4 * StaffSpace;
+	public static double StaffHeight => StandardStaffSpaceCount * StaffSpace;
 	/// <summary>
 	/// Heights use space counts, not line counts: 4 spaces for 5 staff lines, 5 spaces for 6 TAB
 	/// lines.
 	/// </summary>
-	public static double TabHeight => 5 * TabSpace;
+	public static double TabHeight => TabSpaceCount * TabSpace;
 
 	// --- System layout ------------------------------------------------------------------
 

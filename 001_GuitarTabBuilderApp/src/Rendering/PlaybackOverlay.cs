@@ -41,7 +41,7 @@ public sealed class PlaybackOverlay : FrameworkElement
 		SolidColorBrush lineBrush = new SolidColorBrush(RenderConstants.PlayheadLineColor);
 		lineBrush.Freeze();
 		// 2.0 is in device-independent units, matching the 2 px line described above.
-		_linePen = new Pen(lineBrush, 2.0);
+		_linePen = new Pen(lineBrush, RenderConstants.PlayheadLineThicknessPx);
 		_linePen.Freeze();
 		_rectBrush = new SolidColorBrush(RenderConstants.PlayingMeasureHighlightColor);
 		_rectBrush.Freeze();

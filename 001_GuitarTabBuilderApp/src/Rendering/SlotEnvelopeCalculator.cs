@@ -27,15 +27,15 @@ public static class SlotEnvelopeCalculator
         var result = new SlotHorizontalEnvelope[positions.Length];
         for (int i = 0; i < result.Length; i++) result[i] = SlotHorizontalEnvelope.Empty;
 
-        var displayKey = MeasureAccidentalDisplay.Compute(measure, track, key, autoConcertKey);
+        var accidentalMap = MeasureAccidentalDisplay.Compute(measure, track, key, autoConcertKey);
 
         // Voice1 is checked for cross-voice clusters against Voice0 only, while Voice2 is checked
         // against Voice0 and Voice1 together. Entries stay null for slots where those voices have
         // no sounding notes.
-        var voiceSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions, new[] { Voice.Melody });
-        var mainMinusStemUpSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions,
+        var melodySteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions, new[] { Voice.Melody });
+        var melodyAndBassSteps = BuildStepsPerSlot(track, measure, key, autoConcertKey, positions,
             new[] { Voice.Melody, Voice.Bass });
-        var slotHasUp = new bool[positions.Length];
+        var slotHasDirectionSymbol = new bool[positions.Length];
         var chordLeftReachInSpaces = new double[positions.Length];
         var hasLeftFinger = new bool[positions.Length];
         // Set only for a left-hand finger on a non-grace note in the first slot. It adds a bare
@@ -57,22 +57,22 @@ public static class SlotEnvelopeCalculator
                 {
                     HashSet<int>? crossVoiceSteps = voice switch
                     {
-                        Voice.Bass => slotIdx < voiceSteps.Length ? voiceSteps[slotIdx] : null,
-                        Voice.Other when slotIdx < mainMinusStemUpSteps.Length => mainMinusStemUpSteps[slotIdx],
+                        Voice.Bass => slotIdx < melodySteps.Length ? melodySteps[slotIdx] : null,
+                        Voice.Other when slotIdx < melodyAndBassSteps.Length => melodyAndBassSteps[slotIdx],
                         _ => null,
                     };
                     var env = ComputeForBeat(track, beat, key, autoConcertKey, voice, pixelsPerDip,
-                        displayKey, beamedFlags[i], crossVoiceSteps);
+                        accidentalMap, beamedFlags[i], crossVoiceSteps);
                     // MaxWith merges per side, so overlapping voices reserve the widest left and
                     // right reach any of them needs, not the sum.
                     result[slotIdx] = result[slotIdx].MaxWith(env);
                     if (beat.Arpeggio != ArpeggioDirection.None || beat.Cutting != CuttingDirection.None)
-                        slotHasUp[slotIdx] = true;
+                        slotHasDirectionSymbol[slotIdx] = true;
                     // The reach is taken per voice with that voice's own stem direction and kept
                     // as a maximum. The direction-symbol center below then clears the widest chord
                     // in the slot.
                     chordLeftReachInSpaces[slotIdx] = Math.Max(chordLeftReachInSpaces[slotIdx],
-                        ComputeBeatChordLeftReachInSpaces(track, beat, LayoutHelpers.StemUp(voice, beat), key, autoConcertKey, displayKey));
+                        ComputeBeatChordLeftReachInSpaces(track, beat, LayoutHelpers.StemUp(voice, beat), key, autoConcertKey, accidentalMap));
                     foreach (Note note in beat.Notes)
                     {
                         // Only fingers 1 to 5 count, matching the labels built by
@@ -93,7 +93,7 @@ public static class SlotEnvelopeCalculator
         // slot-wide chord reach and finger column, not on any single beat.
         for (int i = 0; i < result.Length; i++)
         {
-            if (slotHasUp[i])
+            if (slotHasDirectionSymbol[i])
             {
                 // Example: a chord reach of 0.59 with no finger gives 0.59 + 0.16 + 0.25 + 0.25 =
                 // 1.25 spaces to the left.
@@ -180,22 +180,22 @@ public static class SlotEnvelopeCalculator
 
         if (beat.IsRest)
         {
-            right = Math.Max(right, 0.5);
-            left = Math.Max(left, 0.5);
+            right = Math.Max(right, RenderConstants.RestVisualHalfWidthInSpaces);
+            left = Math.Max(left, RenderConstants.RestVisualHalfWidthInSpaces);
             // Rest augmentation dots are drawn beside the rest, so reserve horizontal space
             // for them before the next slot.
             if (beat.Duration.Dots > 0)
             {
                 // One dot needs 1.1 spaces, and each further dot adds 0.4. Example: 2 dots give
                 // 1.5.
-                double restDotReach = 1.0 + 0.4 * (beat.Duration.Dots - 1) + 0.1;
+                double restDotReach = 1.0 + RenderConstants.AugmentationDotSpacingInSpaces * (beat.Duration.Dots - 1) + RenderConstants.AugmentationDotVisualHalfWidthInSpaces;
                 right = Math.Max(right, restDotReach);
             }
             return new SlotHorizontalEnvelope(left, right);
         }
 
-        right = Math.Max(right, 0.59);
-        left = Math.Max(left, 0.59);
+        right = Math.Max(right, RenderConstants.NoteheadHalfWidthInSpaces);
+        left = Math.Max(left, RenderConstants.NoteheadHalfWidthInSpaces);
 
         int maxDigits = 0;
         foreach (Note n in beat.Notes)
@@ -209,7 +209,7 @@ public static class SlotEnvelopeCalculator
         {
             // The tab digit widths are centered on the slot, hence the factor 0.5 applied to each
             // side.
-            double digitSpaces = maxDigits * 0.63 * PageMetrics.TabToStaffSpaceRatio * 0.5;
+            double digitSpaces = maxDigits * RenderConstants.TabDigitWidthPerDigitInTabSpaces * PageMetrics.TabToStaffSpaceRatio * 0.5;
             right = Math.Max(right, digitSpaces);
             left = Math.Max(left, digitSpaces);
         }
@@ -222,25 +222,25 @@ public static class SlotEnvelopeCalculator
             right = Math.Max(right, markers.Value.RightReach / PageMetrics.StaffSpace);
         }
 
-        bool hasLowLedgers = false;
+        bool hasLedgers = false;
         foreach (Note n in beat.Notes)
         {
             int step = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret,
                 n.Effects.Harmonic, n.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
             // Positions at or above 40 or at or below 28 need ledger lines, whether they are above
             // or below the staff. The first such note is enough to widen both sides to 0.8.
-            bool ledgerStepUp = step >= 40;
-            bool ledgerStepDown = step <= 28;
+            bool ledgerStepUp = step >= StaffPitch.LedgerAboveStartStep;
+            bool ledgerStepDown = step <= StaffPitch.LedgerBelowStartStep;
             if (ledgerStepUp || ledgerStepDown)
             {
-                hasLowLedgers = true;
+                hasLedgers = true;
                 break;
             }
         }
-        if (hasLowLedgers)
+        if (hasLedgers)
         {
-            right = Math.Max(right, 0.8);
-            left = Math.Max(left, 0.8);
+            right = Math.Max(right, RenderConstants.LedgerHalfWidthInSpaces);
+            left = Math.Max(left, RenderConstants.LedgerHalfWidthInSpaces);
         }
 
         // Only unbeamed beamable durations draw a flag. The flag sits right of a stem-up note and
@@ -256,13 +256,13 @@ public static class SlotEnvelopeCalculator
         bool clusterStemUp = LayoutHelpers.StemUp(voice, beat);
         // A cluster shifts noteheads right only when the stem is up. The stem-down left shift is
         // covered by the chord left reach further down.
-        if (hasClusterCollision && clusterStemUp) right = Math.Max(right, 1.77);
+        if (hasClusterCollision && clusterStemUp) right = Math.Max(right, RenderConstants.NoteheadClusterReachInSpaces);
 
         // Voice0 is never checked for cross-voice clusters, and the lower voices only add right
         // reach here.
         bool hasCrossVoiceCollision = (voice == Voice.Other || voice == Voice.Bass)
             && HasCrossVoiceCluster(track, beat, key, autoConcertKey, otherVoiceSteps);
-        if (hasCrossVoiceCollision) right = Math.Max(right, 1.77);
+        if (hasCrossVoiceCollision) right = Math.Max(right, RenderConstants.NoteheadClusterReachInSpaces);
 
         if (beat.Notes.Any(n => n.Effects.Ghost && !n.Effects.Dead))
         {
@@ -271,7 +271,7 @@ public static class SlotEnvelopeCalculator
             right = Math.Max(right, ghostHalfWidth);
             // The reach of a shifted notehead (two half widths) plus the width of a parenthesised
             // ghost notehead.
-            const double clusterGhostReach = (2 * 0.59) + ghostHalfWidth;
+            const double clusterGhostReach = (2 * RenderConstants.NoteheadHalfWidthInSpaces) + ghostHalfWidth;
             if (hasClusterCollision)
             {
                 if (clusterStemUp) right = Math.Max(right, clusterGhostReach);
@@ -284,7 +284,7 @@ public static class SlotEnvelopeCalculator
         if (beat.Duration.Dots > 0)
         {
             // Same dot pattern as for rests, starting further right: one dot needs 1.19 spaces.
-            double noteDotReach = 1.09 + 0.4 * (beat.Duration.Dots - 1) + 0.1;
+            double noteDotReach = 1.09 + RenderConstants.AugmentationDotSpacingInSpaces * (beat.Duration.Dots - 1) + RenderConstants.AugmentationDotVisualHalfWidthInSpaces;
             right = Math.Max(right, noteDotReach);
         }
 
@@ -375,7 +375,7 @@ public static class SlotEnvelopeCalculator
     {
         // 0.59 is the notehead half width used throughout, so the shift moves a notehead by one
         // full head width.
-        double shift = (stemUp ? 2 : -2) * 0.59;
+        double shift = (stemUp ? 2 : -2) * RenderConstants.NoteheadHalfWidthInSpaces;
         var offsets = new double[sortedSteps.Count];
         int start = 0;
         while (start < sortedSteps.Count)
@@ -445,12 +445,12 @@ public static class SlotEnvelopeCalculator
     {
         // Example: with no shift and one accidental column, the reach is the larger of 0.59 and
         // the accidental offset plus 0.5.
-        double chordLeftReach = noteheadLeftShiftInSpaces + 0.59;
+        double chordLeftReach = noteheadLeftShiftInSpaces + RenderConstants.NoteheadHalfWidthInSpaces;
         if (accidentalColumns > 0)
         {
             chordLeftReach = Math.Max(chordLeftReach,
                 AccidentalCenterLeftInSpaces(accidentalColumns - 1, noteheadLeftShiftInSpaces)
-                + 0.5);
+                + RenderConstants.AccidentalVisualHalfWidthInSpaces);
         }
         return chordLeftReach;
     }
@@ -526,7 +526,7 @@ public static class SlotEnvelopeCalculator
         // Sorted highest first, so upper accidentals take the innermost columns.
         order.Sort((a, b) => notes[b].Step.CompareTo(notes[a].Step));
 
-        const int minDelta = 5;
+        const int minDelta = RenderConstants.AccidentalSameColumnMinStepDelta;
         var columnSteps = new List<List<int>>();
         foreach (int noteIdx in order)
         {

@@ -63,7 +63,7 @@ internal static class TabHarmonicMarkerLayout
             brush, pixelsPerDip,
             FontWeights.SemiBold).Width;
         double digitCenterOffset = noteWidthDip * 0.5;
-        double gapToRightOfDigit = tss * 0.15;
+        double gapToRightOfDigit = tss * RenderConstants.HarmonicBracketGapRatio;
         // Half the digit's width plus 15% of the staff size. For example, a 10-DIP-wide fret
         // number with tss 20 gives 5 + 3 = 8 DIPs right of centre.
         double rightMarkerOffset = digitCenterOffset + gapToRightOfDigit;

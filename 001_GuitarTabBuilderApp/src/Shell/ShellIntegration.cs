@@ -17,15 +17,15 @@ namespace GuitarTabBuilder.App.Shell
         /// The taskbar groups windows and jump lists by this ID, so changing it gives the app a new
         /// shell identity.
         /// </summary>
-        private const string AppUserModelId = "Zaltalor.GuitarTabBuilder";
-        private const string ProgIdName = "Zaltalor.GuitarTabBuilder.Score";
+        private const string AppUserModelId = ShellConstants.AppUserModelId;
+        private const string ProgIdName = ShellConstants.ProgId;
         private const string Extension = ".gtb";
         /// <summary>
         /// With SHCNF_IDLIST and null items, this event tells the shell to refresh its cached file
         /// associations.
         /// </summary>
-        private const int SHCNE_ASSOCCHANGED = 0x08000000;
-        private const uint SHCNF_IDLIST = 0;
+        private const int SHCNE_ASSOCCHANGED = ShellConstants.ShcneAssocChanged;
+        private const uint SHCNF_IDLIST = ShellConstants.ShcnfIdList;
 
         /// <summary>
         /// Stamps the process with the stable AppUserModelID used by the taskbar and jump lists.
@@ -90,17 +90,17 @@ namespace GuitarTabBuilder.App.Shell
                 using (RegistryKey progIdKey = Registry.CurrentUser.CreateSubKey(ProgIdKeyPath))
                 {
                     progIdKey.SetValue(null, Strings.Get(FileTypeNameKey));
-                    using (RegistryKey iconKey = progIdKey.CreateSubKey("DefaultIcon"))
+                    using (RegistryKey iconKey = progIdKey.CreateSubKey(ShellConstants.DefaultIconSubKey))
                     {
                         // ",0" selects the first icon resource inside the executable.
-                        iconKey.SetValue(null, $"{exePath},0");
+                        iconKey.SetValue(null, $"{exePath},{ShellConstants.DefaultIconIndex}");
                     }
 
-                    using (RegistryKey commandKey = progIdKey.CreateSubKey(@"shell\open\command"))
+                    using (RegistryKey commandKey = progIdKey.CreateSubKey(ShellConstants.OpenCommandSubKey))
                     {
                         // Both the path and %1 are quoted, so executable and document paths
                         // containing spaces survive. ExtractExecutablePath relies on this quoting.
-                        commandKey.SetValue(null, $"\"{exePath}\" \"%1\"");
+                        commandKey.SetValue(null, $"\"{exePath}\" \"{ShellConstants.CommandFileArgumentToken}\"");
                     }
                 }
 
@@ -113,7 +113,7 @@ namespace GuitarTabBuilder.App.Shell
                     extensionKey.SetValue(null, ProgIdName);
                 }
 
-                using RegistryKey openWithKey = extensionKey.CreateSubKey("OpenWithProgids");
+                using RegistryKey openWithKey = extensionKey.CreateSubKey(ShellConstants.OpenWithProgIdsSubKey);
                 // An empty value of kind None under OpenWithProgids lists the app in "Open with"
                 // without taking the default.
                 openWithKey.SetValue(
@@ -146,7 +146,7 @@ namespace GuitarTabBuilder.App.Shell
                         }
 
                         using RegistryKey? openWithKey =
-                            extensionKey.OpenSubKey("OpenWithProgids", writable: true);
+                            extensionKey.OpenSubKey(ShellConstants.OpenWithProgIdsSubKey, writable: true);
                         openWithKey?.DeleteValue(ProgIdName, throwOnMissingValue: false);
                     }
                 }
@@ -173,9 +173,9 @@ namespace GuitarTabBuilder.App.Shell
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern void SHChangeNotify(int eventId, uint flags, IntPtr item1, IntPtr item2);
 
-        private static string ProgIdKeyPath => $@"Software\Classes\{ProgIdName}";
-        private static string OpenCommandKeyPath => $@"{ProgIdKeyPath}\shell\open\command";
-        private static string ExtensionKeyPath => $@"Software\Classes\{Extension}";
+        private static string ProgIdKeyPath => $@"{ShellConstants.ClassesRoot}\{ProgIdName}";
+        private static string OpenCommandKeyPath => $@"{ProgIdKeyPath}\{ShellConstants.OpenCommandSubKey}";
+        private static string ExtensionKeyPath => $@"{ShellConstants.ClassesRoot}\{Extension}";
 
         /// <summary>
         /// Example: "\"C:\\A B\\x.exe\" \"%1\"" yields C:\A B\x.exe.
