@@ -94,9 +94,9 @@ public partial class MainWindow
     {
         if (sender is FrameworkElement fe
             && fe.Tag is string tag
-            && int.TryParse(tag, out var fretNumber))
+            && int.TryParse(tag, out var fingerNumber))
         {
-            _editor?.SetLeftFinger(fretNumber);
+            _editor?.SetLeftFinger(fingerNumber);
         }
     }
 
@@ -123,7 +123,7 @@ public partial class MainWindow
         var block = new System.Windows.Controls.TextBlock
         {
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
-            LineHeight = 18,
+            LineHeight = RenderConstants.SectionMarkMenuLineHeight,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
         };
         block.Inlines.Add(new Run(text + " "));
@@ -132,19 +132,19 @@ public partial class MainWindow
         var glyphRun = new Run(string.Concat(Enumerable.Repeat(smuflGlyph, glyphRepeat)))
         {
             FontFamily = FontResources.Bravura,
-            FontSize = 18,
+            FontSize = RenderConstants.SectionMarkMenuGlyphFontSize,
         };
         block.Inlines.Add(glyphRun);
         return block;
     }
 
-    // Single source of truth for the SMuFL section-mark glyph codepoints.
+    // Single source of truth for which SMuFL glyph each section mark uses.
     private static (string Glyph, int Repeat) SectionMarkGlyph(SectionMarkKind kind) => kind switch
     {
-        SectionMarkKind.Segno => ("\uE047", 1),
-        SectionMarkKind.Coda => ("\uE048", 1),
-        SectionMarkKind.DoubleSegno => ("\uE047", 2),
-        SectionMarkKind.DoubleCoda => ("\uE048", 2),
+        SectionMarkKind.Segno => (Smufl.Segno, 1),
+        SectionMarkKind.Coda => (Smufl.Coda, 1),
+        SectionMarkKind.DoubleSegno => (Smufl.Segno, 2),
+        SectionMarkKind.DoubleCoda => (Smufl.Coda, 2),
         _ => (string.Empty, 0),
     };
 
@@ -258,28 +258,28 @@ public partial class MainWindow
 
         // Restore global enable state.
         EnableAllNoteEffectMenus();
-        var (tie, slide, hammer) = _editor.CurrentNoteEffectFlags();
+        var (tie, hammerOn, pullOff) = _editor.CurrentNoteEffectFlags();
         MenuEffectTie.IsChecked = tie;
-        // The hammer/pull item stands for both flags, so it shows checked when either slide or
-        // hammer is set on the note.
-        MenuEffectHammerPull.IsChecked = slide | hammer;
+        // The hammer/pull item stands for both flags, so it shows checked when either hammerOn or
+        // pullOff is set on the note.
+        MenuEffectHammerPull.IsChecked = hammerOn | pullOff;
         MenuEffectSlur.IsChecked = _editor.SelectionSlurActive();
         // Slur enablement is set here after EnableAllNoteEffectMenus has turned every item on, so
         // this call must stay below that one or the slur item would always end up enabled.
         MenuEffectSlur.IsEnabled = _editor.CanToggleSlur();
-        var (accent, staccato, natural) = _editor.CurrentNoteArticulationFlags();
+        var (accent, staccato, harmonic) = _editor.CurrentNoteArticulationFlags();
         MenuEffectAccent.IsChecked = accent;
         MenuEffectStaccato.IsChecked = staccato;
-        MenuEffectNaturalHarmonic.IsChecked = natural == HarmonicType.Natural;
-        MenuEffectArtificialHarmonic.IsChecked = natural == HarmonicType.Artificial;
-        MenuEffectTapHarmonic.IsChecked = natural == HarmonicType.Tap;
+        MenuEffectNaturalHarmonic.IsChecked = harmonic == HarmonicType.Natural;
+        MenuEffectArtificialHarmonic.IsChecked = harmonic == HarmonicType.Artificial;
+        MenuEffectTapHarmonic.IsChecked = harmonic == HarmonicType.Tap;
         MenuEffectDead.IsChecked = _editor.CurrentNoteDead();
         MenuEffectGhost.IsChecked = _editor.CurrentNoteGhost();
-        var (vibrato, slideTypes) = _editor.CurrentNoteVibratoSlideFlags();
+        var (vibrato, slideType) = _editor.CurrentNoteVibratoSlideFlags();
         MenuEffectVibrato.IsChecked = vibrato;
-        MenuEffectSlideNone.IsChecked = slideTypes == SlideType.None;
-        MenuEffectSlideShift.IsChecked = slideTypes.IsShiftKind();
-        MenuEffectSlideLegato.IsChecked = slideTypes.IsLegatoKind();
+        MenuEffectSlideNone.IsChecked = slideType == SlideType.None;
+        MenuEffectSlideShift.IsChecked = slideType.IsShiftKind();
+        MenuEffectSlideLegato.IsChecked = slideType.IsLegatoKind();
         // Slide-in / slide-out are independent directional preambles — combinable, not mutually
         // exclusive. A note can carry one, the other, both, or neither, so check each axis on
         // its own rather than projecting them onto a shared radio.

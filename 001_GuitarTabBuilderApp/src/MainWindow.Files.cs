@@ -533,7 +533,7 @@ public partial class MainWindow
         {
             sw.Stop();
             var ms = sw.ElapsedMilliseconds;
-            if (ms > 50)
+            if (ms > RenderConstants.DiagnosticSlowThresholdMs)
                 Diagnostics.Log.Write($"PreviewKeyDown SLOW: {ms}ms key={e.Key} modifiers={Keyboard.Modifiers}");
         }
     }

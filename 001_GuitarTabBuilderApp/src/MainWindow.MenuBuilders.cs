@@ -57,9 +57,9 @@ namespace GuitarTabBuilder.App
         }
 
         /// <summary>
-        /// Status-bar hint surfaced when the Japanese SoundFont is not available.
+        /// Status-bar hint surfaced when the JN SoundFont is not available.
         /// </summary>
-        private void OnSoundFontJapaneseMissing(object? sender, RoutedEventArgs e)
+        private void OnSoundFontJnMissing(object? sender, RoutedEventArgs e)
         {
             ShowTransientStatus(Strings.Get("Playback.SoundFont.JnMissing"));
         }
@@ -162,11 +162,11 @@ namespace GuitarTabBuilder.App
         private void AddSectionMarkMenuItem(string headerKey, SectionMarkKind kind, MarkerPopupContext ctx)
         {
             string header = Strings.Get(headerKey);
-            (string? suffix, int subscript) = SectionMarkGlyph(kind);
-            // Only kinds with a positive subscript get a composed header. The suffix is assumed
-            // non-null whenever the subscript is positive.
-            object display = subscript > 0
-                ? BuildSectionMarkHeader(header, suffix!, subscript)
+            (string? glyph, int repeat) = SectionMarkGlyph(kind);
+            // Only kinds with a positive repeat get a composed header. The glyph is assumed
+            // non-null whenever the repeat is positive.
+            object display = repeat > 0
+                ? BuildSectionMarkHeader(header, glyph!, repeat)
                 : header;
             var item = new MenuItem
             {
@@ -209,9 +209,9 @@ namespace GuitarTabBuilder.App
         /// </summary>
         internal static void ApplySectionMarkGlyph(MenuItem mi, SectionMarkKind kind)
         {
-            (string? suffix, int subscript) = SectionMarkGlyph(kind);
-            // A subscript of 0 means the kind has no glyph suffix, so the header is left as it is.
-            if (subscript == 0)
+            (string? glyph, int repeat) = SectionMarkGlyph(kind);
+            // A repeat of 0 means the kind has no glyph suffix, so the header is left as it is.
+            if (repeat == 0)
             {
                 return;
             }
@@ -220,7 +220,7 @@ namespace GuitarTabBuilder.App
             {
                 return;
             }
-            mi.Header = BuildSectionMarkHeader(header, suffix!, subscript);
+            mi.Header = BuildSectionMarkHeader(header, glyph!, repeat);
         }
     }
 }

@@ -185,8 +185,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         _lyricEditTextBox.Margin = new Thickness(r.X * _zoom, r.Y * _zoom, 0, 0);
         // The minimum sizes keep the box visible and clickable when the measure box is tiny or the
         // zoom is small.
-        _lyricEditTextBox.Width = Math.Max(20, r.Width * _zoom);
-        _lyricEditTextBox.Height = Math.Max(16, r.Height * _zoom);
+        _lyricEditTextBox.Width = Math.Max(RenderConstants.LyricEditTextBoxMinWidth, r.Width * _zoom);
+        _lyricEditTextBox.Height = Math.Max(RenderConstants.LyricEditTextBoxMinHeight, r.Height * _zoom);
 
         var fs = _document.Score.Stylesheet.FontSizes.Below.Lyric;
         _lyricEditTextBox.FontSize = fs.Size * _zoom;
@@ -347,8 +347,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             _editor.ClearHarmonic();
             return;
         }
-        var (ctxFret, ctxString) = _editor.CurrentHarmonicTouchContext();
-        var d = new HarmonicTouchDialog(type, ctxFret, ctxString) { Owner = this };
+        var (pluckFret, touchOffset) = _editor.CurrentHarmonicTouchContext();
+        var d = new HarmonicTouchDialog(type, pluckFret, touchOffset) { Owner = this };
         // The harmonic changes only when the dialog returns OK with an int result. Cancel leaves
         // the note as it was.
         if (d.ShowDialog() == true && d.Result is int v)
@@ -364,8 +364,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void HandleGraceNote()
     {
         if (_editor == null) return;
-        var (curFret, hasNote, curTr, curString) = _editor.CurrentGraceContext();
-        var d = new GraceNoteDialog(curFret, hasNote, curTr, curString) { Owner = this };
+        var (curFret, onBeat, transition, principalFret) = _editor.CurrentGraceContext();
+        var d = new GraceNoteDialog(curFret, onBeat, transition, principalFret) { Owner = this };
         if (d.ShowDialog() == true)
         {
             var setting = d.Result;
@@ -379,8 +379,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void HandleTrill()
     {
         if (_editor == null) return;
-        var (curFret, curString) = _editor.CurrentTrillContext();
-        var d = new TrillDialog(curFret, curString) { Owner = this };
+        var (trillFret, principalFret) = _editor.CurrentTrillContext();
+        var d = new TrillDialog(trillFret, principalFret) { Owner = this };
         if (d.ShowDialog() == true)
         {
             // OK with no fret removes the trill. Cancel leaves it unchanged.
@@ -524,7 +524,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         parent.Items.Add(new Separator());
         // Labels map to quarter-tone steps for the tag: "1/2" is 2, "1" is 4, "1½" is 6 and "2" is
         // 8. OnSetBend parses these back, so the two must stay in step.
-        var values = new[] { ("1/2", 2), ("1", 4), ("1½", 6), ("2", 8) };
+        var values = new[] { ("1/2", MusicConstants.BendHalfStepQuarter), ("1", MusicConstants.BendWholeStepQuarter), ("1½", MusicConstants.BendOneHalfStepQuarter), ("2", MusicConstants.BendTwoStepQuarter) };
         var shapeLabels = new[] { ("Menu.Effect.Bend.UpRelease", "UpRelease"), ("Menu.Effect.Bend.UpHold", "UpHold"), ("Menu.Effect.Bend.PreBendRelease", "PreBendRelease") };
         foreach (var (vLabel, vQuarter) in values)
         {

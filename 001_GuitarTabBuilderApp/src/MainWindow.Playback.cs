@@ -97,17 +97,17 @@ public partial class MainWindow : FluentWindow
         {
             PlacementTarget = btn,
             Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
-            FontSize = 14,
+            FontSize = RenderConstants.ToolbarPopupMenuFontSize,
         };
         foreach (var (headerKey, kind) in specs)
         {
             var headerText = Strings.Get(headerKey);
-            var (glyph, sizePt) = SectionMarkGlyph(kind);
-            // A size of zero or less means the kind has no glyph, and the header falls back to
+            var (glyph, repeat) = SectionMarkGlyph(kind);
+            // A repeat of zero or less means the kind has no glyph, and the header falls back to
             // plain text.
-            object header = sizePt > 0
-                ? BuildSectionMarkHeader(headerText, glyph, sizePt)
-                : (object)headerText;
+            object header = repeat > 0
+                ? BuildSectionMarkHeader(headerText, glyph, repeat)
+                : headerText;
             var item = new System.Windows.Controls.MenuItem
             {
                 Header = header,
@@ -266,13 +266,13 @@ public partial class MainWindow : FluentWindow
     private double FindBeatStartTimeMs(MidiSequence seq, EditorCursor cursor)
     {
         if (_document == null) return 0;
-        var sc = _document.Score;
-        var ts = sc.Tracks.FirstOrDefault();
+        var score = _document.Score;
+        var track = score.Tracks.FirstOrDefault();
         // Without tracks the score's base time signature is used. Slot lookups below still
-        // dereference ts, so at least one track is expected.
-        var ttsig = ts is not null ? ts.EffectiveTimeSignatureAt(sc.TimeSignature, cursor.MeasureIndex) : sc.TimeSignature;
+        // dereference track, so at least one track is expected.
+        var timeSig = track is not null ? track.EffectiveTimeSignatureAt(score.TimeSignature, cursor.MeasureIndex) : score.TimeSignature;
 
-        var beatIdx = LayoutHelpers.SlotToBeatIndex(ts!, cursor.MeasureIndex, cursor.CurrentVoice, ttsig, cursor.BeatIndex);
+        var beatIdx = LayoutHelpers.SlotToBeatIndex(track!, cursor.MeasureIndex, cursor.CurrentVoice, timeSig, cursor.BeatIndex);
         // A negative index means the slot does not start a beat in that voice.
         if (beatIdx >= 0)
         {
@@ -289,7 +289,7 @@ public partial class MainWindow : FluentWindow
         foreach (var v in new[] { Voice.Melody, Voice.Bass, Voice.Other })
         {
             if (v == cursor.CurrentVoice) continue;
-            var altBeat = LayoutHelpers.SlotToBeatIndex(ts!, cursor.MeasureIndex, v, ttsig, cursor.BeatIndex);
+            var altBeat = LayoutHelpers.SlotToBeatIndex(track!, cursor.MeasureIndex, v, timeSig, cursor.BeatIndex);
             if (altBeat < 0) continue;
             foreach (var bt in seq.BeatTimestamps)
             {
@@ -330,7 +330,7 @@ public partial class MainWindow : FluentWindow
     /// <summary>
     /// Moves the cursor to the beat the engine reports. When follow mode is on,
     /// also switches to the beat's voice.
-    /// _suppressCursorChangedRender bypasses RenderAll to avoid per-beat rebuilds.
+    /// _suppressCursorChangedRender bypasses the score view invalidation in OnCursorChanged to avoid per-beat rebuilds.
     /// </summary>
     private void OnPlaybackBeatChanged(object? sender, BeatChangedEventArgs e)
     {
@@ -340,14 +340,14 @@ public partial class MainWindow : FluentWindow
         {
             if (_document == null) return;
             var cursor = _document.Cursor;
-            var ts = _document.Score.Tracks.Count > 0 ? _document.Score.Tracks[0] : null;
-            var ttsig = ts?.EffectiveTimeSignatureAt(_document.Score.TimeSignature, bt.MeasureIndex)
+            var track = _document.Score.Tracks.Count > 0 ? _document.Score.Tracks[0] : null;
+            var timeSig = track?.EffectiveTimeSignatureAt(_document.Score.TimeSignature, bt.MeasureIndex)
                 ?? _document.Score.TimeSignature;
-            var d = LayoutHelpers.RealBeatIndexToSlot(ts!, bt.MeasureIndex, bt.Voice, ttsig, bt.BeatIndex);
+            var slot = LayoutHelpers.RealBeatIndexToSlot(track!, bt.MeasureIndex, bt.Voice, timeSig, bt.BeatIndex);
             // A beat with no slot in the layout is clamped to the first slot of its measure.
-            if (d < 0) d = 0;
+            if (slot < 0) slot = 0;
             var voiceChanged = _playbackVoiceFollowMode && cursor.CurrentVoice != bt.Voice;
-            var beatChanged = cursor.MeasureIndex != bt.MeasureIndex || cursor.BeatIndex != d;
+            var beatChanged = cursor.MeasureIndex != bt.MeasureIndex || cursor.BeatIndex != slot;
             if (!voiceChanged && !beatChanged) return;
             // The flag is checked by the cursor-changed handler. It is cleared in finally so an
             // exception cannot leave rendering suppressed.
@@ -357,7 +357,7 @@ public partial class MainWindow : FluentWindow
                 if (voiceChanged) cursor.CurrentVoice = bt.Voice;
                 // When only the voice changed, Set is not called, so the change has to be
                 // announced explicitly.
-                if (beatChanged) cursor.Set(measureIndex: bt.MeasureIndex, beatIndex: d);
+                if (beatChanged) cursor.Set(measureIndex: bt.MeasureIndex, beatIndex: slot);
                 else cursor.NotifyChanged();
             }
             finally { _suppressCursorChangedRender = false; }
@@ -408,12 +408,12 @@ public partial class MainWindow : FluentWindow
         var drift = target - _displayTimeMs;
         // At 60 fps, a 100 ms drift shrinks by 3 ms in the first frame. Jumps larger than 250 ms,
         // such as a restart from a new position, are applied at once.
-        if (Math.Abs(drift) > 250.0) _displayTimeMs = target;
-        else _displayTimeMs += drift * 0.03;
+        if (Math.Abs(drift) > RenderConstants.PlayheadResyncThresholdMs) _displayTimeMs = target;
+        else _displayTimeMs += drift * RenderConstants.PlayheadDriftCorrection;
 
         // Map the display time to a measure and a position within it.
-        if (!_positionMap.TryQuery(_displayTimeMs, out var measureIndex, out var amp)) return;
-        if (!_scoreView.TryGetPlayheadLine(measureIndex, amp, out var line)) return;
+        if (!_positionMap.TryQuery(_displayTimeMs, out var measureIndex, out var positionWholeNotes)) return;
+        if (!_scoreView.TryGetPlayheadLine(measureIndex, positionWholeNotes, out var line)) return;
 
         // Layout coordinates are unzoomed, so they are scaled by _zoom to match the overlay and
         // scroll offsets.
@@ -437,7 +437,7 @@ public partial class MainWindow : FluentWindow
 
         var curOffset = ScoreScroll.VerticalOffset;
         var visibleBot = curOffset + vh;
-        var margin = 72.0;
+        var margin = RenderConstants.PlaybackScrollMarginPx;
 
         // Bring the system back inside the margins when it leaves them at the top or bottom.
         var target = curOffset;
@@ -462,12 +462,12 @@ public partial class MainWindow : FluentWindow
         var eased = curOffset + (target - curOffset) * FollowEaseRate;
         // Skip sub-half-pixel moves so the view stops issuing scroll calls once it is effectively
         // at the target.
-        if (Math.Abs(eased - curOffset) >= 0.5)
+        if (Math.Abs(eased - curOffset) >= RenderConstants.PlaybackScrollMinStepPx)
             ScoreScroll.ScrollToVerticalOffset(eased);
     }
 
     // Fraction of the remaining scroll distance covered per display frame.
-    private const double FollowEaseRate = 0.18;
+    private const double FollowEaseRate = RenderConstants.PlaybackScrollLerpFactor;
 
 
     private void OnScoreProperties(object sender, RoutedEventArgs e)
@@ -584,7 +584,7 @@ public partial class MainWindow : FluentWindow
         // of slider moves rebuilds the sequence one time, 200 ms after the last change.
         _velocityRestartTimer ??= new System.Windows.Threading.DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(200),
+            Interval = TimeSpan.FromMilliseconds(PlaybackConstants.VelocityDialogRestartDebounceMs),
         };
         // Remove the handler before adding it so repeated changes never attach
         // OnVelocityRestartTick more than once to the shared timer.

@@ -175,8 +175,8 @@ public partial class MainWindow : FluentWindow
             : tuplet == Tuplet.Septuplet ? "– 7 –"
             : "– 3 –";
 
-        MenuDots.IsChecked = effective.Dots == 1;
-        MenuDoubleDot.IsChecked = effective.Dots == 2;
+        MenuDots.IsChecked = effective.Dots == MusicConstants.SingleDot;
+        MenuDoubleDot.IsChecked = effective.Dots == MusicConstants.DoubleDot;
 
         // While all voices are shown, duration and dot edits are disabled. Tuplet items instead
         // follow the editor's own per-selection check.
@@ -338,8 +338,8 @@ public partial class MainWindow : FluentWindow
         }
         var d = _document.GetEffectiveDuration();
         var text = Strings.Get("Status.Duration") + Strings.Get(DurationKeyFor(d.Base));
-        if (d.Dots == 1) text += Strings.Get("Status.Modifier.Dotted");
-        else if (d.Dots == 2) text += Strings.Get("Status.Modifier.DoubleDotted");
+        if (d.Dots == MusicConstants.SingleDot) text += Strings.Get("Status.Modifier.Dotted");
+        else if (d.Dots == MusicConstants.DoubleDot) text += Strings.Get("Status.Modifier.DoubleDotted");
         // Sextuplets have no modifier text.
         if (d.Tuplet == Tuplet.Triplet) text += Strings.Get("Status.Modifier.Triplet");
         else if (d.Tuplet == Tuplet.Quintuplet) text += Strings.Get("Status.Modifier.Quintuplet");
@@ -525,17 +525,17 @@ public partial class MainWindow : FluentWindow
                 // The separator border sits on the side facing the score: the right edge when the
                 // toolbar is in column 0, the left edge when it is in column 2.
                 EffectToolbarScroll.BorderThickness = new Thickness(0, 0, 1, 0);
-                EffectToolbarToggleIcon.Text = "\uE76B";
+                EffectToolbarToggleIcon.Text = IconChevronLeft;
                 break;
             case AppState.EffectToolbarPosition.Right:
                 System.Windows.Controls.Grid.SetColumn(EffectToolbarScroll, 2);
                 EffectToolbarScroll.Visibility = Visibility.Visible;
                 EffectToolbarScroll.BorderThickness = new Thickness(1, 0, 0, 0);
-                EffectToolbarToggleIcon.Text = "\uE76C";
+                EffectToolbarToggleIcon.Text = IconChevronRight;
                 break;
             case AppState.EffectToolbarPosition.Hidden:
                 EffectToolbarScroll.Visibility = Visibility.Collapsed;
-                EffectToolbarToggleIcon.Text = "\uE711";
+                EffectToolbarToggleIcon.Text = IconHidden;
                 break;
         }
         string hint = Strings.Get("Toolbar.Position.ToggleHint");

@@ -102,7 +102,7 @@ public partial class MainWindow : FluentWindow
         {
             // Each wheel notch moves zoom by 0.1 in either direction, and the event is consumed so
             // the scroll viewer does not also scroll.
-            SetZoom(_zoom + (e.Delta > 0 ? 0.1 : -0.1));
+            SetZoom(_zoom + (e.Delta > 0 ? RenderConstants.ZoomStep : -RenderConstants.ZoomStep));
             e.Handled = true;
         }
         else
@@ -111,7 +111,7 @@ public partial class MainWindow : FluentWindow
 
     private void SetZoom(double zoom, bool fromFitWindow = false)
     {
-        _zoom = Math.Clamp(zoom, 0.25, 4.0);
+        _zoom = Math.Clamp(zoom, RenderConstants.ZoomMin, RenderConstants.ZoomMax);
         // Any zoom not coming from fit-to-width clears fit-window mode, so a manual zoom stops the
         // width from tracking window resizes.
         _fitWindowMode = fromFitWindow;
@@ -131,8 +131,8 @@ public partial class MainWindow : FluentWindow
             Dispatcher.BeginInvoke(RefreshLyricEditOverlay, DispatcherPriority.Loaded);
     }
 
-    private void OnZoomIn(object sender, RoutedEventArgs e) => SetZoom(_zoom + 0.1);
-    private void OnZoomOut(object sender, RoutedEventArgs e) => SetZoom(_zoom - 0.1);
+    private void OnZoomIn(object sender, RoutedEventArgs e) => SetZoom(_zoom + RenderConstants.ZoomStep);
+    private void OnZoomOut(object sender, RoutedEventArgs e) => SetZoom(_zoom - RenderConstants.ZoomStep);
 
     private void OnFitWindowWidth(object sender, RoutedEventArgs e) => FitToWindowWidth();
 
@@ -148,7 +148,7 @@ public partial class MainWindow : FluentWindow
         // A page-width ratio below 0.25 or above 4.0 is clamped by SetZoom, so a very narrow
         // window will not fit the full page width.
         var z = availW / PageMetrics.PageWidth;
-        Log.Write($"FitToWindowWidth: availW={availW:F1} pageWidth={PageMetrics.PageWidth:F1} zoom={z:F4} clamped={Math.Clamp(z, 0.25, 4.0):F4}");
+        Log.Write($"FitToWindowWidth: availW={availW:F1} pageWidth={PageMetrics.PageWidth:F1} zoom={z:F4} clamped={Math.Clamp(z, RenderConstants.ZoomMin, RenderConstants.ZoomMax):F4}");
         SetZoom(z, fromFitWindow: true);
     }
 
@@ -159,7 +159,7 @@ public partial class MainWindow : FluentWindow
         var availW = ScoreScroll.ActualWidth - padding.Left - padding.Right;
         var availH = ScoreScroll.ActualHeight - padding.Top - padding.Bottom;
         if (availW <= 0 || availH <= 0) return;
-        const double pageVerticalGap = 24;
+        const double pageVerticalGap = RenderConstants.InterPageGapPx;
         // The height fit adds the vertical gap between pages so that one page plus its separation
         // fits in the viewport. The smaller of the two ratios wins so the page fits both ways;
         // SetZoom still clamps it to 0.25–4.0.
@@ -184,7 +184,7 @@ public partial class MainWindow : FluentWindow
         var tops = _scoreView.GetPageTopYs();
         if (tops.Count == 0) return;
         var currentTop = ScoreScroll.VerticalOffset;
-        const double tolerance = 1.0;
+        const double tolerance = RenderConstants.PageScrollTolerancePx;
         for (int i = 0; i < tops.Count; i++)
         {
             // Page tops are in unscaled score units and are multiplied by the zoom to compare with
@@ -205,7 +205,7 @@ public partial class MainWindow : FluentWindow
         var tops = _scoreView.GetPageTopYs();
         if (tops.Count == 0) return;
         var currentTop = ScoreScroll.VerticalOffset;
-        const double tolerance = 1.0;
+        const double tolerance = RenderConstants.PageScrollTolerancePx;
         for (int i = tops.Count - 1; i >= 0; i--)
         {
             // The tolerance here stops the current page top from counting as the previous page
@@ -289,7 +289,7 @@ public partial class MainWindow : FluentWindow
         {
             _scrollAnimTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(16),
+                Interval = TimeSpan.FromMilliseconds(RenderConstants.KeyboardScrollAnimationIntervalMs),
             };
             _scrollAnimTimer.Tick += OnScrollAnimTick;
         }
@@ -304,14 +304,14 @@ public partial class MainWindow : FluentWindow
         // Below half a pixel the remaining distance snaps to the target and stops the timer.
         // Otherwise the geometric approach would never finish: from 100 away, steps go 80, 64,
         // 51.2 and onward.
-        if (Math.Abs(remaining) < 0.5)
+        if (Math.Abs(remaining) < RenderConstants.KeyboardScrollAnimationSnapThreshold)
         {
             ScoreScroll.ScrollToVerticalOffset(_scrollAnimTargetY);
             _scrollAnimTimer!.Stop();
             return;
         }
         // 指数減衰イージング（残距離の 20% ずつ近づく）
-        ScoreScroll.ScrollToVerticalOffset(current + remaining * 0.2);
+        ScoreScroll.ScrollToVerticalOffset(current + remaining * RenderConstants.KeyboardScrollAnimationAlpha);
     }
 
     private void OnEditUndo(object sender, RoutedEventArgs e)
@@ -520,7 +520,7 @@ public partial class MainWindow : FluentWindow
         {
             PlacementTarget = button,
             Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
-            FontSize = 14,
+            FontSize = RenderConstants.ToolbarPopupMenuFontSize,
         };
         foreach (var (header, tag, isChecked, isEnabled, handler) in items)
         {

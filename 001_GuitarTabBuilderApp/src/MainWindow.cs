@@ -60,9 +60,9 @@ namespace GuitarTabBuilder.App
             // voice 2 uses 1, voice 3 uses 2. Channel 9 stays free for the drum-kit hit below.
             int channel = cursor.CurrentVoice switch
             {
-                Voice.Bass => 1,
-                Voice.Other => 2,
-                _ => 0
+                Voice.Bass => PlaybackConstants.ChannelBass,
+                Voice.Other => PlaybackConstants.ChannelOther,
+                _ => PlaybackConstants.ChannelMelody
             };
 
             var profile = SoundFontProfile.For(_currentSoundFont);
@@ -79,15 +79,15 @@ namespace GuitarTabBuilder.App
                 var pos = _editor.GetSlotTimePosition(cursor.MeasureIndex, cursor.BeatIndex);
                 double bpm = track.EffectiveTempoAtSlot(
                     _document.Score.Tempo, cursor.MeasureIndex, pos);
-                double ms = 60000.0 / bpm;
+                double msPerQuarter = PlaybackConstants.MsPerMinute / bpm;
                 // Converts the beat's length in whole notes to milliseconds and keeps 18% of it,
                 // so a dead note sounds as a short click. At 120 bpm a quarter is 500 ms, so a
                 // quarter note (0.25 × 4 × 500 = 500 ms) previews for 90 ms.
-                int duration = (int)Math.Round(beat.Duration.Length().ToDouble() * 4 * ms * 0.18);
+                int duration = (int)Math.Round(beat.Duration.Length().ToDouble() * PlaybackConstants.QuartersPerWhole * msPerQuarter * PlaybackConstants.GateRatioDead);
                 // A dead note on a soundfont with a drum kit is played as a fixed percussion hit
                 // on channel 9, program 0, key 37. It ignores the fret, tuning and track program,
                 // and only its velocity comes from the score's playback settings.
-                EnsurePlaybackEngine().PreviewNote(9, 0, 37, deadVel, duration);
+                EnsurePlaybackEngine().PreviewNote(PlaybackConstants.DrumChannel, 0, PlaybackConstants.DrumNoteDead, deadVel, duration);
             }
             else if (note.Effects.Dead && profile.DeadNoteProgram is int deadProg)
             {
@@ -97,7 +97,7 @@ namespace GuitarTabBuilder.App
                 EnsurePlaybackEngine().PreviewNoteLayered(
                     PlaybackConstants.DeadNoteChannelsAll,
                     PlaybackConstants.DeadNoteChannelsBoosted,
-                    deadProg, midi, deadVel, 10);
+                    deadProg, midi, deadVel, PlaybackConstants.GateMsDeadFallback);
             }
             else
             {
@@ -109,14 +109,14 @@ namespace GuitarTabBuilder.App
                 if (note.Effects.Dead)
                 {
                     velocity = deadVel;
-                    duration = 10;
+                    duration = PlaybackConstants.GateMsDeadFallback;
                 }
                 else if (note.Effects.Ghost)
                 {
                     // Ghost notes only lower the velocity, keeping the default duration. A note
                     // marked both dead and ghost previews as dead because the dead check comes
                     // first.
-                    velocity = 48;
+                    velocity = PlaybackConstants.VelocityGhost;
                 }
 
                 // A null velocity or duration leaves the choice to the playback engine's defaults.
@@ -282,8 +282,8 @@ namespace GuitarTabBuilder.App
                 case CommandId.CursorRight:            _document?.ClearSelections(); _editor!.MoveCursorBeat(1); return true;
 
                 // ── Scroll ──────────────────────────────────────────────────────
-                case CommandId.ScrollUp:               ScrollScoreVertically(-150); return true;
-                case CommandId.ScrollDown:             ScrollScoreVertically(150); return true;
+                case CommandId.ScrollUp:               ScrollScoreVertically(-RenderConstants.KeyboardScrollStep); return true;
+                case CommandId.ScrollDown:             ScrollScoreVertically(RenderConstants.KeyboardScrollStep); return true;
                 case CommandId.ScrollHome:             ScrollScoreToTop(); return true;
                 case CommandId.ScrollEnd:              ScrollScoreToBottom(); return true;
 

@@ -41,8 +41,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         Visibility          = System.Windows.Visibility.Collapsed,
         FontFamily          = FontResources.TextFont,
         FontSize            = 12.0,
-        Padding             = new System.Windows.Thickness(2, 0, 2, 0),
-        BorderThickness     = new System.Windows.Thickness(1),
+        Padding             = new System.Windows.Thickness(RenderConstants.LyricEditTextBoxPaddingHorizontal, 0, RenderConstants.LyricEditTextBoxPaddingHorizontal, 0),
+        BorderThickness     = new System.Windows.Thickness(RenderConstants.LyricEditTextBoxBorderThickness),
         Background          = System.Windows.Media.Brushes.Transparent,
         SelectionBrush      = System.Windows.Media.Brushes.Transparent,
     };
@@ -198,7 +198,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     void ConfigureToolbarSegnoButton()
     {
         var geometry = TextHelpers
-            .Make("\uE047", FontResources.Bravura, 20, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip)
+            .Make(Smufl.Segno, FontResources.Bravura, RenderConstants.ToolbarSegnoGlyphFontSize, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip)
             .BuildGeometry(new Point(0, 0));
         // Glyph geometry can be unavailable, for example if the font lacks it; the button then
         // keeps its XAML content.

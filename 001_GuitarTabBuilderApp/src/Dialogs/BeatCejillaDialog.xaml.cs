@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using GuitarTabBuilder.Core.Music;
 
 namespace GuitarTabBuilder.App.Dialogs;
 
@@ -9,7 +10,7 @@ public partial class BeatCejillaDialog : Window
     /// Upper bound for the fret list and for parsing existing text; the fret combo index equals the
     /// fret number, so this also fixes its item count at 13.
     /// </summary>
-    private const int CejillaFretMax = 12;
+    private const int CejillaFretMax = MusicConstants.MaxCejillaFret;
     /// <summary>
     /// Index 0 means no barre; GetCejillaText returns null for it, and ApplyExisting starts
     /// matching from index 1.
@@ -17,9 +18,9 @@ public partial class BeatCejillaDialog : Window
     private static readonly CejillaOption[] CejillaOptions =
     [
         new CejillaOption("Dialog.MeasureMarker.Cejilla.None", ""),
-        new CejillaOption("Dialog.MeasureMarker.Cejilla.Full", "C."),
-        new CejillaOption("Dialog.MeasureMarker.Cejilla.Half", "¢."),
-        new CejillaOption("Dialog.MeasureMarker.Cejilla.Middle", "MC."),
+        new CejillaOption("Dialog.MeasureMarker.Cejilla.Full", MusicConstants.CejillaFullPrefix),
+        new CejillaOption("Dialog.MeasureMarker.Cejilla.Half", MusicConstants.CejillaHalfPrefix),
+        new CejillaOption("Dialog.MeasureMarker.Cejilla.Middle", MusicConstants.CejillaMiddlePrefix),
     ];
 
     public BeatCejillaDialog(string existingText)

@@ -34,7 +34,7 @@ namespace GuitarTabBuilder.App.Dialogs
             _noteCombos = new[] { Note1Combo, Note2Combo, Note3Combo, Note4Combo, Note5Combo, Note6Combo };
             _octCombos = new[] { Oct1Combo, Oct2Combo, Oct3Combo, Oct4Combo, Oct5Combo, Oct6Combo };
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < MusicConstants.GuitarStringCount; i++)
             {
                 foreach (var n in AllNotes) _noteCombos[i].Items.Add(NoteNameDisplay(n));
                 foreach (int o in AllOctaves) _octCombos[i].Items.Add(o);
@@ -53,7 +53,7 @@ namespace GuitarTabBuilder.App.Dialogs
         /// <summary>The tuning built from the current selections.</summary>
         public Tuning GetTuning()
         {
-            var pitches = new Pitch[6];
+            var pitches = new Pitch[MusicConstants.GuitarStringCount];
             for (int i = 0; i < pitches.Length; i++)
             {
                 var n = AllNotes[_noteCombos[i].SelectedIndex];

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GuitarTabBuilder.App.Localization;
 using GuitarTabBuilder.Core.Models;
+using GuitarTabBuilder.Core.Music;
 
 namespace GuitarTabBuilder.App.Dialogs
 {
@@ -21,7 +22,7 @@ namespace GuitarTabBuilder.App.Dialogs
         {
             InitializeComponent();
             // Populate the fret combo: frets 0..24.
-            for (int f = 0; f <= 24; f++) FretCombo.Items.Add(f);
+            for (int f = 0; f <= MusicConstants.MaxFret; f++) FretCombo.Items.Add(f);
             // Populate the timing combo: "Before the beat" and "On the beat".
             TimingCombo.Items.Add(new ComboBoxItem { Content = Strings.Get("Dialog.GraceNote.Timing.Before"), Tag = false });
             TimingCombo.Items.Add(new ComboBoxItem { Content = Strings.Get("Dialog.GraceNote.Timing.On"), Tag = true });
@@ -36,7 +37,7 @@ namespace GuitarTabBuilder.App.Dialogs
             TransitionCombo.SelectedIndex = (int)transition;
             // Initial fret combo selection: current grace fret if applicable, else principal-2
             // (clamped to 0).
-            int initialFret = currentGraceFret ?? Math.Max(0, principalFret - 2);
+            int initialFret = currentGraceFret ?? Math.Max(0, principalFret - MusicConstants.DefaultGraceFretInterval);
             // The fret combo holds 0..24 at indices 0..24, so the fret is its own index; a fret
             // above 24 leaves nothing selected.
             FretCombo.SelectedIndex = initialFret;

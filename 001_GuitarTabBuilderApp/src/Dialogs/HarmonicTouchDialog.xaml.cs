@@ -39,12 +39,12 @@ namespace GuitarTabBuilder.App.Dialogs
             }
             // An unsupported touch offset falls back to the twelfth.
             int initialFret = MusicConstants.IsValidHarmonicTouchOffset(currentTouchOffset)
-                ? currentTouchOffset : 12;
+                ? currentTouchOffset : MusicConstants.DefaultHarmonicTouchOffset;
             // IndexOf gives -1 when the offset is valid but has no entry in the sorted list; the
             // next step then retries with the twelfth.
             OffsetCombo.SelectedIndex = supportedFrets.IndexOf(initialFret);
             if (OffsetCombo.SelectedIndex < 0)
-                OffsetCombo.SelectedIndex = supportedFrets.IndexOf(12);
+                OffsetCombo.SelectedIndex = supportedFrets.IndexOf(MusicConstants.DefaultHarmonicTouchOffset);
         }
 
         private void OnOkClick(object sender, RoutedEventArgs e)

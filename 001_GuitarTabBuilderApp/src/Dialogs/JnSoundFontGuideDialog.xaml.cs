@@ -12,8 +12,8 @@ namespace GuitarTabBuilder.App.Dialogs
         public JnSoundFontGuideDialog()
         {
             InitializeComponent();
-            LinkButton.Content = "https://musical-artifacts.com/artifacts/6636";
-            LinkButton.NavigateUri = "https://musical-artifacts.com/artifacts/6636";
+            LinkButton.Content = SoundFontAssets.JnDownloadUrl;
+            LinkButton.NavigateUri = SoundFontAssets.JnDownloadUrl;
             // The folder shown comes from the playback assets, so it matches the path the player
             // looks in.
             FolderText.Text = SoundFontAssets.FolderPath;

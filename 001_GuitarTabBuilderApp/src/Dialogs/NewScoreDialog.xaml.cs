@@ -36,7 +36,7 @@ public partial class NewScoreDialog : Window
 
         // Capo choices are the whole frets 0 through 13, stored as boxed ints. Selecting
         // track.CapoFret matches by value.
-        for (var c = 0; c <= 13; c++) CapoCombo.Items.Add(c);
+        for (var c = 0; c <= MusicConstants.MaxCapoFret; c++) CapoCombo.Items.Add(c);
         foreach (var ts in TimeSigOptions) TimeSigCombo.Items.Add(ts);
         var keyOptions = BuildKeyOptions();
         KeySigCombo.ItemsSource = keyOptions;
@@ -80,7 +80,7 @@ public partial class NewScoreDialog : Window
             CapoCombo.SelectedIndex = 0;
             TimeSigCombo.SelectedIndex = 0;
             KeySigCombo.SelectedItem = keyOptions.First(o => o.Key == KeySignature.CMajor);
-            TempoBox.Text = 100.0.ToString("0", CultureInfo.InvariantCulture);
+            TempoBox.Text = MusicConstants.DefaultTempo.ToString("0", CultureInfo.InvariantCulture);
             AutoConcertKeyCheck.IsChecked = false;
             SwingFeelCombo.SelectedItem = swingOptions.First(o => o.Value == SwingFeelKind.Straight);
             SoundProgramCombo.SelectedItem = timbreOptions.First(o => o.Value == GuitarTimbre.Steel);
@@ -185,7 +185,7 @@ public partial class NewScoreDialog : Window
         var remove = new Button
         {
             Content = "✕",
-            Width = 26,
+            Width = RenderConstants.CreditDeleteButtonWidth,
             Margin = RenderConstants.CreditRowFieldMargin,
             VerticalAlignment = VerticalAlignment.Center,
             ToolTip = Strings.Get("NewScore.Credit.Delete"),

@@ -169,7 +169,7 @@ public partial class SettingsDialog : System.Windows.Window
             // Only acts while the drop-down is open. Clicks on a closed box pass through.
             if (!box.IsDropDownOpen) return;
             // A slow release is a deliberate pick.
-            if ((DateTime.UtcNow - openedAt).TotalMilliseconds >= 250) return;
+            if ((DateTime.UtcNow - openedAt).TotalMilliseconds >= RenderConstants.ComboBoxDropDownImmediateSelectGuardMs) return;
             // Border and toggle-button hits are let through, so a quick second click on the box
             // can still close the list.
             if (e.OriginalSource is Border or ToggleButton) return;
@@ -199,8 +199,8 @@ public partial class SettingsDialog : System.Windows.Window
         PopulateDouble(MarginBottomBox, MarginMmOptions, style.PageMarginBottomMm);
         PopulateDouble(MarginLeftBox, MarginMmOptions, style.PageMarginLeftMm);
         PopulateDouble(MarginRightBox, MarginMmOptions, style.PageMarginRightMm);
-        PopulateDouble(StaffSpaceMmBox, StaffSpaceMmOptions, style.StaffSpaceMm, "0.0");
-        PopulateDouble(TabRatioBox, TabRatioOptions, style.TabToStaffSpaceRatio, "0.0#");
+        PopulateDouble(StaffSpaceMmBox, StaffSpaceMmOptions, style.StaffSpaceMm, RenderConstants.DecimalDisplayFormatOneDigit);
+        PopulateDouble(TabRatioBox, TabRatioOptions, style.TabToStaffSpaceRatio, RenderConstants.DecimalDisplayFormatOneOrTwoDigits);
         PopulateDouble(StaffToTabGapBox, StaffToTabGapOptions, style.StaffToTabGapInStaffSpaces);
         PopulateInt(MeasuresPerSystemBox, MeasuresPerSystemOptions, style.MeasuresPerSystem);
         PopulateInt(SystemsPerPageBox, SystemsPerPageOptions, style.SystemsPerPage);
@@ -352,7 +352,7 @@ public partial class SettingsDialog : System.Windows.Window
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Left,
-                Width = 136,
+                Width = RenderConstants.FontTabFamilyComboWidth,
                 Margin = RenderConstants.FontTabFamilyComboMargin,
                 DisplayMemberPath = "DisplayName",
                 SelectedValuePath = "Family",
@@ -483,7 +483,7 @@ public partial class SettingsDialog : System.Windows.Window
     {
         // With "0.##", 1.25 shows as "1.25" and 10 as "10". The staff space box passes "0.0", so 2
         // shows as "2.0". The tab ratio box passes "0.0#", so 1 shows as "1.0" and 1.25 as "1.25".
-        var fmt = format ?? "0.##";
+        var fmt = format ?? RenderConstants.DecimalDisplayFormat;
         box.DisplayMemberPath = "Display";
         box.SelectedValuePath = "Value";
         var items = new List<DoubleOption>();
@@ -494,7 +494,7 @@ public partial class SettingsDialog : System.Windows.Window
             // Compared with a tolerance so stored values such as 1.1 still match their option
             // despite floating-point error. A hit selects the option's own value, not the stored
             // one.
-            if (Math.Abs(v - current) < 1e-6) found = v;
+            if (Math.Abs(v - current) < RenderConstants.OptionDoubleMatchEpsilon) found = v;
         }
         // A value outside the option list is appended at the end and selected. A stylesheet with
         // an off-list value then comes back unchanged when the user leaves that box alone.

@@ -54,7 +54,7 @@ public partial class ShortcutSettingsDialog : Window {
             var header = new TextBlock {
                 Text = StripAcceleratorMarkers(Strings.Get(group.Key)),
                 FontWeight = FontWeights.Bold,
-                Margin = new(0, 12, 0, 4),
+                Margin = new(0, RenderConstants.ShortcutCategoryHeaderMarginTop, 0, RenderConstants.ShortcutCategoryHeaderMarginBottom),
             };
             _ = CategoryStack.Children.Add(header);
 
@@ -73,23 +73,23 @@ public partial class ShortcutSettingsDialog : Window {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-                const double rowVerticalMargin = 2;
+                const double rowVerticalMargin = RenderConstants.ShortcutRowVerticalMargin;
 
                 var label = new TextBlock {
                     Text = StripAcceleratorMarkers(Strings.Get(cmd.DisplayKey)),
                     VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new(0, rowVerticalMargin, 8, rowVerticalMargin),
+                    Margin = new(0, rowVerticalMargin, RenderConstants.ShortcutLabelRightMargin, rowVerticalMargin),
                 };
                 Grid.SetRow(label, rowIndex);
                 Grid.SetColumn(label, 0);
                 _ = grid.Children.Add(label);
 
-                var btnPadding = new Thickness(8, 2, 8, 2);
+                var btnPadding = new Thickness(RenderConstants.ShortcutButtonPaddingX, RenderConstants.ShortcutButtonPaddingY, RenderConstants.ShortcutButtonPaddingX, RenderConstants.ShortcutButtonPaddingY);
 
                 var picker = new Button {
                     Content = FormatGestureForDisplay(_workingTable.Get(cmd.Id)),
-                    MinWidth = 140,
-                    Margin = new(0, rowVerticalMargin, 4, rowVerticalMargin),
+                    MinWidth = RenderConstants.ShortcutGestureButtonMinWidth,
+                    Margin = new(0, rowVerticalMargin, RenderConstants.ShortcutButtonHorizontalGap, rowVerticalMargin),
                     Padding = btnPadding,
                     Tag = cmd.Id,
                 };
@@ -100,7 +100,7 @@ public partial class ShortcutSettingsDialog : Window {
 
                 var clear = new Button {
                     Content = Strings.Get("Dialog.Shortcuts.Clear"),
-                    Margin = new(0, rowVerticalMargin, 14, rowVerticalMargin),
+                    Margin = new(0, rowVerticalMargin, RenderConstants.ShortcutClearButtonRightMargin, rowVerticalMargin),
                     Padding = btnPadding,
                     Tag = cmd.Id,
                 };
@@ -111,7 +111,7 @@ public partial class ShortcutSettingsDialog : Window {
 
                 var error = new TextBlock {
                     Foreground = RenderConstants.ShortcutErrorTextBrush,
-                    Margin = new(0, 0, 0, 4),
+                    Margin = new(0, 0, 0, RenderConstants.ShortcutErrorRowBottomMargin),
                     Visibility = Visibility.Collapsed,
                 };
                 Grid.SetRow(error, rowIndex + 1);

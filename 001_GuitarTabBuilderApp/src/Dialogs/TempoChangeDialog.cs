@@ -40,7 +40,7 @@ public partial class TempoChangeDialog : Window {
     }
 
     /// <summary>
-    /// The value the caller should write back to <c>Bar.TempoChange</c>:
+    /// The value the caller should write back to <c>Beat.TempoChange</c>:
     /// <c>null</c> for "no change", the new BPM otherwise. Only meaningful when
     /// <see cref="Window.DialogResult"/> is true.
     /// </summary>

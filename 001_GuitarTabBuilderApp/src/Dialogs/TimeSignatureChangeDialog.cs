@@ -51,7 +51,7 @@ public partial class TimeSignatureChangeDialog : Window {
     }
 
     /// <summary>
-    /// The value the caller should write back to <c>Bar.TimeSignatureChange</c>:
+    /// The value the caller should write back to <c>Measure.TimeSignatureChange</c>:
     /// <c>null</c> for "no change", the chosen signature otherwise. Only meaningful
     /// when <see cref="Window.DialogResult"/> is true.
     /// </summary>

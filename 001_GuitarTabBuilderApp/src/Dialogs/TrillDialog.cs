@@ -1,5 +1,6 @@
 using System.Windows;
 using GuitarTabBuilder.App.Localization;
+using GuitarTabBuilder.Core.Music;
 
 namespace GuitarTabBuilder.App.Dialogs;
 
@@ -25,7 +26,7 @@ public partial class TrillDialog : Window
         InitializeComponent();
         // With no trill set, the box is prefilled two frets above the principal note (principal 5
         // shows 7). The None radio is checked, so this value is only a suggestion.
-        FretBox.Text = (trillFret ?? principalFret + 2).ToString();
+        FretBox.Text = (trillFret ?? principalFret + MusicConstants.DefaultTrillFretInterval).ToString();
         SetRadio.IsChecked = trillFret.HasValue;
         NoneTrillRadio.IsChecked = !trillFret.HasValue;
 
@@ -57,7 +58,7 @@ public partial class TrillDialog : Window
         {
             // Accepts frets 0 to 24 inclusive. On bad input the dialog stays open and Result is
             // left unset.
-            if (!int.TryParse(FretBox.Text, out var parsed) || parsed is < 0 or > 24)
+            if (!int.TryParse(FretBox.Text, out var parsed) || parsed is < 0 or > MusicConstants.MaxFret)
             {
                 MessageBox.Show(this, Strings.Get("Dialog.Trill.InvalidFret"), Strings.Get("Dialog.Trill.Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

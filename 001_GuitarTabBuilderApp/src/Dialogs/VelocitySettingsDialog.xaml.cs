@@ -41,20 +41,20 @@ public partial class VelocitySettingsDialog : Window
 
     private void BuildSliderDefaultsTable()
     {
-        _sliderDefaults[MelodySlider] = 96;
-        _sliderDefaults[BassSlider] = 96;
-        _sliderDefaults[OtherSlider] = 70;
-        _sliderDefaults[PpSlider] = -48;
-        _sliderDefaults[PSlider] = -32;
-        _sliderDefaults[MpSlider] = -16;
-        _sliderDefaults[MfSlider] = 0;
-        _sliderDefaults[FSlider] = 16;
-        _sliderDefaults[FfSlider] = 31;
-        _sliderDefaults[AccentSlider] = 127;
-        _sliderDefaults[PalmMuteSlider] = 76;
-        _sliderDefaults[GhostSlider] = 48;
-        _sliderDefaults[DeadSlider] = 127;
-        _sliderDefaults[HammerPullSlider] = 56;
+        _sliderDefaults[MelodySlider] = PlaybackSettings.DefaultVoiceBaseMelody;
+        _sliderDefaults[BassSlider] = PlaybackSettings.DefaultVoiceBaseBass;
+        _sliderDefaults[OtherSlider] = PlaybackSettings.DefaultVoiceBaseOther;
+        _sliderDefaults[PpSlider] = PlaybackSettings.DefaultDynamicsShiftPp;
+        _sliderDefaults[PSlider] = PlaybackSettings.DefaultDynamicsShiftP;
+        _sliderDefaults[MpSlider] = PlaybackSettings.DefaultDynamicsShiftMp;
+        _sliderDefaults[MfSlider] = PlaybackSettings.DefaultDynamicsShiftMf;
+        _sliderDefaults[FSlider] = PlaybackSettings.DefaultDynamicsShiftF;
+        _sliderDefaults[FfSlider] = PlaybackSettings.DefaultDynamicsShiftFf;
+        _sliderDefaults[AccentSlider] = PlaybackSettings.DefaultEffectAccent;
+        _sliderDefaults[PalmMuteSlider] = PlaybackSettings.DefaultEffectPalmMute;
+        _sliderDefaults[GhostSlider] = PlaybackSettings.DefaultEffectGhost;
+        _sliderDefaults[DeadSlider] = PlaybackSettings.DefaultEffectDead;
+        _sliderDefaults[HammerPullSlider] = PlaybackSettings.DefaultEffectConnection;
     }
 
     private void OnSliderMouseWheel(object sender, MouseWheelEventArgs e)
@@ -165,20 +165,20 @@ public partial class VelocitySettingsDialog : Window
         _suppressEvents = true;
         try
         {
-            _settings.VoiceBaseMelody = 96;
-            _settings.VoiceBaseBass = 96;
-            _settings.VoiceBaseOther = 70;
-            _settings.DynamicsShiftPp = -48;
-            _settings.DynamicsShiftP = -32;
-            _settings.DynamicsShiftMp = -16;
-            _settings.DynamicsShiftMf = 0;
-            _settings.DynamicsShiftF = 16;
-            _settings.DynamicsShiftFf = 31;
-            _settings.EffectAccent = 127;
-            _settings.EffectPalmMute = 76;
-            _settings.EffectGhost = 48;
-            _settings.EffectDead = 127;
-            _settings.EffectConnection = 56;
+            _settings.VoiceBaseMelody = PlaybackSettings.DefaultVoiceBaseMelody;
+            _settings.VoiceBaseBass = PlaybackSettings.DefaultVoiceBaseBass;
+            _settings.VoiceBaseOther = PlaybackSettings.DefaultVoiceBaseOther;
+            _settings.DynamicsShiftPp = PlaybackSettings.DefaultDynamicsShiftPp;
+            _settings.DynamicsShiftP = PlaybackSettings.DefaultDynamicsShiftP;
+            _settings.DynamicsShiftMp = PlaybackSettings.DefaultDynamicsShiftMp;
+            _settings.DynamicsShiftMf = PlaybackSettings.DefaultDynamicsShiftMf;
+            _settings.DynamicsShiftF = PlaybackSettings.DefaultDynamicsShiftF;
+            _settings.DynamicsShiftFf = PlaybackSettings.DefaultDynamicsShiftFf;
+            _settings.EffectAccent = PlaybackSettings.DefaultEffectAccent;
+            _settings.EffectPalmMute = PlaybackSettings.DefaultEffectPalmMute;
+            _settings.EffectGhost = PlaybackSettings.DefaultEffectGhost;
+            _settings.EffectDead = PlaybackSettings.DefaultEffectDead;
+            _settings.EffectConnection = PlaybackSettings.DefaultEffectConnection;
             LoadFromSettings();
         }
         finally
