@@ -81,11 +81,11 @@ public sealed partial class ScoreView : FrameworkElement
         double dpi)
     {
         // Four staff spaces below the top line is the bottom line of the five-line staff.
-        double yOffsetBelowTabCalc = staffTop + ss * 4.0;
-        double innerMaxY = ComputeDynamicBelowYBase(track, systemHit, yOffsetBelowTabCalc, ss, 1.5);
+        double staffBottomY = staffTop + ss * 4.0;
+        double innerMaxY = ComputeDynamicBelowYBase(track, systemHit, staffBottomY, ss, 1.5);
 
         var glyphFont = FontSizes.AboveStaff.Dynamics;
-        double baseline = innerMaxY;
+        double lowestInkBottomY = innerMaxY;
         foreach (var mh in systemHit.Measures)
         {
             if (mh.MeasureIndex < 0 || mh.MeasureIndex >= track.Measures.Count) continue;
@@ -104,15 +104,15 @@ public sealed partial class ScoreView : FrameworkElement
                 double gy = innerMaxY - (glyphBounds.Y + glyphBounds.Height / 2.0);
                 dc.DrawText(glyph, new Point(gx, gy));
                 double slotBottomY = gy + glyphBounds.Bottom;
-                if (slotBottomY > baseline) baseline = slotBottomY;
+                if (slotBottomY > lowestInkBottomY) lowestInkBottomY = slotBottomY;
             }
         }
 
-        // baseline starts at innerMaxY and only grows when a glyph's ink reaches lower. When no
+        // lowestInkBottomY starts at innerMaxY and only grows when a glyph's ink reaches lower. When no
         // glyph reaches below the base, or none is drawn, nothing is pushed and the ledger keeps
         // its earlier values.
-        if (baseline > innerMaxY)
-            PushBelowLayerBottomToLedger(track, systemHit, baseline);
+        if (lowestInkBottomY > innerMaxY)
+            PushBelowLayerBottomToLedger(track, systemHit, lowestInkBottomY);
 
     }
 
@@ -198,10 +198,10 @@ public sealed partial class ScoreView : FrameworkElement
         double ss,
         double dpi)
     {
-        double yOffsetBelowTabCalc = staffTop + ss * 4.0;
+        double staffBottomY = staffTop + ss * 4.0;
 
         // A frozen pen cannot be changed and is cheaper for WPF to draw with repeatedly.
-        var hairpinPen = new Pen(InkBrush, ss * 0.12);
+        var hairpinPen = new Pen(InkBrush, ss * RenderConstants.HairpinLineThicknessInSpaces);
         hairpinPen.Freeze();
         var pending = new List<(double startX, double endX, HairpinKind kind)>();
         double? curRangeLeftX = null;
@@ -254,9 +254,8 @@ public sealed partial class ScoreView : FrameworkElement
             return;
         }
         // The base is computed only once at least one range exists.
-        double innerMaxY = ComputeDynamicBelowYBase(track, systemHit, yOffsetBelowTabCalc, ss, 1.5);
-        double innerBottomY = innerMaxY;
-        double bankTickLenX = ss * 0.5;
+        double innerBottomY = ComputeDynamicBelowYBase(track, systemHit, staffBottomY, ss, RenderConstants.HairpinBelowStaffOffsetInSpaces);
+        double openingHalfHeight = ss * RenderConstants.HairpinOpeningHalfHeightInSpaces;
 
         foreach (var (x0, x1, kind) in pending)
         {
@@ -268,19 +267,19 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 // A crescendo is closed at x0 and opens to ±0.5 staff space at x1, so its mouth is
                 // one staff space tall.
-                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY), new Point(x1, innerBottomY - bankTickLenX));
-                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY), new Point(x1, innerBottomY + bankTickLenX));
+                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY), new Point(x1, innerBottomY - openingHalfHeight));
+                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY), new Point(x1, innerBottomY + openingHalfHeight));
             }
             else
             {
                 // Diminuendo: open at start, narrows to closed lines at end.
-                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY - bankTickLenX), new Point(x1, innerBottomY));
-                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY + bankTickLenX), new Point(x1, innerBottomY));
+                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY - openingHalfHeight), new Point(x1, innerBottomY));
+                dc.DrawLine(hairpinPen, new Point(x0, innerBottomY + openingHalfHeight), new Point(x1, innerBottomY));
             }
         }
 
         // Ledger: the wedge's lower stroke reaches half its opening below the baseline.
-        double hairpinBottomY = innerBottomY + bankTickLenX;
+        double hairpinBottomY = innerBottomY + openingHalfHeight;
         // One bottom is pushed for the whole system, whichever wedges were drawn.
         PushBelowLayerBottomToLedger(track, systemHit, hairpinBottomY);
     }
@@ -361,7 +360,7 @@ public sealed partial class ScoreView : FrameworkElement
         double ss,
         double dpi)
     {
-        var dashedRangePen = new Pen(InkBrush, ss * 0.08)
+        var dashedRangePen = new Pen(InkBrush, ss * RenderConstants.DashedRangeLineThicknessInSpaces)
             { DashStyle = new DashStyle(RenderConstants.DashedRangeLinePattern, 0) };
         dashedRangePen.Freeze();
 
@@ -399,7 +398,7 @@ public sealed partial class ScoreView : FrameworkElement
         // This is the line the staff-to-tab gap puts above the tab, and it is where the
         // dynamic-base search starts.
         double belowStaffY = systemHit.TabTop - ss * PageMetrics.StaffToTabGapInStaffSpaces;
-        double maxLabelBottom = systemHit.TabTop - ss * 3.0;
+        double maxLabelBottom = systemHit.TabTop - ss * RenderConstants.PalmMuteGapAboveTabInSpaces;
         var probeBounds = GlyphPlacement.GetVisualBounds(TextHelpers.Make("P.M.", FontSizes.Tab.PalmMute, InkBrush, dpi));
         // Smaller y is higher, so Math.Min keeps the label bottom at or above TabTop − 3 staff
         // spaces. For example, with ss = 10 and TabTop = 300, the bottom never goes lower than y =
@@ -418,7 +417,7 @@ public sealed partial class ScoreView : FrameworkElement
             double lineY = labelY + labelBounds.Y + labelBounds.Height * 0.5;
             // The line starts 0.3 staff space past the label's right ink edge. When the label is
             // wider than the segment, no line is drawn.
-            double lineStart = start + labelBounds.Right + ss * 0.3;
+            double lineStart = start + labelBounds.Right + ss * RenderConstants.DashedRangeLineGapAfterLabelInSpaces;
             if (lineStart < end)
                 dc.DrawLine(dashedRangePen, new Point(lineStart, lineY), new Point(end, lineY));
         }
@@ -516,8 +515,8 @@ public sealed partial class ScoreView : FrameworkElement
         double dpi)
     {
         // By default the fermata is centred two staff spaces above the staff top.
-        double baseY = staffTop - 2.0 * ss;
-        double tGap = ss * 0.4;
+        double baseY = staffTop - RenderConstants.FermataBaseOffsetInSpaces * ss;
+        double tGap = ss * RenderConstants.FermataSafetyGapInSpaces;
         // When Score is null, the fixed glyph size is used.
         double fontSize = Score?.Stylesheet.FontSizes.AboveStaff.Fermata ?? RenderConstants.FermataGlyphSize;
         foreach (var mh in systemHit.Measures)
@@ -531,10 +530,10 @@ public sealed partial class ScoreView : FrameworkElement
                 if (kind == FermataKind.None) continue;
                 string glyph = kind switch
                 {
-                    FermataKind.Short            => "\uE4C4",
-                    FermataKind.Long             => "\uE4C6",
-                    FermataKind.VeryLong         => "\uE4C8",
-                    _                            => "\uE4C0",
+                    FermataKind.Short            => Smufl.FermataShortAbove,
+                    FermataKind.Long             => Smufl.FermataLongAbove,
+                    FermataKind.VeryLong         => Smufl.FermataVeryLongAbove,
+                    _                            => Smufl.FermataAbove,
                 };
                 var ft = TextHelpers.Make(glyph, FontResources.Bravura, fontSize, InkBrush, dpi);
                 var fb = GlyphPlacement.GetVisualBounds(ft);
@@ -618,11 +617,11 @@ public sealed partial class ScoreView : FrameworkElement
                 voltaSegments.Add(mh.MeasureIndex);
         // The base is computed over the volta measures only. Every bracket on the system shares
         // this one height, so brackets in the same system line up.
-        double inOsYOffsetBelowStfWithBnHbTckOffsetZero = ComputeDynamicAboveYBaseForMeasures(track, voltaSegments, staffTop, ss, 1.1);
-        double bracketTop = inOsYOffsetBelowStfWithBnHbTckOffsetZero - ss * 1.4;
-        var voltaPen = MakePen(InkBrush, ss * 0.12);
-        double labelInset = ss * 0.4;
-        double labelDy = ss * 0.1;
+        double voltaBaseY = ComputeDynamicAboveYBaseForMeasures(track, voltaSegments, staffTop, ss, RenderConstants.VoltaBracketBottomOffsetFromStaffInSpaces);
+        double bracketTop = voltaBaseY - ss * RenderConstants.VoltaBracketHeightInSpaces;
+        var voltaPen = MakePen(InkBrush, ss * RenderConstants.VoltaBracketLineThicknessInSpaces);
+        double labelInset = ss * RenderConstants.VoltaLabelLeftPaddingInSpaces;
+        double labelDy = ss * RenderConstants.VoltaLabelTopPaddingInSpaces;
         int si = 0;
         while (si < systemHit.Measures.Count)
         {
@@ -645,11 +644,11 @@ public sealed partial class ScoreView : FrameworkElement
             double left = systemHit.Measures[runStart].Left;
             // The bracket stops 0.6 staff space short of the run's last measure, so brackets of
             // adjacent runs stay apart.
-            double right = systemHit.Measures[runEnd].Right - ss * 0.6;
+            double right = systemHit.Measures[runEnd].Right - ss * RenderConstants.VoltaBracketRightGapInSpaces;
             dc.DrawLine(voltaPen, new Point(left, bracketTop), new Point(right, bracketTop));
             // Only the left end gets a tick, dropping from the top line to the base. The right end
             // stays open.
-            dc.DrawLine(voltaPen, new Point(left, bracketTop), new Point(left, inOsYOffsetBelowStfWithBnHbTckOffsetZero));
+            dc.DrawLine(voltaPen, new Point(left, bracketTop), new Point(left, voltaBaseY));
             // Numbers are joined with spaces, each followed by a dot, so {1, 2} becomes "1. 2.".
             var label = TextHelpers.Make(string.Join(" ", nums.Select(n => n.ToString() + ".")),
                 FontSizes.AboveStaff.Volta, InkBrush, dpi);
@@ -677,15 +676,15 @@ public sealed partial class ScoreView : FrameworkElement
         double tss)
     {
         double thickT = PageMetrics.FinalBarLineThickThickness;
-        double thinGap = ss * 0.5;
+        double thinGap = ss * RenderConstants.RepeatThinThickGapInSpaces;
         // The thick line is centred half its thickness inside rightX, so its outer edge meets
         // rightX. For example, with a thickness of 4 it is centred at rightX − 2.
         double thickX = rightX - thickT * 0.5;
         double thinX = thickX - thinGap;
         // The dot centres sit 0.7 staff space inside the thin line, and each dot has a radius of
         // 0.18 staff space.
-        double dotX = thinX - ss * 0.7;
-        double dotR = ss * 0.18;
+        double dotX = thinX - ss * RenderConstants.RepeatDotInsetFromThinInSpaces;
+        double dotR = ss * RenderConstants.RepeatDotRadiusInSpaces;
         dc.DrawLine(_barPen, new Point(thinX, staffTop), new Point(thinX, staffBottom));
         dc.DrawLine(_barPen, new Point(thinX, tabTop), new Point(thinX, tabBottom));
         dc.DrawLine(_finalBarPen, new Point(thickX, staffTop), new Point(thickX, staffBottom));
@@ -704,17 +703,17 @@ public sealed partial class ScoreView : FrameworkElement
         double dpi)
     {
         // One or two passes get no label. From three passes up, "×N" is shown.
-        if (passes < 3) return;
+        if (passes < MusicConstants.RepeatEndPassesMinForLabel) return;
         string label = "\u00D7" + passes.ToString();
-        double fontSize = ss * 1.3;
+        double fontSize = ss * RenderConstants.RepeatEndPassesLabelFontSizeInSpaces;
         var ft = TextHelpers.Make(label, FontResources.TextFont, fontSize, InkBrush, dpi);
         var fb = GlyphPlacement.GetVisualBounds(ft);
         // The text box's right edge sits 0.2 staff space left of rightX. The layout width is used
         // here, not the ink bounds.
-        double labelRightX = rightX - ft.Width - ss * 0.2;
+        double labelLeftX = rightX - ft.Width - ss * RenderConstants.RepeatEndPassesLabelRightInsetInSpaces;
         // The ink bottom sits 0.3 staff space above the staff top.
-        double labelY = staffTop - ss * 0.3 - (fb.Y + fb.Height);
-        dc.DrawText(ft, new Point(labelRightX, labelY));
+        double labelY = staffTop - ss * RenderConstants.RepeatEndPassesLabelGapAboveStaffInSpaces - (fb.Y + fb.Height);
+        dc.DrawText(ft, new Point(labelLeftX, labelY));
     }
 
     /// <summary>
@@ -732,12 +731,12 @@ public sealed partial class ScoreView : FrameworkElement
         double tss)
     {
         double thickT = PageMetrics.FinalBarLineThickThickness;
-        double thinGap = ss * 0.5;
+        double thinGap = ss * RenderConstants.RepeatThinThickGapInSpaces;
         // This mirrors the end barline: the thick line's outer edge meets leftX.
         double thickX = leftX + thickT * 0.5;
         double thinX = thickX + thinGap;
-        double dotX = thinX + ss * 0.7;
-        double dotR = ss * 0.18;
+        double dotX = thinX + ss * RenderConstants.RepeatDotInsetFromThinInSpaces;
+        double dotR = ss * RenderConstants.RepeatDotRadiusInSpaces;
         dc.DrawLine(_finalBarPen, new Point(thickX, staffTop), new Point(thickX, staffBottom));
         dc.DrawLine(_finalBarPen, new Point(thickX, tabTop), new Point(thickX, tabBottom));
         dc.DrawLine(_barPen, new Point(thinX, staffTop), new Point(thinX, staffBottom));

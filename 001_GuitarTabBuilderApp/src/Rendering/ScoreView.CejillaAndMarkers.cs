@@ -14,10 +14,10 @@ public sealed partial class ScoreView
 	private void DrawRepeatBothBarline(IRenderSurface dc, double centerX, double staffTop, double staffBottom, double tabTop, double tabBottom, double ss, double tss)
 	{
 		double lineHalf = PageMetrics.FinalBarLineThickThickness / 2.0;
-		double dotOffset = lineHalf + ss * 0.7;
+		double dotOffset = lineHalf + ss * RenderConstants.RepeatDotInsetFromThinInSpaces;
 		double leftX = centerX - dotOffset;
 		double rightX = centerX + dotOffset;
-		double dotR = ss * 0.18;
+		double dotR = ss * RenderConstants.RepeatDotRadiusInSpaces;
 		// Staff + TAB barlines.
 		dc.DrawLine(_finalBarPen, new System.Windows.Point(centerX, staffTop), new System.Windows.Point(centerX, staffBottom));
 		dc.DrawLine(_finalBarPen, new System.Windows.Point(centerX, tabTop), new System.Windows.Point(centerX, tabBottom));
@@ -32,8 +32,8 @@ public sealed partial class ScoreView
 	private void DrawRepeatDotsForStaff(IRenderSurface dc, double cx, double staffTop, double ss, double r)
 	{
 		// These are the middles of the second and third staff spaces, around the middle line.
-		double t1 = staffTop + ss * 1.5;
-		double b1 = staffTop + ss * 2.5;
+		double t1 = staffTop + ss * RenderConstants.RepeatDotStaffUpperYInSpaces;
+		double b1 = staffTop + ss * RenderConstants.RepeatDotStaffLowerYInSpaces;
 		dc.DrawEllipse(InkBrush, null, new System.Windows.Point(cx, t1), r, r);
 		dc.DrawEllipse(InkBrush, null, new System.Windows.Point(cx, b1), r, r);
 	}
@@ -42,8 +42,8 @@ public sealed partial class ScoreView
 	{
 		// These are the middles of the second and fourth TAB spaces. The spacing differs from the
 		// staff because the TAB has six lines.
-		double t1 = tabTop + tss * 1.5;
-		double b1 = tabTop + tss * 3.5;
+		double t1 = tabTop + tss * RenderConstants.RepeatDotTabUpperYInSpaces;
+		double b1 = tabTop + tss * RenderConstants.RepeatDotTabLowerYInSpaces;
 		dc.DrawEllipse(InkBrush, null, new System.Windows.Point(cx, t1), r, r);
 		dc.DrawEllipse(InkBrush, null, new System.Windows.Point(cx, b1), r, r);
 	}
@@ -52,7 +52,7 @@ public sealed partial class ScoreView
 	// the range start, followed by a dashed line up to the range end.
 	private void DrawSystemCejilla(IRenderSurface dc, Track track, SystemHit systemHit, double staffTop, double ss, double dpi)
 	{
-		double lineThickness = ss * 0.08;
+		double lineThickness = ss * RenderConstants.DashedRangeLineThicknessInSpaces;
 		var dashedPen = new System.Windows.Media.Pen(InkBrush, lineThickness) { DashStyle = new System.Windows.Media.DashStyle(RenderConstants.DashedRangeLinePattern, 0) };
 		dashedPen.Freeze();
 
@@ -129,7 +129,7 @@ public sealed partial class ScoreView
 		var reservedBeats = CollectBeatsUnderXRanges(track, systemHit.Measures, xRanges);
 		// The 0.5 argument is the extra margin passed to the baseline calculation for cejilla
 		// text.
-		double yBaseFret = ComputeDynamicAboveYBaseForBeats(track, reservedBeats, staffTop, ss, 0.5);
+		double yBaseFret = ComputeDynamicAboveYBaseForBeats(track, reservedBeats, staffTop, ss, RenderConstants.CejillaOffsetFromStaffInSpaces);
 
 		// 4. Draw each range and track the topmost text edge.
 		var rangeMeasureSet = new HashSet<int>();
@@ -148,7 +148,7 @@ public sealed partial class ScoreView
 			// Dashed line at the vertical middle of the text, from just after
 			// the text up to the range end.
 			double fretLineY = textY + tBounds.Y + tBounds.Height * 0.5;
-			double fretX = startX + tBounds.Right + ss * 0.3;
+			double fretX = startX + tBounds.Right + ss * RenderConstants.DashedRangeLineGapAfterLabelInSpaces;
 			// A text wider than its range leaves fretX at or past endX, and then no dashed line is
 			// drawn at all.
 			if (fretX < endX)
@@ -314,7 +314,7 @@ public sealed partial class ScoreView
 			var bounds = GlyphPlacement.GetVisualBounds(ftBare);
 			// The padding is 20% of the ink height on each side. The box is square, sized by the
 			// larger of ink width and height: a 10×12 ink box gives 12 + 2.4×2 = 16.8.
-			double glyphPad = bounds.Height * 0.2;
+			double glyphPad = bounds.Height * RenderConstants.MeasureMarkerBoxPaddingRatio;
 			double boxSize = System.Math.Max(bounds.Width, bounds.Height) + glyphPad * 2;
 			double boxLeftX = cursorX;
 			// The rehearsal box sits on yBase like its neighbours.
@@ -322,14 +322,14 @@ public sealed partial class ScoreView
 			var boxRect = new System.Windows.Rect(boxLeftX, boxTopY, boxSize, boxSize);
 			dc.DrawRectangle(null, new System.Windows.Media.Pen(InkBrush, boxStroke), boxRect);
 			// Center the ink of the text in the box, horizontally and vertically.
-			double boxCenterX = bounds.X + bounds.Width * 0.5;
-			double boxCenterY = bounds.Y + bounds.Height * 0.5;
-			double inkCenterX = boxLeftX + boxSize * 0.5;
-			double inkCenterY = boxTopY + boxSize * 0.5;
+			double inkCenterX = bounds.X + bounds.Width * 0.5;
+			double inkCenterY = bounds.Y + bounds.Height * 0.5;
+			double boxCenterX = boxLeftX + boxSize * 0.5;
+			double boxCenterY = boxTopY + boxSize * 0.5;
 			// The offset of the ink centre inside the formatted text is subtracted from the box
 			// centre. This puts the ink, not the layout box, in the middle.
-			double labelX = inkCenterX - boxCenterX;
-			double labelY = inkCenterY - boxCenterY;
+			double labelX = boxCenterX - inkCenterX;
+			double labelY = boxCenterY - inkCenterY;
 			dc.DrawText(ftBare, new System.Windows.Point(labelX, labelY));
 			if (boxTopY < minTopY) minTopY = boxTopY;
 			itemXRanges?.Add((boxLeftX, boxLeftX + boxSize));
@@ -390,8 +390,8 @@ public sealed partial class ScoreView
 	// baseline.
 	private void DrawMeasureMarkers(IRenderSurface dc, Track track, SystemHit systemHit, double staffTop, double ss, double dpi)
 	{
-		double boxStroke = ss * 0.1;
-		double horizGap = ss * 0.6;
+		double boxStroke = ss * RenderConstants.MeasureMarkerBoxStrokeThicknessInSpaces;
+		double horizGap = ss * RenderConstants.MeasureMarkerHorizontalGapInSpaces;
 		var reservedBeats = new List<(int measureIdx, int beatIdx)>();
 
 		foreach (var mh in systemHit.Measures)
@@ -447,7 +447,7 @@ public sealed partial class ScoreView
 		double layerTopY = double.PositiveInfinity;
 		// The baseline is shared by the whole system, so every measure's markers line up even when
 		// only one measure has tall content.
-		double markerY = ComputeDynamicAboveYBaseForBeatsClamped(track, reservedBeats, staffTop, ss, 2.5, 2.0);
+		double markerY = ComputeDynamicAboveYBaseForBeatsClamped(track, reservedBeats, staffTop, ss, RenderConstants.MeasureMarkerOffsetFromStaffInSpaces, 2.0);
 
 		foreach (var mh in systemHit.Measures)
 		{
@@ -477,7 +477,7 @@ public sealed partial class ScoreView
 			// Jump and to-coda directives are right-aligned at the measure's
 			// end and stacked upward without overlapping.
 			double rightX = mh.Right;
-			double dacVerticalGap = ss * 0.2;
+			double dacVerticalGap = ss * RenderConstants.MeasureMarkerVerticalGapInSpaces;
 			// Each directive's ink bottom is placed at nextBottomY. The next directive then goes
 			// above it with a 0.2-space gap, so the jump directive is the lowest of the stack.
 			double nextBottomY = markerY;
@@ -542,13 +542,13 @@ public sealed partial class ScoreView
 		// Metronome mark: a quarter note glyph sitting on the baseline,
 		// followed by the text " = N" on the same baseline. Returns the
 		// right edge of the text.
-		var noteFt = TextHelpers.Make("\uECA5", FontResources.Bravura, FontSizes.AboveStaff.TempoChangeNote, InkBrush, dpi);
+		var noteFt = TextHelpers.Make(Smufl.MetNoteQuarterUp, FontResources.Bravura, FontSizes.AboveStaff.TempoChangeNote, InkBrush, dpi);
 		var textFt = TextHelpers.Make($" = {tempo:0}", FontSizes.AboveStaff.TempoChangeText, InkBrush, dpi);
-		double textBaselineY = baselineY - textFt.Baseline;
+		double textTopY = baselineY - textFt.Baseline;
 		var noteRect = GlyphPlacement.DrawSmufl(dc, noteFt, startX, baselineY, BravuraAnchor.VisualBottom);
 		// The text starts a fixed 2 units after the note's ink right edge. Its leading space adds
 		// more gap on top of that.
-		var textPos = new System.Windows.Point(noteRect.Right + 2.0, textBaselineY);
+		var textPos = new System.Windows.Point(noteRect.Right + RenderConstants.TempoGlyphTextGap, textTopY);
 		dc.DrawText(textFt, textPos);
 		return textPos.X + textFt.Width;
 	}
@@ -562,21 +562,21 @@ public sealed partial class ScoreView
 
 	private static double ComputeKeySigChangeFrontPadInSpaces(Score score, Track track, int measureIdx, KeySignature newKeyRaw)
 	{
-		var nkS = Core.Music.PitchConverter.EffectiveKey(newKeyRaw, track.CapoFret, score.AutoConcertKey);
-		int nNew = nkS.SharpCount + nkS.FlatCount;
+		var newKey = Core.Music.PitchConverter.EffectiveKey(newKeyRaw, track.CapoFret, score.AutoConcertKey);
+		int newAccidentalCount = newKey.SharpCount + newKey.FlatCount;
 		var prev = Core.Models.TrackChangeExtensions.EffectiveKeySignatureBefore(track, score.KeySignature, measureIdx);
-		var pkS = Core.Music.PitchConverter.EffectiveKey(prev, track.CapoFret, score.AutoConcertKey);
-		int nPrev = pkS.SharpCount + pkS.FlatCount;
-		double oldBaseIn = 0.9;
+		var prevKey = Core.Music.PitchConverter.EffectiveKey(prev, track.CapoFret, score.AutoConcertKey);
+		int prevAccidentalCount = prevKey.SharpCount + prevKey.FlatCount;
+		double perAccidentalInSpaces = RenderConstants.KeySigGlyphSpacingInSpaces;
 		// This converts a pixel gap into staff spaces, so every return value is in spaces.
-		double chassisEps = RenderConstants.AfterKeySigGap / PageMetrics.StaffSpace;
-		double baseline = 0.7;
+		double afterKeySigGapInSpaces = RenderConstants.AfterKeySigGap / PageMetrics.StaffSpace;
+		double basePadInSpaces = 0.7;
 		// The new key's accidentals decide the width. If it has none, as in a change to no
 		// accidentals, the previous key's count is used instead. For example, 3 accidentals give
 		// 0.7 + 2.7 + eps.
-		if (nNew > 0) return baseline + nNew * oldBaseIn + chassisEps;
+		if (newAccidentalCount > 0) return basePadInSpaces + newAccidentalCount * perAccidentalInSpaces + afterKeySigGapInSpaces;
 		// A change between two keys that both have no accidentals needs no extra pad.
-		if (nPrev > 0) return baseline + nPrev * oldBaseIn + chassisEps;
+		if (prevAccidentalCount > 0) return basePadInSpaces + prevAccidentalCount * perAccidentalInSpaces + afterKeySigGapInSpaces;
 		return 0;
 	}
 
@@ -601,11 +601,11 @@ public sealed partial class ScoreView
 			envelopes = new SlotHorizontalEnvelope[slotCount];
 			for (int k = 0; k < slotCount; k++) envelopes[k] = SlotHorizontalEnvelope.Empty;
 		}
-		double minPerSlot = 0.3;
+		double minPerSlot = RenderConstants.SlotEnvelopeMarginInSpaces;
 		const double minStartPadEven = 0.6;
-		double minStartPad = 0.7;
+		double minStartPad = RenderConstants.MeasureFrontPaddingInSpaces;
 		double startPad = 0;
-		double endPad = 0.7;
+		double endPad = RenderConstants.MeasureBackPaddingInSpaces;
 		if (envelopes.Length > 0)
 		{
 			// The first slot's left reach plus 0.6 spaces becomes startPad. It is later raised to
@@ -618,7 +618,7 @@ public sealed partial class ScoreView
 		{
 			var mNote = track.Measures[measureIdx];
 			if (mNote.RepeatStart)
-				addStartMargin += 2.6;
+				addStartMargin += RenderConstants.RepeatStartMeasureFrontPadInSpaces;
 			// Key changes at the start of a system take no front pad here. A time signature change
 			// counts for any measure after the first.
 			if (measureIdx > 0 && !isFirstOfSystem)
@@ -633,12 +633,12 @@ public sealed partial class ScoreView
 				// A time signature change at the measure start needs room.
 				if (mNote.TimeSignatureChange.HasValue)
 				{
-					addStartMargin += 3.75;
+					addStartMargin += RenderConstants.MeasureTimeSigChangeFrontPadInSpaces;
 				}
 			}
 			if (mNote.RepeatEnd)
 			{
-				endPad = System.Math.Max(endPad, 1.8);
+				endPad = System.Math.Max(endPad, RenderConstants.RepeatEndMeasureBackPadInSpaces);
 			}
 		}
 		double sPad = System.Math.Max(minStartPad, startPad);
@@ -647,7 +647,7 @@ public sealed partial class ScoreView
 			// Only the part of the first slot's left reach beyond 0.59 spaces is added to the
 			// start-of-measure items. This keeps them from colliding with the first slot's
 			// content.
-			double leftEnv = envelopes.Length != 0 ? System.Math.Max(0, envelopes[0].LeftReachInSpaces - 0.59) : 0.0;
+			double leftEnv = envelopes.Length != 0 ? System.Math.Max(0, envelopes[0].LeftReachInSpaces - RenderConstants.NoteheadHalfWidthInSpaces) : 0.0;
 			sPad = System.Math.Max(sPad, addStartMargin + leftEnv);
 		}
 		if (track != null && measureIdx > 0 && !isFirstOfSystem && measureIdx < track.Measures.Count)
@@ -656,11 +656,11 @@ public sealed partial class ScoreView
 			if (sc == SectionMarkKind.Coda || sc == SectionMarkKind.DoubleCoda)
 			{
 				// A coda mark inside a system adds one space to the start pad. It also adds 1 ss
-				// through extraRepeatStartPx, so that measure grows by two spaces in all.
+				// through precedingGapPx, so that measure grows by two spaces in all.
 				sPad += 1;
 			}
 		}
-		double spaceW = ss * 1.5;
+		double spaceW = ss * RenderConstants.MinSlotWidthInSpaces;
 		var natWidths = new double[slotCount];
 		double naturalTotal = 0;
 		for (int i = 0; i < slotCount; i++)
@@ -682,42 +682,40 @@ public sealed partial class ScoreView
 		}
 		double startPadPx = ss * sPad;
 		double endPadPx = ss * endPad;
-		double extraRepeatStartPx = 0;
+		double precedingGapPx = 0;
 		if (track != null && measureIdx > 0 && !isFirstOfSystem && measureIdx < track.Measures.Count)
 		{
-			var scMm1 = track.Measures[measureIdx].SectionMark;
-			if (scMm1 == SectionMarkKind.Coda || scMm1 == SectionMarkKind.DoubleCoda)
-				extraRepeatStartPx = ss * 1.0;
+			var sectionMark = track.Measures[measureIdx].SectionMark;
+			if (sectionMark == SectionMarkKind.Coda || sectionMark == SectionMarkKind.DoubleCoda)
+				precedingGapPx = ss * RenderConstants.CodaPrecedingGapInSpaces;
 		}
 		// The required width is the minimum natural width. The slot weights are returned
 		// separately for any distribution of extra space.
-		double requiredWidth = startPadPx + endPadPx + naturalTotal + extraRepeatStartPx;
-		return new MeasureLayoutDemand(slotTimes, weights, totalWeight, natWidths, startPadPx, endPadPx, requiredWidth, extraRepeatStartPx, envelopes);
+		double requiredWidth = startPadPx + endPadPx + naturalTotal + precedingGapPx;
+		return new MeasureLayoutDemand(slotTimes, weights, totalWeight, natWidths, startPadPx, endPadPx, requiredWidth, precedingGapPx, envelopes);
 	}
 
 	private double DrawClefs(IRenderSurface dc, double x, double staffTop, double tabTop, double dpi)
 	{
 		double staffSpace = PageMetrics.StaffSpace;
 		double tabSpace = PageMetrics.TabSpace;
-		const string gClef = "\uE050";
+		const string gClef = Smufl.GClef;
 		var clefFt = TextHelpers.Make(gClef, FontResources.Bravura, RenderConstants.GlyphSize, InkBrush, dpi);
 		// The G clef is anchored on the second staff line from the bottom and
 		// drawn at a fraction of its full size.
-		double clefStaffY = staffTop + 3.0 * staffSpace;
+		double clefStaffY = staffTop + RenderConstants.TrebleGLineFromTopInSpaces * staffSpace;
 		var gClefBounds = GlyphPlacement.DrawSmuflFraction(dc, clefFt, x, clefStaffY, 0.625);
 		// The TAB clef is centred horizontally on the G clef.
 		double gClefCenterX = gClefBounds.X + gClefBounds.Width / 2.0;
 
-		const string tabClefCodepoint = "\uE06D";
-		var font6 = FontResources.Bravura;
+		const string tabClefCodepoint = Smufl.TabClef6Line;
 		double fontSize = GlyphPlacement.ComputeFontSizeForVisibleHeight(
-			tabClefCodepoint, font6, RenderConstants.TabClefTargetHeight, dpi);
-		var tabClefFt = TextHelpers.Make(tabClefCodepoint, font6, fontSize, InkBrush, dpi);
+			tabClefCodepoint, FontResources.Bravura, RenderConstants.TabClefTargetHeight, dpi);
+		var tabClefFt = TextHelpers.Make(tabClefCodepoint, FontResources.Bravura, fontSize, InkBrush, dpi);
 
-		double cx = gClefCenterX;
 		// This is the vertical centre of a six-line TAB staff (5 spaces tall).
-		double cy = tabTop + 2.5 * tabSpace;
-		var tabClefBounds = GlyphPlacement.DrawSmuflCentered(dc, tabClefFt, cx, cy);
+		double cy = tabTop + RenderConstants.TabMidLineFromTop * tabSpace;
+		var tabClefBounds = GlyphPlacement.DrawSmuflCentered(dc, tabClefFt, gClefCenterX, cy);
 
 		// The clef area ends at whichever clef reaches further right.
 		double clefsRightX = System.Math.Max(

@@ -17,7 +17,7 @@ public sealed partial class ScoreView : FrameworkElement
                                   MutedBrush, Dpi, TextAlignment.Right);
         ft.MaxTextWidth = PageMetrics.ContentWidth;
         // Sit just above the content margin, in the top page margin (2 mm gap).
-        double gap = PageMetrics.Mm(2);
+        double gap = PageMetrics.Mm(RenderConstants.RunningHeaderClearanceFromContentTopMm);
         // Place the text so its bottom edge ends 2 mm above the content area, inside the top
         // margin.
         double y = pageTopY + PageMetrics.MarginTop - gap - ft.Height;
@@ -30,11 +30,11 @@ public sealed partial class ScoreView : FrameworkElement
         var ft = TextHelpers.Make(score.FirstPageFooter!, FontSizes.PageFurniture.FirstPageFooter,
                                   MutedBrush, Dpi, TextAlignment.Center);
         ft.MaxTextWidth = PageMetrics.ContentWidth;
-        double gap = PageMetrics.Mm(6);
+        double gap = PageMetrics.Mm(RenderConstants.FirstPageFooterClearanceFromContentBottomMm);
         // This is the bottom edge of the content area. The footer starts 6 mm below it, inside the
         // bottom margin.
-        double baseline = pageTopY + PageMetrics.PageHeight - PageMetrics.MarginBottom;
-        dc.DrawText(ft, new Point(PageMetrics.MarginLeft, baseline + gap));
+        double contentBottomY = pageTopY + PageMetrics.PageHeight - PageMetrics.MarginBottom;
+        dc.DrawText(ft, new Point(PageMetrics.MarginLeft, contentBottomY + gap));
     }
 
     /// <summary>Right X of a beat = left edge of the first later slot that starts at or after
@@ -226,7 +226,7 @@ public sealed partial class ScoreView : FrameworkElement
             creditText.MaxTextWidth = contentWidth;
             dc.DrawText(creditText, new Point(leftX, leftColY));
             // Credit rows advance by a fixed 16 units, not by the measured text height.
-            leftColY += 16;
+            leftColY += RenderConstants.HeaderCreditLineHeight;
         }
 
         // Measure a fixed " = 0" string so that the baseline used by the tempo and swing markings
@@ -238,7 +238,7 @@ public sealed partial class ScoreView : FrameworkElement
         double tempoX = leftX;
         if (display.ShowTempo)
         {
-            var noteGlyph      = TextHelpers.Make("\ueca5", FontResources.Bravura, FontSizes.Header.TempoNote,
+            var noteGlyph      = TextHelpers.Make(Smufl.MetNoteQuarterUp, FontResources.Bravura, FontSizes.Header.TempoNote,
                                                   InkBrush, dpi, null, null, TextAlignment.Left);
             var tempoNumberText = TextHelpers.Make($" = {score.Tempo:0}", FontSizes.Header.TempoText,
                                                   InkBrush, dpi, TextAlignment.Left);
@@ -246,7 +246,7 @@ public sealed partial class ScoreView : FrameworkElement
             var noteTight = GlyphPlacement.DrawSmufl(dc, noteGlyph, leftX, tempoBaselineY,
                                                      BravuraAnchor.VisualBottom);
             // Leave a 2-unit gap after the note glyph's ink before the number.
-            var tempoNumberOrigin = new Point(noteTight.Right + 2, tempoNumberTopY);
+            var tempoNumberOrigin = new Point(noteTight.Right + RenderConstants.TempoGlyphTextGap, tempoNumberTopY);
             dc.DrawText(tempoNumberText, tempoNumberOrigin);
             // If the tempo is hidden, tempoX stays at leftX and the swing marking starts near the
             // left margin.
@@ -257,7 +257,7 @@ public sealed partial class ScoreView : FrameworkElement
         if (score.SwingFeel != SwingFeelKind.Straight)
         {
             // Placed to the right of the tempo marking.
-            double swingFeelX = tempoX + 12;
+            double swingFeelX = tempoX + RenderConstants.SwingFeelLeadGap;
             // The swing marking uses the tempo baseline so both sit on one line.
             DrawSwingFeelIndicator(dc, score.SwingFeel, swingFeelX, tempoBaselineY, dpi,
                                    FontSizes.Header.SwingFeelNote, FontSizes.Header.SwingFeelText);
@@ -267,31 +267,30 @@ public sealed partial class ScoreView : FrameworkElement
         double infoTopY = contentTopY + layout.InfoBlockY;
         double infoX = leftX;
         double infoY = infoTopY;
-        var tabTrackForHeader = tabTrackForDocHeader;
-        if (tabTrackForHeader is not null && display.ShowTuning)
+        if (tabTrackForDocHeader is not null && display.ShowTuning)
         {
-            var line = TextHelpers.Make(Localization.Strings.Get("NewScore.Field.Tuning") + ": " + FormatTuningName(tabTrackForHeader.Tuning.Name),
+            var line = TextHelpers.Make(Localization.Strings.Get("NewScore.Field.Tuning") + ": " + FormatTuningName(tabTrackForDocHeader.Tuning.Name),
                                         FontSizes.Header.Tuning, MutedBrush, dpi, TextAlignment.Left);
             dc.DrawText(line, new Point(infoX, infoY));
-            infoY += 14;
+            infoY += RenderConstants.HeaderInfoLineHeight;
         }
         // A capo at fret 0 produces no row.
-        if (tabTrackForHeader is not null && display.ShowCapo && tabTrackForHeader.CapoFret > 0)
+        if (tabTrackForDocHeader is not null && display.ShowCapo && tabTrackForDocHeader.CapoFret > 0)
         {
-            var line = TextHelpers.Make(string.Format(Localization.Strings.Get("Header.Capo"), tabTrackForHeader.CapoFret),
+            var line = TextHelpers.Make(string.Format(Localization.Strings.Get("Header.Capo"), tabTrackForDocHeader.CapoFret),
                                         FontSizes.Header.Capo, MutedBrush, dpi, TextAlignment.Left);
             dc.DrawText(line, new Point(infoX, infoY));
-            infoY += 14;
+            infoY += RenderConstants.HeaderInfoLineHeight;
         }
-        if (tabTrackForHeader is not null && display.ShowKey)
+        if (tabTrackForDocHeader is not null && display.ShowKey)
         {
             // The key shown is the track's key at measure 0, passed through PitchConverter with
             // the capo fret and the auto-concert setting.
-            var key = PitchConverter.EffectiveKey(tabTrackForHeader.EffectiveKeySignatureAt(score.KeySignature, 0),
-                                                  tabTrackForHeader.CapoFret, score.AutoConcertKey);
+            var key = PitchConverter.EffectiveKey(tabTrackForDocHeader.EffectiveKeySignatureAt(score.KeySignature, 0),
+                                                  tabTrackForDocHeader.CapoFret, score.AutoConcertKey);
             var label = Localization.Strings.Get("Header.Key");
-            var display2 = label + ": " + Localization.KeySignatureFormatter.Display(key);
-            var line = TextHelpers.Make(display2, FontSizes.Header.Key, MutedBrush, dpi, TextAlignment.Left);
+            var keyText = label + ": " + Localization.KeySignatureFormatter.Display(key);
+            var line = TextHelpers.Make(keyText, FontSizes.Header.Key, MutedBrush, dpi, TextAlignment.Left);
             dc.DrawText(line, new Point(infoX, infoY));
         }
 
@@ -329,7 +328,7 @@ public sealed partial class ScoreView : FrameworkElement
         double glyphSize,
         FontSpec textSpec)
     {
-        const double spacing = 2;
+        const double spacing = RenderConstants.SwingFeelGlyphSpacing;
 
         var openParen  = TextHelpers.Make("(", textSpec, InkBrush, dpi, TextAlignment.Left);
         var closeParen = TextHelpers.Make(")", textSpec, InkBrush, dpi, TextAlignment.Left);
@@ -345,7 +344,7 @@ public sealed partial class ScoreView : FrameworkElement
         // The triplet kinds choose a different glyph for the left-hand pair.
         bool rightIsTriplet = kind is SwingFeelKind.SixteenthSwingTriplet or SwingFeelKind.SixteenthSwingDotted;
         // Left side: the same glyph drawn twice.
-        var leftPairGlyph = TextHelpers.Make(rightIsTriplet ? "\ue1d9" : "\ueca7",
+        var leftPairGlyph = TextHelpers.Make(rightIsTriplet ? Smufl.MetNote16thUp : Smufl.MetNote8thUp,
             FontResources.Bravura, glyphSize, InkBrush, dpi, null, null, TextAlignment.Left);
         var firstLeft  = GlyphPlacement.DrawSmufl(dc, leftPairGlyph, x, baselineY,
                                                   BravuraAnchor.VisualBottom);
@@ -357,17 +356,16 @@ public sealed partial class ScoreView : FrameworkElement
         dc.DrawText(equalsText, new Point(x, yOrigin));
         x += equalsText.Width;
 
-        var rightNote = kind switch
+        // Unknown kinds draw nothing on the right side and continue from the current x.
+        x = kind switch
         {
-            SwingFeelKind.SwingTriplet          => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.SwingDotted           => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca5", "\ueca7", glyphSize, spacing),
-            SwingFeelKind.SixteenthSwingTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
-            SwingFeelKind.SixteenthSwingDotted  => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, "\ueca7", "\ue1d9", glyphSize, spacing),
+            SwingFeelKind.SwingTriplet          => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, Smufl.MetNoteQuarterUp, Smufl.MetNote8thUp, glyphSize, spacing),
+            SwingFeelKind.SwingDotted           => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, Smufl.MetNoteQuarterUp, Smufl.MetNote8thUp, glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingTriplet => DrawSwingFeelTripletRightPair(dc, x, baselineY, dpi, Smufl.MetNote8thUp, Smufl.MetNote16thUp, glyphSize, spacing),
+            SwingFeelKind.SixteenthSwingDotted  => DrawSwingFeelDottedRightPair(dc, x, baselineY, dpi, Smufl.MetNote8thUp, Smufl.MetNote16thUp, glyphSize, spacing),
             SwingFeelKind.Straight              => DrawSwingFeelStraightRightPair(dc, x, baselineY, dpi, leftPairGlyph, spacing),
             _ => x,
         };
-        // Unknown kinds draw nothing on the right side and continue from the current x.
-        x = rightNote;
 
         x += spacing;
         dc.DrawText(closeParen, new Point(x, yOrigin));
@@ -402,22 +400,22 @@ public sealed partial class ScoreView : FrameworkElement
         double groupEndX = x;
 
         // Italic "3", centred above the pair.
-        var threeSf = TextHelpers.Make("3", FontResources.TextFont, 9,
+        var threeSf = TextHelpers.Make("3", FontResources.TextFont, RenderConstants.SwingFeelTripletDigitSize,
                                        InkBrush, dpi, null, FontStyles.Italic, TextAlignment.Left);
         // 1 px above the taller of the two glyphs.
-        double threeY = Math.Min(leftTight.Top, rightTight.Top) - 1 - threeSf.Height;
+        double threeY = Math.Min(leftTight.Top, rightTight.Top) - RenderConstants.SwingFeelTripletGap - threeSf.Height;
         // Centre the "3" on the span from the left glyph's ink to the right glyph's ink.
         double threeX = (groupStartX + groupEndX) * 0.5 - threeSf.Width * 0.5;
         dc.DrawText(threeSf, new Point(threeX, threeY));
 
         // Bracket hooks at the vertical middle of the "3", on each side where there is room.
         double hookTopY = threeY + threeSf.Height * 0.5;
-        double hookH = 2.5;
+        double hookH = RenderConstants.SwingFeelTripletBracketHookHeight;
         var hookPen = new Pen(InkBrush, PageMetrics.StaffSpace * 0.1);
         // Freeze the pen so it cannot be modified after creation.
         hookPen.Freeze();
         // Keep a 1.5 px gap between the hooks and the "3".
-        const double hookGap = 1.5;
+        const double hookGap = RenderConstants.SwingFeelTripletDigitGap;
         double hookLeftX = threeX - hookGap;
         double hookRightX = threeX + threeSf.Width + hookGap;
         // A hook is drawn only where there is horizontal room between the group edge and the "3";
@@ -451,7 +449,7 @@ public sealed partial class ScoreView : FrameworkElement
                                          InkBrush, dpi, null, null, TextAlignment.Left);
         var rightNote = TextHelpers.Make(rightGlyph, FontResources.Bravura, glyphSize,
                                          InkBrush, dpi, null, null, TextAlignment.Left);
-        var dot       = TextHelpers.Make("\ue1e7",   FontResources.Bravura, glyphSize,
+        var dot       = TextHelpers.Make(Smufl.AugmentationDot,   FontResources.Bravura, glyphSize,
                                          InkBrush, dpi, null, null, TextAlignment.Left);
 
         double x = startX;
@@ -467,7 +465,7 @@ public sealed partial class ScoreView : FrameworkElement
         double dotOriginY = baselineY - leftBounds.Bottom + leftNote.Baseline;
 
         // 1 px gap between the left glyph's right edge and the dot's visual left edge.
-        double nominalDotOffset = leftTight.Right + 1;
+        double nominalDotOffset = leftTight.Right + RenderConstants.SwingFeelDottedDotGap;
         var dotTightAtOrigin = GlyphPlacement.GetVisualBounds(dot); // visual bbox relative to the origin
         // Subtract the dot's left bearing so that its ink, not its origin, starts at
         // nominalDotOffset.

@@ -60,7 +60,7 @@ public sealed partial class ScoreView : FrameworkElement
                         // Only the two top wires (index 0 and 1) are checked for legato and slide
                         // labels, because only they lie close enough to the staff to collide with
                         // down-stem ends.
-                        if (note.StringIndex > 1) continue;
+                        if (note.StringIndex > RenderConstants.TabUpperArcMaxStringIndex) continue;
                         if (stemUp && (effects.HammerOn || effects.PullOff || effects.Tap != TapKind.None)) needsHammer = true;
                         if (effects.Slide != SlideType.None) needsSlide = true;
                     }
@@ -85,20 +85,20 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     bool stemUp = LayoutHelpers.StemUp(voice, beat);
                     if (stemUp || beat.IsRest || beat.Notes.Count == 0) continue;
-                    int lowestStringIndex = int.MaxValue, highestStringIndex = int.MinValue;
+                    int lowestPosition = int.MaxValue, highestPosition = int.MinValue;
                     foreach (var note in beat.Notes)
                     {
                         var (position, _) = PitchConverter.ToStaffPosition(
                             note.StringIndex, note.Fret, note.Effects.Harmonic, note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, localKey);
-                        if (position < lowestStringIndex) lowestStringIndex = position;
-                        if (position > highestStringIndex) highestStringIndex = position;
+                        if (position < lowestPosition) lowestPosition = position;
+                        if (position > highestPosition) highestPosition = position;
                     }
-                    if (lowestStringIndex == int.MaxValue) continue;
+                    if (lowestPosition == int.MaxValue) continue;
                     // Staff positions grow upward, so (38 - position) * 0.5 turns a position into
                     // a y in staff spaces measured downward; position 38 maps to 0, and position
                     // 30 maps to 4.0.
-                    double highestY = (38 - highestStringIndex) * 0.5;
-                    double lowestY = (38 - lowestStringIndex) * 0.5;
+                    double highestY = (StaffPitch.TopLineStep - highestPosition) * 0.5;
+                    double lowestY = (StaffPitch.TopLineStep - lowestPosition) * 0.5;
                     double innerMargin = 3.5;
                     double availableLength = 10.0;
                     double minOffset = 1.5;
@@ -144,7 +144,7 @@ public sealed partial class ScoreView : FrameworkElement
             if (reserveInSpaces > stemEndDownReserveInSpaces) stemEndDownReserveInSpaces = reserveInSpaces;
         }
 
-        if (needsHammer) RequireReserveInSpaces(3.6);
+        if (needsHammer) RequireReserveInSpaces(RenderConstants.TabUpperArcReserveInSpaces);
         if (needsSlide) RequireReserveInSpaces(slideLabelReserveInSpaces);
         if (needsHarmonicLabel) RequireReserveInSpaces(perBeatLabelReserve.HarmonicLabel);
         // Naming is crossed on purpose: the "above" flag comes from left-hand taps, and
@@ -200,7 +200,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         double staffSpace = PageMetrics.StaffSpace;
         double spaceToTabRatio = PageMetrics.TabToStaffSpaceRatio;
-        double circleRadius = spaceToTabRatio * 1.0;
+        double labelGapAboveTabInSpaces = spaceToTabRatio * RenderConstants.TapLabelGapAboveTabInSpaces;
         double harmonicLabelReserve = 0.5;
         double harmonicGlyphDescent = 0.0;
         foreach (string harmonicLabelText in new string[] { "A.H.", "T.H." })
@@ -218,11 +218,11 @@ public sealed partial class ScoreView : FrameworkElement
         double tapCircleActualRadius = TapCircleRadius(tapRightVisual);
         // The circled tap label needs its full diameter plus half of a 0.09 tab-space pen width,
         // so the ring stroke stays clear.
-        double tapCircleClosedEyeStem = 2.0 * tapCircleActualRadius / staffSpace + spaceToTabRatio * 0.09 / 2.0;
+        double tapCircleExtentInSpaces = 2.0 * tapCircleActualRadius / staffSpace + spaceToTabRatio * RenderConstants.TapCircleStrokeThicknessInSpaces / 2.0;
         return new TabPerBeatLabelReserve(
-            HarmonicLabel: circleRadius + harmonicGlyphDescent / staffSpace + harmonicLabelReserve,
-            TapLeft: circleRadius + tapLeftVisual.Height / staffSpace + harmonicLabelReserve,
-            TapRight: circleRadius + tapCircleClosedEyeStem + harmonicLabelReserve);
+            HarmonicLabel: labelGapAboveTabInSpaces + harmonicGlyphDescent / staffSpace + harmonicLabelReserve,
+            TapLeft: labelGapAboveTabInSpaces + tapLeftVisual.Height / staffSpace + harmonicLabelReserve,
+            TapRight: labelGapAboveTabInSpaces + tapCircleExtentInSpaces + harmonicLabelReserve);
     }
 
     /// <summary>
@@ -238,7 +238,7 @@ public sealed partial class ScoreView : FrameworkElement
         var font = FontSizes.AboveStaff.TapLabel;
         var adjusted = font.Clone();
         // The left-hand tap letter is drawn at 70% size so it fits inside its circle.
-        if (leftHand) adjusted.Size = font.Size * 0.7;
+        if (leftHand) adjusted.Size = font.Size * RenderConstants.TapCircledFontSizeMultiplier;
         return TextHelpers.Make("T", adjusted, brush, Dpi, TextAlignment.Left);
     }
 
@@ -246,7 +246,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         // The circle is 1.6 times half the larger side of the letter's bounds, so a letter 10 wide
         // and 12 tall gets a radius of 9.6.
-        return Math.Max(innerVisual.Width, innerVisual.Height) / 2.0 * 1.6;
+        return Math.Max(innerVisual.Width, innerVisual.Height) / 2.0 * RenderConstants.TapCircleRadiusMultiplier;
     }
 
     private static double ComputeRequiredBelowSystemGapInSpaces(Track? track, int firstMeasure, int measureCount)
@@ -307,17 +307,17 @@ public sealed partial class ScoreView : FrameworkElement
 
     private static (double FixedWidthPx, double KeySignatureWidthInSpaces) DecomposeSystemHeaderWidth(KeySignature key, bool isFirstSystem)
     {
-        double fixedWidthPx = PageMetrics.MarginLeft + 4.0 + RenderConstants.AfterClefGap;
-        double keySignatureWidthInSpaces = 3.5;
+        double fixedWidthPx = PageMetrics.MarginLeft + RenderConstants.SystemLeftPadding + RenderConstants.AfterClefGap;
+        double keySignatureWidthInSpaces = RenderConstants.EstimatedClefRegionWidthInSpaces;
         int accidentalCount = key.SharpCount + key.FlatCount;
         if (accidentalCount > 0)
         {
-            keySignatureWidthInSpaces += accidentalCount * 0.9;
+            keySignatureWidthInSpaces += accidentalCount * RenderConstants.KeySigGlyphSpacingInSpaces;
             fixedWidthPx += RenderConstants.AfterKeySigGap;
         }
         if (isFirstSystem)
         {
-            keySignatureWidthInSpaces += 2.0;
+            keySignatureWidthInSpaces += RenderConstants.EstimatedTimeSigWidthInSpaces;
             fixedWidthPx += RenderConstants.ClefToTimeSigGap + RenderConstants.AfterTimeSigGap;
         }
         return (fixedWidthPx, keySignatureWidthInSpaces);
@@ -453,7 +453,7 @@ public sealed partial class ScoreView : FrameworkElement
             index += onPage;
             // Pages stack vertically in one canvas with 24 px between them; TopY is where each
             // page starts.
-            y += PageMetrics.PageHeight + 24.0;
+            y += PageMetrics.PageHeight + RenderConstants.InterPageGapPx;
             first = false;
         }
         return layouts;
@@ -498,7 +498,7 @@ public sealed partial class ScoreView : FrameworkElement
 
     private static double LyricLayerHeight()
     {
-        return PageMetrics.StaffSpace * 2.5;
+        return PageMetrics.StaffSpace * RenderConstants.LyricLineHeightInSpaces;
     }
 
     protected override void OnRender(DrawingContext drawingContext)
@@ -536,14 +536,14 @@ public sealed partial class ScoreView : FrameworkElement
         finally
         {
             long msTotal = swTotal.ElapsedMilliseconds;
-            if (msTotal > 50)
+            if (msTotal > RenderConstants.DiagnosticSlowThresholdMs)
                 Diagnostics.Log.Write($"ScoreView.OnRender SLOW: {msTotal}ms (RenderContent={msRenderContent} OverlayBuild={msOverlay} OverlayDraw={msOverlayDraw} Lyrics={msLyrics})");
         }
     }
 
     private (Score? Score, Track? Track) RenderContent(IRenderSurface dc)
     {
-        var totalSw = System.Diagnostics.Stopwatch.StartNew();
+        var phaseStopwatch = System.Diagnostics.Stopwatch.StartNew();
         long msInit = 0, msLayout = 0, msPagesLoop = 0, msNotes = 0, msAboveBelow = 0;
         RefreshDynamicPens();
         // Hit lists are cleared before drawing, because DrawSystem refills them and lyrics, edit
@@ -558,14 +558,14 @@ public sealed partial class ScoreView : FrameworkElement
             return (null, null);
         }
         var track = score.Tracks.Count > 0 ? score.Tracks[0] : null;
-        msInit = totalSw.ElapsedMilliseconds;
-        totalSw.Restart();
+        msInit = phaseStopwatch.ElapsedMilliseconds;
+        phaseStopwatch.Restart();
 
         var layout = ComputePageLayout();
         var systems = ComputeSystemAssignments();
         double headerHeight = HeaderLayout.Compute(score, track, Dpi).Height;
-        msLayout = totalSw.ElapsedMilliseconds;
-        totalSw.Restart();
+        msLayout = phaseStopwatch.ElapsedMilliseconds;
+        phaseStopwatch.Restart();
 
         long msHeadersTotal = 0;
         long msDrawSystemTotal = 0;
@@ -609,19 +609,19 @@ public sealed partial class ScoreView : FrameworkElement
         // A single page gets no number; several pages are labelled "n / total", centred in the
         // content width 6 mm below the bottom margin.
         if (layout.Count > 1) DrawPageNumbers(dc, layout);
-        msPagesLoop = totalSw.ElapsedMilliseconds;
-        totalSw.Restart();
+        msPagesLoop = phaseStopwatch.ElapsedMilliseconds;
+        phaseStopwatch.Restart();
         DrawNotes(dc, score, track);
-        msNotes = totalSw.ElapsedMilliseconds;
-        totalSw.Restart();
+        msNotes = phaseStopwatch.ElapsedMilliseconds;
+        phaseStopwatch.Restart();
         // Above, below and tab-adjacent layers are drawn only after every system and the notes,
         // from the hits gathered during DrawSystem, so they paint over staff content; stem context
         // is set first for each system.
         foreach (var hit in _systemHits) { ApplySystemStemContext(hit); DrawSystemAboveLayers(dc, score, track, hit); DrawSystemBelowStaffLayers(dc, score, track, hit); DrawSystemTabAdjacentLayers(dc, track, hit); }
-        msAboveBelow = totalSw.ElapsedMilliseconds;
+        msAboveBelow = phaseStopwatch.ElapsedMilliseconds;
 
         long msTotal = msInit + msLayout + msPagesLoop + msNotes + msAboveBelow;
-        if (msTotal > 50)
+        if (msTotal > RenderConstants.DiagnosticSlowThresholdMs)
             Diagnostics.Log.Write($"RenderContent breakdown: total={msTotal} Init={msInit} Layout={msLayout} PagesLoop={msPagesLoop} [Headers={msHeadersTotal} DrawSystem={msDrawSystemTotal}/{drawSystemCalls}calls max={drawSystemMaxMs}@sys{drawSystemMaxIndex}(m{drawSystemMaxMeasureFirst}+{drawSystemMaxMeasureCount})] DrawNotes={msNotes} AboveBelowLayers={msAboveBelow} (pages={layout.Count} systems={_systemHits.Count})");
         return (score, track);
     }
@@ -676,10 +676,10 @@ public sealed partial class ScoreView : FrameworkElement
         if (!LyricLayerVisible()) return;
         double staffSpace = PageMetrics.StaffSpace;
         double dpi = Dpi;
-        double bandOffset = staffSpace * 2.0;
-        double lyricInset = staffSpace * 0.6;
+        double bandOffset = staffSpace * RenderConstants.LyricBaselineFromTabBottomInSpaces;
+        double lyricInset = staffSpace * RenderConstants.LyricLeftPaddingInSpaces;
         bool editMode = IsLyricEditMode;
-        var placeholderPen = new Pen(new SolidColorBrush(RenderConstants.LyricPlaceholderStrokeColor), staffSpace * 0.05);
+        var placeholderPen = new Pen(new SolidColorBrush(RenderConstants.LyricPlaceholderStrokeColor), staffSpace * RenderConstants.LyricPlaceholderStrokeThicknessInSpaces);
         placeholderPen.Freeze();
         var editBandBackground = new SolidColorBrush(RenderConstants.LyricEditBandBackground);
         editBandBackground.Freeze();
@@ -721,7 +721,7 @@ public sealed partial class ScoreView : FrameworkElement
     private void DrawPageNumbers(IRenderSurface dc, List<PageLayout> pages)
     {
         double dpi = Dpi;
-        double gap = PageMetrics.Mm(6);
+        double gap = PageMetrics.Mm(RenderConstants.PageNumberClearanceFromContentBottomMm);
         for (int i = 0; i < pages.Count; i++)
         {
             string text = $"{i + 1} / {pages.Count}";

@@ -17,9 +17,9 @@ public sealed partial class ScoreView : FrameworkElement
 
         double ss = PageMetrics.StaffSpace;
         bool sharps = key.SharpCount > 0;
-        string glyph = sharps ? "\uE262" : "\uE260";
+        string glyph = sharps ? Smufl.Sharp : Smufl.Flat;
         int[] steps = sharps ? StaffPitch.SharpKeySigSteps : StaffPitch.FlatKeySigSteps;
-        double advance = ss * 0.9;
+        double advance = ss * RenderConstants.KeySigGlyphSpacingInSpaces;
         // Sharps are centred vertically. Flats use about 0.74 of the glyph height as the anchor,
         // so the bowl sits on the staff step rather than the whole glyph.
         double yFraction = sharps ? 0.5 : 0.737;
@@ -58,11 +58,11 @@ public sealed partial class ScoreView : FrameworkElement
         // The naturals reuse the prior key's sharp or flat positions, one for each accidental
         // being cancelled.
         int[] steps = priorKey.SharpCount > 0 ? StaffPitch.SharpKeySigSteps : StaffPitch.FlatKeySigSteps;
-        double advance = ss * 0.9;
+        double advance = ss * RenderConstants.KeySigGlyphSpacingInSpaces;
         double yFraction = 0.5;
         for (int i = 0; i < count; i++)
         {
-            FormattedText text = TextHelpers.Make("\uE261", FontResources.Bravura, RenderConstants.AccidentalGlyphSize, InkBrush, dpi);
+            FormattedText text = TextHelpers.Make(Smufl.Natural, FontResources.Bravura, RenderConstants.AccidentalGlyphSize, InkBrush, dpi);
             double y = StaffPitch.StepToY(steps[i], staffTop, ss);
             GlyphPlacement.DrawSmuflCenteredXFractionY(dc, text, x + i * advance, y, yFraction);
         }
@@ -76,8 +76,8 @@ public sealed partial class ScoreView : FrameworkElement
         FormattedText denominator = TextHelpers.Make(Smufl.TimeSigNumber(ts.Denominator), FontResources.Bravura, RenderConstants.TimeSigGlyphSize, InkBrush, dpi);
         // The digits are centred on the second and fourth staff lines, so each fills one half of
         // the staff.
-        double numeratorY = staffTop + 1d * ss;
-        double denominatorY = staffTop + 3d * ss;
+        double numeratorY = staffTop + RenderConstants.TimeSigNumeratorYInSpaces * ss;
+        double denominatorY = staffTop + RenderConstants.TimeSigDenominatorYInSpaces * ss;
         // Both digits are centred on the wider one, so for 12/8 the 8 lines up under the 12.
         double width = Math.Max(GlyphPlacement.GetVisualBounds(numerator).Width, GlyphPlacement.GetVisualBounds(denominator).Width);
         double centerX = x + width / 2d;
@@ -157,7 +157,7 @@ public sealed partial class ScoreView : FrameworkElement
                     // through the beat loop uses continue rather than return, so the push and pop
                     // stay balanced.
                     if (dimmed)
-                        dc.PushOpacity(0.3);
+                        dc.PushOpacity(RenderConstants.MutedVoiceOpacity);
 
                     bool voiceRestsHidden = AreVoiceRestsHidden(score, voice);
                     for (int b = 0; b < beats.Count; b++)
@@ -317,12 +317,12 @@ public sealed partial class ScoreView : FrameworkElement
         // height comes next, then 0.8 more when an accent is stacked above it, then the accent's
         // full height.
         if (hasStaccato || hasAccent)
-            top -= 0.3;
+            top -= RenderConstants.ArticulationStemGapInSpaces;
         if (hasStaccato)
         {
             top -= 2d * ArticulationGlyphHalfHeightSs("\uE4A2");
             if (hasAccent)
-                top -= 0.8;
+                top -= RenderConstants.ArticulationStackStepInSpaces;
         }
         if (hasAccent)
             top -= 2d * ArticulationGlyphHalfHeightSs("\uE4A0");
@@ -398,13 +398,13 @@ public sealed partial class ScoreView : FrameworkElement
                     double bottom = ComputeStemEnds(0d, ss, staffTop, lowestStep, highestStep, false, null, null, hasFlag).Item2;
                     bottom += ss * FlagVisualReachSs(beat.Duration.Base, false);
                     if (hasStaccato || hasAccent)
-                        bottom += ss * 0.3;
+                        bottom += ss * RenderConstants.ArticulationStemGapInSpaces;
                     if (hasStaccato)
                     {
                         double halfHeight = ArticulationGlyphHalfHeightSs("\uE4A3");
                         bottom += ss * 2d * halfHeight;
                         if (hasAccent)
-                            bottom += ss * 0.8;
+                            bottom += ss * RenderConstants.ArticulationStackStepInSpaces;
                     }
                     if (hasAccent)
                     {
@@ -435,7 +435,7 @@ public sealed partial class ScoreView : FrameworkElement
         {
             // The element's top is held half a space below the header. The baseline therefore sits
             // its height plus 0.5 spaces under _headerBottomY.
-            double minY = _headerBottomY + ss * (clampElementHeightInSpaces + 0.5);
+            double minY = _headerBottomY + ss * (clampElementHeightInSpaces + RenderConstants.HeaderToMarkerSafetyGapInSpaces);
             if (y < minY)
                 y = minY;
         }
@@ -550,7 +550,7 @@ public sealed partial class ScoreView : FrameworkElement
         // Keep the element below the song-information header.
         if (clampElementHeightInSpaces > 0d && !double.IsNegativeInfinity(_headerBottomY))
         {
-            double minY = _headerBottomY + ss * (clampElementHeightInSpaces + 0.5);
+            double minY = _headerBottomY + ss * (clampElementHeightInSpaces + RenderConstants.HeaderToMarkerSafetyGapInSpaces);
             if (result < minY)
                 result = minY;
         }

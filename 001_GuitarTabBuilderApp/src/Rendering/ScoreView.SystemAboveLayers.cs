@@ -38,7 +38,7 @@ public sealed partial class ScoreView : FrameworkElement
         // A single line joins staff and tab at the left edge of every system.
         dc.DrawLine(_barPen, new Point(left, staffTop), new Point(left, tabBottom));
 
-        double x = left + 4d;
+        double x = left + RenderConstants.SystemLeftPadding;
         x = DrawClefs(dc, x, staffTop, tabTop, dpi);
         x = DrawKeySignature(dc, x, staffTop, systemKey, dpi);
         // The time signature at the start of a line appears only on the first system. Changes
@@ -157,11 +157,11 @@ public sealed partial class ScoreView : FrameworkElement
             gapX += widths[i];
         }
 
-        for (int line = 0; line < 5; line++)
+        for (int line = 0; line < PageMetrics.StandardStaffLineCount; line++)
         {
             DrawHorizontalLineWithSkips(staffTop + line * ss);
         }
-        for (int line = 0; line < 6; line++)
+        for (int line = 0; line < PageMetrics.TabLineCount; line++)
         {
             DrawHorizontalLineWithSkips(tabTop + line * tabSpace);
         }
@@ -266,8 +266,8 @@ public sealed partial class ScoreView : FrameworkElement
             // Content moves right past the repeat-start bar when there is one. The added width is
             // the thick line plus about 1.38 spaces, before the usual 0.7-space pad.
             double contentX = measure?.RepeatStart == true
-                ? measureLeft + PageMetrics.FinalBarLineThickThickness + ss * 1.38 + ss * 0.7
-                : measureLeft + ss * 0.7;
+                ? measureLeft + PageMetrics.FinalBarLineThickThickness + ss * 1.38 + ss * RenderConstants.MeasureFrontPaddingInSpaces
+                : measureLeft + ss * RenderConstants.MeasureFrontPaddingInSpaces;
 
             // A key change on the system's first measure is left out because the key at the system
             // start already uses that measure's key. Measure 0 is left out for the same reason.
@@ -303,7 +303,7 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 Rational time = slot < demand.TimePositions.Length ? demand.TimePositions[slot] : capacity;
                 // 0.59 spaces is the fallback right reach when a slot has no envelope.
-                double reach = slot < demand.Envelopes.Length ? demand.Envelopes[slot].RightReachInSpaces : 0.59;
+                double reach = slot < demand.Envelopes.Length ? demand.Envelopes[slot].RightReachInSpaces : RenderConstants.NoteheadHalfWidthInSpaces;
                 slots[slot] = new SlotPosition
                 {
                     LeftX = slotX,
@@ -371,9 +371,9 @@ public sealed partial class ScoreView : FrameworkElement
         // Measure number at the start of every system but the first.
         if (firstMeasure > 0)
         {
-            FormattedText number = TextHelpers.Make((firstMeasure + 1).ToString(), FontResources.TextFont, 9d, MutedBrush, dpi,
+            FormattedText number = TextHelpers.Make((firstMeasure + 1).ToString(), FontResources.TextFont, RenderConstants.MeasureNumberFontSize, MutedBrush, dpi,
                 null, null, TextAlignment.Left);
-            double baselineY = staffTop - ss * 0.5;
+            double baselineY = staffTop - ss * RenderConstants.MeasureNumberOffsetFromStaffInSpaces;
             dc.DrawText(number, new Point(left, baselineY - number.Baseline));
         }
     }
@@ -508,7 +508,7 @@ public sealed partial class ScoreView : FrameworkElement
             return;
         }
 
-        double baseY = ComputeDynamicAboveYBaseForMeasures(track, chordMeasures, staffTop, ss, 0.5);
+        double baseY = ComputeDynamicAboveYBaseForMeasures(track, chordMeasures, staffTop, ss, RenderConstants.ChordSymbolOffsetFromStaffInSpaces);
         double topmost = double.PositiveInfinity;
         foreach ((double x, string text) in chords)
         {
@@ -627,7 +627,7 @@ public sealed partial class ScoreView : FrameworkElement
 
     private static double MeasureHeadLayerLeftX(MeasureHit mh, double ss)
     {
-        return mh.Left + ss * 0.3;
+        return mh.Left + ss * RenderConstants.MeasureHeadLayerLeftPadInSpaces;
     }
 
     private static bool SystemHasLetRing(Track track, SystemHit systemHit)
@@ -653,7 +653,7 @@ public sealed partial class ScoreView : FrameworkElement
 
     private void DrawSystemLetRings(IRenderSurface dc, Track track, SystemHit systemHit, double staffTop, double ss, double dpi)
     {
-        double penWidth = ss * 0.08;
+        double penWidth = ss * RenderConstants.DashedRangeLineThicknessInSpaces;
         var dashPen = new Pen(InkBrush, penWidth)
         {
             DashStyle = new DashStyle(RenderConstants.DashedRangeLinePattern, 0d)
@@ -737,7 +737,7 @@ public sealed partial class ScoreView : FrameworkElement
             allMeasures.UnionWith(span.Measures);
         }
 
-        double baseY = ComputeDynamicAboveYBaseForMeasures(track, allMeasures, staffTop, ss, 1.5);
+        double baseY = ComputeDynamicAboveYBaseForMeasures(track, allMeasures, staffTop, ss, RenderConstants.LetRingOffsetFromStaffInSpaces);
         double topmost = double.PositiveInfinity;
         foreach (var span in spans)
         {
@@ -752,7 +752,7 @@ public sealed partial class ScoreView : FrameworkElement
             double lineY = labelY + bounds.Y + bounds.Height * 0.5;
             // When a label is shown, the dashed line starts 0.3 spaces after it ends. The line is
             // skipped if the label already reaches the span's end.
-            double lineStart = span.ShowLabel ? span.Start + bounds.Right + ss * 0.3 : span.Start;
+            double lineStart = span.ShowLabel ? span.Start + bounds.Right + ss * RenderConstants.DashedRangeLineGapAfterLabelInSpaces : span.Start;
             if (lineStart < span.End)
             {
                 dc.DrawLine(dashPen, new Point(lineStart, lineY), new Point(span.End, lineY));

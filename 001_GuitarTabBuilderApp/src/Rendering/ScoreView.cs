@@ -120,7 +120,7 @@ namespace GuitarTabBuilder.App.Rendering
         private static readonly Brush HiddenRestBrush = new SolidColorBrush(RenderConstants.HiddenRestColor);
         private static readonly Brush MutedBrush = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55));
         private static readonly Brush MaskBrush = Brushes.White;
-        private static readonly Pen PageBorderPen = MakePen(PageBorderBrush, 0.5);
+        private static readonly Pen PageBorderPen = MakePen(PageBorderBrush, RenderConstants.PageBorderThickness);
 
         private static Pen MakePen(Brush brush, double thickness)
         {
@@ -285,9 +285,7 @@ namespace GuitarTabBuilder.App.Rendering
         private SystemAssignment[] ComputeSystemAssignmentsGreedy(Score score, Track track, int total, int maxPer)
         {
             var demands = ComputeAllMeasureDemands(score, track);
-            // This is the x of the right margin, not the width of the margin. The budget left for
-            // measures is that x minus the header width.
-            double margin = PageMetrics.PageWidth - PageMetrics.MarginRight;
+            double rightMarginX = PageMetrics.PageWidth - PageMetrics.MarginRight;
             int capo = track.CapoFret;
 
             var assignments = new List<SystemAssignment>();
@@ -305,23 +303,23 @@ namespace GuitarTabBuilder.App.Rendering
                 double headerWidth = EstimateSystemHeaderWidthPx(key, isFirstSystem);
                 // Clamped at zero so a header wider than the page gives no negative budget. Every
                 // measure after the first then breaks to a new system.
-                double beatBudget = Math.Max(0, margin - headerWidth);
+                double beatBudget = Math.Max(0, rightMarginX - headerWidth);
 
                 int count = 0;
                 double demandTotal = 0;
                 while (first + count < total)
                 {
-                    if (!TryIncludeMeasureInSystem(track.Measures[first + count], count, maxPer, out bool kwp))
+                    if (!TryIncludeMeasureInSystem(track.Measures[first + count], count, maxPer, out bool keepWithPrevious))
                         break;
 
-                    if (!kwp)
+                    if (!keepWithPrevious)
                     {
                         // Break when the measure would overflow, unless it is the first one of the system.
                         double next = demandTotal + demands[first + count].DemandPx;
                         // The 0.01 px tolerance stops rounding from pushing an exactly fitting
                         // measure onto the next system. The count > 0 test means the first measure
                         // of a system is always taken, even if it alone is too wide.
-                        if (next > beatBudget + 0.01 && count > 0) break;
+                        if (next > beatBudget + RenderConstants.DemandUsableEpsilonInPx && count > 0) break;
                         demandTotal = next;
                     }
                     else
@@ -345,7 +343,7 @@ namespace GuitarTabBuilder.App.Rendering
         // overlay layers (capo text, let ring, chord symbols, voltas, directions), measure numbers and fermatas.
         private double ComputeRequiredHeadroomInSpaces(Score? score, Track? track, int firstMeasure, int measureCount, bool hasMeasureNumber)
         {
-            double minHeadroom = 2.0;
+            double minHeadroom = RenderConstants.MinSystemHeadroomInSpaces;
             if (track is null) return minHeadroom;
 
             bool anyFermata = false;
@@ -578,10 +576,10 @@ namespace GuitarTabBuilder.App.Rendering
             // The order of these calls is the stacking order from the staff upward: cejilla, let
             // ring, chord symbols, voltas, then directions. Each layer reads the tops pushed by
             // the ones before it, so reordering them changes which text sits above which.
-            if (hasCejilla) AccumulateLayer(cejillaMeasures, 0.5, 1.5);
-            if (hasLetRing) AccumulateLayer(letRingMeasures, 1.5, 1.5);
-            if (hasChord) AccumulateLayer(chordMeasures, 0.5, 1.5);
-            if (hasVolta) AccumulateLayer(voltaMeasures, 1.1, 1.4);
+            if (hasCejilla) AccumulateLayer(cejillaMeasures, RenderConstants.CejillaOffsetFromStaffInSpaces, 1.5);
+            if (hasLetRing) AccumulateLayer(letRingMeasures, RenderConstants.LetRingOffsetFromStaffInSpaces, 1.5);
+            if (hasChord) AccumulateLayer(chordMeasures, RenderConstants.ChordSymbolOffsetFromStaffInSpaces, 1.5);
+            if (hasVolta) AccumulateLayer(voltaMeasures, RenderConstants.VoltaBracketBottomOffsetFromStaffInSpaces, RenderConstants.VoltaBracketHeightInSpaces);
             if (hasDirection)
             {
                 var directionMeasures = new HashSet<int>();
@@ -589,7 +587,7 @@ namespace GuitarTabBuilder.App.Rendering
                 // direction layer.
                 foreach (var (measure, _) in directionBeats)
                     directionMeasures.Add(measure);
-                AccumulateLayer(directionMeasures, 2.5, directionHeight);
+                AccumulateLayer(directionMeasures, RenderConstants.MeasureMarkerOffsetFromStaffInSpaces, directionHeight);
             }
 
             // Measure numbers and fermatas use fixed tops. They only lower the result and are not
