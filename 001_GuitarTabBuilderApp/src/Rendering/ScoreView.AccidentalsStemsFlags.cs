@@ -45,9 +45,9 @@ public sealed partial class ScoreView : FrameworkElement
     {
         string glyph = acc switch
         {
-            Accidental.Sharp => "\uE262",
-            Accidental.Flat => "\uE260",
-            Accidental.Natural => "\uE261",
+            Accidental.Sharp => Smufl.Sharp,
+            Accidental.Flat => Smufl.Flat,
+            Accidental.Natural => Smufl.Natural,
             _ => string.Empty,
         };
         // Any accidental other than sharp, flat or natural returns null. Both drawing and obstacle
@@ -111,9 +111,9 @@ public sealed partial class ScoreView : FrameworkElement
         var list = new List<StaffLeftObstacle>();
         // This matches halfNW in ComputeStemEnds. Keep the two in sync so obstacles line up with
         // drawn noteheads.
-        double shrink = ss * 0.59;   // notehead half-width
-        double cHalf = ss * 0.5;     // half-height of a notehead's obstacle rectangle
-        double accHalf = ss * 0.5;   // half-width of an accidental's obstacle rectangle
+        double noteheadHalfWidth = ss * RenderConstants.NoteheadHalfWidthInSpaces;   // notehead half-width
+        double cHalf = ss * RenderConstants.NoteheadHalfHeightInSpaces;     // half-height of a notehead's obstacle rectangle
+        double accHalf = ss * RenderConstants.AccidentalVisualHalfWidthInSpaces;   // half-width of an accidental's obstacle rectangle
         var m = track.Measures[measureIdx];
 
         foreach (var vObj in AllVoices)
@@ -147,7 +147,7 @@ public sealed partial class ScoreView : FrameworkElement
                 double y = StaffPitch.StepToY(noteInfo[k].Step, staffTop, ss);
 
                 // notehead obstacle
-                list.Add(new StaffLeftObstacle(slotX + ss * offsets[k] - shrink, y - cHalf, y + cHalf));
+                list.Add(new StaffLeftObstacle(slotX + ss * offsets[k] - noteheadHalfWidth, y - cHalf, y + cHalf));
 
                 // acc (accidental at notehead)
                 if (!double.IsNaN(accX[k]))
@@ -178,7 +178,7 @@ public sealed partial class ScoreView : FrameworkElement
         int beams = LayoutHelpers.BeamCountForBase(d);
         // Three or more beams (32nd and shorter) allow a 1-space minimum stem. Anything with fewer
         // beams needs 2 spaces.
-        return beams >= 3 ? 1 : 2;
+        return beams >= RenderConstants.MinStemShortThresholdBeamCount ? RenderConstants.MinStemTotalInSpacesHighBeamCount : RenderConstants.MinStemTotalInSpaces;
     }
 
     static double BeamOrFlagReachInSpaces(DurationBase d)
@@ -206,25 +206,23 @@ public sealed partial class ScoreView : FrameworkElement
     {
         double yTopNote = StaffPitch.StepToY(maxStep, staffTop, ss);
         double yBottomNote = StaffPitch.StepToY(minStep, staffTop, ss);
-        double halfNW = ss * 0.59;
+        double halfNW = ss * RenderConstants.NoteheadHalfWidthInSpaces;
 
-        // Despite the name, this is a pixel length: 3.5 staff spaces times ss. maxStavesSpaces and
-        // analogMinSpaces below are pixel lengths too.
-        double maxStemSpaces = ss * 3.5;
-        double maxStavesSpaces = ss * 10.0;
-        double analogMinSpaces = ss * 1.5;
+        double stemLengthPx = ss * RenderConstants.StemLengthInSpaces;
+        double maxChordPlusStemPx = ss * RenderConstants.MaxStemTotalInSpaces;
+        double minStemPx = ss * RenderConstants.MinStemExtensionInSpaces;
         // This is the vertical pixel span of the chord, not a step count. With ss = 10 and notes
         // two spaces apart, it is 20.
-        double noteRangeInSteps = yBottomNote - yTopNote;
-        double defaultMinTopY = StaffPitch.StepToY(30, staffTop, ss);
+        double chordSpanPx = yBottomNote - yTopNote;
+        double staffBottomLineY = StaffPitch.StepToY(StaffPitch.BottomLineStep, staffTop, ss);
 
         // Wide chords shorten the stem so the chord plus stem stays within 10 spaces. With ss = 10
         // and a 20 px span, this is 100 - 20 = 80 px. The cap used is then min(35, 80) = 35.
-        double stemMaxStepsByNotes = maxStavesSpaces - noteRangeInSteps;
+        double stemMaxStepsByNotes = maxChordPlusStemPx - chordSpanPx;
 
         // The stem is never shorter than 1.5 spaces, even when the chord span alone exceeds the
         // 10-space budget.
-        double effectiveMaxStemSpaces = Math.Max(Math.Min(maxStemSpaces, stemMaxStepsByNotes), analogMinSpaces);
+        double effectiveMaxStemSpaces = Math.Max(Math.Min(stemLengthPx, stemMaxStepsByNotes), minStemPx);
 
         if (stemUp)
         {
@@ -242,10 +240,10 @@ public sealed partial class ScoreView : FrameworkElement
         // staff→tab gap and the stem lower reserve.
         // Flagged notes (8th, 16th, etc.) require at least 2.5 spaces so the flag doesn't overlap the
         // notehead; other notes 2 spaces.
-        double flagMinLength = ss * (hasFlag ? 2.5 : 2.0);
+        double flagMinLength = ss * (hasFlag ? RenderConstants.MinStemForFlagInSpaces : RenderConstants.MinStemTotalInSpaces);
         // The down-stem end reaches at least the Y of step 30, so low-lying stems still extend to
         // that line.
-        double defaultBottomY = Math.Max(yBottomNote + effectiveMaxStemSpaces, defaultMinTopY);
+        double defaultBottomY = Math.Max(yBottomNote + effectiveMaxStemSpaces, staffBottomLineY);
         // Another voice's upper edge, when given, caps the down-stem so the two voices don't
         // overlap.
         if (bassUpperY is { } ub)  defaultBottomY = Math.Min(defaultBottomY, ub);
@@ -298,11 +296,11 @@ public sealed partial class ScoreView : FrameworkElement
 
         if (group is not null)
         {
-            double x = group.StemUp ? stemX + ss * 0.59 : stemX - ss * 0.59;
+            double x = group.StemUp ? stemX + ss * RenderConstants.NoteheadHalfWidthInSpaces : stemX - ss * RenderConstants.NoteheadHalfWidthInSpaces;
             double dx = group.BeamX2 - group.BeamX1;
             double frac = Math.Abs(dx) >= double.Epsilon ? (x - group.BeamX1) / dx : 0.0;
             double beamY = group.BeamY1 + frac * (group.BeamY2 - group.BeamY1);
-            double stack = BeamStackThicknessPx(BeamCountFor(group.MinDuration), ss * 0.4, ss * 0.25);
+            double stack = BeamStackThicknessPx(BeamCountFor(group.MinDuration), ss * RenderConstants.BeamThicknessInSpaces, ss * RenderConstants.BeamSpacingInSpaces);
             return group.StemUp ? beamY - stack : beamY + stack;
         }
 
@@ -339,10 +337,10 @@ public sealed partial class ScoreView : FrameworkElement
 
     static string FlagGlyphFor(DurationBase d, bool stemUp) => d switch
     {
-        DurationBase.Eighth => stemUp ? "\uE240" : "\uE241",
-        DurationBase.Sixteenth => stemUp ? "\uE242" : "\uE243",
-        DurationBase.ThirtySecond => stemUp ? "\uE244" : "\uE245",
-        DurationBase.SixtyFourth => stemUp ? "\uE246" : "\uE247",
+        DurationBase.Eighth => stemUp ? Smufl.Flag8thUp : Smufl.Flag8thDown,
+        DurationBase.Sixteenth => stemUp ? Smufl.Flag16thUp : Smufl.Flag16thDown,
+        DurationBase.ThirtySecond => stemUp ? Smufl.Flag32ndUp : Smufl.Flag32ndDown,
+        DurationBase.SixtyFourth => stemUp ? Smufl.Flag64thUp : Smufl.Flag64thDown,
         _ => string.Empty,
     };
     void DrawLedgerLines(IRenderSurface dc, double centerX, double staffTop, double ss, int step)
@@ -352,12 +350,12 @@ public sealed partial class ScoreView : FrameworkElement
         // Even steps from 40 up to the note get ledger lines above the staff, and even steps from
         // 28 down get lines below. A note on an odd step skips the line at its own position. Steps
         // strictly between 28 and 40 draw nothing.
-        for (int k = 40; k <= step; k += 2)
+        for (int k = StaffPitch.LedgerAboveStartStep; k <= step; k += 2)
         {
             double y = StaffPitch.StepToY(k, staffTop, ss);
             dc.DrawLine(_staffPen, new Point(centerX - halfW, y), new Point(centerX + halfW, y));
         }
-        for (int k = 28; k >= step; k -= 2)
+        for (int k = StaffPitch.LedgerBelowStartStep; k >= step; k -= 2)
         {
             double y = StaffPitch.StepToY(k, staffTop, ss);
             dc.DrawLine(_staffPen, new Point(centerX - halfW, y), new Point(centerX + halfW, y));
@@ -387,18 +385,18 @@ public sealed partial class ScoreView : FrameworkElement
 
             // Arc is above the note for stem-up voices, below for stem-down voices.
             // This keeps the arc on the opposite side from the stem so arcs and stems don't collide.
-            bool tabUp = !effectiveStemUp[i];
+            bool curveDown = !effectiveStemUp[i];
 
             var b1 = voiceBeats[i];
             var b2 = voiceBeats[i + 1];
 
             double sx1 = mh.Slots[s1Idx].LeftX;
             double sx2 = mh.Slots[s2Idx].LeftX;
-            StaffSide arcSide = tabUp ? StaffSide.Below : StaffSide.Above;
+            StaffSide arcSide = curveDown ? StaffSide.Below : StaffSide.Above;
 
             // Collect pending labels so CollapseHpLabels can emit one label per group of arcs.
             // Item1 = HP label text, Item3 = label arc base Y.
-            var pendingLabels = new List<(string hpPoly, double, double labelArcBaseY)>();
+            var pendingLabels = new List<(string label, double, double labelArcBaseY)>();
 
             foreach (var note in b1.Notes)
             {
@@ -409,54 +407,52 @@ public sealed partial class ScoreView : FrameworkElement
                 var matchingNote = b2.Notes.FirstOrDefault(n => n.StringIndex == note.StringIndex);
                 if (matchingNote is null) continue;
 
-                double tabGap = tss * 0.55;
+                double tabGap = tss * RenderConstants.LegatoArcTabAnchorOffsetRatio;
                 double arcBaseY = tabTop + note.StringIndex * tss
-                                  + (tabUp ? tabGap : -tabGap);
+                                  + (curveDown ? tabGap : -tabGap);
 
                 var start = new Point(sx1, arcBaseY);
                 var end = new Point(sx2, arcBaseY);
 
-                LegatoArcRenderer.DrawArc(dc, brush, start, end, tabUp, tss);
+                LegatoArcRenderer.DrawArc(dc, brush, start, end, curveDown, tss);
                 // Track the arc apex so the TAB region gets extra space.
-                double arcApexY = LegatoArcRenderer.ComputeArcApexY(start, end, tabUp, tss);
+                double arcApexY = LegatoArcRenderer.ComputeArcApexY(start, end, curveDown, tss);
                 // The apex is recorded on both beats so either slot reserves room outside the tab.
                 _outsideLedger.Update(StaffArea.Tab, arcSide, voice, mh.MeasureIndex, i, arcApexY);
                 _outsideLedger.Update(StaffArea.Tab, arcSide, voice, mh.MeasureIndex, i + 1, arcApexY);
 
-                string? hpPoly = HammerPullLabel(noteEffA, note, matchingNote);
-                if (hpPoly != null)
+                string? label = HammerPullLabel(noteEffA, note, matchingNote);
+                if (label != null)
                 {
                     double arcWidthPxOuter = sx2 - sx1;
-                    double hArrSpacesOuter = LegatoArcRenderer.ComputeArcHeight(arcWidthPxOuter, tss);
+                    double arcHeight = LegatoArcRenderer.ComputeArcHeight(arcWidthPxOuter, tss);
                     // The label base is moved past the arc's height on the arc side, so the label
                     // clears the curve.
                     double labelArcBaseYOuter = arcSide == StaffSide.Below
-                        ? arcBaseY + hArrSpacesOuter
-                        : arcBaseY - hArrSpacesOuter;
-                    pendingLabels.Add((hpPoly, 0.0, labelArcBaseYOuter));
+                        ? arcBaseY + arcHeight
+                        : arcBaseY - arcHeight;
+                    pendingLabels.Add((label, 0.0, labelArcBaseYOuter));
                 }
             }
 
-            foreach (var (hpPoly, _, labelArcBaseY) in CollapseHpLabels(pendingLabels, tabUp))
+            foreach (var (label, _, labelArcBaseY) in CollapseHpLabels(pendingLabels, curveDown))
             {
-                var polyText = hpPoly;
-                double szTab = FontSizes.Tab.LegatoLabel;
-                var polyFt = TextHelpers.Make(polyText, FontResources.TextFont, szTab, brush, dpi,
+                var labelFt = TextHelpers.Make(label, FontResources.TextFont, FontSizes.Tab.LegatoLabel, brush, dpi,
                     FontWeights.SemiBold);
                 // All labels for this beat pair are centered on the same midpoint. Only their Y
                 // differs.
                 double arcMidX = (sx1 + sx2) / 2;
-                double polyX = arcMidX - polyFt.Width / 2;
+                double labelX = arcMidX - labelFt.Width / 2;
                 // Gap between arc base and label grows with tss so the curve
                 // doesn't collide with the label at larger line spacing.
-                double gapLabelArc = tss * 0.1;
-                double polyYBeforeSnap = tabUp
-                    ? labelArcBaseY + gapLabelArc + polyFt.Height / 2
-                    : labelArcBaseY - gapLabelArc - polyFt.Height / 2;
+                double gapLabelArc = tss * RenderConstants.LegatoLabelGapRatio;
+                double labelYBeforeSnap = curveDown
+                    ? labelArcBaseY + gapLabelArc + labelFt.Height / 2
+                    : labelArcBaseY - gapLabelArc - labelFt.Height / 2;
                 // Snap the legato label center to the space grid.
-                double polyCenterY = SnapLabelCenterToSpace(polyYBeforeSnap, tabTop, tss, 6, 0);
-                double polyY = polyCenterY - polyFt.Height / 2;
-                dc.DrawText(polyFt, new Point(polyX, polyY));
+                double labelCenterY = SnapLabelCenterToSpace(labelYBeforeSnap, tabTop, tss, 6, 0);
+                double labelY = labelCenterY - labelFt.Height / 2;
+                dc.DrawText(labelFt, new Point(labelX, labelY));
             }
         }
     }
@@ -466,7 +462,7 @@ public sealed partial class ScoreView : FrameworkElement
     // hammer-on arcs: 0.55 tab spaces off the strings, so they clear the fret digits.
     void DrawTabSlurArcs(IRenderSurface dc, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh,
         double tabTop, double tss, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
-        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => tabTop + n.StringIndex * tss, tss * 0.55, tss, StaffArea.Tab,
+        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => tabTop + n.StringIndex * tss, tss * RenderConstants.LegatoArcTabAnchorOffsetRatio, tss, StaffArea.Tab,
             beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
 
 
@@ -539,9 +535,8 @@ public sealed partial class ScoreView : FrameworkElement
                 var sFt = TextHelpers.Make("S", FontResources.TextFont,
                     FontSizes.Tab.LegatoLabel, brush, dpi,
                     FontWeights.SemiBold);
-                double slideCX = midX;
                 double slideY = slideMinTabY - tss * 0.3 - sFt.Height;
-                double slideX = slideCX - sFt.Width / 2;
+                double slideX = midX - sFt.Width / 2;
                 dc.DrawText(sFt, new Point(slideX, slideY));
             }
         }
@@ -558,11 +553,11 @@ public sealed partial class ScoreView : FrameworkElement
         bool[] effectiveStemUp, Voice voice,
         Brush brush)
     {
-        double bowWidth = ss * 0.65;
-        double bowHeight = ss * 0.65;
-        double thickness = ss * 0.18;
+        double bowWidth = ss * RenderConstants.StrokeMarkerWidthInSpaces;
+        double bowHeight = ss * RenderConstants.StrokeMarkerHeightInSpaces;
+        double thickness = ss * RenderConstants.StrokeMarkerThicknessInSpaces;
         // Distance from the stem tip (or staff/tab edge) to the bow center.
-        double bowOuter = ss * 1.5;
+        double bowOuter = ss * RenderConstants.StrokeMarkerOffsetInSpaces;
         double halfBow = bowHeight * 0.5;
 
         for (int i = 0; i < voiceBeats.Count; i++)

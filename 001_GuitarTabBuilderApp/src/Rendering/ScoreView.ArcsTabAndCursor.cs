@@ -85,7 +85,7 @@ public sealed partial class ScoreView : FrameworkElement
                 double yB = StaffPitch.StepToY(stepB, staffTop, ss);
                 bool below = !stemUp;
                 // The arc ends sit 0.85 spaces off the noteheads on the same side as the arc.
-                double offset = ss * 0.85;
+                double offset = ss * RenderConstants.LegatoArcStaffAnchorOffsetRatio;
 
                 if (below)
                 {
@@ -121,7 +121,7 @@ public sealed partial class ScoreView : FrameworkElement
 
                 // Pairs closer than half a space get an arc but no label. This also keeps length
                 // away from zero before it is used as a divisor.
-                if (length < 0.5 * ss)
+                if (length < RenderConstants.LegatoArcMinChordLengthInSpaces * ss)
                 {
                     continue;
                 }
@@ -143,11 +143,10 @@ public sealed partial class ScoreView : FrameworkElement
 
             foreach (var (text, apexX, apexLabelY) in CollapseHpLabels(labels, labelsBelow))
             {
-                double fontSize = FontSizes.Tab.LegatoLabel;
-                FormattedText ft = TextHelpers.Make(text, FontResources.TextFont, fontSize, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left);
+                FormattedText ft = TextHelpers.Make(text, FontResources.TextFont, FontSizes.Tab.LegatoLabel, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left);
                 Rect bounds = GlyphPlacement.GetVisualBounds(ft);
                 double halfHeight = bounds.Height * 0.5;
-                double gap = PageMetrics.TabSpace * 0.1;
+                double gap = PageMetrics.TabSpace * RenderConstants.LegatoLabelGapRatio;
                 double labelY = labelsBelow ? apexLabelY + gap + halfHeight : apexLabelY - gap - halfHeight;
                 double? stemTipA = ComputeStemTipY(beatA, beatToGroup[b], xA, staffTop, ss, track, key, autoConcertKey, stemUp);
                 double? stemTipB = ComputeStemTipY(beatB, beatToGroup[b + 1], xB, staffTop, ss, track, key, autoConcertKey, stemUp);
@@ -213,7 +212,7 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     // When a stem exists, the label moves 0.59 spaces sideways, right for stems up
                     // and left for stems down.
-                    labelX += ss * 0.59 * (stemUp ? 1.0 : -1.0);
+                    labelX += ss * RenderConstants.NoteheadHalfWidthInSpaces * (stemUp ? 1.0 : -1.0);
                 }
 
                 GlyphPlacement.DrawSmuflCentered(dc, ft, labelX, labelY);
@@ -236,7 +235,7 @@ public sealed partial class ScoreView : FrameworkElement
     /// </summary>
     private void DrawStaffSlurArcs(IRenderSurface dc, Track track, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh, double staffTop, double ss,
         KeySignature key, bool autoConcertKey, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
-        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * 0.85, ss, StaffArea.Staff,
+        DrawNoteArcs(dc, EnumerateSlurs(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * RenderConstants.LegatoArcStaffAnchorOffsetRatio, ss, StaffArea.Staff,
             beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
 
     /// <summary>
@@ -245,7 +244,7 @@ public sealed partial class ScoreView : FrameworkElement
     /// </summary>
     private void DrawStaffLegatoSlideArcs(IRenderSurface dc, Track track, List<Beat> voiceBeats, int[] beatToSlot, MeasureHit mh, double staffTop, double ss,
         KeySignature key, bool autoConcertKey, bool[] effectiveStemUp, Voice voice, Brush brush, OutsideStaffLedger ledger) =>
-        DrawNoteArcs(dc, EnumerateLegatoSlides(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * 0.85, ss, StaffArea.Staff,
+        DrawNoteArcs(dc, EnumerateLegatoSlides(voiceBeats), n => StaffPitch.StepToY(StaffStep(track, n, key, autoConcertKey), staffTop, ss), ss * RenderConstants.LegatoArcStaffAnchorOffsetRatio, ss, StaffArea.Staff,
             beatToSlot, mh, effectiveStemUp, voice, brush, ledger);
 
     /// <summary>
@@ -331,15 +330,15 @@ public sealed partial class ScoreView : FrameworkElement
         double y = tabTop + (note.StringIndex * tss);
         // Dead takes precedence over ghost, and ghost over tied-from-previous-measure. Ghost and
         // tied notes both print the fret in parentheses.
-        string label = note.Effects.Dead ? "×" : note.Effects.Ghost ? $"({note.Fret})" : tiedFromPrevMeasure ? $"({note.Fret})" : note.Fret.ToString();
+        string label = note.Effects.Dead ? RenderConstants.DeadNoteGlyph : note.Effects.Ghost ? $"({note.Fret})" : tiedFromPrevMeasure ? $"({note.Fret})" : note.Fret.ToString();
         FormattedText ft = TextHelpers.Make(label, FontResources.TextFont, fontSize, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left);
         double textX = x - (ft.Width / 2);
         // This is an approximate vertical centring of the digits on the string line, lifted by a
         // further 15% of the baseline.
-        double textY = y - (ft.Baseline / 2) - (ft.Baseline * 0.15);
+        double textY = y - (ft.Baseline / 2) - (ft.Baseline * RenderConstants.FretBaselineAdjustRatio);
         // The mask is 2 units wider than the text but never narrower than the minimum, so a single
         // digit still hides the line.
-        double maskWidth = Math.Max(ft.Width + 2, RenderConstants.FretMaskMinWidth);
+        double maskWidth = Math.Max(ft.Width + RenderConstants.FretMaskWidthExtra, RenderConstants.FretMaskMinWidth);
         double maskHeight = RenderConstants.FretMaskHeight;
         // The mask is drawn before the text so the string line is hidden behind the number and not
         // over it.
@@ -357,12 +356,12 @@ public sealed partial class ScoreView : FrameworkElement
 
         double y = tabTop + (note.StringIndex * tss);
         // The grace note sits 1.4 tab spaces left of the main slot.
-        double graceX = slotX - (tss * 1.4);
+        double graceX = slotX - (tss * RenderConstants.GraceTabOffsetInSpaces);
         double graceFontSize = mainFontSize * FontSizes.Tab.GraceFretScale;
         FormattedText ft = TextHelpers.Make(graceFret.ToString(), FontResources.TextFont, graceFontSize, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left);
         double textX = graceX - (ft.Width / 2);
-        double textY = y - (ft.Baseline / 2) - (ft.Baseline * 0.15);
-        double maskWidth = Math.Max(ft.Width + 2, RenderConstants.FretMaskMinWidth);
+        double textY = y - (ft.Baseline / 2) - (ft.Baseline * RenderConstants.FretBaselineAdjustRatio);
+        double maskWidth = Math.Max(ft.Width + RenderConstants.FretMaskWidthExtra, RenderConstants.FretMaskMinWidth);
         double maskHeight = RenderConstants.FretMaskHeight;
         dc.DrawRectangle(MaskBrush, null, new Rect(graceX - (maskWidth / 2), y - (maskHeight / 2), maskWidth, maskHeight));
         dc.DrawText(ft, new Point(textX, textY));
@@ -371,7 +370,7 @@ public sealed partial class ScoreView : FrameworkElement
         {
             var pen = new Pen(brush, tss * 0.15);
             pen.Freeze();
-            double rise = tss * 0.4;
+            double rise = tss * RenderConstants.GraceSlideHalfHeightInSpaces;
             Point from;
             Point to;
 
@@ -400,7 +399,7 @@ public sealed partial class ScoreView : FrameworkElement
         }
 
         // The grace arc runs half a space under the string and is drawn as a below-side arc.
-        double arcY = y + (tss * 0.5);
+        double arcY = y + (tss * RenderConstants.GraceTabSlurDropInSpaces);
         LegatoArcRenderer.DrawArc(dc, brush, new Point(graceX, arcY), new Point(slotX, arcY), true, tss);
 
         // Equal frets get an arc with no label, because neither hammer-on nor pull-off applies.
@@ -419,9 +418,9 @@ public sealed partial class ScoreView : FrameworkElement
         double halfTextWidth = TextHelpers.Make(note.Fret.ToString(), FontResources.TextFont, mainFontSize, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left).Width / 2;
         var pen = new Pen(brush, tss * 0.15);
         pen.Freeze();
-        double length = tss * 0.9;
-        double rise = tss * 0.5;
-        double gap = tss * 0.25;
+        double length = tss * RenderConstants.SlideInOutLengthInSpaces;
+        double rise = tss * RenderConstants.SlideInOutHalfHeightInSpaces;
+        double gap = tss * RenderConstants.SlideInOutGapInSpaces;
 
         if (note.Effects.SlideIn != SlideInType.None)
         {
@@ -429,7 +428,7 @@ public sealed partial class ScoreView : FrameworkElement
             double startX = endX - length;
             // The slide-in starts three times as far from the line as it ends. With rise at 0.5
             // spaces, it runs from 1.5 to 0.5 spaces off the line.
-            double startRise = rise * 3;
+            double startRise = rise * RenderConstants.SlideInStaffFarEndHalfHeightMultiplier;
 
             if (note.Effects.SlideIn == SlideInType.FromBelow)
             {
@@ -464,12 +463,12 @@ public sealed partial class ScoreView : FrameworkElement
     {
         double y = tabTop + (note.StringIndex * tss);
         double halfTextWidth = TextHelpers.Make(note.Fret.ToString(), FontResources.TextFont, mainFontSize, brush, dpi, FontWeights.SemiBold, null, TextAlignment.Left).Width / 2;
-        double rightX = slotX - halfTextWidth - (tss * 0.15);
-        double leftX = rightX - (tss * 1.1);
-        double baseY = y - (tss * 0.25);
+        double rightX = slotX - halfTextWidth - (tss * RenderConstants.LeftHandTapArcGapInSpaces);
+        double leftX = rightX - (tss * RenderConstants.LeftHandTapArcWidthInSpaces);
+        double baseY = y - (tss * RenderConstants.LeftHandTapArcLiftInSpaces);
         // The control point is 0.8 spaces above the base. A quadratic curve peaks halfway to its
         // control point, so the arc rises 0.4 spaces.
-        double controlY = baseY - (2 * tss * 0.4);
+        double controlY = baseY - (2 * tss * RenderConstants.LeftHandTapArcRiseInSpaces);
         var geometry = new StreamGeometry();
 
         using (StreamGeometryContext ctx = geometry.Open())
@@ -479,7 +478,7 @@ public sealed partial class ScoreView : FrameworkElement
         }
 
         geometry.Freeze();
-        var pen = new Pen(brush, tss * 0.09);
+        var pen = new Pen(brush, tss * RenderConstants.LeftHandTapArcThicknessInSpaces);
         pen.Freeze();
         dc.DrawGeometry(null, pen, geometry);
     }
@@ -612,7 +611,7 @@ public sealed partial class ScoreView : FrameworkElement
             // Rows are clamped to the six strings, 0 through 5.
             int stringRow = Math.Clamp(cursor.StringIndex, 0, 5);
             double stringY = system.TabTop + (stringRow * tss);
-            double barWidth = width * 0.9;
+            double barWidth = width * RenderConstants.CursorStringWidthRatio;
             _overlayComposer.Add(OverlayLayer.CursorStringBar, new Rect(centerX - (barWidth * 0.5), stringY - (tss * 0.5), barWidth, tss), stringBrush);
 
             return;
@@ -727,7 +726,7 @@ public sealed partial class ScoreView : FrameworkElement
                 // The strip starts half a space above the top string so the top line can be
                 // clicked. Rounding picks the nearest line: for example, with a space of 8, a
                 // point 13 below TabTop gives 1.6, which rounds to string 2.
-                if (p.Y >= system.TabTop - (tss * 0.5))
+                if (p.Y >= system.TabTop - (tss * RenderConstants.TabHitTestExtraTopRatio))
                 {
                     stringRow = (int)Math.Round((p.Y - system.TabTop) / tss);
                     stringRow = Math.Clamp(stringRow, 0, 5);

@@ -21,9 +21,9 @@ public sealed partial class ScoreView : FrameworkElement
         MeasureHit mh, double staffTop, double tabTop, double ss, double tss,
         KeySignature key, bool autoConcertKey, Brush brush)
     {
-        double notePad = tss * 0.9;
-        double symbolPadY = ss * 0.3;
-        double symbolPadTab = tss * 0.3;
+        double notePad = tss * RenderConstants.ArpeggioTabGapFromChordInSpaces;
+        double symbolPadY = ss * RenderConstants.ArpeggioExtensionInSpaces;
+        double symbolPadTab = tss * RenderConstants.ArpeggioExtensionInSpaces;
         foreach (var slot in mh.Slots)
         {
             ArpeggioDirection arpDir = ArpeggioDirection.None;
@@ -77,7 +77,7 @@ public sealed partial class ScoreView : FrameworkElement
                     note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
                 // Only finger numbers 1 to 5 count as a left-hand label that needs room to the
                 // left of the chord.
-                if (note.Effects.LeftHandFinger is >= 1 and <= 5)
+                if (note.Effects.LeftHandFinger is >= MusicConstants.MinLeftHandFinger and <= MusicConstants.MaxLeftHandFinger)
                     anyFinger = true;
                 double noteY = StaffPitch.StepToY(pos, staffTop, ss);
                 if (noteY < minY) minY = noteY;
@@ -118,12 +118,12 @@ public sealed partial class ScoreView : FrameworkElement
         // bounds can) draws nothing, including no arrowhead.
         if (height <= 0) return;
 
-        double amplitude = ss * 0.25;
-        double waveLen = ss * 0.55;
-        double strokeThickness = ss * 0.12;
+        double amplitude = ss * RenderConstants.ArpeggioWaveAmplitudeInSpaces;
+        double waveLen = ss * RenderConstants.ArpeggioWaveLengthInSpaces;
+        double strokeThickness = ss * RenderConstants.ArpeggioLineThicknessInSpaces;
         // 單點箭頭：箭尖落在尾端（上/下音高點之外）
-        double arrowLargeSize = ss * 0.30;     // 箭翼半寬
-        double arrowSmallSize = ss * 0.45;     // 箭尖往外延伸的長度
+        double arrowHalfWidth = ss * RenderConstants.ArpeggioArrowHalfWidthInSpaces;
+        double arrowLength = ss * RenderConstants.ArpeggioArrowLengthInSpaces;
 
         // At least two waves are always drawn, even for a very short span; each wave then gets an
         // equal share of the height so the line ends exactly at bottomY. Example: height 2.2
@@ -163,14 +163,14 @@ public sealed partial class ScoreView : FrameworkElement
 
         // Arrowhead: tip extends beyond the end the arpeggio runs towards.
         bool isUp = direction == ArpeggioDirection.Up;
-        double tipY = isUp ? topY - arrowSmallSize : bottomY + arrowSmallSize;
-        double tickTipY = isUp ? topY : bottomY;     // Arrowhead base at the wave end
+        double tipY = isUp ? topY - arrowLength : bottomY + arrowLength;
+        double arrowBaseY = isUp ? topY : bottomY;     // Arrowhead base at the wave end
         var arrow = new StreamGeometry();
         using (var aCtx = arrow.Open())
         {
             aCtx.BeginFigure(new Point(centerX, tipY), isFilled: true, isClosed: true);
-            aCtx.LineTo(new Point(centerX - arrowLargeSize, tickTipY), isStroked: true, isSmoothJoin: false);
-            aCtx.LineTo(new Point(centerX + arrowLargeSize, tickTipY), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX - arrowHalfWidth, arrowBaseY), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX + arrowHalfWidth, arrowBaseY), isStroked: true, isSmoothJoin: false);
         }
         arrow.Freeze();
         dc.DrawGeometry(brush, null, arrow);
@@ -180,9 +180,9 @@ public sealed partial class ScoreView : FrameworkElement
         MeasureHit mh, double staffTop, double tabTop, double ss, double tss,
         KeySignature key, bool autoConcertKey, Brush brush)
     {
-        double notePad = tss * 0.9;
-        double symbolPadY = ss * 0.3;
-        double symbolPadTab = tss * 0.3;
+        double notePad = tss * RenderConstants.ArpeggioTabGapFromChordInSpaces;
+        double symbolPadY = ss * RenderConstants.ArpeggioExtensionInSpaces;
+        double symbolPadTab = tss * RenderConstants.ArpeggioExtensionInSpaces;
         foreach (var slot in mh.Slots)
         {
             CuttingDirection cutDir = CuttingDirection.None;
@@ -229,7 +229,7 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 int pos = PitchConverter.ToStaffPosition(note.StringIndex, note.Fret, note.Effects.Harmonic,
                     note.Effects.HarmonicTouchFret, track.Tuning, track.CapoFret, autoConcertKey, key).Step;
-                if (note.Effects.LeftHandFinger is >= 1 and <= 5)
+                if (note.Effects.LeftHandFinger is >= MusicConstants.MinLeftHandFinger and <= MusicConstants.MaxLeftHandFinger)
                     anyFinger = true;
                 double noteY = StaffPitch.StepToY(pos, staffTop, ss);
                 if (noteY < minY) minY = noteY;
@@ -258,9 +258,9 @@ public sealed partial class ScoreView : FrameworkElement
         double height = bottomY - topY;
         if (height <= 0) return;
 
-        double strokeThickness = ss * 0.12;
-        double arrowLargeSize = ss * 0.30;
-        double arrowSmallSize = ss * 0.45;
+        double strokeThickness = ss * RenderConstants.ArpeggioLineThicknessInSpaces;
+        double arrowHalfWidth = ss * RenderConstants.ArpeggioArrowHalfWidthInSpaces;
+        double arrowLength = ss * RenderConstants.ArpeggioArrowLengthInSpaces;
 
         bool isUp = direction == CuttingDirection.Up;
 
@@ -268,14 +268,14 @@ public sealed partial class ScoreView : FrameworkElement
         pen.Freeze();
         dc.DrawLine(pen, new Point(centerX, topY), new Point(centerX, bottomY));
 
-        double headTip = isUp ? topY - arrowSmallSize : bottomY + arrowSmallSize;
+        double headTip = isUp ? topY - arrowLength : bottomY + arrowLength;
         double headBase = isUp ? topY : bottomY;
         var arrow = new StreamGeometry();
         using (var aCtx = arrow.Open())
         {
             aCtx.BeginFigure(new Point(centerX, headTip), isFilled: true, isClosed: true);
-            aCtx.LineTo(new Point(centerX - arrowLargeSize, headBase), isStroked: true, isSmoothJoin: false);
-            aCtx.LineTo(new Point(centerX + arrowLargeSize, headBase), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX - arrowHalfWidth, headBase), isStroked: true, isSmoothJoin: false);
+            aCtx.LineTo(new Point(centerX + arrowHalfWidth, headBase), isStroked: true, isSmoothJoin: false);
         }
         arrow.Freeze();
         dc.DrawGeometry(brush, null, arrow);
@@ -289,7 +289,7 @@ public sealed partial class ScoreView : FrameworkElement
         double leftBoundary, bool hasPrevSlot, double ss,
         double currentRightBoundary, double fingerFontSize)
     {
-        double gap = ss * 0.25;
+        double gap = ss * RenderConstants.LeftFingerLeftGapInSpaces;
         double fingerX = currentRightBoundary - gap - ft.Width;
 
         // Clamping to the left boundary applies only to the first slot; later slots may extend
@@ -322,7 +322,7 @@ public sealed partial class ScoreView : FrameworkElement
         FormattedText ft, double noteX, double noteY, double ss,
         bool placeAbove, double staffTop, double fingerFontSize)
     {
-        double gap = ss * 0.5;
+        double gap = ss * RenderConstants.LeftFingerFallbackOffsetInSpaces;
         double fingerX = noteX - ft.Width * 0.5;
 
         double fingerY = placeAbove
@@ -330,7 +330,7 @@ public sealed partial class ScoreView : FrameworkElement
             : noteY + gap;
 
         // 標籤墨水幾何中心（起筆 y + Baseline − 半高）
-        double halfH = fingerFontSize * 0.7 / 2;
+        double halfH = fingerFontSize * RenderConstants.LeftFingerCapHeightRatio / 2;
         double labelInkCenter = fingerY + ft.Baseline - halfH;
 
         bool onStaffLine = false;
@@ -360,7 +360,7 @@ public sealed partial class ScoreView : FrameworkElement
     /// 將幾何中心 Y 換算為文字排版「起筆 y」。
     /// </summary>
     private static double LeftFingerDrawYFromCenter(FormattedText ft, double labelCenterY, double fingerFontSize) =>
-        labelCenterY - (ft.Baseline - fingerFontSize * 0.7 / 2);
+        labelCenterY - (ft.Baseline - fingerFontSize * RenderConstants.LeftFingerCapHeightRatio / 2);
 
     /// <summary>
     /// 線上音的標籤移動方向（+1 向下、-1 向上）；中間音域依聲部符桿方向決定。
@@ -369,9 +369,9 @@ public sealed partial class ScoreView : FrameworkElement
     {
         // Steps above 38 always shift down and steps below 30 always shift up; the range in
         // between follows the voice stem direction.
-        if (step > 38)
+        if (step > StaffPitch.TopLineStep)
             return 1.0;
-        if (step < 30)
+        if (step < StaffPitch.BottomLineStep)
             return -1.0;
         if (!voiceStemUp)
             return 1.0;                                // down when voice stem is down
@@ -430,7 +430,7 @@ public sealed partial class ScoreView : FrameworkElement
             foreach (var note in voiceBeats[bi].Notes)
             {
                 int finger = note.Effects.LeftHandFinger;
-                if (finger is < 1 or > 5) continue;
+                if (finger is < MusicConstants.MinLeftHandFinger or > MusicConstants.MaxLeftHandFinger) continue;
                 var ft = SlotEnvelopeCalculator.MakeLeftFingerLabel(finger, fontSize, brush, dpi);
                 int step = StaffStep(track, note, key, autoConcertKey);
                 double noteY = StaffPitch.StepToY(step, staffTop, ss);
@@ -472,7 +472,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         double dpi = Dpi;
         double gap = ss * 0.5;
-        double pad = ss * 1.0;
+        double pad = ss * RenderConstants.RightFingerOffsetInSpaces;
 
         for (int bi = 0; bi < voiceBeats.Count; bi++)
         {
@@ -499,7 +499,7 @@ public sealed partial class ScoreView : FrameworkElement
                 double noteY = StaffPitch.StepToY(notePos, staffTop, ss);
 
                 // FormattedText 的起筆 y 是行框頂端，不是字形墨水範圍；以 Baseline 與字高換算墨水上下緣的位移。
-                double inkHeight = FontSizes.Tab.RightFinger * 0.7;
+                double inkHeight = FontSizes.Tab.RightFinger * RenderConstants.RightFingerCapHeightRatio;
                 double inkTopOffset = ft.Baseline - inkHeight;   // ink top relative to ft.Y (ft.Y is line box top)
                 double inkBottomOffset = ft.Baseline;            // ink bottom relative to ft.Y
                 double fingerX = noteX - ft.Width / 2;
@@ -606,7 +606,7 @@ public sealed partial class ScoreView : FrameworkElement
 
             double absMidX = (axX + axB) / 2;
             if (midStemTipA.HasValue || midStemTipB.HasValue)
-                absMidX += ss * 0.59 * (stemUp ? 1.0 : -1.0);
+                absMidX += ss * RenderConstants.NoteheadHalfWidthInSpaces * (stemUp ? 1.0 : -1.0);
 
             double absMidY;
 
@@ -652,7 +652,7 @@ public sealed partial class ScoreView : FrameworkElement
         double staffTop, double ss, KeySignature key, bool autoConcertKey,
         bool[] effectiveStemUp, Voice voice, Brush brush)
     {
-        var bendPen = new Pen(brush, ss * 0.15);
+        var bendPen = new Pen(brush, ss * RenderConstants.BendCurveThicknessInSpaces);
         bendPen.Freeze();
 
         double dpi = Dpi;
@@ -682,12 +682,12 @@ public sealed partial class ScoreView : FrameworkElement
                 double barTopY = noteY + dir * ss * 0.5;
                 // One quarter of a bend amount equals 1.5/4 space, so a full bend of 4 quarters
                 // rises 1.5 spaces from the bar top.
-                double inNoteHeadHalfHeight = ss * 1.5 / 4;
+                double risePerQuarter = ss * RenderConstants.BendCurveHeightInSpaces / 4;
 
-                double GetY(double value) => barTopY + dir * value * inNoteHeadHalfHeight;
+                double GetY(double value) => barTopY + dir * value * risePerQuarter;
 
                 // 弧線總寬：取 1.2 間距與至下一拍距離 70% 之較小者，再乘 DurationPercent%
-                double maxWidth = ss * 1.2;
+                double maxWidth = ss * RenderConstants.BendCurveWidthInSpaces;
                 double availableW = maxWidth;
                 if (bi + 1 < voiceBeats.Count)
                 {
@@ -737,7 +737,7 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     var tb = TextHelpers.Make(label, FontResources.TextFont, FontSizes.Tab.BendLabel, brush, dpi,
                         weight: FontWeights.SemiBold);
-                    double labelX = cx + ss * 0.15;
+                    double labelX = cx + ss * RenderConstants.BendLabelGapRatio;
                     double labelYPos = labelY - tb.Height * 0.5;
                     dc.DrawText(tb, new Point(labelX, labelYPos));
 
@@ -873,13 +873,13 @@ public sealed partial class ScoreView : FrameworkElement
                 var tb1 = markers.Left;
                 if (tb1 != null)
                 {
-                    double y1 = noteY - tb1.Baseline / 2 - tb1.Baseline * 0.15;
+                    double y1 = noteY - tb1.Baseline / 2 - tb1.Baseline * RenderConstants.FretBaselineAdjustRatio;
                     dc.DrawText(tb1, new Point(noteX + markers.LeftOffsetX, y1));
                 }
 
                 var tb2 = markers.Right;
                 // Right is used without a null check, unlike Left.
-                double y2 = noteY - tb2.Baseline / 2 - tb2.Baseline * 0.15;
+                double y2 = noteY - tb2.Baseline / 2 - tb2.Baseline * RenderConstants.FretBaselineAdjustRatio;
                 dc.DrawText(tb2, new Point(noteX + markers.RightOffsetX, y2));
             }
 

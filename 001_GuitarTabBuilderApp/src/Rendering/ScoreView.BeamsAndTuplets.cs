@@ -22,9 +22,9 @@ public sealed partial class ScoreView : FrameworkElement
         // any other voice starts centered, and this is also the fallback for every early return.
         int restVoiceOffsetSteps = voice switch
         {
-            Voice.Melody => 4,
-            Voice.Bass => -4,
-            _ => 0
+            Voice.Melody => StaffPitch.RestVoiceOffsetMelody,
+            Voice.Bass => StaffPitch.RestVoiceOffsetBass,
+            _ => StaffPitch.RestVoiceOffsetOther
         };
 
         // A beat with no slot at its start time (-1) has no neighbors to check against, so it
@@ -36,7 +36,7 @@ public sealed partial class ScoreView : FrameworkElement
         }
 
         // Skip the adjacency check when another voice already draws a rest at this slot.
-        const int restRestNoteCenterStep = 34;
+        const int restCenterStep = StaffPitch.MiddleLineStep;
         bool otherVoiceRestAtSlot = false;
         foreach (var v in AllVoices)
         {
@@ -58,22 +58,22 @@ public sealed partial class ScoreView : FrameworkElement
         int resultSteps = restVoiceOffsetSteps;
         // Selects which edge of the adjacent note's range the rest aligns to: true uses the top
         // (Max), false the bottom (Min). Voice2 is the only voice that starts on the bottom.
-        bool resultValid = voice != Voice.Bass;
+        bool alignToTop = voice != Voice.Bass;
 
         if (adjacent is int adjBeat && slotStepRanges.TryGetValue((voice, beatToSlot[adjBeat]), out var info))
         {
             // Voice3 follows the adjacent note's stem direction.
             if (voice == Voice.Other)
             {
-                resultValid = effectiveStemUp[adjBeat];
+                alignToTop = effectiveStemUp[adjBeat];
             }
 
             // Offset relative to the rest's center step 34. Example: an adjacent range with Max 39
             // gives raw 5, which rounds up to 6 for an upper rest; Min 31 gives raw -3, which
             // rounds down to -4 for a lower rest.
-            int raw = (resultValid ? info.Max : info.Min) - restRestNoteCenterStep;
+            int raw = (alignToTop ? info.Max : info.Min) - restCenterStep;
             // Keep the offset on an even step, rounding toward the side the rest is placed on.
-            resultSteps = raw % 2 == 0 ? raw : (resultValid ? raw + 1 : raw - 1);
+            resultSteps = raw % 2 == 0 ? raw : (alignToTop ? raw + 1 : raw - 1);
         }
         else if (voice == Voice.Other)
         {
@@ -85,15 +85,15 @@ public sealed partial class ScoreView : FrameworkElement
         // These extents turn the step bounds into clearances that count the rest glyph's own ink
         // height, not just its center.
         var (aboveStaff, belowStaff) = RestVerticalExtentSteps(restDuration);
-        const double restRestNoteLaneGapSteps = 1.0;
-        double restRestNoteClearanceSteps = aboveStaff + restRestNoteLaneGapSteps;
-        double restNoteBelowRestClearanceSteps = belowStaff + restRestNoteLaneGapSteps;
+        const double laneGapSteps = 1.0;
+        double restRestNoteClearanceSteps = aboveStaff + laneGapSteps;
+        double restNoteBelowRestClearanceSteps = belowStaff + laneGapSteps;
 
         if (voice == Voice.Other)
         {
             // Fit the rest above Voice2's notes and below Voice1's notes at this slot; when there is
             // no room between them, center it between the two.
-            int plainVoice3RestCenterStep = restRestNoteCenterStep + resultSteps;
+            int plainVoice3RestCenterStep = restCenterStep + resultSteps;
             const double restBelowRestNoteMargin = 1.0;
             double? minRestTipBelowBlockingRestTip = null;
             double? minBlockingNoteTop = null;
@@ -110,22 +110,22 @@ public sealed partial class ScoreView : FrameworkElement
             // Lowest allowed center: the Voice2 top plus the margin plus the rest's upper ink,
             // rounded up onto a line step. With no Voice2 notes at this slot there is no floor
             // (int.MinValue).
-            int restRestMinCenterStep = minRestTipBelowBlockingRestTip is { } restTipFloor
+            int minCenterStep = minRestTipBelowBlockingRestTip is { } restTipFloor
                 ? CeilToLineStep(restTipFloor + restRestNoteClearanceSteps)
                 : int.MinValue;
             // Highest allowed center: the Voice1 bottom minus the margin minus the rest's lower
             // ink, rounded down onto a line step. With no Voice1 notes there is no ceiling
             // (int.MaxValue).
-            int restRestMaxCenterStep = minBlockingNoteTop is { } noteTopCeiling
+            int maxCenterStep = minBlockingNoteTop is { } noteTopCeiling
                 ? FloorToLineStep(noteTopCeiling - restNoteBelowRestClearanceSteps)
                 : int.MaxValue;
 
             // A lane exists only when the floor does not pass the ceiling. Both sentinels keep
             // this true when a voice is missing, so the clamp does nothing on that side.
-            if (restRestMinCenterStep <= restRestMaxCenterStep)
+            if (minCenterStep <= maxCenterStep)
             {
-                int clampedCenterStep = System.Math.Clamp(plainVoice3RestCenterStep, restRestMinCenterStep, restRestMaxCenterStep);
-                return clampedCenterStep - restRestNoteCenterStep;
+                int clampedCenterStep = System.Math.Clamp(plainVoice3RestCenterStep, minCenterStep, maxCenterStep);
+                return clampedCenterStep - restCenterStep;
             }
 
             // The half-sum gives a step midpoint. The second 0.5 turns it into staff spaces so it
@@ -134,15 +134,15 @@ public sealed partial class ScoreView : FrameworkElement
             double midpointCenterStep = ((minRestTipBelowBlockingRestTip ?? 0.0)
                 + (minBlockingNoteTop ?? 0.0)
                 + aboveStaff - belowStaff) * 0.5 * 0.5;
-            // Ties round toward the side given by the adjacent stem: up when resultValid is true,
+            // Ties round toward the side given by the adjacent stem: up when alignToTop is true,
             // down otherwise.
-            double balancedVoice3RestCenterStep = resultValid
+            double balancedVoice3RestCenterStep = alignToTop
                 ? System.Math.Floor(midpointCenterStep + 0.5)
                 : System.Math.Ceiling(midpointCenterStep - 0.5);
 
             // Doubling turns the rounded space count back into an even staff step; the center step
             // is then subtracted to get an offset.
-            return (int)balancedVoice3RestCenterStep * 2 - restRestNoteCenterStep;
+            return (int)balancedVoice3RestCenterStep * 2 - restCenterStep;
         }
 
         // Bound the rest offset by the other voices' notes at the same slot, rounding the bound onto
@@ -176,10 +176,10 @@ public sealed partial class ScoreView : FrameworkElement
         {
             Voice.Melody when nearestRestBoundAbove is { } aboveBound =>
                 System.Math.Max(resultSteps,
-                    CeilToLineStep(OccupiedTopOfNoteBelowRest(aboveBound) + restRestNoteClearanceSteps) - restRestNoteCenterStep),
+                    CeilToLineStep(OccupiedTopOfNoteBelowRest(aboveBound) + restRestNoteClearanceSteps) - restCenterStep),
             Voice.Bass when nearestRestBoundBelow is { } belowBound =>
                 System.Math.Min(resultSteps,
-                    FloorToLineStep(OccupiedBottomOfNoteAboveRest(belowBound) - restNoteBelowRestClearanceSteps) - restRestNoteCenterStep),
+                    FloorToLineStep(OccupiedBottomOfNoteAboveRest(belowBound) - restNoteBelowRestClearanceSteps) - restCenterStep),
             _ => resultSteps
         };
     }
@@ -375,8 +375,8 @@ public sealed partial class ScoreView : FrameworkElement
 
         // Stems sit about 0.59 space right of the slot x for up-stems and left for down-stems. The
         // same offset is used in DrawBeamLines and for tuplets, so the values must match.
-        double dir = ss * 0.59;
-        double stemDx = group.StemUp ? dir : -dir;
+        double stemOffset = ss * RenderConstants.NoteheadHalfWidthInSpaces;
+        double stemDx = group.StemUp ? stemOffset : -stemOffset;
 
         double bx1 = mh.Slots[firstSlotIdx].LeftX + stemDx;
         double bx2 = mh.Slots[lastSlotIdx].LeftX + stemDx;
@@ -387,20 +387,20 @@ public sealed partial class ScoreView : FrameworkElement
 
         // Prefer ~3.5 spaces from the outer note to the beam, less the height of any extra beams.
         double baseTotal = ss * 3.5;
-        double beamSpacing = ss * 0.4;
-        double beamThick = ss * 0.25;
+        double beamThick = ss * RenderConstants.BeamThicknessInSpaces;
+        double beamSpacing = ss * RenderConstants.BeamSpacingInSpaces;
 
         int beams = BeamCountFor(group.MinDuration);
         // Each extra beam takes off one thickness plus one gap. Example: with 3 beams (32nds), 2 ×
         // 0.65 = 1.3 spaces off 3.5, giving 2.2 spaces.
-        double stackSs = beams > 1 ? ((beams - 1) * (beamSpacing + beamThick)) : 0;
+        double stackSs = beams > 1 ? ((beams - 1) * (beamThick + beamSpacing)) : 0;
         double targetSep = baseTotal - stackSs;
 
         // Adjust for stem direction
         if (!group.StemUp)
         {
             double endpointLimitSs = ComputeMaxStemEndDownY(staffTop, ss);
-            double stackThicknessSs = BeamStackThicknessPx(beams, beamSpacing, beamThick);
+            double stackThicknessSs = BeamStackThicknessPx(beams, beamThick, beamSpacing);
             double outerMaxStemEndSs = endpointLimitSs - stackThicknessSs;
             // Stem-down: keep the beam stack within the lowest allowed stem end.
             double outerStemEndAtStart = outerMaxStemEndSs - startY;
@@ -463,7 +463,7 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 // Limits the slope to a rise of 0.5 per unit of run. It is applied after the
                 // stem-length shift, so it can bring a middle stem back below its minimum.
-                double bound = 0.5 * tipSpanEnd;
+                double bound = RenderConstants.MaxBeamSlopeRatio * tipSpanEnd;
                 double tipDiff = endOuterEndY - startOuterEndY;
                 if (System.Math.Abs(tipDiff) > bound)
                 {
@@ -480,7 +480,7 @@ public sealed partial class ScoreView : FrameworkElement
         // but never below the minimum stem length of any beat in the group.
         if (group.Voice == Voice.Other)
         {
-            double stackThickSs = BeamStackThicknessPx(beams, beamSpacing, beamThick);
+            double stackThickSs = BeamStackThicknessPx(beams, beamThick, beamSpacing);
             double gapSs = ss * 0.5;
             double headOffsetSs = ss * 0.5;
             // An up-stem Voice3 beam rises toward Voice1's notes and a down-stem one falls toward
@@ -594,11 +594,10 @@ public sealed partial class ScoreView : FrameworkElement
             int step = PitchConverter.ToStaffPosition(
                 note.StringIndex, note.Fret, note.Effects.Harmonic, note.Effects.HarmonicTouchFret,
                 track.Tuning, track.CapoFret, autoConcertKey, key).Item1;
-            int pos = step;
-            bool isFarther = stemUp ? pos > bestPos : pos < bestPos;
+            bool isFarther = stemUp ? step > bestPos : step < bestPos;
             if (isFarther)
             {
-                bestPos = pos;
+                bestPos = step;
                 found = true;
             }
         }
@@ -630,25 +629,24 @@ public sealed partial class ScoreView : FrameworkElement
 
         var voiceBeats = measure.GetBeats(group.Voice);
         int beatCount = group.BeatCount;
-        var beatDurations = new int[beatCount];
+        var beatBeamCounts = new int[beatCount];
         var beatStemX = new double[beatCount]; // per-beat stem x for correct interpolation
 
-        double dir = ss * 0.59;
-        double stemDx = group.StemUp ? dir : -dir;
+        double stemOffset = ss * RenderConstants.NoteheadHalfWidthInSpaces;
+        double stemDx = group.StemUp ? stemOffset : -stemOffset;
 
         for (int i = 0; i < beatCount; i++)
         {
-            beatDurations[i] = BeamCountFor(voiceBeats[group.FirstBeatIndex + i].Duration.Base);
+            beatBeamCounts[i] = BeamCountFor(voiceBeats[group.FirstBeatIndex + i].Duration.Base);
             int slotIdx = beatToSlot[group.FirstBeatIndex + i];
             // Assumes every beat in a placed group has a slot. A -1 here would throw.
             beatStemX[i] = mh.Slots[slotIdx].LeftX + stemDx;
         }
 
-        // These values are the reverse of the thickness and spacing used in
-        // ComputeBeamGroupGeometry (0.25 thick, 0.4 gap). Both total 0.65 per level, so stack
-        // heights agree only for that sum.
-        double beamThick = ss * 0.4;
-        double beamSpacing = ss * 0.25;
+        // These values are the same thickness and spacing as used in ComputeBeamGroupGeometry
+        // (0.4 thick, 0.25 gap).
+        double beamThick = ss * RenderConstants.BeamThicknessInSpaces;
+        double beamSpacing = ss * RenderConstants.BeamSpacingInSpaces;
 
         double beamDx = group.BeamX2 - group.BeamX1;
         double InterpY(double x) => System.Math.Abs(beamDx) < double.Epsilon
@@ -662,14 +660,14 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 // Each level draws only the beats with at least level+1 beams. Consecutive beats
                 // at a level form one solid segment.
-                if (beatDurations[b] <= level)
+                if (beatBeamCounts[b] <= level)
                 {
                     b++;
                     continue;
                 }
 
                 int runEnd = b;
-                while (runEnd + 1 < beatCount && beatDurations[runEnd + 1] > level)
+                while (runEnd + 1 < beatCount && beatBeamCounts[runEnd + 1] > level)
                 {
                     runEnd++;
                 }
@@ -770,8 +768,8 @@ public sealed partial class ScoreView : FrameworkElement
         double staffTop, double ss, double bravuraSize, double dpi,
         KeySignature key, bool autoConcertKey, bool[] effectiveStemUp)
     {
-        double stemOffsetFromCenter = ss * 0.59;
-        double glyphBoundsSs = ss * 0.7;
+        double stemOffsetFromCenter = ss * RenderConstants.NoteheadHalfWidthInSpaces;
+        double glyphBoundsSs = ss * RenderConstants.TupletBracketDigitHalfHeightInSpaces;
 
         foreach (var (first, lastInclusive, isWritten) in EnumerateTupletGroups(voiceBeats, beatToGroup))
         {
@@ -928,7 +926,7 @@ public sealed partial class ScoreView : FrameworkElement
         if (stemUp ? double.IsPositiveInfinity(extremeTipY) : double.IsNegativeInfinity(extremeTipY))
         {
             // No stem tips to clear: keep a fixed distance from the staff.
-            double fallbackGap = ss * 5.5;
+            double fallbackGap = ss * RenderConstants.TupletBracketStaffFallbackOffsetInSpaces;
             if (!stemUp)
             {
                 // Down-brackets keep 5.5 spaces below the bottom staff line (staffTop + 4 spaces)
@@ -939,10 +937,10 @@ public sealed partial class ScoreView : FrameworkElement
             return staffTop - fallbackGap;
         }
 
-        double tipGap = ss * 1.0;
+        double tipGap = ss * RenderConstants.TupletBracketStemClearanceInSpaces;
         double bracketY = stemUp ? extremeTipY - tipGap : extremeTipY + tipGap;
         double staffEdgeY = stemUp ? staffTop : staffTop + ss * 4.0;
-        double staffGap = ss * 1.0;
+        double staffGap = ss * RenderConstants.TupletBracketStaffMinClearanceInSpaces;
         if (!stemUp)
         {
             // The lower limit wins over the one-space staff gap, so a down bracket can end up
@@ -954,7 +952,7 @@ public sealed partial class ScoreView : FrameworkElement
     }
 
     private double ComputeTupletBracketMaxDownY(double staffTop, double ss) =>
-        ComputeMaxStemEndDownY(staffTop, ss) - ss * 0.7;
+        ComputeMaxStemEndDownY(staffTop, ss) - ss * RenderConstants.TupletBracketDigitHalfHeightInSpaces;
 
     // FindTupletGroupRange returns the beat range bracketed together with beatIdx: the whole group
     // when it is written, the beat alone otherwise, or null when the beat is not in a tuplet.
@@ -996,7 +994,7 @@ public sealed partial class ScoreView : FrameworkElement
         double? tgtEdge = tgtBeatIdx != srcBeatIdx
             ? ComputeBracketEdgeIfTuplet(track, voiceBeats, beatToSlot, beatToGroup,
                 mh, tgtBeatIdx, staffTop, ss, key, autoConcertKey, stemUp)
-            : (double?)null;
+            : null;
 
         if (srcEdge is null && tgtEdge is null)
         {

@@ -278,12 +278,12 @@ public sealed partial class ScoreView
 			{
 				case SectionMarkKind.Segno:
 				case SectionMarkKind.DoubleSegno:
-					sectionLabel = "\uE047";
+					sectionLabel = Smufl.Segno;
 					sectionFontSize = FontSizes.AboveStaff.Segno;
 					break;
 				case SectionMarkKind.Coda:
 				case SectionMarkKind.DoubleCoda:
-					sectionLabel = "\uE048";
+					sectionLabel = Smufl.Coda;
 					sectionFontSize = FontSizes.AboveStaff.Coda;
 					break;
 				default:

@@ -96,10 +96,10 @@ public sealed partial class ScoreView : FrameworkElement
                 bool srcStemUp = voiceStemUp[srcBeats.Count - 1];
 
                 // Layout slots of the last source beat and the first target beat.
-                var srcB0 = MapVoiceBeatsToSlots(srcBeats, src.Hit);
-                var tgtB0 = MapVoiceBeatsToSlots(nxtBeats, nxt.Hit);
-                int srcSlotIdx = srcB0[srcBeats.Count - 1];
-                int tgtSlotIdx = tgtB0[0];
+                var srcBeatSlots = MapVoiceBeatsToSlots(srcBeats, src.Hit);
+                var tgtBeatSlots = MapVoiceBeatsToSlots(nxtBeats, nxt.Hit);
+                int srcSlotIdx = srcBeatSlots[srcBeats.Count - 1];
+                int tgtSlotIdx = tgtBeatSlots[0];
                 // A negative or out-of-range slot means the beat has no layout position, and the
                 // pair is skipped.
                 if (srcSlotIdx < 0 || srcSlotIdx >= src.Hit.Slots.Length) continue;
@@ -115,7 +115,7 @@ public sealed partial class ScoreView : FrameworkElement
 
                 // Every PushOpacity is matched by the Pop below. Both draw calls sit between them,
                 // so tab and staff dim together.
-                if (dimmed) dc.PushOpacity(0.3);
+                if (dimmed) dc.PushOpacity(RenderConstants.MutedVoiceOpacity);
                 DrawCrossMeasureTabPair(
                     dc, srcBeat, tgtBeat, src.Hit, nxt.Hit,
                     src.System.TabTop, nxt.System.TabTop,
@@ -143,8 +143,8 @@ public sealed partial class ScoreView : FrameworkElement
         // Arcs bow away from the stem: stem up gives a curve above, stem down gives a curve below.
         bool curveDown = !voiceStemUp;
         var side = curveDown ? StaffSide.Below : StaffSide.Above;
-        double arcOffset = tss * 0.55;
-        double stubLength = tss * 2.0;
+        double arcOffset = tss * RenderConstants.LegatoArcTabAnchorOffsetRatio;
+        double stubLength = tss * RenderConstants.LegatoArcSystemBreakExtensionInSpaces;
         // Moves the arc ends off the string line so they clear the fret digits. For example, tss =
         // 10 shifts them 5.5 units.
         double yOffset = curveDown ? arcOffset : -arcOffset;
@@ -208,7 +208,7 @@ public sealed partial class ScoreView : FrameworkElement
 
                     // Keeps the incoming stub inside the target measure. With tgtX = Left + 5 and
                     // tss = 10, the clamp picks Left + 3 instead of Left − 15.
-                    double stubStartX = Math.Max(tgtX - stubLength, tgtMh.Left + tss * 0.3);
+                    double stubStartX = Math.Max(tgtX - stubLength, tgtMh.Left + tss * RenderConstants.LegatoArcLeadStartMinFromBarlineInSpaces);
                     var tgtStart = new Point(stubStartX, tgtY);
                     var tgtEnd = new Point(tgtX, tgtY);
                     LegatoArcRenderer.DrawArc(dc, brush, tgtStart, tgtEnd, curveDown, tss);
@@ -349,9 +349,9 @@ public sealed partial class ScoreView : FrameworkElement
         var side = curveDown ? StaffSide.Below : StaffSide.Above;
         // Staff arcs sit further from the note, 0.85 space, than tab arcs at 0.55, to clear note
         // heads rather than digits.
-        double arcOffset = ss * 0.85;
+        double arcOffset = ss * RenderConstants.LegatoArcStaffAnchorOffsetRatio;
         double yOffset = curveDown ? arcOffset : -arcOffset;
-        double stubLength = ss * 2.0;
+        double stubLength = ss * RenderConstants.LegatoArcSystemBreakExtensionInSpaces;
         var slidePen = new Pen(brush, ss * 0.15);
         slidePen.Freeze();
 
@@ -412,7 +412,7 @@ public sealed partial class ScoreView : FrameworkElement
                     double srcApexY = LegatoArcRenderer.ComputeArcApexY(srcStart, srcEnd, curveDown, ss);
                     _outsideLedger.Update(StaffArea.Staff, side, voice, srcMh.MeasureIndex, srcBeatIdx, srcApexY);
 
-                    double stubStartX = Math.Max(tgtX - stubLength, tgtMh.Left + ss * 0.3);
+                    double stubStartX = Math.Max(tgtX - stubLength, tgtMh.Left + ss * RenderConstants.LegatoArcLeadStartMinFromBarlineInSpaces);
                     var tgtStart = new Point(stubStartX, tgtY);
                     var tgtEnd = new Point(tgtX, tgtY);
                     LegatoArcRenderer.DrawArc(dc, brush, tgtStart, tgtEnd, curveDown, ss);
@@ -458,7 +458,7 @@ public sealed partial class ScoreView : FrameworkElement
                 {
                     bool upward = fx.Slide.IsUpward();
                     // The line starts just past the note head's half width plus a gap.
-                    double headHalfWidth = ss * 0.59;
+                    double headHalfWidth = ss * RenderConstants.NoteheadHalfWidthInSpaces;
                     double slideLength = ss * 0.9;
                     double halfRise = ss * 0.5;
                     double gap = ss * 0.25;
@@ -577,9 +577,9 @@ public sealed partial class ScoreView : FrameworkElement
 
         // Sag is 18% of the chord, clamped to between 0.7 and 2.0 spaces. Example: length 20 and
         // refSpace 10 give 3.6, which is raised to 7.
-        double sag = length * 0.18;
-        double minSag = 0.7 * refSpace;
-        double maxSag = 2.0 * refSpace;
+        double sag = length * RenderConstants.LegatoArcHeightRatio;
+        double minSag = RenderConstants.LegatoArcMinHeightInSpaces * refSpace;
+        double maxSag = RenderConstants.LegatoArcMaxHeightInSpaces * refSpace;
         if (sag < minSag) sag = minSag;
         if (sag > maxSag) sag = maxSag;
 
@@ -602,7 +602,7 @@ public sealed partial class ScoreView : FrameworkElement
         // part sits a fixed clearance off the apex.
         var bounds = GlyphPlacement.GetVisualBounds(text);
         double halfInk = bounds.Height * 0.5;
-        double clearance = refSpace * 0.1;
+        double clearance = refSpace * RenderConstants.LegatoLabelGapRatio;
         // The label sits on the convex side: below the apex when curving down, above it otherwise.
         double centerY = curveDown ? apexY + clearance + halfInk : apexY - clearance - halfInk;
         double x = apexX - text.Width * 0.5;

@@ -320,12 +320,12 @@ public sealed partial class ScoreView : FrameworkElement
             top -= RenderConstants.ArticulationStemGapInSpaces;
         if (hasStaccato)
         {
-            top -= 2d * ArticulationGlyphHalfHeightSs("\uE4A2");
+            top -= 2d * ArticulationGlyphHalfHeightSs(Smufl.ArticStaccatoAbove);
             if (hasAccent)
                 top -= RenderConstants.ArticulationStackStepInSpaces;
         }
         if (hasAccent)
-            top -= 2d * ArticulationGlyphHalfHeightSs("\uE4A0");
+            top -= 2d * ArticulationGlyphHalfHeightSs(Smufl.ArticAccentAbove);
 
         // Reserve room for tuplet brackets, stroke/cutting arrows and arcs drawn above the stem.
         double reserve = 0d;
@@ -401,14 +401,14 @@ public sealed partial class ScoreView : FrameworkElement
                         bottom += ss * RenderConstants.ArticulationStemGapInSpaces;
                     if (hasStaccato)
                     {
-                        double halfHeight = ArticulationGlyphHalfHeightSs("\uE4A3");
+                        double halfHeight = ArticulationGlyphHalfHeightSs(Smufl.ArticStaccatoBelow);
                         bottom += ss * 2d * halfHeight;
                         if (hasAccent)
                             bottom += ss * RenderConstants.ArticulationStackStepInSpaces;
                     }
                     if (hasAccent)
                     {
-                        double halfHeight = ArticulationGlyphHalfHeightSs("\uE4A1");
+                        double halfHeight = ArticulationGlyphHalfHeightSs(Smufl.ArticAccentBelow);
                         bottom += ss * 2d * halfHeight;
                     }
                     // The bottom here is the lowest ink of the stem-down beat. It is mirrored from

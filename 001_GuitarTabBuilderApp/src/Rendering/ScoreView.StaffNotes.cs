@@ -29,7 +29,7 @@ public sealed partial class ScoreView : FrameworkElement
             staffTop, ss, key, autoConcertKey, stemUp);
 
         // Outer edge Y of the bracket, on the side facing away from the notes.
-        var arm = ss * 0.7;
+        var arm = ss * RenderConstants.TupletBracketDigitHalfHeightInSpaces;
         // The 0.7 ss here differs from the 0.5 ss arm in DrawTupletBracket, so the returned edge
         // lies 0.2 ss beyond the drawn arm tip.
         return stemUp ? bracketY - arm : bracketY + arm;
@@ -44,7 +44,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         Rect vis = GlyphPlacement.GetVisualBounds(ft);
         var halfVisHeight = vis.Height * 0.5;
-        var margin = ss * 0.25;
+        var margin = ss * RenderConstants.LabelGapFromTupletBracketInSpaces;
         // With ss = 10 and a 12 px tall label, the centre must stay at least 8.5 px from the
         // bracket edge.
         double minCenterDistance = halfVisHeight + margin;
@@ -61,7 +61,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         // The arms point toward the notes: positive (down) for stem-up brackets above the notes,
         // negative for stem-down brackets below them.
-        var arm = stemUp ? ss * 0.5 : -ss * 0.5;
+        var arm = stemUp ? ss * RenderConstants.TupletBracketHookHeightInSpaces : -ss * RenderConstants.TupletBracketHookHeightInSpaces;
         var cx = (x1 + x2) * 0.5;
 
         var ft = TextHelpers.Make(Smufl.TupletNumber(number), FontResources.Bravura,
@@ -70,10 +70,10 @@ public sealed partial class ScoreView : FrameworkElement
 
         // Brackets narrower than 1.4 ss show only the number. The gap for the number is also 1.4
         // ss, so a narrower bracket would have no line segments left.
-        if (x2 - x1 < ss * 1.4) return;
+        if (x2 - x1 < ss * RenderConstants.TupletNumberGapInSpaces) return;
 
-        var pen = MakePen(InkBrush, ss * 0.1);
-        var gap = ss * 1.4;
+        var pen = MakePen(InkBrush, ss * RenderConstants.TupletBracketThicknessRatio);
+        var gap = ss * RenderConstants.TupletNumberGapInSpaces;
         var gapL = cx - gap * 0.5;
         var gapR = cx + gap * 0.5;
 
@@ -85,9 +85,9 @@ public sealed partial class ScoreView : FrameworkElement
 
     private static string NoteheadGlyphFor(DurationBase d) => d switch
     {
-        DurationBase.Whole   => "\uE0A2",
-        DurationBase.Half    => "\uE0A3",
-        _                    => "\uE0A4"
+        DurationBase.Whole   => Smufl.NoteheadWhole,
+        DurationBase.Half    => Smufl.NoteheadHalf,
+        _                    => Smufl.NoteheadBlack
     };
 
     private static string NoteheadGlyphForNote(DurationBase d, NoteEffects effects, bool inheritNaturalHarmonic = false)
@@ -96,9 +96,9 @@ public sealed partial class ScoreView : FrameworkElement
         {
             return d switch
             {
-                DurationBase.Whole => "\uE0A7",
-                DurationBase.Half  => "\uE0A8",
-                _                  => "\uE0A9"
+                DurationBase.Whole => Smufl.NoteheadXWhole,
+                DurationBase.Half  => Smufl.NoteheadXHalf,
+                _                  => Smufl.NoteheadXBlack
             };
         }
 
@@ -106,9 +106,9 @@ public sealed partial class ScoreView : FrameworkElement
         {
             return d switch
             {
-                DurationBase.Whole => "\uE0D8",
-                DurationBase.Half  => "\uE0D9",
-                _                  => "\uE0DB"
+                DurationBase.Whole => Smufl.NoteheadDiamondWhole,
+                DurationBase.Half  => Smufl.NoteheadDiamondHalf,
+                _                  => Smufl.NoteheadDiamondBlack
             };
         }
 
@@ -163,12 +163,12 @@ public sealed partial class ScoreView : FrameworkElement
 
         // After the ascending sort, index 0 holds the smallest step and the last index the
         // largest. The list is non-empty because empty beats returned early.
-        int highAST = noteInfo[0].ast;
-        int lowAST  = noteInfo[^1].ast;
+        int minStep = noteInfo[0].ast;
+        int maxStep = noteInfo[^1].ast;
 
         // Determine stem side and base notehead offset state
         bool stemUp = beamGroup?.StemUp ?? voiceStemUp;
-        var noteH = ss * 0.59;
+        var noteH = ss * RenderConstants.NoteheadHalfWidthInSpaces;
         // Offsets are in staff spaces and depend on stem direction, so they must be computed after
         // stemUp is known. Each offset lines up with noteInfo by index, so noteInfo must not be
         // reordered after this call.
@@ -239,16 +239,16 @@ public sealed partial class ScoreView : FrameworkElement
             string nhGlyph = NoteheadGlyphForNote(beat.Duration.Base, note.Effects, inheritedNatural);
             // Ghost noteheads are drawn at 85% size. The parentheses below keep the full
             // bravuraSize.
-            var nhSize = note.Effects.Ghost ? bravuraSize * 0.85 : bravuraSize;
+            var nhSize = note.Effects.Ghost ? bravuraSize * RenderConstants.GhostNoteheadScale : bravuraSize;
             DrawNotehead(dc, nhGlyph, noteXs[noteInfo.IndexOf((ast, accidental, note))], y, nhSize, dpi);
             if (note.Effects.Ghost)
             {
-                var offset = ss * 0.3;
-                var parenSize = noteH * 0.85;
+                var offset = ss * RenderConstants.GhostParenthesisGapInSpaces;
+                var parenSize = noteH * RenderConstants.GhostNoteheadScale;
                 // With ss = 10, noteH = 5.9 and parenSize ≈ 5.0, so each parenthesis sits about 8
                 // px from the notehead centre.
-                DrawNotehead(dc, "\uE0F5", noteXs[noteInfo.IndexOf((ast, accidental, note))] - parenSize - offset, y, bravuraSize, dpi);
-                DrawNotehead(dc, "\uE0F6", noteXs[noteInfo.IndexOf((ast, accidental, note))] + parenSize + offset, y, bravuraSize, dpi);
+                DrawNotehead(dc, Smufl.NoteheadParenthesisLeft, noteXs[noteInfo.IndexOf((ast, accidental, note))] - parenSize - offset, y, bravuraSize, dpi);
+                DrawNotehead(dc, Smufl.NoteheadParenthesisRight, noteXs[noteInfo.IndexOf((ast, accidental, note))] + parenSize + offset, y, bravuraSize, dpi);
             }
 
             // Grace note — per-note X
@@ -269,7 +269,7 @@ public sealed partial class ScoreView : FrameworkElement
             for (int n = 1; n < noteXs.Length; n++)
                 if (noteXs[n] > dotX) dotX = noteXs[n];
             // Extra clearance (0.5 ss) keeps the dot clear of the stem.
-            var dotCx  = dotX + noteH + ss * 0.5;
+            var dotCx  = dotX + noteH + ss * RenderConstants.AugmentationDotOffsetInSpaces;
             foreach (var (ast, _, _) in noteInfo)
             {
                 // A dot on a staff line hides it, so move it to the adjacent space.
@@ -283,7 +283,7 @@ public sealed partial class ScoreView : FrameworkElement
                 for (int d = 0; d < beat.Duration.Dots; d++)
                 {
                     DrawAugmentationDot(dc, nextDotCx, dotCy, bravuraSize, dpi);
-                    nextDotCx += ss * 0.4;
+                    nextDotCx += ss * RenderConstants.AugmentationDotSpacingInSpaces;
                 }
             }
         }
@@ -306,7 +306,7 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 // Beamed stems take their length from the beam line, so neither edgeOverride nor
                 // the shifted notehead X is applied here.
-                DrawStemToBeam(dc, slotX, ss, staffTop, highAST, lowAST, beamGroup);
+                DrawStemToBeam(dc, slotX, ss, staffTop, minStep, maxStep, beamGroup);
             }
             else
             {
@@ -316,7 +316,7 @@ public sealed partial class ScoreView : FrameworkElement
                 // Whether a flag exists changes where the stem ends, so the same flag lookup used
                 // below is made here first.
                 var hasFlag = !string.IsNullOrEmpty(FlagGlyphFor(beat.Duration.Base, stemUp));
-                DrawStem(dc, slotX, ss, staffTop, highAST, lowAST, stemUp, stemX, edgeOverride, hasFlag);
+                DrawStem(dc, slotX, ss, staffTop, minStep, maxStep, stemUp, stemX, edgeOverride, hasFlag);
             }
         }
 
@@ -329,7 +329,7 @@ public sealed partial class ScoreView : FrameworkElement
                 // This recomputes the same stem X as DrawStem, so the flag lands on the stem. Both
                 // calls must keep the same inputs.
                 var flagStemX = ScoreView.ComputeDynamicStemX(noteXs, stemUp, noteH, slotX);
-                DrawFlag(dc, flagGlyph, slotX, ss, staffTop, highAST, lowAST, stemUp, dpi,
+                DrawFlag(dc, flagGlyph, slotX, ss, staffTop, minStep, maxStep, stemUp, dpi,
                     flagStemX, edgeOverride);
             }
         }
@@ -350,8 +350,8 @@ public sealed partial class ScoreView : FrameworkElement
                     ? (slotX - beamGroup.BeamX1) / bDx : 0.0;
                 var beamY = beamGroup.BeamY1 + frac * (beamGroup.BeamY2 - beamGroup.BeamY1);
                 var bCount = ScoreView.BeamCountFor(beamGroup.MinDuration);
-                var bStroke = ss * 0.4;
-                var bSpacing = ss * 0.25;
+                var bStroke = ss * RenderConstants.BeamThicknessInSpaces;
+                var bSpacing = ss * RenderConstants.BeamSpacingInSpaces;
                 var beamStack = ScoreView.BeamStackThicknessPx(bCount, bStroke, bSpacing);
                 // dir points away from the notes, so adding the stack thickness moves the anchor
                 // to the outer face of the beam stack.
@@ -362,18 +362,18 @@ public sealed partial class ScoreView : FrameworkElement
                 var hasFlagA = !string.IsNullOrEmpty(FlagGlyphFor(beat.Duration.Base, stemUp));
                 // The stem ends are recomputed with no override. A voice-2 stem shortened by
                 // edgeOverride still anchors its articulations at the unclamped stem end.
-                var (stemTopY, stemBottomY, _) = ComputeStemEnds(slotX, ss, staffTop, highAST, lowAST, stemUp, null, null, hasFlagA);
+                var (stemTopY, stemBottomY, _) = ComputeStemEnds(slotX, ss, staffTop, minStep, maxStep, stemUp, null, null, hasFlagA);
                 stemYAtAnnotX = stemUp ? stemTopY : stemBottomY;
                 // Anchor past the flag end so an articulation never overlaps the flag.
                 stemYAtAnnotX += dir * ss * FlagVisualReachSs(beat.Duration.Base, stemUp);
             }
             var artFontSize = RenderConstants.ArticulationGlyphSize;
-            var spaceGap = ss * 0.8;   // clear space after every articulation glyph, both stem sides
-            var annotY = stemYAtAnnotX + dir * ss * 0.3;
+            var spaceGap = ss * RenderConstants.ArticulationStackStepInSpaces;   // clear space after every articulation glyph, both stem sides
+            var annotY = stemYAtAnnotX + dir * ss * RenderConstants.ArticulationStemGapInSpaces;
 
             if (hasStaccato)
             {
-                var art = stemUp ? "\uE4A2" : "\uE4A3";
+                var art = stemUp ? Smufl.ArticStaccatoAbove : Smufl.ArticStaccatoBelow;
                 var stacHW = ArticulationGlyphHalfHeightSs(art);
                 // The glyph is centred, so it is offset by its half height to put its near edge at
                 // annotY.
@@ -386,7 +386,7 @@ public sealed partial class ScoreView : FrameworkElement
             }
             if (hasAccent)
             {
-                var art = stemUp ? "\uE4A0" : "\uE4A1";   // above-accent / below-accent
+                var art = stemUp ? Smufl.ArticAccentAbove : Smufl.ArticAccentBelow;   // above-accent / below-accent
                 var accHW = ArticulationGlyphHalfHeightSs(art);
                 var accY = annotY + dir * ss * accHW;
                 var accFt = TextHelpers.Make(art, FontResources.Bravura, artFontSize, InkBrush, dpi);
@@ -407,7 +407,7 @@ public sealed partial class ScoreView : FrameworkElement
     {
         var yTop    = StaffPitch.StepToY(maxStep, staffTop, ss);
         var yBottom = StaffPitch.StepToY(minStep, staffTop, ss);
-        var noteH   = ss * 0.59;
+        var noteH   = ss * RenderConstants.NoteheadHalfWidthInSpaces;
 
         // This X must match the stem X that the beam geometry used for this slot, or the stem and
         // beam will not meet.
@@ -419,8 +419,8 @@ public sealed partial class ScoreView : FrameworkElement
         var beamY = group.BeamY1 + frac * (group.BeamY2 - group.BeamY1);
 
         var beamCount  = BeamCountFor(group.MinDuration);
-        var beamStroke = ss * 0.4;
-        var beamSpacing = ss * 0.25;
+        var beamStroke = ss * RenderConstants.BeamThicknessInSpaces;
+        var beamSpacing = ss * RenderConstants.BeamSpacingInSpaces;
         var beamStack  = BeamStackThicknessPx(beamCount, beamStroke, beamSpacing);
 
         double stemEnd, stemBase;
@@ -469,37 +469,37 @@ public sealed partial class ScoreView : FrameworkElement
         var (graceAst, _) = PitchConverter.ToStaffPosition(
             note.StringIndex, gf, HarmonicType.None, 0,
             track.Tuning, track.CapoFret, autoConcertKey, key);
-        var graceYred = StaffPitch.StepToY(graceAst, staffTop, ss);
+        var graceY = StaffPitch.StepToY(graceAst, staffTop, ss);
 
         // Ledger lines for the grace note if needed
         DrawLedgerLines(dc, graceX, staffTop, ss, graceAst);
 
         // Grace notehead (black, half size).
-        var graceHW = bravuraSize * 0.5;
-        DrawNotehead(dc, "\uE0A4", graceX, graceYred, graceHW, dpi);
+        var graceNoteheadSize = bravuraSize * RenderConstants.GraceNoteheadScale;
+        DrawNotehead(dc, Smufl.NoteheadBlack, graceX, graceY, graceNoteheadSize, dpi);
 
         // Grace stem
-        var noteH      = ss * 0.59;
+        var noteH      = ss * RenderConstants.NoteheadHalfWidthInSpaces;
         var stemOffset = noteH * 0.5;
 
         double stemXG, stemEndYG;
         if (stemUp)
         {
             stemXG    = graceX + stemOffset;
-            stemEndYG = graceYred - ss * 1.7;
+            stemEndYG = graceY - ss * 1.7;
         }
         else
         {
             stemXG    = graceX - stemOffset;
-            stemEndYG = graceYred + ss * 1.7;
+            stemEndYG = graceY + ss * 1.7;
         }
 
         var stemPenG = MakePen(InkBrush, ss * 0.1);
         dc.DrawLine(stemPenG,
-            new Point(stemXG, graceYred), new Point(stemXG, stemEndYG));
+            new Point(stemXG, graceY), new Point(stemXG, stemEndYG));
 
         // Grace flag (flag8thUp / flag8thDown)
-        var gfGlyph = stemUp ? "\uE240" : "\uE241";
+        var gfGlyph = stemUp ? Smufl.Flag8thUp : Smufl.Flag8thDown;
         var gfSize  = RenderConstants.GraceFlagGlyphSize;
         var gfFt    = TextHelpers.Make(gfGlyph, FontResources.Bravura, gfSize, InkBrush, dpi);
         // The flag is drawn at the glyph origin on the stem end, not centred, so its attachment
@@ -528,7 +528,7 @@ public sealed partial class ScoreView : FrameworkElement
             slidePen.Freeze();
             var slideGap = ss * 0.4;
             var dxg = mainNoteX - graceX;
-            var dyg = mainNoteY - graceYred;
+            var dyg = mainNoteY - graceY;
             var segDistance = Math.Sqrt(dxg * dxg + dyg * dyg);
             // The segment is trimmed by slideGap at both ends. It needs at least twice that
             // length, or the trimmed start and end would cross.
@@ -536,7 +536,7 @@ public sealed partial class ScoreView : FrameworkElement
             {
                 var unitX = dxg / segDistance;
                 var unitY = dyg / segDistance;
-                var segStart = new Point(graceX + unitX * slideGap, graceYred + unitY * slideGap);
+                var segStart = new Point(graceX + unitX * slideGap, graceY + unitY * slideGap);
                 var segEnd = new Point(mainNoteX - unitX * slideGap, mainNoteY - unitY * slideGap);
 
                 dc.DrawLine(slidePen, segStart, segEnd);
@@ -555,22 +555,22 @@ public sealed partial class ScoreView : FrameworkElement
                 // opposite the stem.
                 var labelCenterY = stemUp
                     ? Math.Max(midY + segGap + slideGlyphHalfHeight + rotatedYExtent,
-                        Math.Max(graceYred, mainNoteY) + ss * 0.5 + segGap + slideGlyphHalfHeight)
+                        Math.Max(graceY, mainNoteY) + ss * 0.5 + segGap + slideGlyphHalfHeight)
                     : Math.Min(midY - segGap - slideGlyphHalfHeight - rotatedYExtent,
-                        Math.Min(graceYred, mainNoteY) - ss * 0.5 - segGap - slideGlyphHalfHeight);
+                        Math.Min(graceY, mainNoteY) - ss * 0.5 - segGap - slideGlyphHalfHeight);
                 GlyphPlacement.DrawSmuflCentered(dc, slideGlyphFt, midX, labelCenterY);
             }
         }
         else
         {
             LegatoArcRenderer.DrawArc(dc, InkBrush,
-                new Point(graceX, graceYred), new Point(mainNoteX, mainNoteY), stemUp, ss);
+                new Point(graceX, graceY), new Point(mainNoteX, mainNoteY), stemUp, ss);
             // The H or P label is drawn only for a legato transition between different frets. A
             // lower grace fret means a hammer-on, a higher one a pull-off.
             if (note.Effects.GraceTransition == GraceTransition.HammerPull && gf != note.Fret)
             {
                 var transGlyph = gf < note.Fret ? "H" : "P";
-                var (apexX, apexY) = ComputeArcApex(graceX, graceYred, mainNoteX, mainNoteY, ss, stemUp);
+                var (apexX, apexY) = ComputeArcApex(graceX, graceY, mainNoteX, mainNoteY, ss, stemUp);
                 DrawArcApexLabel(dc, transGlyph, apexX, apexY, ss, stemUp, InkBrush, dpi, FontSizes.Tab.LegatoLabel);
             }
         }
@@ -582,10 +582,10 @@ public sealed partial class ScoreView : FrameworkElement
         var pen = new Pen(brush, ss * 0.15);
         pen.Freeze();
 
-        var slope    = ss * 0.9;          // line length
-        var noteH    = ss * 0.59;
-        var yOffset  = ss * 0.5;
-        var stemGap  = ss * 0.25;
+        var length   = ss * RenderConstants.SlideInOutLengthInSpaces;
+        var noteH    = ss * RenderConstants.NoteheadHalfWidthInSpaces;
+        var yOffset  = ss * RenderConstants.SlideInOutHalfHeightInSpaces;
+        var stemGap  = ss * RenderConstants.SlideInOutGapInSpaces;
 
         // Slide-in (approach)
         if (note.Effects.SlideIn != SlideInType.None)
@@ -593,11 +593,11 @@ public sealed partial class ScoreView : FrameworkElement
             // Slide lines start outside the notehead plus a stem gap, so they do not touch the
             // head or a stem on that side.
             var x2 = noteX - noteH - stemGap;
-            var x1 = x2 - slope;
+            var x1 = x2 - length;
             var up  = note.Effects.SlideIn == SlideInType.FromBelow;
             // The slide-in runs from 1.5 ss to 0.5 ss off the note line. With ss = 10 it drops or
             // rises 10 px over a 9 px run.
-            var y1  = up ? y + yOffset * 3 : y - yOffset * 3;
+            var y1  = up ? y + yOffset * RenderConstants.SlideInStaffFarEndHalfHeightMultiplier : y - yOffset * RenderConstants.SlideInStaffFarEndHalfHeightMultiplier;
             var y2  = up ? y + yOffset : y - yOffset;
             dc.DrawLine(pen, new Point(x1, y1), new Point(x2, y2));
         }
@@ -606,7 +606,7 @@ public sealed partial class ScoreView : FrameworkElement
         if (note.Effects.SlideOut != SlideOutType.None)
         {
             var x1 = noteX + noteH + stemGap;
-            var x2 = x1 + slope;
+            var x2 = x1 + length;
             // A Shift slide-out falls toward higher Y; every other slide-out type rises, using the
             // same endpoints mirrored.
             if (note.Effects.SlideOut == SlideOutType.Downwards)
@@ -624,20 +624,20 @@ public sealed partial class ScoreView : FrameworkElement
         double cx, double cy, double bravuraSize, double dpi)
     {
         // U+E1E7 SMuFL augmentationDot, centered on (cx, cy).
-        var ft = TextHelpers.Make("\uE1E7", FontResources.Bravura, bravuraSize, InkBrush, dpi);
+        var ft = TextHelpers.Make(Smufl.AugmentationDot, FontResources.Bravura, bravuraSize, InkBrush, dpi);
         GlyphPlacement.DrawSmuflCentered(dc, ft, cx, cy);
     }
 
     private static string RestGlyphFor(DurationBase d) => d switch
     {
-        DurationBase.Whole          => "\uE4E3", // restWhole
-        DurationBase.Half           => "\uE4E4", // restHalf
-        DurationBase.Quarter        => "\uE4E5", // restQuarter
-        DurationBase.Eighth         => "\uE4E6", // rest8th
-        DurationBase.Sixteenth      => "\uE4E7", // rest16th
-        DurationBase.ThirtySecond   => "\uE4E8", // rest32nd
-        DurationBase.SixtyFourth    => "\uE4E9", // rest64th
-        _                           => "\uE4E5"
+        DurationBase.Whole          => Smufl.RestWhole, // restWhole
+        DurationBase.Half           => Smufl.RestHalf, // restHalf
+        DurationBase.Quarter        => Smufl.RestQuarter, // restQuarter
+        DurationBase.Eighth         => Smufl.Rest8th, // rest8th
+        DurationBase.Sixteenth      => Smufl.Rest16th, // rest16th
+        DurationBase.ThirtySecond   => Smufl.Rest32nd, // rest32nd
+        DurationBase.SixtyFourth    => Smufl.Rest64th, // rest64th
+        _                           => Smufl.RestQuarter
     };
 
     private void DrawRest(IRenderSurface dc, DurationBase d, int dots,
@@ -652,7 +652,7 @@ public sealed partial class ScoreView : FrameworkElement
         if (d == DurationBase.Whole)
         {
             // Hangs below the line one space above the centre line.
-            var y = StaffPitch.StepToY(36 + voiceOffset, staffTop, ss);
+            var y = StaffPitch.StepToY(StaffPitch.WholeRestHangStep + voiceOffset, staffTop, ss);
             // The whole rest is anchored by its visual top and the half rest by its visual bottom,
             // so one hangs from a line and the other sits on a line.
             bounds = GlyphPlacement.DrawSmuflCenteredX(dc, ft, slotX, y, BravuraAnchor.VisualTop);
@@ -660,23 +660,23 @@ public sealed partial class ScoreView : FrameworkElement
         else if (d == DurationBase.Half)
         {
             // Sits on the centre line.
-            var y = StaffPitch.StepToY(34 + voiceOffset, staffTop, ss);
+            var y = StaffPitch.StepToY(StaffPitch.HalfRestSitStep + voiceOffset, staffTop, ss);
             bounds = GlyphPlacement.DrawSmuflCenteredX(dc, ft, slotX, y, BravuraAnchor.VisualBottom);
         }
         else
         {
-            var y = StaffPitch.StepToY(34 + voiceOffset, staffTop, ss);
+            var y = StaffPitch.StepToY(StaffPitch.MiddleLineStep + voiceOffset, staffTop, ss);
             bounds = GlyphPlacement.DrawSmuflCentered(dc, ft, slotX, y);
         }
 
         if (dots > 0)
         {
-            var dotGap = ss * 0.4;
+            var dotGap = ss * RenderConstants.AugmentationDotSpacingInSpaces;
             // Rest dots always sit one step above the centre line, whatever the rest duration.
-            var dotRowY = StaffPitch.StepToY(34 + voiceOffset + 1, staffTop, ss);
+            var dotRowY = StaffPitch.StepToY(StaffPitch.MiddleLineStep + voiceOffset + 1, staffTop, ss);
             // When the drawn bounds have no height, the dot X falls back to half the glyph's
             // advance width right of slotX.
-            var dotX    = (bounds.Height > 0 ? bounds.Right : slotX + ft.Width * 0.5) + ss * 0.5;
+            var dotX    = (bounds.Height > 0 ? bounds.Right : slotX + ft.Width * 0.5) + ss * RenderConstants.AugmentationDotOffsetInSpaces;
             for (int i = 0; i < dots; i++)
             {
                 DrawAugmentationDot(dc, dotX, dotRowY, bravuraSize, dpi);

@@ -45,8 +45,8 @@ public sealed partial class ScoreView : FrameworkElement
         {
             // For the first beat of a measure, the predecessor is the last beat of the same voice
             // in the previous measure. If that voice is empty there, no predecessor is found.
-            var prionly = track.Measures[measureIdx - 1].GetBeats(voice);
-            src = prionly.Count > 0 ? prionly[^1] : null;
+            var prevMeasureBeats = track.Measures[measureIdx - 1].GetBeats(voice);
+            src = prevMeasureBeats.Count > 0 ? prevMeasureBeats[^1] : null;
         }
         else
         {
@@ -80,7 +80,7 @@ public sealed partial class ScoreView : FrameworkElement
         var tss = PageMetrics.TabSpace;
         var dpi = Dpi;
 
-        var vibFt = TextHelpers.Make("\uEAA4", FontResources.Bravura, RenderConstants.VibratoGlyphSize, InkBrush, dpi);
+        var vibFt = TextHelpers.Make(Smufl.WiggleVibrato, FontResources.Bravura, RenderConstants.VibratoGlyphSize, InkBrush, dpi);
 
         foreach (var voice in AllVoices)
         {
@@ -91,7 +91,7 @@ public sealed partial class ScoreView : FrameworkElement
             // fully when all voices are visible or during export. The push must be paired with the
             // Pop below.
             var faded = !(showAllVoices || voice == editVoice);
-            if (faded) dc.PushOpacity(0.3);
+            if (faded) dc.PushOpacity(RenderConstants.MutedVoiceOpacity);
 
             foreach (var run in runs)
             {
@@ -206,13 +206,13 @@ public sealed partial class ScoreView : FrameworkElement
 
         var labelFt = TextHelpers.Make("tr.", FontResources.TextFont,
             RenderConstants.TrillLabelFontSize, InkBrush, dpi, style: FontStyles.Italic);
-        var wiggleFt = TextHelpers.Make("\uEAA4", FontResources.Bravura,
+        var wiggleFt = TextHelpers.Make(Smufl.WiggleVibrato, FontResources.Bravura,
             RenderConstants.VibratoGlyphSize, InkBrush, dpi);
 
         foreach (var voice in AllVoices)
         {
             var faded = !(showAllVoices || voice == editVoice);
-            if (faded) dc.PushOpacity(0.3);
+            if (faded) dc.PushOpacity(RenderConstants.MutedVoiceOpacity);
 
             for (var measureIdx = 0; measureIdx < track.Measures.Count; measureIdx++)
             {
@@ -297,67 +297,67 @@ public sealed partial class ScoreView : FrameworkElement
         var pos = PitchConverter.ToStaffPosition(note.StringIndex, auxFret, HarmonicType.None, 0, track.Tuning, track.CapoFret, autoConcertKey, key);
         var auxStaffPos = pos.Step;
         var auxY = StaffPitch.StepToY(auxStaffPos, staffTop, ss);
-        var mainHeadWidth = ss * 0.59;
-        var auxHalfWidth = mainHeadWidth * 0.5;
-        var headGap = ss * 0.25;
+        var mainHeadHalfWidth = ss * RenderConstants.NoteheadHalfWidthInSpaces;
+        var auxHalfWidth = mainHeadHalfWidth * RenderConstants.TrillAuxNoteheadScale;
+        var headGap = ss * RenderConstants.TrillAuxNoteGapInSpaces;
         var parenOffset = ss * 0.3;
         var parenPad = ss * 0.15;
-        // The auxiliary head is placed right of the main head: head width, then a gap, pad and
+        // The auxiliary head is placed right of the main head: head half width, then a gap, pad and
         // parenthesis offset, then half its own width, so its parentheses clear the main note.
-        var auxNoteCenterX = startX + mainHeadWidth + headGap + parenPad + parenOffset + auxHalfWidth;
+        var auxNoteCenterX = startX + mainHeadHalfWidth + headGap + parenPad + parenOffset + auxHalfWidth;
         var parenSize = RenderConstants.GlyphSize;
         // The auxiliary notehead is drawn at half the parenthesis glyph size, so it reads as a
         // cue-sized note.
-        var auxNoteSize = parenSize * 0.5;
+        var auxNoteSize = parenSize * RenderConstants.TrillAuxNoteheadScale;
 
         DrawLedgerLines(dc, auxNoteCenterX, staffTop, ss, auxStaffPos);
 
-        DrawNotehead(dc, "\uE0A4", auxNoteCenterX, auxY, auxNoteSize, dpi);
+        DrawNotehead(dc, Smufl.NoteheadBlack, auxNoteCenterX, auxY, auxNoteSize, dpi);
 
-        DrawNotehead(dc, "\uE0F5", auxNoteCenterX - auxHalfWidth - parenOffset, auxY, parenSize, dpi);
-        DrawNotehead(dc, "\uE0F6", auxNoteCenterX + auxHalfWidth + parenOffset, auxY, parenSize, dpi);
+        DrawNotehead(dc, Smufl.NoteheadParenthesisLeft, auxNoteCenterX - auxHalfWidth - parenOffset, auxY, parenSize, dpi);
+        DrawNotehead(dc, Smufl.NoteheadParenthesisRight, auxNoteCenterX + auxHalfWidth + parenOffset, auxY, parenSize, dpi);
 
         var auxRowY = tabTop + note.StringIndex * tss;
         var tabParenSize = FontSizes.Tab.TrillAuxFret;
         // This estimates half the width of the main fret number at 0.63 tab spaces per digit. For
         // fret 12 with tss = 10, it is 2 × 10 × 0.63 / 2 = 6.3.
-        var mainFretHW = note.Fret.ToString().Length * tss * 0.63 * 0.5;
+        var mainFretHW = note.Fret.ToString().Length * tss * RenderConstants.TabDigitWidthPerDigitInTabSpaces * 0.5;
         var fretText = $"({auxFret})";
         var tabParenFt = TextHelpers.Make(fretText, FontResources.TextFont, tabParenSize, InkBrush, dpi, FontWeights.SemiBold);
         var maskHPadding = tss * 0.25;
-        var auxFretCenterX = startX + mainFretHW + maskHPadding;
-        var clearBaselinePad = tabParenFt.Baseline * 0.15;
+        var auxFretLeftX = startX + mainFretHW + maskHPadding;
+        var clearBaselinePad = tabParenFt.Baseline * RenderConstants.FretBaselineAdjustRatio;
         var auxGlyphTop = auxRowY - tabParenFt.Baseline / 2 - clearBaselinePad;
 
         // The mask hides the string line behind the bracketed fret. It is the text width plus 2,
         // but never narrower than the minimum.
-        var maskWidth = Math.Max(tabParenFt.Width + 2, RenderConstants.FretMaskMinWidth);
+        var maskWidth = Math.Max(tabParenFt.Width + RenderConstants.FretMaskWidthExtra, RenderConstants.FretMaskMinWidth);
         var maskHeight = RenderConstants.FretMaskHeight;
-        var maskRect = new Rect(auxFretCenterX, auxRowY - maskHeight / 2, maskWidth, maskHeight);
+        var maskRect = new Rect(auxFretLeftX, auxRowY - maskHeight / 2, maskWidth, maskHeight);
         dc.DrawRectangle(MaskBrush, null, maskRect);
-        dc.DrawText(tabParenFt, new Point(auxFretCenterX, auxGlyphTop));
+        dc.DrawText(tabParenFt, new Point(auxFretLeftX, auxGlyphTop));
     }
 
     private static double ComputeStaffTrillBottomY(Beat beat, Track track, double staffTop, double ss, bool stemUp, KeySignature key, bool autoConcertKey)
     {
-        var naturalBottomClearance = ss * 0.4;
+        var naturalBottomClearance = ss * RenderConstants.TrillNoteGapInSpaces;
         if (beat.IsRest || beat.Notes.Count == 0)
             return staffTop - naturalBottomClearance;
 
-        var lowest = int.MinValue;
+        var highestStep = int.MinValue;
         foreach (var n in beat.Notes)
         {
             var pos = PitchConverter.ToStaffPosition(n.StringIndex, n.Fret, n.Effects.Harmonic, n.Effects.HarmonicTouchFret,
                 track.Tuning, track.CapoFret, autoConcertKey, key);
             // A larger staff position maps to a lower Y here, so the maximum position gives the
             // note nearest the staff top, which is where the trill label must clear.
-            if (pos.Step > lowest) lowest = pos.Step;
+            if (pos.Step > highestStep) highestStep = pos.Step;
         }
 
-        var bottomNoteY = StaffPitch.StepToY(lowest, staffTop, ss);
+        var bottomNoteY = StaffPitch.StepToY(highestStep, staffTop, ss);
         // The 3.5 staff spaces allow for an up stem rising above the notehead.
         var stemExtra = stemUp ? ss * 3.5 : 0;
-        // The label sits above the lowest-pitched note, with room for an up stem, but never lower
+        // The label sits above the highest-pitched note, with room for an up stem, but never lower
         // than a fixed clearance above the top staff line. Math.Min keeps the higher of the two
         // because Y grows downward.
         return Math.Min(bottomNoteY - naturalBottomClearance - stemExtra, staffTop - naturalBottomClearance);
@@ -365,7 +365,7 @@ public sealed partial class ScoreView : FrameworkElement
 
     private static double ComputeTabTrillBottomY(Beat beat, double tabTop, double tss)
     {
-        var naturalBottomClearance = tss * 0.4;
+        var naturalBottomClearance = tss * RenderConstants.TrillNoteGapInSpaces;
         if (beat.IsRest || beat.Notes.Count == 0)
             return tabTop - naturalBottomClearance;
 
@@ -381,10 +381,10 @@ public sealed partial class ScoreView : FrameworkElement
         // The wiggles start after the visual right edge of the label, not its advance width, so
         // italic overhang does not collide with them.
         var wiggleAx = startX + labelBounds.X + labelBounds.Width;
-        var afterLabelGap = PageMetrics.StaffSpace * 0.2;
+        var afterLabelGap = PageMetrics.StaffSpace * RenderConstants.TrillLabelWiggleGapInSpaces;
         var wiggleCell = GlyphPlacement.GetVisualBounds(wiggleFt).Width;
         var firstCellCenterX = wiggleAx + afterLabelGap + wiggleCell * 0.5;
-        const int trillWiggleCells = 2;
+        const int trillWiggleCells = RenderConstants.TrillWiggleSegmentCount;
         for (var i = 0; i < trillWiggleCells; i++)
             GlyphPlacement.DrawSmuflCentered(dc, wiggleFt, firstCellCenterX + i * wiggleCell, y);
     }
@@ -441,11 +441,11 @@ public sealed partial class ScoreView : FrameworkElement
         var notePosY = StaffPitch.StepToY(notePosForStaff, staffTop, ss);
         var hasAccent = beat.Notes.Any(n => n.Effects.Accent);
         var hasStaccato = beat.Notes.Any(n => n.Effects.Staccato);
-        var baseDistance = ss * 1.0;
+        var baseDistance = ss * RenderConstants.VibratoOffsetInSpaces;
         // Accent and staccato each push the vibrato 0.8 staff spaces further out, so 1.6 is added
         // when both are present.
         var accentStaccatoExtra = (hasAccent || hasStaccato)
-            ? ss * 0.8 * ((hasAccent && hasStaccato) ? 2 : 1)
+            ? ss * RenderConstants.ArticulationStackStepInSpaces * ((hasAccent && hasStaccato) ? 2 : 1)
             : 0;
         var distance = baseDistance + accentStaccatoExtra;
         return stemUp ? notePosY - distance : notePosY + distance;
@@ -460,8 +460,8 @@ public sealed partial class ScoreView : FrameworkElement
         // the largest, so it is placed on the outer side of the chord.
         var topSemanticLine = stemUp ? beat.Notes.Min(n => n.StringIndex) : beat.Notes.Max(n => n.StringIndex);
         var strFy = tabTop + topSemanticLine * tss;
-        var baseDistance = tss * 1.0;
-        var accentStaccatoStep = tss * 0.8;
+        var baseDistance = tss * RenderConstants.VibratoOffsetInSpaces;
+        var accentStaccatoStep = tss * RenderConstants.ArticulationStackStepInSpaces;
         var hasAccent = beat.Notes.Any(n => n.Effects.Accent);
         var hasStaccato = beat.Notes.Any(n => n.Effects.Staccato);
         var accentStaccatoExtra = (hasAccent || hasStaccato)
@@ -478,16 +478,16 @@ public sealed partial class ScoreView : FrameworkElement
         double firstSlotX, double lastSlotX, double y)
     {
         const int vibratoTileMinCount = 3;
-        var vibBounds = vibFt.Width;
+        var glyphWidth = vibFt.Width;
         // Tiles start half of (minimum count minus one) glyph widths before the first slot and end
         // the same amount after the last, so a one-slot run with a 12-wide glyph spans 24 units
         // and still gets three tiles.
-        var tilesStartCenter = firstSlotX - (vibratoTileMinCount - 1) * 0.5 * vibBounds;
-        var tilesEndCenter = lastSlotX + (vibratoTileMinCount - 1) * 0.5 * vibBounds;
+        var tilesStartCenter = firstSlotX - (vibratoTileMinCount - 1) * 0.5 * glyphWidth;
+        var tilesEndCenter = lastSlotX + (vibratoTileMinCount - 1) * 0.5 * glyphWidth;
         var naturalSpan = tilesEndCenter - tilesStartCenter;
         // The tile count rounds the span to whole glyph widths, then adds one because tiles are
         // counted by centres rather than gaps; it never drops below three.
-        var tileCount = Math.Max(vibratoTileMinCount, (int)Math.Round(naturalSpan / vibBounds) + 1);
+        var tileCount = Math.Max(vibratoTileMinCount, (int)Math.Round(naturalSpan / glyphWidth) + 1);
         // The step spreads the tiles evenly over the exact span, so tiles may overlap or separate
         // slightly instead of leaving a partial tile at the end.
         var step = tileCount > 1 ? naturalSpan / (tileCount - 1) : 0.0;
